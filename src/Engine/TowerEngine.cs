@@ -111,7 +111,7 @@ public static class TowerEngine
         // When the Reference Y rotation mode is off all angles are set here, inside
         // the Backend, so nothing downstream (script, PRO viewport) can override
         // them. With Reference Y the angles were already set inside the loops.
-        if (parameters.RotationMode == RotationMode.Off)
+        if (parameters.RotationMode == RotationMode.Derived)
             g.Angles = TowerAngles.Apply(g, shapeOf, new RotationOptions { TrueMirrorAvailable = true, SectionEditAvailable = true });
         return g;
     }
@@ -146,7 +146,7 @@ public static class TowerEngine
         g.CanonicalizeMembers();
         g.Groups = TowerGroups.Build(g, p);
         g.UnusedGroupKeys = TowerGroups.ApplySections(g, g.Groups, p.GroupSections);
-        if (p.RotationMode == RotationMode.Off)
+        if (p.RotationMode == RotationMode.Derived)
             g.Angles = TowerAngles.Apply(g, shapeOf, new RotationOptions { TrueMirrorAvailable = true, SectionEditAvailable = true });
         return g;
     }

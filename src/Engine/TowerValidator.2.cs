@@ -594,7 +594,7 @@ namespace DRADEREX.AddIns.Tower.Engine
                     Add(r, IssueSeverity.Error, "MonoPlatformRadius", IssueArea.Monopole, i, "PlatRadius",
                         n, Num(pl.Radius), Num(poleRadius + MinPlatformClearance), Num(MaxPlatformRadius));
                 // The mount count matters only for ring platforms.
-                if (pl.Kind == MonopolePlatformKind.Ring && (pl.Mounts < 3 || pl.Mounts > 12))
+                if (pl.Kind == PlatformKind.Ring && (pl.Mounts < 3 || pl.Mounts > 12))
                     Add(r, IssueSeverity.Error, "MonoPlatformMounts", IssueArea.Monopole, i, "PlatMounts", n, pl.Mounts);
                 if (double.IsNaN(pl.Orientation) || double.IsInfinity(pl.Orientation))
                     Add(r, IssueSeverity.Error, "MonoPlatformOrientation", IssueArea.Monopole, i, "PlatOrientation", n);

@@ -4,9 +4,6 @@ using System.Globalization;
 
 namespace DRADEREX.AddIns.Tower.Engine
 {
-    /// <summary>Severity of a validation finding.</summary>
-    public enum IssueSeverity { Error, Warning }
-
     /// <summary>A name argument that is localised through its own resource key.</summary>
     public sealed class NameArg
     {
