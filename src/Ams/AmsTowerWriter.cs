@@ -475,7 +475,7 @@ namespace DRADEREX.AddIns.Tower.Ams
 
             bool needed = false;
             for (int i = 0; i < angles.SectionActions.Length; i++)
-                if (angles.SectionActions[i] != RotSectionAction.Keep) { needed = true; break; }
+                if (angles.SectionActions[i] != RotSectionAction.None) { needed = true; break; }
             if (!needed) return null;
 
             if (!AmsSectionBridge.IsEditAvailable(api))
@@ -498,7 +498,7 @@ namespace DRADEREX.AddIns.Tower.Ams
             for (int i = 0; i < geometry.Members.Count; i++)
             {
                 RotSectionAction a = angles.SectionActions[i];
-                if (a == RotSectionAction.Keep) continue;
+                if (a == RotSectionAction.None) continue;
                 string nm = angles.ProposedSectionNames[i];
                 if (string.IsNullOrEmpty(nm)) continue;
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading;
+using DRADEREX.AddIns.Tower.Draderex;
 using AMSPRO;
 
 namespace DRADEREX.AddIns.Tower.Ams

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using DRADEREX.AddIns.Tower.Engine;
+using DRADEREX.AddIns.Tower.Draderex;
 
 namespace DRADEREX.AddIns.Tower.Ams
 {
@@ -120,7 +121,7 @@ namespace DRADEREX.AddIns.Tower.Ams
         {
             var set = new HashSet<int>();
             foreach (var m in g.Members)
-                if (m.Kind == MemberKind.Primary || m.Kind == MemberKind.AdditionalChord)
+                if (m.Kind == MemberKind.MainChord || m.Kind == MemberKind.AdditionalChord)
                 {
                     set.Add(m.NodeI);
                     set.Add(m.NodeJ);

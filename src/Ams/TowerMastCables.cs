@@ -59,7 +59,7 @@ namespace DRADEREX.AddIns.Tower.Ams
             foreach (int f in TowerAms215.FindPrevious(api, towerId))
             {
                 // Frames whose data cannot be read add no joints.
-                if (!api.TryGetFrameData(f, ref fd) || fd == null) continue;
+                if (!api.TryGetFrameData(f, out fd) || fd == null) continue;
                 result.Add(fd.StartJoint);
                 result.Add(fd.EndJoint);
             }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using DRADEREX.AddIns.Tower.Engine;
+using DRADEREX.AddIns.Tower.Draderex;
 
 namespace DRADEREX.AddIns.Tower.Ams
 {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text;
+using DRADEREX.AddIns.Tower.Ams;
 using DRADEREX.AddIns.Tower.Engine;
 
 namespace DRADEREX.AddIns.Tower.Draderex

@@ -1,6 +1,7 @@
 using System.Drawing;
 using System.Text;
 using System.Windows.Forms;
+using DRADEREX.AddIns.Tower.Ams;
 using DRADEREX.AddIns.Tower.Draderex;
 
 namespace DRADEREX.AddIns.Tower.Ui

@@ -7,6 +7,7 @@ using System.Text;
 using System.Windows.Forms;
 using Newtonsoft.Json;
 using DRADEREX.AddIns.Tower.Ams;
+using DRADEREX.AddIns.Tower.Draderex;
 using DRADEREX.AddIns.Tower.Engine;
 using AMSPRO;
 

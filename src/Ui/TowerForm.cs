@@ -5,6 +5,7 @@ using System.Linq;
 using System.Windows.Forms;
 using System.Threading.Tasks;
 using DRADEREX.AddIns.Tower.Ams;
+using DRADEREX.AddIns.Tower.Draderex;
 using DRADEREX.AddIns.Tower.Engine;
 using AMSPRO;
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
+using DRADEREX.AddIns.Tower.Ams;
 using DRADEREX.AddIns.Tower.Draderex;
 
 namespace DRADEREX.AddIns.Tower.Ui
