@@ -76,7 +76,7 @@ namespace DRADEREX.AddIns.Tower.Ui
             rootLayout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
             rootLayout.Controls.Add(groupsNote);
 
-            groups = TowerForm.MakeGroupGrid(picker: true);
+            groups = TowerForm.MakeGroupGrid(editable: true);
             groups.Columns["Pick"].Visible = false;    // tu pokazujemy grupy — nie do wyboru
             groups.CellEndEdit += OnGroupEdited;       // zmiana przekroju grupy przelicza podgląd
             rootLayout.RowStyles.Add(new RowStyle(SizeType.Percent, 35f));

@@ -592,7 +592,7 @@ namespace DRADEREX.AddIns.Tower.Ui
             }
             // Only types from the Tower namespaces are searched, so host or framework objects
             // reachable from the parameters are never read.
-            if (t.Namespace == null || !t.Namespace.StartsWith("AMS.AddIns.Tower", StringComparison.Ordinal))
+            if (t.Namespace == null || !t.Namespace.StartsWith("DRADEREX.AddIns.Tower", StringComparison.Ordinal))
                 return 0;
             foreach (var pr in t.GetProperties(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance))
             {
@@ -631,7 +631,7 @@ namespace DRADEREX.AddIns.Tower.Ui
                 foreach (object v in il) RemapSections(v, map, depth + 1);
                 return;
             }
-            if (t.Namespace == null || !t.Namespace.StartsWith("AMS.AddIns.Tower", StringComparison.Ordinal))
+            if (t.Namespace == null || !t.Namespace.StartsWith("DRADEREX.AddIns.Tower", StringComparison.Ordinal))
                 return;
             foreach (var pr in t.GetProperties(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance))
             {

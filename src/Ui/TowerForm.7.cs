@@ -255,7 +255,7 @@ namespace DRADEREX.AddIns.Tower.Ui
                 // preview is queued for each value written.
                 if (!suppressEvents) SchedulePreview();
             };
-            BindEditableSectionNameBox(nameBox, nud, syncWithNudOnValueChanged: false, triggerNudQueryOnFocus: false);
+            BindEditableSectionNameBox(nameBox, nud, zeroIsAuto: false, allowZero: false);
             tips.SetToolTip(nameBox, Strings.Get(tipKey));
             tips.SetToolTip(label, Strings.Get(tipKey));
 

@@ -534,7 +534,7 @@ namespace DRADEREX.AddIns.Tower.Ui
             }
             // Global section issues go to the name box when it exists, otherwise to the spin box.
             // Any other issue without a row appears only in the list.
-            if (issue.Area == IssueArea.Global && issue.Field != null)
+            if (issue.Area == IssueArea.General && issue.Field != null)
             {
                 Control target = null;
                 switch (issue.Field)

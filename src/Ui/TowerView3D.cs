@@ -280,12 +280,12 @@ namespace DRADEREX.AddIns.Tower.Ui
                     List<Vec2> proposalProfile = null;
                     string proposalName = null;
                     var angInfo = geo.Angles;
-                    // A proposed angle profile is used only when its action is not DoNotChange and
+                    // A proposed angle profile is used only when its action is not None and
                     // it has at least three points. Otherwise the section catalogue path below is
                     // taken.
                     if (angInfo?.ProposedProfile != null && mi < angInfo.ProposedProfile.Length
                         && angInfo.SectionActions != null && mi < angInfo.SectionActions.Length
-                        && angInfo.SectionActions[mi] != AngleDesigns.SizeUp.SectionAction.DoNotChange
+                        && angInfo.SectionActions[mi] != RotSectionAction.None
                         && angInfo.ProposedProfile[mi] != null && angInfo.ProposedProfile[mi].Count >= 3)
                     {
                         proposalProfile = angInfo.ProposedProfile[mi];
