@@ -24,20 +24,20 @@ namespace DRADEREX.AddIns.Tower.Shared
 
             var axis = direction.Normalized();
             bool isAngle = SectionProfileBuilder.IsAngleDesignation(designation);
-            double deg = AmsFrameSolidOrientation.ToDisplayRotateDeg(rotateAngleDeg);
+            double deg = DraderexFrameSolidOrientation.ToDisplayRotateDeg(rotateAngleDeg);
             Vec3 p0, p1;
             if (jointIsI) { p0 = origin; p1 = origin + axis * length; }
             else { p1 = origin; p0 = origin + axis * length; }
 
             Vec3 n2, n3;
-            AmsFrameSolidOrientation.BuildAxes(p0.X, p0.Y, p0.Z, p1.X, p1.Y, p1.Z, deg, isAngle, out n2, out n3);
+            DraderexFrameSolidOrientation.BuildAxes(p0.X, p0.Y, p0.Z, p1.X, p1.Y, p1.Z, deg, isAngle, out n2, out n3);
 
             int m = profile.Count;
             var pA = new Vec3[m];
             var pB = new Vec3[m];
             for (int i = 0; i < m; i++)
             {
-                var off = AmsFrameSolidOrientation.SectionOffset(p0.X, p0.Y, p0.Z, p1.X, p1.Y, p1.Z,
+                var off = DraderexFrameSolidOrientation.SectionOffsetAsGiven(p0.X, p0.Y, p0.Z, p1.X, p1.Y, p1.Z,
                     deg, profile[i].Y, profile[i].Z, isAngle);
                 pA[i] = origin + off;
                 pB[i] = origin + axis * length + off;
@@ -257,7 +257,7 @@ namespace DRADEREX.AddIns.Tower.Shared
         public static void BuildCsiLocalAxes(Vec3 e1In, double rotateAngleDeg, out Vec3 e2, out Vec3 e3)
         {
             Vec3 e1;
-            if (!AmsLocalAxis.LocalAxes(0, 0, 0, e1In.X, e1In.Y, e1In.Z,
+            if (!DraderexLocalAxis.LocalAxes(0, 0, 0, e1In.X, e1In.Y, e1In.Z,
                 rotateAngleDeg, 1.0, 1.0,
                 out e1, out e2, out e3))
             {
