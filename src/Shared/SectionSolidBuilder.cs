@@ -261,7 +261,7 @@ namespace DRADEREX.AddIns.Tower.Shared
                 rotateAngleDeg, 1.0, 1.0,
                 out e1, out e2, out e3))
             {
-                // If AmsLocalAxis.LocalAxes reports failure, e2 falls back to global Z and e3 to
+                // If DraderexLocalAxis.LocalAxes reports failure, e2 falls back to global Z and e3 to
                 // global Y.
                 e2 = new Vec3(0, 0, 1);
                 e3 = new Vec3(0, 1, 0);
