@@ -34,8 +34,9 @@ namespace AMSPRO
             LanguageChanged?.Invoke(this, new LanguageChangedEventArgs(value));
         }
 
-        /// <summary>Names of the undo steps recorded by committed transactions, oldest first.</summary>
-        public IReadOnlyList<string> UndoSteps => undoSteps.ToList();
+        /// <summary>The model and the undo steps (names of committed transactions, oldest first), for tests.</summary>
+        internal HostModel Model => model;
+        internal IReadOnlyList<string> UndoSteps => undoSteps;
 
         public int SectionCount => model.Sections.Count;
 
@@ -182,8 +183,6 @@ namespace AMSPRO
             Changed();
         }
 
-        public SupportType GetSupport(int joint) => Joint(joint).Support;
-
         public bool SectionExists(int number) => number >= 1 && number <= model.Sections.Count;
 
         /// <summary>Removes the geometry (joints, frames, cables, links, groups); sections, materials and load cases stay.</summary>
@@ -203,8 +202,6 @@ namespace AMSPRO
             Frame(frame).TensionOnly = tensionOnly;
             Changed();
         }
-
-        public bool IsFrameTensionOnly(int frame) => Frame(frame).TensionOnly;
 
         // ----- transactions -----
 
@@ -301,11 +298,6 @@ namespace AMSPRO
             }
             return added;
         }
-
-        public IReadOnlyList<string> GetGroupNames() => model.Groups.ToList();
-
-        public IReadOnlyList<int> GetGroupFrames(string name)
-            => Enumerable.Range(1, model.Frames.Count).Where(i => model.Frames[i - 1].Groups.Contains(name)).ToList();
 
         // ----- delete and clear -----
 
