@@ -156,5 +156,31 @@ namespace DRADEREX.AddIns.Tower.Tests
             LcrGroupRow legs = rows.First(x => x.Group.StartsWith("T1-LEG"));
             Assert.Equal(legs.LMax, legs.LcrZMax, 6);
         }
+
+        [Fact]
+        public void Sections_AreReadCreatedAndCheckedThroughTheEditSurface()
+        {
+            var api = new TestHost();
+            string error;
+            List<SectionEntry> catalog = AmsSectionCatalog.Read(api, out error);
+            Assert.Null(error);
+            Assert.Equal(1, AmsSectionCatalog.FindIdByName(catalog, " l102x102x9.5 "));
+            Assert.Equal("0.1016 × 0.1016 × 0.0095", catalog[0].Dimensions.Replace(',', '.'));
+
+            Assert.Equal("UnequalAngle", AmsSectionBridge.NormalizeCreateShape("L", 0.075, 0.05));
+            Assert.Equal("Angle", AmsSectionBridge.NormalizeCreateShape("angle", 0.075, 0));
+            Assert.Equal("Pipe", AmsSectionBridge.NormalizeCreateShape("CHS", 0.1, 0));
+            Assert.False(AmsSectionBridge.ValidateCreateDims("Angle", 0.075, 0.05, 0.05, 0, 0, out error));
+            Assert.False(AmsSectionBridge.ValidateCreateDims("Pipe", 0.1, 0, 0, 0, 0.05, out error));
+
+            int? made = AmsSectionBridge.TryEnsureUnequalAngle(api, "L90x60x8", 0.09, 0.06, 0.008, 1, out error);
+            int? mirrored = AmsSectionBridge.TryEnsureMirroredUnequalAngle(api, "L90x60x8M", 0.09, 0.06, 0.008, 1, out error);
+            Assert.True(made > 4 && mirrored == made + 1, error);
+            Assert.Equal(FrameSectionShape.UnequalAngle, api.Model.Sections[made.Value - 1].Shape);
+            Assert.Equal(FrameSectionMirror.ReflectAbout2, api.Model.Sections[mirrored.Value - 1].Mirror);
+            Assert.Equal(made, AmsSectionBridge.TryEnsureUnequalAngle(api, "l90x60x8", 0.09, 0.06, 0.008, 1, out error));
+            Assert.Null(AmsSectionBridge.TryEnsureUnequalAngle(api, "Bad", 0.09, 0.06, 0.008, 9, out error));
+            Assert.Contains("Material 9", error);
+        }
     }
 }
