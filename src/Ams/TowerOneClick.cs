@@ -506,7 +506,7 @@ namespace DRADEREX.AddIns.Tower.Ams
         private static string SpacingTag(AMSPRO.IAMSTagsApi tags, int f)
         {
             // A failed read counts as no tag.
-            try { return tags.GetTag(AMSPRO.TaggedElementKind.Frame, f, "AMS.Angle.ConnectorSpacing"); }
+            try { return tags.GetTag(AMSPRO.TaggedElementKind.Frame, f, TowerDesignRules.KAngleSpacing); }
             catch (Exception) { return null; }
         }
 
@@ -531,7 +531,7 @@ namespace DRADEREX.AddIns.Tower.Ams
             // N+M is tested first, so a note that names both causes is classed as NM.
             if (n.IndexOf("N+M", StringComparison.OrdinalIgnoreCase) >= 0 ||
                 n.Contains("9.2.2") || n.Contains("9.2.4") || n.IndexOf("PHI_E", StringComparison.OrdinalIgnoreCase) >= 0) return "NM";
-            if (n.IndexOf("AMS.Conn", StringComparison.OrdinalIgnoreCase) >= 0 ||
+            if (n.IndexOf("DRADEREX.Conn", StringComparison.OrdinalIgnoreCase) >= 0 ||
                 n.IndexOf("Spacer", StringComparison.OrdinalIgnoreCase) >= 0 || n.Contains("7.2.4")) return "Spacing2L";
             // Reached only when the note names no cause. A 2L section with no spacing tag, or with
             // the tags interface absent, is classed as Spacing2L.
