@@ -120,6 +120,7 @@ namespace DRADEREX.AddIns.Tower.Ui
                 AutoSize = true,
                 Enabled = AmsSectionBridge.IsMirrorAvailable(api)
             };
+            chkMirror.CheckedChanged += (s, e) => SuggestName();
             root.Controls.Add(chkMirror, 1, r);
             r++;
 

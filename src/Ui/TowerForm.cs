@@ -104,7 +104,7 @@ namespace DRADEREX.AddIns.Tower.Ui
         private bool sectionEditArmed = false;
         internal const int PendingIdBase = 90001;
         private const string SettingPendingSections = "pendingSections";
-        private List<PendingSection> pendingSections = new List<PendingSection>();
+        private List<PendingSection> pendingSections;
         internal Dictionary<int, int> pendingPartialMap = new Dictionary<int, int>();
 
         /// <summary>The Design! button, between Generate and OK.</summary>

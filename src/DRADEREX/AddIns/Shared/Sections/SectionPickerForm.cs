@@ -90,7 +90,7 @@ namespace DRADEREX.AddIns.Shared.Sections
             split.Panel2.Padding = new Padding(6);
 
             // ----- bottom bar -----
-            var bottom = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 40, FlowDirection = FlowDirection.RightToLeft, Padding = new Padding(6) };
+            var bottom = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 40, AutoSize = true, FlowDirection = FlowDirection.RightToLeft, Padding = new Padding(6) };
             btnCancel = new Button { Text = SectionPickerText.Get(lang, "Cancel"), DialogResult = DialogResult.Cancel, Width = 100, Height = 28 };
             // OK stays disabled until ShowSelected finds a selected row.
             btnOk = new Button { Text = SectionPickerText.Get(lang, "Ok"), Width = 110, Height = 28, Enabled = false };
