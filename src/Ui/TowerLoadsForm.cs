@@ -153,6 +153,9 @@ namespace DRADEREX.AddIns.Tower.Ui
 
         private void Stale()
         {
+            // Disposing the closed dialog clears its grids, which raises RowsRemoved under Mono; that takes
+            // nothing back from an OK.
+            if (DialogResult == DialogResult.OK) return;
             data.Previewed = null;
             shown = null;
             btnOk.Enabled = false;
