@@ -18,8 +18,8 @@ namespace AMSPRO
     /// Combinations are factored sums of the pattern results; when tension-only frames or cables
     /// exist, every pattern and every combination is solved on its own by switching off the members
     /// in compression until the set of active members no longer changes.
-    /// Joints that no frame or cable reaches are restrained without notice (they carry nothing), and
-    /// so are joint rotations that no member resists (joints where every member end is released).
+    /// Joints that no active frame or cable reaches are restrained without notice (they carry nothing,
+    /// like the crossing joint of an X whose four halves are all switched off), and so are joint rotations that no member resists (joints where every member end is released).
     /// </summary>
     public partial class AMSAPI : IAMSAnalysisApi, IAMSResultsApi2, IAMSFrameNonlinearApi
     {
@@ -302,6 +302,7 @@ namespace AMSPRO
             public int[] First, Start;  // first row and storage start of each column
             public double[] U;
             public string Error;        // why the structure is a mechanism, or null
+            public bool[] Live;         // joints that an active member reaches
         }
 
         private static int Dof(Member m, int d) => d < 6 ? 6 * m.I + d : 6 * m.J + d - 6;
@@ -312,14 +313,17 @@ namespace AMSPRO
             Factor f;
             if (run.Cache.TryGetValue(key, out f)) return f;
             int nj = model.Joints.Count, n = 0;
-            f = run.Cache[key] = new Factor { Eq = new int[6 * nj] };
+            var live = new bool[nj];
+            f = run.Cache[key] = new Factor { Eq = new int[6 * nj], Live = live };
             var dofOf = new List<int>();
+            for (int k = 0; k < run.Members.Count; k++)
+                if (active[k]) live[run.Members[k].I] = live[run.Members[k].J] = true;
             foreach (int j in run.Order)
             {
                 var sup = model.Joints[j].Support;
                 for (int d = 0; d < 6; d++)
                 {
-                    bool held = !run.Live[j] || sup == SupportType.Fixed || sup == SupportType.Pinned && d < 3;
+                    bool held = !live[j] || sup == SupportType.Fixed || sup == SupportType.Pinned && d < 3;
                     f.Eq[6 * j + d] = held ? -1 : n++;
                     if (!held) dofOf.Add(6 * j + d);
                 }
@@ -445,6 +449,19 @@ namespace AMSPRO
                 for (int d = 0; d < 12; d++) load[Dof(m, d)] += g[d];
             }
             var u = Solve(f, load);
+            // A joint that only switched-off members reach moves with the mean of their far ends, so
+            // their elongation, and whether they pull again, is judged from where the joint would be.
+            var sum = new double[u.Length];
+            var count = new int[model.Joints.Count];
+            foreach (var m in members)
+                foreach (var e in new[] { new[] { m.I, m.J }, new[] { m.J, m.I } })
+                    if (!f.Live[e[0]] && f.Live[e[1]])
+                    {
+                        count[e[0]]++;
+                        for (int d = 0; d < 3; d++) sum[6 * e[0] + d] += u[6 * e[1] + d];
+                    }
+            for (int j = 0; j < count.Length; j++)
+                for (int d = 0; d < 3 && count[j] > 0; d++) u[6 * j + d] = sum[6 * j + d] / count[j];
             var inner = new double[load.Length];
             var trial = new double[members.Count];
             r.Displacements = u;

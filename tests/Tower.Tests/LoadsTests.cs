@@ -243,14 +243,13 @@ namespace DRADEREX.AddIns.Tower.Tests
                 try { form.RunForces("Tower", "TW_", false); }
                 finally { TowerForm.ForcesHook = null; }
             }
-            // Wind across the corner: one diagonal of every X goes slack. Along X the lee face's crossings lose all
-            // four halves, and the host reports the mechanism instead of converging.
+            // Wind across the corner or along a face: one diagonal of every X goes slack, the other pulls.
             TowerForcesReport rep = reports[0], stale = reports[1];
             int tc = api.FindByTag(TaggedElementKind.Frame, TowerLoadsWriter.KTowerTc, null).Count;
             Assert.True(rep.TcUsed && !rep.TcStale);
-            Assert.Equal(new[] { ("TW_W45", true, tc / 2), ("TW_W0", false, 0) }, rep.TcCombos.Select(c => (c.Name, c.Converged, c.Slack)));
-            Assert.Contains(rep.TcWarnings, w => w.StartsWith("TW_W0:", StringComparison.Ordinal));
-            Assert.EndsWith(Strings.Format("Forces_Tc", 1, 2, tc / 2), TowerForm.ForcesSummary(rep));
+            Assert.Equal(new[] { ("TW_W45", true, tc / 2), ("TW_W0", true, tc / 2) }, rep.TcCombos.Select(c => (c.Name, c.Converged, c.Slack)));
+            Assert.True(rep.SlackFrames >= tc / 2 && rep.SlackFrames <= tc);
+            Assert.EndsWith(Strings.Format("Forces_Tc", 2, 2, rep.SlackFrames), TowerForm.ForcesSummary(rep));
             using (var dlg = new TowerForcesForm(rep))
             {
                 dlg.Show();
