@@ -166,7 +166,7 @@ namespace DRADEREX.AddIns.Tower.Ams
                     // Levels that share a centre put their anchors at the same point for each
                     // azimuth, which may yield a joint already added, so the support is set once
                     // per distinct anchor joint.
-                    int an = api.AddJoint(g.X, g.Y, g.Z, 0.001, false);
+                    int an = api.AddJoint(g.X, g.Y, g.Z, 0.001, true);
                     if (an <= 0) throw new InvalidOperationException("AddJoint returned " + an);
                     if (!w.Anchors.Contains(an)) { api.SetSupport(an, p.Anchor); w.Anchors.Add(an); }
 

@@ -189,6 +189,7 @@ namespace DRADEREX.AddIns.Tower.Ui
                   MessageBox.Show(this, Strings.Format("Mast_Confirm", LastPlan.Guys.Count, LastPlan.Anchors),
                       Text, MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)) return;
             LastWrite = TowerMast.Write(api, LastPlan);
+            if (LastWrite.Written) api.RefreshView();
             // The write result goes above the old preview text so both stay visible.
             txtOut.Text = WriteText(LastWrite) + Environment.NewLine + Environment.NewLine + txtOut.Text;
             // The plan is spent after one attempt, success or failure, so writing again needs a

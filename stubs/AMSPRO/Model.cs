@@ -70,7 +70,7 @@ namespace AMSPRO
     internal sealed class ModelCable
     {
         public int I, J, Definition;
-        /// <summary>Pretension input (N), the end it is given at (0 = either) and its input mode.</summary>
+        /// <summary>Pretension input (N), the end it is given at (0 = I, 1 = J) and its input mode.</summary>
         public double Pretension;
         public int PretensionEnd;
         public char InputMode = 'T';
