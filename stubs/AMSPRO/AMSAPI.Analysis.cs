@@ -449,13 +449,13 @@ namespace AMSPRO
                 for (int d = 0; d < 12; d++) load[Dof(m, d)] += g[d];
             }
             var u = Solve(f, load);
-            // A joint that only switched-off members reach moves with the mean of their far ends, so
+            // An unsupported joint that only switched-off members reach moves with the mean of their far ends, so
             // their elongation, and whether they pull again, is judged from where the joint would be.
             var sum = new double[u.Length];
             var count = new int[model.Joints.Count];
             foreach (var m in members)
                 foreach (var e in new[] { new[] { m.I, m.J }, new[] { m.J, m.I } })
-                    if (!f.Live[e[0]] && f.Live[e[1]])
+                    if (!f.Live[e[0]] && f.Live[e[1]] && model.Joints[e[0]].Support == SupportType.None)
                     {
                         count[e[0]]++;
                         for (int d = 0; d < 3; d++) sum[6 * e[0] + d] += u[6 * e[1] + d];
