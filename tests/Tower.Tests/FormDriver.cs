@@ -12,6 +12,10 @@ namespace DRADEREX.AddIns.Tower.Tests
     {
         public static TowerForm Open(IAMSApi api, IAddInSettings settings = null)
         {
+            // Mono posts all awaits to one control made on the first UI thread; bring them to this test's thread.
+            var post = new Control();
+            post.CreateControl();
+            typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.Static | BindingFlags.NonPublic)?.SetValue(null, post);
             var form = new TowerForm(api, settings);
             form.Show();
             Application.DoEvents();

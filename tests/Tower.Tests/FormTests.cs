@@ -26,10 +26,6 @@ namespace DRADEREX.AddIns.Tower.Tests
         {
             TowerForm.ConfirmHook = d => true;
             TowerForm.TagConfirmHook = d => true;
-            // Mono posts all awaits to one control made on the first UI thread; bring them to this test's thread.
-            var post = new Control();
-            post.CreateControl();
-            typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.Static | BindingFlags.NonPublic)?.SetValue(null, post);
         }
 
         public void Dispose()
