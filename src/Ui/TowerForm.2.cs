@@ -135,7 +135,7 @@ namespace DRADEREX.AddIns.Tower.Ui
                 // busy and the wait cursor stay in effect until the forces dialog loop returns.
                 RunForces(data.TowerId, plan.Prefix, true);
             }
-            finally { Cursor = previous; busy = false; }
+            finally { Cursor = previous; SetBusy(false); }
         }
 
         /// <summary>Load the saved wind/ice settings into the in-memory input, once per session</summary>

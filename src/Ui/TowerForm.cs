@@ -211,7 +211,7 @@ namespace DRADEREX.AddIns.Tower.Ui
                 // Cleared before the settings save, so a save failure cannot leave the form
                 // locked. The save runs even if the dialog threw, and a failed save is only
                 // logged.
-                busy = false;
+                SetBusy(false);
                 try
                 {
                     if (settings != null)
