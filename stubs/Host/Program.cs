@@ -26,7 +26,7 @@ namespace Host
 
         public HostWindow()
         {
-            Text = "AMS host example";
+            Text = "AMS host example (F12: language)";
             Size = new Size(640, 140);
             api.EnsureMaterial("Steel S355", 2.1e11, 0.3, 7850, 355e6, 510e6);
             foreach (string s in new[] { "L102X102X9.5", "L64X64X6.4", "L51X51X4.8", "L76X76X6.4" })
@@ -39,6 +39,8 @@ namespace Host
             language.SelectedIndex = 0;
             language.SelectedIndexChanged += (s, e) =>
                 api.SetLanguage(new[] { AmsLanguage.EnUs, AmsLanguage.ArSa, AmsLanguage.RuRu }[language.SelectedIndex]);
+            // The add-in's form is modal and disables this window, so F12 also steps the language choice.
+            Application.AddMessageFilter(new LanguageKey(() => language.SelectedIndex = (language.SelectedIndex + 1) % 3));
 
             var bar = new FlowLayoutPanel { Dock = DockStyle.Fill, Padding = new Padding(8) };
             bar.Controls.AddRange(new Control[] { tower, language, counts });
@@ -51,6 +53,22 @@ namespace Host
         {
             counts.Text = "Joints " + api.JointCount + "   Frames " + api.FrameCount + "   Sections " + api.SectionCount
                 + "   Cables " + ((IAMSModelClearApi)api).CableCount;
+        }
+    }
+
+    /// <summary>F12 anywhere in the host, the add-in's dialogs included, switches the host language.</summary>
+    internal sealed class LanguageKey : IMessageFilter
+    {
+        private const int KeyDown = 0x0100;
+        private readonly Action next;
+
+        public LanguageKey(Action next) { this.next = next; }
+
+        public bool PreFilterMessage(ref Message m)
+        {
+            if (m.Msg != KeyDown || (Keys)(int)m.WParam != Keys.F12) return false;
+            next();
+            return true;
         }
     }
 }
