@@ -140,13 +140,18 @@ namespace DRADEREX.AddIns.Tower.Ui
                 {
                     sb.Append("<table><tr>"); Th(sb, T("Rep_ColCombo")); Th(sb, T("Rep_ColFactors")); sb.Append("</tr>\n");
                     foreach (var c in ld.Combos)
-                        sb.Append("<tr><td>").Append(E(c.Name)).Append("</td><td class=\"num\">").Append(E(c.Factors)).Append("</td></tr>\n");
+                        sb.Append("<tr><td>").Append(E(ld.Prefix + c.Name)).Append("</td><td class=\"num\">").Append(E(c.Factors)).Append("</td></tr>\n");
                     sb.Append("</table>\n");
                 }
                 if (ld.Warnings.Count > 0)
                 {
                     sb.Append("<ul>");
-                    foreach (var w in ld.Warnings) sb.Append("<li class=\"uv\">").Append(E(w)).Append("</li>");
+                    // The warnings are codes; they are worded as the loads preview words them, in
+                    // the report's language.
+                    AmsLanguage ui = Strings.Language;
+                    Strings.Language = lang;
+                    try { foreach (var w in ld.Warnings) sb.Append("<li class=\"uv\">").Append(E(TowerForm.WarningText(w))).Append("</li>"); }
+                    finally { Strings.Language = ui; }
                     sb.Append("</ul>\n");
                 }
             }
