@@ -83,8 +83,6 @@ namespace DRADEREX.AddIns.Tower.Tests
 
         private static T F<T>(TowerDesignForm dlg, string name) => Get<T>(dlg, name);
 
-        private static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x)));
-
         /// <summary>Clicks the button of that caption on the tab of that title.</summary>
         private static void Click(TowerDesignForm dlg, string tab, string button)
         {

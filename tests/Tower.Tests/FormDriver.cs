@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -38,6 +40,9 @@ namespace DRADEREX.AddIns.Tower.Tests
             try { return m.Invoke(o, args); }
             catch (TargetInvocationException ex) { throw ex.InnerException; }
         }
+
+        /// <summary>Every control below a control, depth first.</summary>
+        public static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x)));
 
         /// <summary>Runs an async handler of the form to its end, pumping the form's messages meanwhile.</summary>
         public static void Run(object o, string name, params object[] args)

@@ -9,6 +9,7 @@ using DRADEREX.AddIns.Tower.Ams;
 using DRADEREX.AddIns.Tower.Engine;
 using DRADEREX.AddIns.Tower.Ui;
 using Xunit;
+using static DRADEREX.AddIns.Tower.Tests.FormDriver;
 using Picker = DRADEREX.AddIns.Tower.Ui.SectionPickerForm;
 using LibraryPicker = DRADEREX.AddIns.Shared.Sections.SectionPickerForm;
 
@@ -17,10 +18,6 @@ namespace DRADEREX.AddIns.Tower.Tests
     /// <summary>The host's language switch on the Tower form, and the texts the form and its dialogs show in each language.</summary>
     public class LanguageTests
     {
-        private static T Get<T>(object o, string name) => FormDriver.Get<T>(o, name);
-
-        private static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x)));
-
         /// <summary>Every text a window shows: captions, tab pages, grid headers, cells and combo items, list items and tooltips.</summary>
         private static IEnumerable<string> Texts(Control root)
         {

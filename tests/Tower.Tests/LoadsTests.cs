@@ -8,6 +8,7 @@ using DRADEREX.AddIns.Tower.Draderex;
 using DRADEREX.AddIns.Tower.Engine;
 using DRADEREX.AddIns.Tower.Ui;
 using Xunit;
+using static DRADEREX.AddIns.Tower.Tests.FormDriver;
 
 namespace DRADEREX.AddIns.Tower.Tests
 {
@@ -419,6 +420,5 @@ namespace DRADEREX.AddIns.Tower.Tests
             Assert.Empty(plan.Warnings);
         }
 
-        private static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x)));
     }
 }

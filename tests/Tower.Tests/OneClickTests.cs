@@ -69,8 +69,6 @@ namespace DRADEREX.AddIns.Tower.Tests
 
         private string Status => Get<Label>(form, "lblStatus").Text;
 
-        private static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x)));
-
         private static string One(TowerDesignForm dlg) => Get<TextBox>(dlg, "txtOne").Text;
 
         /// <summary>The One Click tab's Preview (its plan text to the check), then Run answered Yes; returns the confirmation's text.</summary>

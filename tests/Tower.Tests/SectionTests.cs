@@ -10,6 +10,7 @@ using DRADEREX.AddIns.Shared.Sections;
 using DRADEREX.AddIns.Tower.Engine;
 using DRADEREX.AddIns.Tower.Ui;
 using Xunit;
+using static DRADEREX.AddIns.Tower.Tests.FormDriver;
 using Picker = DRADEREX.AddIns.Tower.Ui.SectionPickerForm;
 using LibraryPicker = DRADEREX.AddIns.Shared.Sections.SectionPickerForm;
 
@@ -19,8 +20,6 @@ namespace DRADEREX.AddIns.Tower.Tests
     /// created and deleted pending sections, group overrides; and the rules of the section library.</summary>
     public class SectionTests
     {
-        private static T Get<T>(object o, string name) => FormDriver.Get<T>(o, name);
-
         /// <summary>A click on a control, or Enter typed into a text box, raised through the control's own protected handler.</summary>
         private static void Click(Control c) => c.GetType().GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(c, new object[] { EventArgs.Empty });
 
@@ -29,8 +28,6 @@ namespace DRADEREX.AddIns.Tower.Tests
             box.Text = text;
             typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(box, new object[] { new KeyEventArgs(Keys.Return) });
         }
-
-        private static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x)));
 
         private static Button Button(Control root, string text) => All(root).OfType<Button>().First(b => b.Text == text || b.Name == text);
 
