@@ -120,8 +120,9 @@ namespace DRADEREX.AddIns.Tower.Ui
 
             // Refiltering reselects whatever number the field currently holds.
             filter.TextChanged += (s, e) => { Fill((int)number.Value); };
-            Fill(current);
-            // Subscribed after the first Fill, so the initial fill does not trigger a row search.
+            // Filled once the grid has its handle: Mono's grid selects its first row when the handle is created.
+            Load += (s, e) => Fill(current);
+            // Fill suppresses it, so the initial fill does not trigger a row search.
             number.ValueChanged += (s, e) =>
             {
                 if (filling) return;

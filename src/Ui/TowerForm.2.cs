@@ -398,7 +398,7 @@ namespace DRADEREX.AddIns.Tower.Ui
             if (p != null && p.MainLevels.Count >= 2) h = Math.Round(p.MainLevels[p.MainLevels.Count - 1].Height - 3, 2);
             // Values follow column order. The three empty strings are the section cells, set just
             // below.
-            int idx = gridArms.Rows.Add(Fmt(h), Fmt(2.5), Fmt(1.2), Fmt(0.3), Strings.Get("ArmBracing_Warren"), true, "0°", "", "", "");
+            int idx = AddFilledRow(gridArms, Fmt(h), Fmt(2.5), Fmt(1.2), Fmt(0.3), Strings.Get("ArmBracing_Warren"), true, "0°", "", "", "");
             foreach (string col in new[] { "SecTop", "SecBottom", "SecBracing" }) SetSectionCell(gridArms.Rows[idx].Cells[col], 0, true);
             SchedulePreview();
         }

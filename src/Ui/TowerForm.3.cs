@@ -183,7 +183,7 @@ namespace DRADEREX.AddIns.Tower.Ui
             // The new platform goes one unit below the pole top, with a minimum of 1. A height of
             // 90 gives 89, and a height of 0.5 gives 1.
             double top = (double)nudMonoH.Value - 1;
-            int i = gridPlat.Rows.Add(Fmt(Math.Max(1, top)), Strings.Get("PlatKind_Triangle"), Fmt(1.2), 3, 0, "");
+            int i = AddFilledRow(gridPlat, Fmt(Math.Max(1, top)), Strings.Get("PlatKind_Triangle"), Fmt(1.2), 3, 0, "");
             SetSectionCell(gridPlat.Rows[i].Cells["PlatSection"], 0, true);
             SchedulePreview();
         }
@@ -379,7 +379,7 @@ namespace DRADEREX.AddIns.Tower.Ui
             // The default level sits at 90% of tower height and the anchor radius at 60%, both
             // rounded with a minimum of 1. A height of 50 gives a level at 45 and a radius of 30,
             // with 3 directions and an orientation of 90.
-            gridGuy.Rows.Add(Fmt(Math.Max(1, Math.Round(h * 0.9))), 3, Fmt(Math.Max(1, Math.Round(h * 0.6))), 90, "");
+            AddFilledRow(gridGuy, Fmt(Math.Max(1, Math.Round(h * 0.9))), 3, Fmt(Math.Max(1, Math.Round(h * 0.6))), 90, "");
             SetSectionCell(gridGuy.Rows[gridGuy.Rows.Count - 1].Cells["GuySection"], 0, true);
             SchedulePreview();
         }

@@ -323,6 +323,15 @@ namespace DRADEREX.AddIns.Tower.Ui
             return g;
         }
 
+        /// <summary>Adds a row whose cells already hold the values. Mono's Rows.Add(values) adds the row
+        /// before setting them, and on an empty grid the editor that EditOnEnter opens writes "" back.</summary>
+        private static int AddFilledRow(DataGridView g, params object[] values)
+        {
+            var row = new DataGridViewRow();
+            row.CreateCells(g, values);
+            return g.Rows.Add(row);
+        }
+
         private void AddTextColumn(DataGridView g, string name, string headerKey, string tipKey, int width, bool readOnly = false)
         {
             var col = new DataGridViewTextBoxColumn

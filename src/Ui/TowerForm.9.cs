@@ -302,7 +302,7 @@ namespace DRADEREX.AddIns.Tower.Ui
 
         private void AddAdditionalRow(int level, double relative)
         {
-            int row = gridAdditional.Rows.Add(level, Fmt(relative), true, false, false, false, "", "", "", "");
+            int row = AddFilledRow(gridAdditional, level, Fmt(relative), true, false, false, false, "", "", "", "");
             foreach (string col in new[] { "SecRing", "SecCross", "SecDiamond", "SecPlus" })
             {
                 SetSectionCell(gridAdditional.Rows[row].Cells[col], 0, false);

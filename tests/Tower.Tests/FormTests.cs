@@ -204,7 +204,11 @@ namespace DRADEREX.AddIns.Tower.Tests
             Assert.Equal(3, TowerBill.BaseNodes(Geometry).Count);
 
             int members = Geometry.Members.Count;
+            // On its shown tab the empty grid opens the new row's editor; leaving the cell keeps the height.
+            F<TabControl>("tabs").SelectedTab = (TabPage)Grid("gridArms").Parent.Parent;
             Call(form, "AddArmRow");
+            Application.DoEvents();
+            Grid("gridArms").CurrentCell = Grid("gridArms").Rows[0].Cells["Length"];
             Refresh();
             Assert.Equal(Number("gridMain", Grid("gridMain").Rows.Count - 1, "Height") - 3, Number("gridArms", 0, "AttachHeight"));
             Assert.True(Geometry.Members.Count > members);

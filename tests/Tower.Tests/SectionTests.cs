@@ -86,6 +86,14 @@ namespace DRADEREX.AddIns.Tower.Tests
                 Click((Button)p.AcceptButton);
             }));
             Assert.Equal((4, "L76X76X6.4"), Shown(cell));
+            // Opened again, the picker shows the catalogue on the current section; Select keeps it.
+            Modal.Answer(() => Key(form, grid, cell, Keys.F4), Modal.On<Picker>(p =>
+            {
+                var rows = Get<DataGridView>(p, "grid");
+                Assert.Equal((4, 4, 4m), (rows.Rows.Count, (int)rows.SelectedRows[0].Tag, Get<NumericUpDown>(p, "number").Value));
+                Click((Button)p.AcceptButton);
+            }));
+            Assert.Equal((4, "L76X76X6.4"), Shown(cell));
             Modal.Answer(() => Key(form, grid, cell, Keys.F4), Modal.On<Picker>(p => { Get<NumericUpDown>(p, "number").Value = 777; Click((Button)p.AcceptButton); }));
             Assert.Equal((777, "777"), Shown(cell));
             Modal.Answer(() => Key(form, grid, cell, Keys.F4), Modal.On<Picker>(p => Click(Button(p, "btnSecDefault"))));
