@@ -410,7 +410,7 @@ namespace DRADEREX.AddIns.Tower.Ui
             foreach (CrossArm a in p.CrossArms ?? new List<CrossArm>())
             {
                 if (a == null) continue;
-                int r = gridArms.Rows.Add(Fmt(a.AttachHeight), Fmt(a.Length), Fmt(a.RootDepth), Fmt(a.TipDepth),
+                int r = AddFilledRow(gridArms, Fmt(a.AttachHeight), Fmt(a.Length), Fmt(a.RootDepth), Fmt(a.TipDepth),
                     Strings.Get("ArmBracing_" + a.Bracing.ToString()), a.BothSides, a.Orientation == 90 ? "90°" : "0°", "", "", "");
                 SetSectionCell(gridArms.Rows[r].Cells["SecTop"], a.SectionTopChord, true);
                 SetSectionCell(gridArms.Rows[r].Cells["SecBottom"], a.SectionBottomChord, true);

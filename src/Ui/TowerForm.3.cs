@@ -230,7 +230,7 @@ namespace DRADEREX.AddIns.Tower.Ui
                 foreach (var pf in m.Platforms ?? new List<MonopolePlatform>())
                 {
                     if (pf == null) continue;
-                    int r = gridPlat.Rows.Add(Fmt(pf.Height), Strings.Get("PlatKind_" + pf.Kind.ToString()),
+                    int r = AddFilledRow(gridPlat, Fmt(pf.Height), Strings.Get("PlatKind_" + pf.Kind.ToString()),
                         Fmt(pf.Radius), pf.Mounts, Fmt(pf.Orientation), "");
                     SetSectionCell(gridPlat.Rows[r].Cells["PlatSection"], pf.Section, true);
                 }
@@ -404,7 +404,7 @@ namespace DRADEREX.AddIns.Tower.Ui
                 foreach (var lv in g.Levels ?? new List<GuyLevel>())
                 {
                     if (lv == null) continue;
-                    int r = gridGuy.Rows.Add(Fmt(lv.Height), lv.Directions, Fmt(lv.AnchorRadius), Fmt(lv.Orientation), "");
+                    int r = AddFilledRow(gridGuy, Fmt(lv.Height), lv.Directions, Fmt(lv.AnchorRadius), Fmt(lv.Orientation), "");
                     SetSectionCell(gridGuy.Rows[r].Cells["GuySection"], lv.Section, true);
                 }
             }

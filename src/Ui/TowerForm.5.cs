@@ -369,6 +369,9 @@ namespace DRADEREX.AddIns.Tower.Ui
             e.Handled = true;
             e.PaintBackground(e.ClipBounds, true);
             var bounds = e.CellBounds;
+            // Mono's PaintBackground leaves out the selection colour that the text below is drawn for.
+            if ((e.State & DataGridViewElementStates.Selected) != 0)
+                using (var back = new SolidBrush(e.CellStyle.SelectionBackColor)) e.Graphics.FillRectangle(back, bounds);
             bool current = IsSectionCellCurrent(g, e.RowIndex, e.ColumnIndex);
             bool editing = current && g.IsCurrentCellInEditMode;
             bool showButton = current && !editing;

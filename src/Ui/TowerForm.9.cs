@@ -176,6 +176,10 @@ namespace DRADEREX.AddIns.Tower.Ui
             suppressEvents = true;
             try
             {
+                // No cell stays current, its edit dropped as the grids are rewritten: Mono's Rows.Clear can
+                // otherwise run a cell-leave on a row it has removed.
+                foreach (DataGridView g in new[] { gridMain, gridSegments, gridTriangles, gridAdditional, gridArms, gridMonoSeg, gridPlat, gridGuy })
+                    if (g != null) { g.CancelEdit(); g.CurrentCell = null; }
                 gridMain.Rows.Clear();
                 gridSegments.Rows.Clear();
                 gridTriangles.Rows.Clear();
@@ -233,7 +237,7 @@ namespace DRADEREX.AddIns.Tower.Ui
                         if (list == null) { continue; }
                         foreach (AdditionalLevel a in list)
                         {
-                            int row = gridAdditional.Rows.Add(lv + 1, Fmt(a.RelativeHeight), a.AddRingBeam, a.AddCrossBracing, a.AddDiamondBracing, a.AddPlusBracing, "", "", "", "");
+                            int row = AddFilledRow(gridAdditional, lv + 1, Fmt(a.RelativeHeight), a.AddRingBeam, a.AddCrossBracing, a.AddDiamondBracing, a.AddPlusBracing, "", "", "", "");
                             DataGridViewRow r = gridAdditional.Rows[row];
                             SetSectionCell(r.Cells["SecRing"], a.SectionRingBeamOverride, false);
                             SetSectionCell(r.Cells["SecCross"], a.SectionCrossBracingOverride, false);
