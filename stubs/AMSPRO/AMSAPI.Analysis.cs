@@ -496,13 +496,15 @@ namespace AMSPRO
         /// <summary>
         /// Solves one pattern or combination; with tension-only members, repeats the solve with the members
         /// in compression switched off (and slack ones whose ends move apart switched on again) until the
-        /// set holds. When the next set is a mechanism or the count runs out, the case keeps the last
+        /// set holds; a member once switched off changes only past 1 % of the largest force in the active
+        /// members. When the next set is a mechanism or the count runs out, the case keeps the last
         /// solve, is not converged and says why in its warnings.
         /// </summary>
         private CaseResult SolveCase(Run run, string name, bool combination, double[] jointLoad, double[] w)
         {
             var r = new CaseResult { Name = name, IsCombination = combination, Iterated = run.Iterate };
             var active = Enumerable.Repeat(true, run.Members.Count).ToArray();
+            var wasOff = new bool[active.Length];
             var f = Factorize(run, active);
             for (int it = 1; ; it++)
             {
@@ -510,7 +512,10 @@ namespace AMSPRO
                 r.Iterations = it;
                 if (!run.Iterate) return r;
                 double tol = 1e-6 + 1e-9 * trial.Select(Math.Abs).DefaultIfEmpty(0).Max();
-                var next = run.Members.Select((m, k) => !m.TensionOnly || trial[k] > -tol).ToArray();
+                // A member switched off before is switched on, or off again, only past 1 % of the largest force in
+                // the active members, so one that carries next to nothing either way does not flip at every step.
+                double band = tol + 0.01 * trial.Where((t, k) => active[k]).Select(Math.Abs).DefaultIfEmpty(0).Max();
+                var next = run.Members.Select((m, k) => !m.TensionOnly || trial[k] > (active[k] ? -1 : 1) * (wasOff[k] ? band : tol)).ToArray();
                 if (next.SequenceEqual(active)) return r;
                 if (it == TcMaxIterations)
                 {
@@ -526,6 +531,7 @@ namespace AMSPRO
                     return r;
                 }
                 active = next;
+                for (int k = 0; k < next.Length; k++) wasOff[k] |= !next[k];
                 f = nf;
             }
         }

@@ -35,10 +35,10 @@ namespace DRADEREX.AddIns.Tower.Tests
             return form;
         }
 
-        /// <summary>The Compact tower with horizontal X bracing in every face.</summary>
-        private static TowerParameters XHorizontal()
+        /// <summary>The Compact tower (or p) with horizontal X bracing in every face.</summary>
+        private static TowerParameters XHorizontal(TowerParameters p = null)
         {
-            TowerParameters p = TowerPresets.Compact();
+            p = p ?? TowerPresets.Compact();
             p.BracingTypesPerSection = p.BracingTypesPerSection.Select(b => BracingType.XHorizontal).ToList();
             return p;
         }
@@ -230,13 +230,13 @@ namespace DRADEREX.AddIns.Tower.Tests
         {
             var api = new TcHost();
             var reports = new List<TowerForcesReport>();
-            using (TowerForm form = Generated(api, XHorizontal()))
+            using (TowerForm form = Generated(api, XHorizontal(TowerPresets.Standard())))
             {
                 reports.AddRange(Loads(form, d =>
                 {
-                    d.Input.SelfWeight = false;
                     d.Input.TensionOnlyX = true;
-                    for (int z = 2; z <= 12; z += 2) d.Input.Wind.Add(new TowerLevelLoad { Z = z, Fx = 1 });
+                    d.Input.WindIce.Enabled = true;
+                    d.Input.WindIce.Code = "SP20";
                     d.Input.CombosText = "W45: WIND_45=1\nW0: WIND_0=1";
                 }).Reports);
                 api.Stale = true;
@@ -244,17 +244,21 @@ namespace DRADEREX.AddIns.Tower.Tests
                 try { form.RunForces("Tower", "TW_", false); }
                 finally { TowerForm.ForcesHook = null; }
             }
-            // Wind across the corner or along a face: one diagonal of every X goes slack, the other pulls.
+            // Every case and combination settles; in each X the compressed diagonal goes slack and the other pulls.
             TowerForcesReport rep = reports[0], stale = reports[1];
             int tc = api.FindByTag(TaggedElementKind.Frame, TowerLoadsWriter.KTowerTc, null).Count;
             Assert.True(rep.TcUsed && !rep.TcStale);
-            Assert.Equal(new[] { ("TW_W45", true, tc / 2), ("TW_W0", true, tc / 2) }, rep.TcCombos.Select(c => (c.Name, c.Converged, c.Slack)));
+            Assert.Empty(rep.TcWarnings);
+            Assert.Equal(new[] { "TW_W45", "TW_W0" }, rep.TcCombos.Take(2).Select(c => c.Name));
+            Assert.All(rep.TcCombos, c => Assert.True(c.Converged && c.Slack > 0));
+            Assert.All(rep.Rows.Where(r => r.Group.Contains("-DIAG-")), r => Assert.True(r.Nmin > -0.02 * r.Nmax));
             Assert.True(rep.SlackFrames >= tc / 2 && rep.SlackFrames <= tc);
-            Assert.EndsWith(Strings.Format("Forces_Tc", 2, 2, rep.SlackFrames), TowerForm.ForcesSummary(rep));
+            Assert.EndsWith(Strings.Format("Forces_Tc", rep.TcCombos.Count, rep.TcCombos.Count, rep.SlackFrames), TowerForm.ForcesSummary(rep));
             using (var dlg = new TowerForcesForm(rep))
             {
                 dlg.Show();
-                Assert.Contains(Strings.Format("Forces_TcCombo", "TW_W45", Strings.Get("Forces_Converged"), 2, tc / 2), All(dlg).OfType<TextBox>().Single().Text);
+                Assert.Contains(Strings.Format("Forces_TcCombo", "TW_W45", Strings.Get("Forces_Converged"), rep.TcCombos[0].Iterations, rep.TcCombos[0].Slack),
+                    All(dlg).OfType<TextBox>().Single().Text);
             }
 
             Assert.True(stale.Current && stale.TcStale);
