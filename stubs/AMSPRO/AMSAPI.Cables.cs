@@ -87,6 +87,7 @@ namespace AMSPRO
             if (list.Count > 0) Changed();
         }
 
+        /// <summary>Breaking strength and safety factor are check data only: the analysis results stay current.</summary>
         public void SetCableDefinitionDesign(int definition, double breakingStrength, double safetyFactor)
         {
             var d = Definition(definition);
@@ -94,7 +95,6 @@ namespace AMSPRO
             if (!(safetyFactor > 0) || double.IsInfinity(safetyFactor)) throw new ArgumentOutOfRangeException(nameof(safetyFactor), "The safety factor must be greater than 0.");
             d.BreakingStrength = breakingStrength;
             d.SafetyFactor = safetyFactor;
-            Changed();
         }
 
         // ----- IAMSCableCheckApi -----

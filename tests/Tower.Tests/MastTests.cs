@@ -246,12 +246,10 @@ namespace DRADEREX.AddIns.Tower.Tests
                 d.txtB.Text = "60";
                 d.txtSF.Text = "2.5";
                 d.DoDesign();
+                // breaking strength is check data: the results stay current and the check asks nothing
                 TowerMastForm.ConfirmHook = () => false;
                 d.DoCables();
-                Assert.True(d.LastCables.NotCurrent && !api.IsAnalysisCurrent);
-
-                TowerMastForm.ConfirmHook = () => true;
-                d.DoCables();
+                Assert.True(!d.LastCables.NotCurrent && !d.LastCables.AnalysisRan && api.IsAnalysisCurrent);
                 var r3 = d.LastCables.Rows;
                 Assert.Equal(new[] { "Ok", "Overstressed", "Overstressed" }, r3.Select(r => r.Status));
                 Assert.All(r3, r => Assert.Equal(r.TmaxKN / 24, r.Ratio, 9));
@@ -259,7 +257,7 @@ namespace DRADEREX.AddIns.Tower.Tests
                 Assert.Equal(Color.MistyRose, d.gridCab.Rows[1].DefaultCellStyle.BackColor);
                 Assert.Equal(Color.Empty, d.gridCab.Rows[0].DefaultCellStyle.BackColor);
                 Assert.Equal(Strings.Get("Cab_StOver"), d.gridCab.Rows[1].Cells["Cab_ColStatus"].Value);
-                Assert.Contains(Strings.Format("Cab_AnalysisRan", "Completed") + Environment.NewLine + Strings.Format("Cab_CheckHeader", 3, 1, 2, 0, 0, d.LastCables.MaxRatio.ToString("0.000")), d.txtOut.Text);
+                Assert.Contains(Strings.Format("Cab_CheckHeader", 3, 1, 2, 0, 0, d.LastCables.MaxRatio.ToString("0.000")), d.txtOut.Text);
 
                 // only the combination with the wind towards the first guy's anchor: that guy is slack
                 d.chkPatterns.Checked = false;
