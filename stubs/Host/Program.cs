@@ -28,6 +28,7 @@ namespace Host
         {
             Text = "AMS host example (F12: language)";
             Size = new Size(640, 140);
+            StartPosition = FormStartPosition.CenterScreen;
             api.EnsureMaterial("Steel S355", 2.1e11, 0.3, 7850, 355e6, 510e6);
             foreach (string s in new[] { "L102X102X9.5", "L64X64X6.4", "L51X51X4.8", "L76X76X6.4" })
                 api.ImportSectionFromLibrary("AISC14M", s);
