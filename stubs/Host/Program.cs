@@ -34,7 +34,7 @@ namespace Host
                 api.ImportSectionFromLibrary("AISC14M", s);
 
             var tower = new Button { Text = "Tower…", Width = 120, Height = 30 };
-            tower.Click += (s, e) => TowerAddIn.Run(api, new AddInSettings("Tower"), this);
+            tower.Click += (s, e) => { TowerAddIn.Run(api, new AddInSettings("Tower"), this); ShowCounts(); };
             var language = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 120 };
             language.Items.AddRange(new object[] { "English", "العربية", "Русский" });
             language.SelectedIndex = 0;
