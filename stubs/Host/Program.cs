@@ -28,12 +28,13 @@ namespace Host
         {
             Text = "AMS host example (F12: language)";
             Size = new Size(640, 140);
+            StartPosition = FormStartPosition.CenterScreen;
             api.EnsureMaterial("Steel S355", 2.1e11, 0.3, 7850, 355e6, 510e6);
             foreach (string s in new[] { "L102X102X9.5", "L64X64X6.4", "L51X51X4.8", "L76X76X6.4" })
                 api.ImportSectionFromLibrary("AISC14M", s);
 
             var tower = new Button { Text = "Tower…", Width = 120, Height = 30 };
-            tower.Click += (s, e) => TowerAddIn.Run(api, new AddInSettings("Tower"), this);
+            tower.Click += (s, e) => { TowerAddIn.Run(api, new AddInSettings("Tower"), this); ShowCounts(); };
             var language = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 120 };
             language.Items.AddRange(new object[] { "English", "العربية", "Русский" });
             language.SelectedIndex = 0;
