@@ -57,7 +57,7 @@ namespace AMSPRO
         public int JointCount => model.Joints.Count;
         public int FrameCount => model.Frames.Count;
 
-        /// <summary>Called by every change, so results computed from the model go stale.</summary>
+        /// <summary>Called by every change the analysis reads, so results computed from the model go stale.</summary>
         private void Changed() { OnModelChanged(); }
 
         partial void OnModelChanged();
