@@ -247,7 +247,10 @@ namespace DRADEREX.AddIns.Tower.Ams
                     // The product is taken as long so that 100 × end cannot overflow. For example,
                     // end 250 of total 1000 reports 25.
                     if (progress != null) progress(total == 0 ? 100 : (int)(100L * end / total));
-                    if (options.YieldBetweenChunks) await Task.Yield();
+                    // A short delay, not Task.Yield: a yield posts the rest back at once, and Mono's
+                    // WinForms loop runs posted work before it reads input or paints, so the bar and
+                    // Cancel waited for the last chunk. During the delay the loop takes both.
+                    if (options.YieldBetweenChunks) await Task.Delay(1);
                     start += chunk;
                 }
 
