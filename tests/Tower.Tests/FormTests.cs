@@ -415,6 +415,32 @@ namespace DRADEREX.AddIns.Tower.Tests
         }
 
         [Fact]
+        public void Generate_CancelFromTheMessageLoopDuringATallWrite_StopsIt()
+        {
+            form = Open(api);
+            LoadPreset("Example60m4Leg");
+            foreach (DataGridViewRow row in Grid("gridSegments").Rows) row.Cells["Subdivisions"].Value = "20";
+            Refresh();
+            int members = Geometry.Members.Count;
+            Task task = null;
+            using (var timer = new Timer { Interval = 20 })
+            {
+                // The form's own message loop runs the write; its timer presses Cancel once the bar has moved, as a user would.
+                timer.Tick += delegate
+                {
+                    if (task == null) task = (Task)Call(form, "GenerateAsync");
+                    else if (F<ProgressBar>("progressBar").Value > 0) F<Button>("btnCancel").PerformClick();
+                    else if (task.IsCompleted) form.Close();
+                };
+                timer.Start();
+                Application.Run(form);
+            }
+
+            Assert.InRange(api.FrameCount, 1, members - 1);
+            Assert.Equal(Strings.Format("Msg_DoneCancelled", api.FrameCount), api.Messages.Last());
+        }
+
+        [Fact]
         public void Generate_GuyedMastWritesTensionOnlyGuys()
         {
             form = Open(api);
