@@ -111,14 +111,14 @@ namespace DRADEREX.AddIns.Tower.Ams
         }
 
         /// <summary>
-        /// Values above 5 are taken as millimetres and divided by 1000, and smaller positive values
-        /// are kept. NaN, infinity, zero and negatives give 0, so the caller falls back to profile
-        /// values. Example: 75 becomes 0.075, while 0.075 stays 0.075.
+        /// With mm set the value is taken as millimetres and divided by 1000, otherwise it is kept.
+        /// NaN, infinity, zero and negatives give 0, so the caller falls back to profile values.
+        /// Example: 75 in millimetres becomes 0.075, while 0.075 in metres stays 0.075.
         /// </summary>
-        private static double M(double v)
+        private static double M(double v, bool mm)
         {
             if (double.IsNaN(v) || double.IsInfinity(v) || v <= 0) return 0;
-            return v > 5 ? v / 1000 : v;
+            return mm ? v / 1000 : v;
         }
 
         public static string Dimensions(SectionProfileInfo info, double[] sectionData)
@@ -131,12 +131,15 @@ namespace DRADEREX.AddIns.Tower.Ams
             {
                 double leg1 = 0, leg2 = 0, thickness = 0;
                 // For angles, D and BF are read as the two legs and the larger of TF and TW as the
-                // thickness. Example: data {75, 50, 6, 5} gives "0.075 × 0.05 × 0.006".
+                // thickness. The legs tell the unit: a leg above 5 means all four values are
+                // millimetres, so a thin leg of 5 or less is converted with them. Example: data
+                // {75, 50, 6, 5} gives "0.075 × 0.05 × 0.006", and {50, 50, 5, 5} "0.05 × 0.05 × 0.005".
                 if (sectionData != null && sectionData.Length >= 4)
                 {
-                    leg1 = M(sectionData[0]);
-                    leg2 = M(sectionData[1]);
-                    thickness = Math.Max(M(sectionData[2]), M(sectionData[3]));
+                    bool mm = sectionData[0] > 5 || sectionData[1] > 5;
+                    leg1 = M(sectionData[0], mm);
+                    leg2 = M(sectionData[1], mm);
+                    thickness = Math.Max(M(sectionData[2], mm), M(sectionData[3], mm));
                 }
                 // Each value missing from section data falls back to the profile. A missing second
                 // leg takes width, then outer diameter, then the first leg, so equal angles print

@@ -27,7 +27,8 @@ namespace DRADEREX.AddIns.Tower.Ams
         /// <summary>The code used is not the one asked for, or no code could be selected at all.</summary>
         public bool Fallback;
         /// <summary>
-        /// Set once DesignCodeId has been written; Restore acts only when this is true.
+        /// Set once the code has been changed without a scope (a DesignCodeId write, or a
+        /// UseDesignCode that gave nothing to dispose); Restore acts only when this is true.
         /// </summary>
         public bool Written;
         public bool Restored;
@@ -274,9 +275,10 @@ namespace DRADEREX.AddIns.Tower.Ams
             try
             {
                 scope = use.Invoke(api, new object[] { sel.Active }) as IDisposable;
-                // A result that is not IDisposable leaves the scope null, and EndScope then falls
-                // through to Restore.
+                // A result that is not IDisposable leaves the scope null. The code was still
+                // changed, so Written is set and EndScope's Restore puts the previous one back.
                 sel.Scoped = scope != null;
+                sel.Written = scope == null;
 
                 // As with the bare write, a refusal shows up only when the code is read back.
                 string now = Current(api) ?? "";

@@ -120,16 +120,17 @@ namespace DRADEREX.AddIns.Tower.Engine
             if (Connections == null) Connections = new List<TowerConnSettings>();
             foreach (TowerDesignCategory c in Categories)
             {
-                // Fill each missing category first, so the First calls below always find a match.
+                // Fill each missing category first, so the Last calls below always find a match.
                 if (!Sections.Any(x => x != null && x.Category == c))
                     Sections.Add(DefaultSections().First(x => x.Category == c));
                 if (!Connections.Any(x => x != null && x.Category == c))
                     Connections.Add(DefaultConnections().First(x => x.Category == c));
             }
-            // Rebuild in enum order, keeping the first entry per category. Duplicates and null
-            // entries are dropped here.
-            Sections = Categories.Select(c => Sections.First(x => x != null && x.Category == c)).ToList();
-            Connections = Categories.Select(c => Connections.First(x => x != null && x.Category == c)).ToList();
+            // Rebuild in enum order, keeping the last entry per category. XmlSerializer adds the
+            // stored entries after the defaults the field initialisers made, so the last one is
+            // the saved one. Duplicates and null entries are dropped here.
+            Sections = Categories.Select(c => Sections.Last(x => x != null && x.Category == c)).ToList();
+            Connections = Categories.Select(c => Connections.Last(x => x != null && x.Category == c)).ToList();
 
             // TargetRatio must lie in (0, 2]. NaN, zero, negative or larger values reset to 0.95.
             if (double.IsNaN(TargetRatio) || TargetRatio <= 0 || TargetRatio > 2.0) TargetRatio = 0.95;

@@ -78,6 +78,7 @@ namespace DRADEREX.AddIns.Tower.Engine
             TowerParameters p = env.Parameters;
             // Back-fill anything missing for files written at a lower schema version.
             if (p.MainLevels == null) p.MainLevels = new List<MainLevel>();
+            p.MainLevels.RemoveAll(x => x == null);
             if (p.SubDivisionsPerSection == null) p.SubDivisionsPerSection = new List<int>();
             if (p.BracingTypesPerSection == null) p.BracingTypesPerSection = new List<BracingType>();
             if (p.RedundantLevelsPerSection == null) p.RedundantLevelsPerSection = new List<int>();
