@@ -43,14 +43,19 @@ namespace DRADEREX.AddIns.Tower.Shared
                 pB[i] = origin + axis * length + off;
             }
 
-            var center = origin + axis * (length * 0.5);
-            // Each profile edge gets two triangles, so m points give 2m side faces. Each one is
-            // turned to face away from the point halfway along the axis.
+            // Each profile edge gets two triangles, so m points give 2m side faces. The ring's
+            // Newell normal carries the profile's winding, so edge × normal points out of the
+            // material on every edge, the inner legs of a concave profile such as an angle too.
+            // Each face is turned away from a point that lies inside along that direction.
+            var ring = new MeshFace();
+            ring.V.AddRange(pA);
+            Vec3 ringNormal = FaceNormal(ring);
             for (int i = 0; i < m; i++)
             {
                 int j = (i + 1) % m;
-                AddTriOutward(faces, pA[i], pA[j], pB[j], argb, center);
-                AddTriOutward(faces, pA[i], pB[j], pB[i], argb, center);
+                Vec3 inside = (pA[i] + pB[j]) * 0.5 - Vec3.Cross(pA[j] - pA[i], ringNormal);
+                AddTriOutward(faces, pA[i], pA[j], pB[j], argb, inside);
+                AddTriOutward(faces, pA[i], pB[j], pB[i], argb, inside);
             }
             // End caps are shaded at 88% of the member colour.
             int capArgb = Darken(argb, 0.88);

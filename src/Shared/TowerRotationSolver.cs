@@ -333,8 +333,9 @@ namespace DRADEREX.AddIns.Tower.Shared
                     continue;
                 }
 
-                // Plan bracing: horizontal member.
-                if (Math.Abs(ax.Z) < UnequalOkBracingDeg)
+                // Plan bracing: horizontal member. The tolerance is in degrees and ax.Z is the sine
+                // of the slope, so the tolerance is turned into a sine first.
+                if (Math.Abs(ax.Z) < Math.Sin(UnequalOkBracingDeg * Math.PI / 180.0))
                 {
                     p.Role = RotRole.PlanBracing;
                     Vec3 cross = o.PlanOutstandingDown ? Up * -1.0 : Up;
