@@ -217,7 +217,7 @@ namespace DRADEREX.AddIns.Tower.Ui
             Func<NumericUpDown, int> mm = n => (int)Math.Round((double)n.Value * 1000.0);
             string name;
             if (s == "Angle" || s == "UnequalAngle")
-                name = "L" + mm(nudDepth) + "x" + mm(nudWidth) + "x" + mm(nudTf) + (chkMirror.Checked ? "_M" : "");
+                name = "L" + mm(nudDepth) + "x" + mm(nudWidth) + "x" + mm(nudTf) + (s == "UnequalAngle" && chkMirror.Checked ? "_M" : "");
             else if (s == "I")
                 name = "I" + mm(nudDepth) + "x" + mm(nudWidth) + "x" + mm(nudTf) + "x" + mm(nudTw);
             else if (s == "Channel")

@@ -182,9 +182,11 @@ namespace DRADEREX.AddIns.Tower.Ui
             optSplit.Panel2.Controls.Add(gOpt);
             tabs.TabPages.Add(Page("Des_TabOpt", optTop, txtOpt, optSplit));
 
-            // Editing the section rules makes the last optimisation preview stale, so Apply is
-            // disabled until a new preview is made.
-            gSect.CellValueChanged += delegate { btnApply.Enabled = false; s.LastPreview = null; };
+            // Editing the section rules, the target ratio or the group/web options makes the last
+            // optimisation preview stale, so Apply is disabled until a new preview is made.
+            EventHandler stale = delegate { btnApply.Enabled = false; s.LastPreview = null; };
+            gSect.CellValueChanged += delegate { stale(this, EventArgs.Empty); };
+            numTarget.ValueChanged += stale; chkSame.CheckedChanged += stale; chkWeb.CheckedChanged += stale;
             btnPreview.Click += delegate
             {
                 if (!ReadSect()) return;

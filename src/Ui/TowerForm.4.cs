@@ -354,7 +354,7 @@ namespace DRADEREX.AddIns.Tower.Ui
                         totalLen += row.TotalLength;
                     }
                     int ti = gridBill.Rows.Add(Strings.Get("Total"), total.ToString(CultureInfo.CurrentCulture), "", totalLen.ToString("N2", CultureInfo.CurrentCulture));
-                    gridBill.Rows[ti].DefaultCellStyle.Font = new Font(gridBill.Font, FontStyle.Bold);
+                    gridBill.Rows[ti].DefaultCellStyle.Font = BoldFont(gridBill);
                 }
             }
         }

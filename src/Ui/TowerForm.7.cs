@@ -370,7 +370,7 @@ namespace DRADEREX.AddIns.Tower.Ui
             lblSummary = new Label
             {
                 Dock = DockStyle.Top,
-                Height = MaxLegendEntries,
+                Height = 24,
                 TextAlign = ContentAlignment.MiddleLeft,
                 Font = new Font(Font, FontStyle.Bold)
             };

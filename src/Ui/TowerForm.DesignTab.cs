@@ -530,6 +530,13 @@ namespace DRADEREX.AddIns.Tower.Ui
             return title;
         }
 
+        // One bold copy of each grid's font, made on first use and kept while the grid lives, so
+        // refilling a grid makes no new font.
+        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<DataGridView, Font> boldFonts =
+            new System.Runtime.CompilerServices.ConditionalWeakTable<DataGridView, Font>();
+
+        internal static Font BoldFont(DataGridView grid) { return boldFonts.GetValue(grid, g => new Font(g.Font, FontStyle.Bold)); }
+
         /// <summary>
         /// Fills a group grid from section metadata.  <paramref name="label"/> maps a section number
         /// to its display label.
@@ -568,7 +575,7 @@ namespace DRADEREX.AddIns.Tower.Ui
                         shortTxt = paren > 0 ? r.Substring(0, paren) : (r.Length > 0 ? r : shortTxt);
                     }
                     row.Cells["Section"].Value = shortTxt;
-                    row.Cells["Section"].Style.Font = new Font(grid.Font, FontStyle.Bold);
+                    row.Cells["Section"].Style.Font = BoldFont(grid);
                 }
                 else
                 {

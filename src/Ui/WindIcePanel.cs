@@ -148,7 +148,7 @@ namespace DRADEREX.AddIns.Tower.Ui
             grid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 22));
             grid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 22));
 
-            // Rows cannot be added or deleted, which keeps row i tied to Fields[i].
+            // Rows cannot be added, deleted or sorted, which keeps row i tied to Fields[i].
             Scalars = new DataGridView { Dock = DockStyle.Fill, AllowUserToAddRows = false, AllowUserToDeleteRows = false,
                 RowHeadersVisible = false, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill };
             Scalars.Columns.Add("p", Strings.Get("Wi_ColParam"));
@@ -156,8 +156,9 @@ namespace DRADEREX.AddIns.Tower.Ui
             Scalars.Columns.Add("u", Strings.Get("Wi_ColUnit"));
             Scalars.Columns.Add("s", Strings.Get("Wi_ColSource"));
             // Only the value column is editable. Name, unit and source come from Fields and are
-            // rebuilt on every Show.
+            // rebuilt on every Show. No column sorts, so row i stays tied to Fields[i].
             Scalars.Columns[0].ReadOnly = Scalars.Columns[2].ReadOnly = Scalars.Columns[3].ReadOnly = true;
+            foreach (DataGridViewColumn c in Scalars.Columns) c.SortMode = DataGridViewColumnSortMode.NotSortable;
 
             Cf = Table("Wi_ColCf");
             Eta = Table("Wi_ColEta");
@@ -298,7 +299,7 @@ namespace DRADEREX.AddIns.Tower.Ui
             p.Sp20IceRegion = Sp20.IceRegions[Math.Max(0, CmbIceRegion.SelectedIndex)];
 
             // Rows are matched to Fields by index, which holds because Show adds one row per field
-            // in list order and Scalars allows no added or deleted rows. Fields before the first
+            // in list order and Scalars allows no added, deleted or sorted rows. Fields before the first
             // bad entry are already written to p when the method returns.
             for (int i = 0; i < Fields.Count; i++)
             {
