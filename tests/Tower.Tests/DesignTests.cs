@@ -233,6 +233,12 @@ namespace DRADEREX.AddIns.Tower.Tests
                         && (g.All(x => Area(api, x.NewSection) < Area(api, x.OldSection)) || o.Rows.Where(x => x.Group == g.Key).Max(x => x.OldRatio) > 0.95), g.Key);
                 Assert.Contains(changes, x => Area(api, x.NewSection) < Area(api, x.OldSection));
                 Assert.Contains(changes, x => Area(api, x.NewSection) > Area(api, x.OldSection));
+                // A changed option makes the preview stale until a new one is made.
+                CheckBox web = F<CheckBox>(dlg, "chkWeb");
+                web.Checked = !web.Checked;
+                Assert.False(F<Button>(dlg, "btnApply").Enabled);
+                web.Checked = !web.Checked;
+                Click(dlg, "Des_TabOpt", "Loads_Preview");
 
                 ClickYes(dlg, "Des_TabOpt", "Des_Apply");
                 Assert.All(changes, x => Assert.Equal(x.NewSection, api.Model.Frames[x.Frame - 1].Section));
@@ -336,9 +342,18 @@ namespace DRADEREX.AddIns.Tower.Tests
             }.Normalize();
             Assert.True(p.Sections.Select(x => x.Category).SequenceEqual(TowerDesignParams.Categories));
             Assert.True(p.Connections.Select(x => x.Category).SequenceEqual(TowerDesignParams.Categories));
-            Assert.Equal("X", p.Section(TowerDesignCategory.Other).Families);
+            Assert.Equal("Y", p.Section(TowerDesignCategory.Other).Families);
             Assert.Equal((0.95, 10, 200.0, 300.0, TowerDesignParams.DefaultSteelDensity), (p.TargetRatio, p.MaxLoops, p.SlenderCompression, p.SlenderTension, p.SteelDensityFallback));
             Assert.Equal(1, new TowerDesignParams { MaxLoops = 0 }.Normalize().MaxLoops);
+
+            // Saved to XML and read back, the user's rule and connection stand, not the defaults.
+            p.PipeLegs(true);
+            p.Connection(TowerDesignCategory.Legs).Holes = 4;
+            var xml = new System.Xml.Serialization.XmlSerializer(typeof(TowerDesignParams));
+            var text = new System.IO.StringWriter();
+            xml.Serialize(text, p);
+            var back = ((TowerDesignParams)xml.Deserialize(new System.IO.StringReader(text.ToString()))).Normalize();
+            Assert.Equal(("PIPE", 4), (back.Section(TowerDesignCategory.Legs).Families, back.Connection(TowerDesignCategory.Legs).Holes));
         }
 
         [Fact]

@@ -277,6 +277,14 @@ namespace DRADEREX.AddIns.Tower.Tests
             fit.PerformClick();
             Assert.Equal(fitted, view.ZoomForTest, 3);
             Assert.Equal(TowerView3D.DraderexIsoYaw, view.YawForTest);
+            // Each member's solid is closed with every face turned outward, so its area vectors
+            // cancel; an angle's inner leg faces turned inward would not.
+            foreach (var solid in Get<List<Shared.MeshFace>>(view, "faces").GroupBy(f => f.Owner))
+            {
+                Shared.Vec3 sum = solid.SelectMany(f => f.V.Select((v, k) => Shared.Vec3.Cross(v, f.V[(k + 1) % f.V.Count])))
+                    .Aggregate(new Shared.Vec3(0, 0, 0), (x, y) => x + y);
+                Assert.True(sum.Length() < 1e-9, "member " + solid.Key + ": " + sum.Length());
+            }
 
             F<ComboBox>("cmbColour").SelectedIndex = 1;
             TowerGeometry g = Geometry;

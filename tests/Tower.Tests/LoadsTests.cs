@@ -296,6 +296,7 @@ namespace DRADEREX.AddIns.Tower.Tests
             bool okBeforePreview = true;
             TowerForcesReport report = null;
             string[] legRow = null;
+            string windIce = null, sortedWindIce = null;
             TowerForm.LoadsDialogHook = d =>
             {
                 using (var dlg = new TowerLoadsForm(d))
@@ -304,7 +305,14 @@ namespace DRADEREX.AddIns.Tower.Tests
                     FormDriver.Get<DataGridView>(dlg, "gEquip").Rows.Add("30", "", "", "10");
                     Button ok = FormDriver.Get<Button>(dlg, "btnOk");
                     okBeforePreview = ok.Enabled;
-                    All(dlg).OfType<Button>().Single(b => b.Text == Strings.Get("Loads_Preview")).PerformClick();
+                    Button previewButton = All(dlg).OfType<Button>().Single(b => b.Text == Strings.Get("Loads_Preview"));
+                    previewButton.PerformClick();
+                    // A click on a wind/ice parameter header sorts no value onto another parameter.
+                    windIce = Newtonsoft.Json.JsonConvert.SerializeObject(d.Input.WindIce);
+                    Call(FormDriver.Get<WindIcePanel>(dlg, "windIce").Scalars, "OnColumnHeaderMouseClick",
+                        new DataGridViewCellMouseEventArgs(1, -1, 5, 5, new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0)));
+                    previewButton.PerformClick();
+                    sortedWindIce = Newtonsoft.Json.JsonConvert.SerializeObject(d.Input.WindIce);
                     preview = FormDriver.Get<TextBox>(dlg, "txtPreview").Text;
                     ok.PerformClick();
                     return dlg.DialogResult == DialogResult.OK;
@@ -325,6 +333,7 @@ namespace DRADEREX.AddIns.Tower.Tests
             finally { TowerForm.LoadsDialogHook = null; TowerForm.ForcesHook = null; }
 
             Assert.False(okBeforePreview);
+            Assert.Equal(windIce, sortedWindIce);
             Assert.Contains(Strings.Format("Loads_PrevCase", "TW_EQUIP", 4, "0", "0", "10"), preview);
             Assert.Equal(new[] { "TW_DEAD", "TW_EQUIP" }, api.Model.Patterns.Select(p => p.Name));
             TowerForceRow leg = report.Rows.Single(x => x.Group == "Tower-LEG-S5");

@@ -166,6 +166,7 @@ namespace DRADEREX.AddIns.Tower.Tests
             Assert.Null(error);
             Assert.Equal(1, AmsSectionCatalog.FindIdByName(catalog, " l102x102x9.5 "));
             Assert.Equal("0.1016 × 0.1016 × 0.0095", catalog[0].Dimensions.Replace(',', '.'));
+            Assert.Equal("0.05 × 0.05 × 0.005", AmsSectionCatalog.Dimensions(new SectionProfileInfo { Designation = "L" }, new double[] { 50, 50, 5, 5 }).Replace(',', '.'));
 
             Assert.Equal("UnequalAngle", AmsSectionBridge.NormalizeCreateShape("L", 0.075, 0.05));
             Assert.Equal("Angle", AmsSectionBridge.NormalizeCreateShape("angle", 0.075, 0));
