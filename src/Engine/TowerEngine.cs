@@ -160,11 +160,11 @@ public static class TowerEngine
         private readonly TowerParameters param;
         private readonly TowerGeometry geo = new TowerGeometry();
 
-        // Cumulative start of each section's sub-division block (Step 431).
+        // Cumulative start of each section's sub-division block.
         private readonly int[] subStart;
 
         // Plan elements created so far, recorded by creator run, level Z and kind so
-        // that a later alias of the same plan can be detected (Step 432).
+        // that a later alias of the same plan can be detected.
         private readonly List<KeyValuePair<double, KeyValuePair<MemberKind, List<int>>>> planSets =
             new List<KeyValuePair<double, KeyValuePair<MemberKind, List<int>>>>();
 
@@ -221,7 +221,7 @@ public static class TowerEngine
         }
 
         // ------------------------------------------------------------------
-        // Step 431: per-level parameter access. A level-specific override of 0
+        // Per-level parameter access. A level-specific override of 0
         // (or an out-of-range level) falls back to the general value.
         // ------------------------------------------------------------------
 
@@ -357,7 +357,7 @@ public static class TowerEngine
         private TowerNode N(int index) { return geo.NodeAt(index); }
 
         // ------------------------------------------------------------------
-        // Step 432: child-element plane identity.
+        // Child-element plane identity.
         // ------------------------------------------------------------------
 
         /// <summary>Records the members created in the current add pass together with
@@ -394,7 +394,7 @@ public static class TowerEngine
                 // they are.
                 if (sectionOverride > 0)
                 {
-                    // Step 435: the next run writes its selected section onto the
+                    // The next run writes its selected section onto the
                     // surviving member and records the override so the counts are visible.
                     foreach (int a in rec.Value.Value)
                     {
@@ -515,7 +515,7 @@ public static class TowerEngine
             for (int sub = 0; sub < totalSubLevels - 1; sub++)
             {
                 int sectionIdx = GetSectionIndex(sub);
-                // Per-section main chord for this leg (Step 431).
+                // Per-section main chord for this leg.
                 int chordSec = SectionMainChord(sectionIdx);
 
                 for (int i = 0; i < Corners; i++)
@@ -582,7 +582,7 @@ public static class TowerEngine
             }
 
             // Interpolated face points halfway to the opposite bottom leg. Which
-            // half point is used is a leg property (Step 433).
+            // half point is used is a leg property.
             int[,] faceMid = new int[Corners, Corners];
 
             for (int i = 0; i < Corners; i++)
@@ -608,7 +608,7 @@ public static class TowerEngine
                 double cIx = (1 - t) * b1 + t * b3;
                 double cIy = (1 - t) * b2 + t * b4;
 
-                // Node-to-node distance (Step 433); the perpendicular foot distance
+                // Node-to-node distance; the perpendicular foot distance
                 // could assign opposite-corner members.
                 int pair1 = geo.AddNode(bIx, bIy, triangleZ);
                 int pair2 = geo.AddNode(cIx, cIy, triangleZ);

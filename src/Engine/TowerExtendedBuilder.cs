@@ -18,7 +18,7 @@ namespace DRADEREX.AddIns.Tower.Engine
         private readonly double[] w;
         private int coincidentOnLeg;
 
-        // ---- Part VI-B: staged lines, metadata, arms, assembly ----
+        // ---- Staged lines, metadata, arms, assembly ----
 
         private readonly List<Line> lines = new List<Line>();
         private readonly List<double[]> triangleLines = new List<double[]>();
@@ -631,7 +631,7 @@ namespace DRADEREX.AddIns.Tower.Engine
                 }
         }
 
-        // ---- Part VI-C: pairwise splitting + joint welding, naming, packing ----
+        // ---- Pairwise splitting + joint welding, naming, packing ----
 
         private static bool OnSegment(P3 a, P3 b, P3 q, out double t)
         {
