@@ -22,26 +22,26 @@ namespace DRADEREX.AddIns.Tower.Engine
 
         private readonly List<Line> lines = new List<Line>();
         private readonly List<double[]> triangleLines = new List<double[]>();
-        private readonly List<KeyValuePair<string, P3>> named =
-            new List<KeyValuePair<string, P3>>();
+        private readonly List<KeyValuePair<string, Point3>> named =
+            new List<KeyValuePair<string, Point3>>();
 
         private int currentArm = -1;
 
-        private struct P3
+        private struct Point3
         {
             public readonly double X, Y, Z;
-            public P3(double x, double y, double z) { X = x; Y = y; Z = z; }
-            public static P3 operator +(P3 a, P3 b) { return new P3(a.X + b.X, a.Y + b.Y, a.Z + b.Z); }
-            public static P3 operator -(P3 a, P3 b) { return new P3(a.X - b.X, a.Y - b.Y, a.Z - b.Z); }
-            public static P3 operator *(P3 a, double s) { return new P3(a.X * s, a.Y * s, a.Z * s); }
-            public double Dot(P3 b) { return X * b.X + Y * b.Y + Z * b.Z; }
+            public Point3(double x, double y, double z) { X = x; Y = y; Z = z; }
+            public static Point3 operator +(Point3 a, Point3 b) { return new Point3(a.X + b.X, a.Y + b.Y, a.Z + b.Z); }
+            public static Point3 operator -(Point3 a, Point3 b) { return new Point3(a.X - b.X, a.Y - b.Y, a.Z - b.Z); }
+            public static Point3 operator *(Point3 a, double s) { return new Point3(a.X * s, a.Y * s, a.Z * s); }
+            public double Dot(Point3 b) { return X * b.X + Y * b.Y + Z * b.Z; }
             public double Len { get { return Math.Sqrt(Dot(this)); } }
-            public static P3 Lerp(P3 a, P3 b, double t) { return a + (b - a) * t; }
+            public static Point3 Lerp(Point3 a, Point3 b, double t) { return a + (b - a) * t; }
         }
 
         private sealed class Line
         {
-            public P3 A, B;
+            public Point3 A, B;
             public MemberKind Kind;
             public int Section;
             public bool Override;
@@ -74,11 +74,11 @@ namespace DRADEREX.AddIns.Tower.Engine
         /// maps k = -1 to n-1, so neighbours wrap. For n = 4 and side 2, the radius is √2 and
         /// corner 0 sits at (1, 1).
         /// </summary>
-        private P3 Corner(int k, double side, double h)
+        private Point3 Corner(int k, double side, double h)
         {
             double radius = side / (2 * Math.Sin(Math.PI / n));
             double a = StartAngle + 2 * Math.PI * ((k % n + n) % n) / n;
-            return new P3(radius * Math.Cos(a), radius * Math.Sin(a), h);
+            return new Point3(radius * Math.Cos(a), radius * Math.Sin(a), h);
         }
         private int SegmentAt(double h)
         {
@@ -96,8 +96,8 @@ namespace DRADEREX.AddIns.Tower.Engine
             double t = (h - z[s]) / (z[s + 1] - z[s]);
             return w[s] + (w[s + 1] - w[s]) * t;
         }
-        private P3 Leg(int k, double h) { return Corner(k, WidthAt(h), h); }
-        private P3 Centre(double h) { return new P3(0, 0, h); }
+        private Point3 Leg(int k, double h) { return Corner(k, WidthAt(h), h); }
+        private Point3 Centre(double h) { return new Point3(0, 0, h); }
 
         /// <summary>Per-object section override: 0 (or invalid) means use the default.</summary>
         private static int Or(int v, int fallback) { return v > 0 ? v : fallback; }
@@ -106,14 +106,14 @@ namespace DRADEREX.AddIns.Tower.Engine
         private int RedundantSection(int s) { return Or(p.SectionRedundant, BracingSection(s)); }
 
         /// <summary>Stage a member line (or a bare node when the two ends coincide).</summary>
-        private void L(P3 a, P3 b, MemberKind kind, int section)
+        private void L(Point3 a, Point3 b, MemberKind kind, int section)
         {
             // Zero-length lines are dropped entirely.
             if ((b - a).Len < Eps) return;
             lines.Add(new Line { A = a, B = b, Kind = kind, Section = section,
                                  Order = lines.Count, Arm = currentArm });
         }
-        private void Point(P3 a)
+        private void Point(Point3 a)
         {
             // Node marker only. In Assemble it splits any line it lies on and welds a node, but it
             // never becomes a member.
@@ -255,7 +255,7 @@ namespace DRADEREX.AddIns.Tower.Engine
                     if (e <= Eps) continue;
                     // The foot lies e below the base level, with the width extrapolated there. It
                     // is braced to both neighbouring leg bases.
-                    P3 top = Leg(k, z[0]), bot = Leg(k, z[0] - e);
+                    Point3 top = Leg(k, z[0]), bot = Leg(k, z[0] - e);
                     L(bot, top, MemberKind.LegExtension, ChordSection(0));
                     L(bot, Leg(k + 1, z[0]), MemberKind.ExtensionBracing, BracingSection(0));
                     L(bot, Leg(k - 1, z[0]), MemberKind.ExtensionBracing, BracingSection(0));
@@ -273,12 +273,12 @@ namespace DRADEREX.AddIns.Tower.Engine
             if (p.PeakHeight > Eps)
             {
                 double base_ = z[z.Length - 1];
-                P3 apex = Centre(base_ + p.PeakHeight);
+                Point3 apex = Centre(base_ + p.PeakHeight);
                 for (int k = 0; k < n; k++)
                     L(Leg(k, base_), apex, MemberKind.EarthPeak, Or(p.SectionPeak, p.SectionMainChord));
                 // Named points are welded only after all members exist, so they reuse a joint
                 // within tolerance.
-                named.Add(new KeyValuePair<string, P3>("EW_PEAK", apex));
+                named.Add(new KeyValuePair<string, Point3>("EW_PEAK", apex));
             }
 
             // 7. Cross arms: trussed, at an arbitrary height and orientation.
@@ -328,11 +328,11 @@ namespace DRADEREX.AddIns.Tower.Engine
             // stub stiffening: braces from the leg foot up to the diaphragm
             for (int k = 0; k < n; k++)
             {
-                P3 allowed = Leg(k, z[0]), strut = Leg(k, hz);
+                Point3 allowed = Leg(k, z[0]), strut = Leg(k, hz);
                 // Stub braces run from the leg base to the quarter points of the two adjacent
                 // diaphragm edges.
-                L(allowed, P3.Lerp(strut, Leg(k + 1, hz), 0.25), MemberKind.OpenLegBracing, secStub);
-                L(allowed, P3.Lerp(strut, Leg(k - 1, hz), 0.25), MemberKind.OpenLegBracing, secStub);
+                L(allowed, Point3.Lerp(strut, Leg(k + 1, hz), 0.25), MemberKind.OpenLegBracing, secStub);
+                L(allowed, Point3.Lerp(strut, Leg(k - 1, hz), 0.25), MemberKind.OpenLegBracing, secStub);
             }
         }
 
@@ -385,26 +385,26 @@ namespace DRADEREX.AddIns.Tower.Engine
             {
                 int f = FaceToward(side.Value);
                 double rootA = StartAngle + 2 * Math.PI * (f + 0.5) / n;
-                P3 dir = new P3(Math.Cos(rootA), Math.Sin(rootA), 0);
-                P3 rootL = Leg(f, h), rootR = Leg(f + 1, h);
-                P3 mid = P3.Lerp(rootL, rootR, 0.5);
+                Point3 dir = new Point3(Math.Cos(rootA), Math.Sin(rootA), 0);
+                Point3 rootL = Leg(f, h), rootR = Leg(f + 1, h);
+                Point3 mid = Point3.Lerp(rootL, rootR, 0.5);
                 // Root point on the upper diaphragm of the face
-                P3 rootTop = P3.Lerp(Leg(f, h + depth), Leg(f + 1, h + depth), 0.5);
-                P3 tip = mid + dir * length;
-                P3 tipTop = tip + new P3(0, 0, tipDepth);
+                Point3 rootTop = Point3.Lerp(Leg(f, h + depth), Leg(f + 1, h + depth), 0.5);
+                Point3 tip = mid + dir * length;
+                Point3 tipTop = tip + new Point3(0, 0, tipDepth);
                 // Number of arm panels is about length / depth, kept within 1 to 40. For example,
                 // length 6 and depth 1.5 give 4. The 1e-9 keeps an exact ratio from rounding up
                 // one panel.
                 int seg2 = Math.Max(1, Math.Min(40, (int)Math.Ceiling(length / depth - 1e-9)));
-                Func<int, P3> lo = i => P3.Lerp(rootL, tip, (double)i / seg2);
-                Func<int, P3> ro = i => P3.Lerp(rootR, tip, (double)i / seg2);
-                Func<int, P3> to = i => P3.Lerp(rootTop, tipTop, (double)i / seg2);
+                Func<int, Point3> lo = i => Point3.Lerp(rootL, tip, (double)i / seg2);
+                Func<int, Point3> ro = i => Point3.Lerp(rootR, tip, (double)i / seg2);
+                Func<int, Point3> to = i => Point3.Lerp(rootTop, tipTop, (double)i / seg2);
                 L(rootL, tip, MemberKind.ArmBottomChord, secBot);
                 L(rootR, tip, MemberKind.ArmBottomChord, secBot);
                 L(rootTop, tipTop, MemberKind.ArmTopChord, secTop);
                 if (tipDepth > Eps) L(tip, tipTop, MemberKind.ArmBracing, secBrace);
                 for (int i = 1; i < seg2; i++) L(lo(i), ro(i), MemberKind.ArmBracing, secBrace);
-                foreach (Func<int, P3> bottom in new[] { lo, ro })
+                foreach (Func<int, Point3> bottom in new[] { lo, ro })
                     for (int j = 0; j < seg2; j++)
                         switch (a.Bracing)
                         {
@@ -417,7 +417,7 @@ namespace DRADEREX.AddIns.Tower.Engine
                                 // separately, and only when tipDepth > Eps.
                                 if (j + 1 < seg2) L(bottom(j + 1), to(j + 1), MemberKind.ArmBracing, secBrace);
                                 // The K hub is the midpoint of the next post.
-                                P3 hub = P3.Lerp(bottom(j + 1), to(j + 1), 0.5);
+                                Point3 hub = Point3.Lerp(bottom(j + 1), to(j + 1), 0.5);
                                 L(bottom(j), hub, MemberKind.ArmBracing, secBrace);
                                 L(to(j), hub, MemberKind.ArmBracing, secBrace);
                                 break;
@@ -426,7 +426,7 @@ namespace DRADEREX.AddIns.Tower.Engine
                                 else L(to(j), bottom(j + 1), MemberKind.ArmBracing, secBrace);
                                 break;
                         }
-                named.Add(new KeyValuePair<string, P3>(TowerArms.NodeName(index, side.Key), tip));
+                named.Add(new KeyValuePair<string, Point3>(TowerArms.NodeName(index, side.Key), tip));
             }
         }
 
@@ -434,7 +434,7 @@ namespace DRADEREX.AddIns.Tower.Engine
 
         private void TriangleStiffeners(double h1, double h2, double tz, double? connZ, int sec)
         {
-            Action<P3, P3> emit = (a, b) =>
+            Action<Point3, Point3> emit = (a, b) =>
             {
                 // Lines of zero length or lying along an existing chord or open-leg member are not
                 // staged. The latter are counted as coincident.
@@ -443,20 +443,20 @@ namespace DRADEREX.AddIns.Tower.Engine
                 L(a, b, MemberKind.TriangleStiffening, sec);
             };
 
-            Func<int, int, P3?> foot = (i, j) => FaceBracingPoint(i, j, h1, h2, tz);
+            Func<int, int, Point3?> foot = (i, j) => FaceBracingPoint(i, j, h1, h2, tz);
             for (int i = 0; i < n; i++)
             {
                 // j2 and j1 are the next and previous legs, so the two feet lie on the two faces
                 // that meet at leg i.
                 int j2 = (i + 1) % n, j1 = (i + n - 1) % n;
-                P3 upper = Leg(i, tz);
-                P3? f2 = foot(i, j2), f1 = foot(i, j1);
+                Point3 upper = Leg(i, tz);
+                Point3? f2 = foot(i, j2), f1 = foot(i, j1);
                 if (f2.HasValue) emit(upper, f2.Value);
                 if (f1.HasValue) emit(upper, f1.Value);
                 if (f2.HasValue && f1.HasValue) emit(f2.Value, f1.Value);
                 if (connZ.HasValue)
                 {
-                    P3 ring = Leg(i, connZ.Value);
+                    Point3 ring = Leg(i, connZ.Value);
                     if (f2.HasValue) emit(f2.Value, ring);
                     if (f1.HasValue) emit(f1.Value, ring);
                 }
@@ -464,7 +464,7 @@ namespace DRADEREX.AddIns.Tower.Engine
         }
 
         /// <summary>Whether a triangle line lies along a leg member that is already staged.</summary>
-        private bool OnLeg(P3 a, P3 b)
+        private bool OnLeg(Point3 a, Point3 b)
         {
             foreach (Line l in lines)
             {
@@ -477,31 +477,31 @@ namespace DRADEREX.AddIns.Tower.Engine
             return false;
         }
 
-        private static double DistToSegment(P3 q, P3 a, P3 b)
+        private static double DistToSegment(Point3 q, Point3 a, Point3 b)
         {
-            P3 d = b - a;
+            Point3 d = b - a;
             double dn = d.X * d.X + d.Y * d.Y + d.Z * d.Z;
             // A degenerate segment measures distance to its first end.
             double t = dn < 1e-18 ? 0 : Math.Max(0, Math.Min(1, (q - a).Dot(d) / dn));
-            return (q - P3.Lerp(a, b, t)).Len;
+            return (q - Point3.Lerp(a, b, t)).Len;
         }
 
         /// <summary>Point where a face bracing of the face between legs i and j crosses
         /// height tz, nearest to leg i and within half the face width.</summary>
-        private P3? FaceBracingPoint(int i, int j, double h1, double h2, double tz)
+        private Point3? FaceBracingPoint(int i, int j, double h1, double h2, double tz)
         {
-            P3 o = Leg(i, h1);
-            P3 u = Leg(j, h1) - o, v = Leg(i, h2) - o;
-            P3 nrm = new P3(u.Y * v.Z - u.Z * v.Y, u.Z * v.X - u.X * v.Z, u.X * v.Y - u.Y * v.X);
+            Point3 o = Leg(i, h1);
+            Point3 u = Leg(j, h1) - o, v = Leg(i, h2) - o;
+            Point3 nrm = new Point3(u.Y * v.Z - u.Z * v.Y, u.Z * v.X - u.X * v.Z, u.X * v.Y - u.Y * v.X);
             double nl = nrm.Len;
             if (nl < Eps) return null;
             // Distance of a point from the face plane through leg i at h1, leg j at h1 and leg i
             // at h2.
-            Func<P3, double> dist = q => Math.Abs((((q.X - o.X) * nrm.X + (q.Y - o.Y) * nrm.Y + (q.Z - o.Z) * nrm.Z) / nl));
+            Func<Point3, double> dist = q => Math.Abs((((q.X - o.X) * nrm.X + (q.Y - o.Y) * nrm.Y + (q.Z - o.Z) * nrm.Z) / nl));
             // horizontal distance between the two legs (upper plane)
-            P3 pa = Leg(i, tz), pb = Leg(j, tz);
-            double dh = new P3(pb.X - pa.X, pb.Y - pa.Y, 0).Len;
-            P3? best = null;
+            Point3 pa = Leg(i, tz), pb = Leg(j, tz);
+            double dh = new Point3(pb.X - pa.X, pb.Y - pa.Y, 0).Len;
+            Point3? best = null;
             double bestDist = double.MaxValue;
             foreach (Line l in lines)
             {
@@ -511,8 +511,8 @@ namespace DRADEREX.AddIns.Tower.Engine
                 if (dist(l.A) > Eps || dist(l.B) > Eps) continue;
                 double z0 = l.A.Z, z1 = l.B.Z;
                 if (Math.Abs(z1 - z0) < Eps || tz < Math.Min(z0, z1) - 1e-9 || tz > Math.Max(z0, z1) + 1e-9) continue;
-                P3 cross = P3.Lerp(l.A, l.B, (tz - z0) / (z1 - z0));
-                double dc = new P3(cross.X - pa.X, cross.Y - pa.Y, 0).Len;
+                Point3 cross = Point3.Lerp(l.A, l.B, (tz - z0) / (z1 - z0));
+                double dc = new Point3(cross.X - pa.X, cross.Y - pa.Y, 0).Len;
                 // The crossing must be at least 0.02 from leg i and within half the face width, so
                 // it belongs to leg i's half of the face.
                 if (dc < 0.02 || dc > dh / 2 + Eps) continue;
@@ -532,9 +532,9 @@ namespace DRADEREX.AddIns.Tower.Engine
             if (cross && n == 3) ring = true;
             for (int k = 0; k < n; k++)
             {
-                P3 p_ = Leg(k, h), q = Leg(k + 1, h), r = Leg(k - 1, h);
-                P3 mid = P3.Lerp(p_, q, 0.5);
-                P3 midOpp = P3.Lerp(q, Leg(k + 2, h), 0.5);
+                Point3 p_ = Leg(k, h), q = Leg(k + 1, h), r = Leg(k - 1, h);
+                Point3 mid = Point3.Lerp(p_, q, 0.5);
+                Point3 midOpp = Point3.Lerp(q, Leg(k + 2, h), 0.5);
                 if (ring) L(p_, q, MemberKind.RingBeam, secRing);
                 if (cross)
                 {
@@ -546,14 +546,14 @@ namespace DRADEREX.AddIns.Tower.Engine
                 if (diamond) L(mid, midOpp, MemberKind.DiamondBracing, secDiamond);
                 if (plus)
                 {
-                    if (n == 4) { if (k < 2) L(mid, P3.Lerp(Leg(k + 2, h), Leg(k + 3, h), 0.5), MemberKind.PlusBracing, secPlus); }
+                    if (n == 4) { if (k < 2) L(mid, Point3.Lerp(Leg(k + 2, h), Leg(k + 3, h), 0.5), MemberKind.PlusBracing, secPlus); }
                     else L(mid, Centre(h), MemberKind.PlusBracing, secPlus);
                 }
                 if (hip)
                 {
                     // Hip fraction is clamped to 0.1..0.45 along both edges meeting at corner k.
                     double f = Math.Max(0.1, Math.Min(0.45, p.HipFraction));
-                    L(P3.Lerp(p_, q, f), P3.Lerp(p_, r, f), MemberKind.HipBracing, Or(p.SectionHip, p.SectionAdditional));
+                    L(Point3.Lerp(p_, q, f), Point3.Lerp(p_, r, f), MemberKind.HipBracing, Or(p.SectionHip, p.SectionAdditional));
                 }
             }
         }
@@ -562,9 +562,9 @@ namespace DRADEREX.AddIns.Tower.Engine
         {
             // a and b are the bottom ends of the face between legs k and k+1, and c and d are the
             // top ends.
-            P3 a = Leg(k, zb), b = Leg(k + 1, zb), c = Leg(k, zt), d = Leg(k + 1, zt);
-            P3 amid = P3.Lerp(a, c, 0.5), bmid = P3.Lerp(b, d, 0.5);
-            P3 am = P3.Lerp(a, b, 0.5), df = P3.Lerp(c, d, 0.5);
+            Point3 a = Leg(k, zb), b = Leg(k + 1, zb), c = Leg(k, zt), d = Leg(k + 1, zt);
+            Point3 amid = Point3.Lerp(a, c, 0.5), bmid = Point3.Lerp(b, d, 0.5);
+            Point3 am = Point3.Lerp(a, b, 0.5), df = Point3.Lerp(c, d, 0.5);
             switch (type)
             {
                 case BracingType.X:
@@ -606,9 +606,9 @@ namespace DRADEREX.AddIns.Tower.Engine
                     if (first) L(a, b, MemberKind.RingBeam, secRing);
                     // Knee braces run from 30 % down each leg to the quarter points of the top
                     // beam.
-                    P3 pa = P3.Lerp(c, a, 0.30), pb = P3.Lerp(d, b, 0.30);
-                    L(pa, P3.Lerp(c, d, 0.25), MemberKind.Bracing, sec);
-                    L(pb, P3.Lerp(c, d, 0.75), MemberKind.Bracing, sec);
+                    Point3 pa = Point3.Lerp(c, a, 0.30), pb = Point3.Lerp(d, b, 0.30);
+                    L(pa, Point3.Lerp(c, d, 0.25), MemberKind.Bracing, sec);
+                    L(pb, Point3.Lerp(c, d, 0.75), MemberKind.Bracing, sec);
                     break;
             }
             if (red > 0)
@@ -617,14 +617,14 @@ namespace DRADEREX.AddIns.Tower.Engine
                     // For red = 3 the redundant members sit at 0.25, 0.5 and 0.75 of the panel
                     // height.
                     double t = (double)r / (red + 1);
-                    P3 red0 = P3.Lerp(a, c, t), red1 = P3.Lerp(b, d, t);
+                    Point3 red0 = Point3.Lerp(a, c, t), red1 = Point3.Lerp(b, d, t);
                     L(red0, red1, MemberKind.Redundant, secRed);
                     if (redDiag)
                     {
                         // The diagonals rise from each redundant's ends to the midpoint one level
                         // up. For r = red this is the top edge.
                         double t2 = (double)(r + 1) / (red + 1);
-                        P3 mid = P3.Lerp(P3.Lerp(a, c, t2), P3.Lerp(b, d, t2), 0.5);
+                        Point3 mid = Point3.Lerp(Point3.Lerp(a, c, t2), Point3.Lerp(b, d, t2), 0.5);
                         L(red0, mid, MemberKind.Redundant, secRed);
                         L(red1, mid, MemberKind.Redundant, secRed);
                     }
@@ -633,9 +633,9 @@ namespace DRADEREX.AddIns.Tower.Engine
 
         // ---- Pairwise splitting + joint welding, naming, packing ----
 
-        private static bool OnSegment(P3 a, P3 b, P3 q, out double t)
+        private static bool OnSegment(Point3 a, Point3 b, Point3 q, out double t)
         {
-            P3 d = b - a;
+            Point3 d = b - a;
             double dd = d.Dot(d);
             t = dd < 1e-24 ? 0 : ((q - a).Dot(d) / dd);
             // Only interior points count, and a point within Eps of either end gives no split.
@@ -645,7 +645,7 @@ namespace DRADEREX.AddIns.Tower.Engine
 
         private static bool Cross(Line u, Line v, out double s, out double t)
         {
-            P3 d1 = u.B - u.A, d2 = v.B - v.A, r = u.A - v.A;
+            Point3 d1 = u.B - u.A, d2 = v.B - v.A, r = u.A - v.A;
             double a = d1.Dot(d1), e = d2.Dot(d2), f = d2.Dot(r), c2 = d1.Dot(r), b = d1.Dot(d2);
             double den = a * e - b * b;
             s = t = 0;
@@ -701,7 +701,7 @@ namespace DRADEREX.AddIns.Tower.Engine
             // Finds or creates the node for a point. A point joins the first existing node found
             // within 0.01 on every axis, not necessarily the nearest one. Cells are 0.01 wide, so
             // searching the 27 cells around the point's own cell covers that whole box.
-            Func<P3, int> weld = q =>
+            Func<Point3, int> weld = q =>
             {
                 long bx = (long)Math.Floor(q.X / 0.01), by = (long)Math.Floor(q.Y / 0.01), bz = (long)Math.Floor(q.Z / 0.01);
                 for (long dx = bx - 1; dx <= bx + 1; dx++)
@@ -742,7 +742,7 @@ namespace DRADEREX.AddIns.Tower.Engine
                 List<int> chain = new List<int>();
                 foreach (double t in cuts)
                 {
-                    int q = weld(P3.Lerp(l.A, l.B, t));
+                    int q = weld(Point3.Lerp(l.A, l.B, t));
                     if (chain.Count == 0 || chain[chain.Count - 1] != q) chain.Add(q);
                 }
                 for (int c = 0; c + 1 < chain.Count; c++)
@@ -774,7 +774,7 @@ namespace DRADEREX.AddIns.Tower.Engine
             geo.MergedJoints = merged.Count;
             geo.CoincidentSkipped += coincidentOnLeg;
             geo.TriangleLines = triangleLines;
-            foreach (KeyValuePair<string, P3> na in named)
+            foreach (KeyValuePair<string, Point3> na in named)
                 geo.NamedNodes.Add(new KeyValuePair<string, int>(na.Key, weld(na.Value)));
             geo.LegNodes = new List<List<int>>();
             for (int k = 0; k < n; k++)
@@ -783,7 +783,7 @@ namespace DRADEREX.AddIns.Tower.Engine
                 for (int i = 0; i < geo.Nodes.Count; i++)
                 {
                     TowerNode tn = geo.Nodes[i];
-                    P3 lp = Leg(k, tn.Z);
+                    Point3 lp = Leg(k, tn.Z);
                     // Leg membership is by XY within 1e-5 of the leg line at the node's own
                     // height, which includes extension feet. The list is sorted upward.
                     if (Math.Abs(lp.X - tn.X) < 1e-5 && Math.Abs(lp.Y - tn.Y) < 1e-5) leg.Add(i);
