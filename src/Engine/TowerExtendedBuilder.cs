@@ -106,7 +106,7 @@ namespace DRADEREX.AddIns.Tower.Engine
         private int RedundantSection(int s) { return Or(p.SectionRedundant, BracingSection(s)); }
 
         /// <summary>Stage a member line (or a bare node when the two ends coincide).</summary>
-        private void L(Point3 a, Point3 b, MemberKind kind, int section)
+        private void StageLine(Point3 a, Point3 b, MemberKind kind, int section)
         {
             // Zero-length lines are dropped entirely.
             if ((b - a).Len < Eps) return;
@@ -137,14 +137,14 @@ namespace DRADEREX.AddIns.Tower.Engine
                     if (open && z[s] < hz - Eps)
                     {
                         int secO = Or(p.SectionOpenLeg, ChordSection(s));
-                        if (z[s + 1] <= hz + Eps) L(Leg(k, z[s]), Leg(k, z[s + 1]), MemberKind.OpenLeg, secO);
+                        if (z[s + 1] <= hz + Eps) StageLine(Leg(k, z[s]), Leg(k, z[s + 1]), MemberKind.OpenLeg, secO);
                         else
                         {
-                            L(Leg(k, z[s]), Leg(k, hz), MemberKind.OpenLeg, secO);
-                            L(Leg(k, hz), Leg(k, z[s + 1]), MemberKind.MainChord, ChordSection(s));
+                            StageLine(Leg(k, z[s]), Leg(k, hz), MemberKind.OpenLeg, secO);
+                            StageLine(Leg(k, hz), Leg(k, z[s + 1]), MemberKind.MainChord, ChordSection(s));
                         }
                     }
-                    else L(Leg(k, z[s]), Leg(k, z[s + 1]), MemberKind.MainChord, ChordSection(s));
+                    else StageLine(Leg(k, z[s]), Leg(k, z[s + 1]), MemberKind.MainChord, ChordSection(s));
                 }
             if (open) OpenLegBase(hz);
 
@@ -256,9 +256,9 @@ namespace DRADEREX.AddIns.Tower.Engine
                     // The foot lies e below the base level, with the width extrapolated there. It
                     // is braced to both neighbouring leg bases.
                     Point3 top = Leg(k, z[0]), bot = Leg(k, z[0] - e);
-                    L(bot, top, MemberKind.LegExtension, ChordSection(0));
-                    L(bot, Leg(k + 1, z[0]), MemberKind.ExtensionBracing, BracingSection(0));
-                    L(bot, Leg(k - 1, z[0]), MemberKind.ExtensionBracing, BracingSection(0));
+                    StageLine(bot, top, MemberKind.LegExtension, ChordSection(0));
+                    StageLine(bot, Leg(k + 1, z[0]), MemberKind.ExtensionBracing, BracingSection(0));
+                    StageLine(bot, Leg(k - 1, z[0]), MemberKind.ExtensionBracing, BracingSection(0));
                 }
 
             // 6. Mast and earth peak.
@@ -267,7 +267,7 @@ namespace DRADEREX.AddIns.Tower.Engine
                 int seg = Math.Max(1, p.MastSegments);
                 double top = z[z.Length - 1];
                 for (int i = 0; i < seg; i++)
-                    L(Centre(top + p.MastHeight * i / seg), Centre(top + p.MastHeight * (i + 1) / seg),
+                    StageLine(Centre(top + p.MastHeight * i / seg), Centre(top + p.MastHeight * (i + 1) / seg),
                       MemberKind.Mast, Or(p.SectionMast, p.SectionMainChord));
             }
             if (p.PeakHeight > Eps)
@@ -275,7 +275,7 @@ namespace DRADEREX.AddIns.Tower.Engine
                 double base_ = z[z.Length - 1];
                 Point3 apex = Centre(base_ + p.PeakHeight);
                 for (int k = 0; k < n; k++)
-                    L(Leg(k, base_), apex, MemberKind.EarthPeak, Or(p.SectionPeak, p.SectionMainChord));
+                    StageLine(Leg(k, base_), apex, MemberKind.EarthPeak, Or(p.SectionPeak, p.SectionMainChord));
                 // Named points are welded only after all members exist, so they reuse a joint
                 // within tolerance.
                 named.Add(new KeyValuePair<string, Point3>("EW_PEAK", apex));
@@ -315,14 +315,14 @@ namespace DRADEREX.AddIns.Tower.Engine
             int secStub = Or(p.SectionOpenLegBracing, BracingSection(0));
             for (int k = 0; k < n; k++)
             {
-                L(Leg(k, hz), Leg(k + 1, hz), MemberKind.OpenLegDiaphragm, secDiaphragm);
+                StageLine(Leg(k, hz), Leg(k + 1, hz), MemberKind.OpenLegDiaphragm, secDiaphragm);
                 if (n == 4)
                 {
                     // For 4 legs, k = 0 and 1 give the two diagonals 0-2 and 1-3 once each. For 3
                     // legs, spokes go to the centre.
-                    if (k < 2) L(Leg(k, hz), Leg(k + 2, hz), MemberKind.OpenLegDiaphragm, secTransverse);
+                    if (k < 2) StageLine(Leg(k, hz), Leg(k + 2, hz), MemberKind.OpenLegDiaphragm, secTransverse);
                 }
-                else L(Leg(k, hz), Centre(hz), MemberKind.OpenLegDiaphragm, secTransverse);
+                else StageLine(Leg(k, hz), Centre(hz), MemberKind.OpenLegDiaphragm, secTransverse);
             }
             if (p.OpenLegStiffening != OpenLegStiffening.Stub) return;
             // stub stiffening: braces from the leg foot up to the diaphragm
@@ -331,8 +331,8 @@ namespace DRADEREX.AddIns.Tower.Engine
                 Point3 allowed = Leg(k, z[0]), strut = Leg(k, hz);
                 // Stub braces run from the leg base to the quarter points of the two adjacent
                 // diaphragm edges.
-                L(allowed, Point3.Lerp(strut, Leg(k + 1, hz), 0.25), MemberKind.OpenLegBracing, secStub);
-                L(allowed, Point3.Lerp(strut, Leg(k - 1, hz), 0.25), MemberKind.OpenLegBracing, secStub);
+                StageLine(allowed, Point3.Lerp(strut, Leg(k + 1, hz), 0.25), MemberKind.OpenLegBracing, secStub);
+                StageLine(allowed, Point3.Lerp(strut, Leg(k - 1, hz), 0.25), MemberKind.OpenLegBracing, secStub);
             }
         }
 
@@ -370,13 +370,13 @@ namespace DRADEREX.AddIns.Tower.Engine
             int secDiaphragm = Or(p.MainLevels[seg].SectionRingBeamOverride, p.SectionHorizontal);
             for (int k = 0; k < n; k++)
             {
-                L(Leg(k, h), Leg(k + 1, h), MemberKind.ArmDiaphragm, secDiaphragm);
-                L(Leg(k, h + depth), Leg(k + 1, h + depth), MemberKind.ArmDiaphragm, secDiaphragm);
+                StageLine(Leg(k, h), Leg(k + 1, h), MemberKind.ArmDiaphragm, secDiaphragm);
+                StageLine(Leg(k, h + depth), Leg(k + 1, h + depth), MemberKind.ArmDiaphragm, secDiaphragm);
                 if (n == 4)
                 {
-                    if (k < 2) L(Leg(k, h), Leg(k + 2, h), MemberKind.ArmDiaphragm, secTransverse);
+                    if (k < 2) StageLine(Leg(k, h), Leg(k + 2, h), MemberKind.ArmDiaphragm, secTransverse);
                 }
-                else L(Leg(k, h), Centre(h), MemberKind.ArmDiaphragm, secTransverse);
+                else StageLine(Leg(k, h), Centre(h), MemberKind.ArmDiaphragm, secTransverse);
             }
             List<KeyValuePair<string, double>> sides = new List<KeyValuePair<string, double>>
             { new KeyValuePair<string, double>("A", a.Orientation) };
@@ -399,31 +399,31 @@ namespace DRADEREX.AddIns.Tower.Engine
                 Func<int, Point3> lo = i => Point3.Lerp(rootL, tip, (double)i / seg2);
                 Func<int, Point3> ro = i => Point3.Lerp(rootR, tip, (double)i / seg2);
                 Func<int, Point3> to = i => Point3.Lerp(rootTop, tipTop, (double)i / seg2);
-                L(rootL, tip, MemberKind.ArmBottomChord, secBot);
-                L(rootR, tip, MemberKind.ArmBottomChord, secBot);
-                L(rootTop, tipTop, MemberKind.ArmTopChord, secTop);
-                if (tipDepth > Eps) L(tip, tipTop, MemberKind.ArmBracing, secBrace);
-                for (int i = 1; i < seg2; i++) L(lo(i), ro(i), MemberKind.ArmBracing, secBrace);
+                StageLine(rootL, tip, MemberKind.ArmBottomChord, secBot);
+                StageLine(rootR, tip, MemberKind.ArmBottomChord, secBot);
+                StageLine(rootTop, tipTop, MemberKind.ArmTopChord, secTop);
+                if (tipDepth > Eps) StageLine(tip, tipTop, MemberKind.ArmBracing, secBrace);
+                for (int i = 1; i < seg2; i++) StageLine(lo(i), ro(i), MemberKind.ArmBracing, secBrace);
                 foreach (Func<int, Point3> bottom in new[] { lo, ro })
                     for (int j = 0; j < seg2; j++)
                         switch (a.Bracing)
                         {
                             case ArmBracing.X:
-                                L(bottom(j), to(j + 1), MemberKind.ArmBracing, secBrace);
-                                L(to(j), bottom(j + 1), MemberKind.ArmBracing, secBrace);
+                                StageLine(bottom(j), to(j + 1), MemberKind.ArmBracing, secBrace);
+                                StageLine(to(j), bottom(j + 1), MemberKind.ArmBracing, secBrace);
                                 break;
                             case ArmBracing.K:
                                 // The post at the tip is skipped here. The tip post is staged
                                 // separately, and only when tipDepth > Eps.
-                                if (j + 1 < seg2) L(bottom(j + 1), to(j + 1), MemberKind.ArmBracing, secBrace);
+                                if (j + 1 < seg2) StageLine(bottom(j + 1), to(j + 1), MemberKind.ArmBracing, secBrace);
                                 // The K hub is the midpoint of the next post.
                                 Point3 hub = Point3.Lerp(bottom(j + 1), to(j + 1), 0.5);
-                                L(bottom(j), hub, MemberKind.ArmBracing, secBrace);
-                                L(to(j), hub, MemberKind.ArmBracing, secBrace);
+                                StageLine(bottom(j), hub, MemberKind.ArmBracing, secBrace);
+                                StageLine(to(j), hub, MemberKind.ArmBracing, secBrace);
                                 break;
                             default: // Warren
-                                if (j % 2 == 0) L(bottom(j), to(j + 1), MemberKind.ArmBracing, secBrace);
-                                else L(to(j), bottom(j + 1), MemberKind.ArmBracing, secBrace);
+                                if (j % 2 == 0) StageLine(bottom(j), to(j + 1), MemberKind.ArmBracing, secBrace);
+                                else StageLine(to(j), bottom(j + 1), MemberKind.ArmBracing, secBrace);
                                 break;
                         }
                 named.Add(new KeyValuePair<string, Point3>(TowerArms.NodeName(index, side.Key), tip));
@@ -440,7 +440,7 @@ namespace DRADEREX.AddIns.Tower.Engine
                 // staged. The latter are counted as coincident.
                 if ((b - a).Len < Eps || OnLeg(a, b)) return;
                 triangleLines.Add(new[] { a.X, a.Y, a.Z, b.X, b.Y, b.Z });
-                L(a, b, MemberKind.TriangleStiffening, sec);
+                StageLine(a, b, MemberKind.TriangleStiffening, sec);
             };
 
             Func<int, int, Point3?> foot = (i, j) => FaceBracingPoint(i, j, h1, h2, tz);
@@ -535,25 +535,25 @@ namespace DRADEREX.AddIns.Tower.Engine
                 Point3 p_ = Leg(k, h), q = Leg(k + 1, h), r = Leg(k - 1, h);
                 Point3 mid = Point3.Lerp(p_, q, 0.5);
                 Point3 midOpp = Point3.Lerp(q, Leg(k + 2, h), 0.5);
-                if (ring) L(p_, q, MemberKind.RingBeam, secRing);
+                if (ring) StageLine(p_, q, MemberKind.RingBeam, secRing);
                 if (cross)
                 {
-                    if (n == 4) { if (k < 2) L(p_, Leg(k + 2, h), MemberKind.CrossBracing, secCross); }
-                    else L(p_, Centre(h), MemberKind.CrossBracing, secCross);
+                    if (n == 4) { if (k < 2) StageLine(p_, Leg(k + 2, h), MemberKind.CrossBracing, secCross); }
+                    else StageLine(p_, Centre(h), MemberKind.CrossBracing, secCross);
                 }
                 // Joins the midpoints of adjacent edges. For 4 legs this forms a square of
                 // midpoints.
-                if (diamond) L(mid, midOpp, MemberKind.DiamondBracing, secDiamond);
+                if (diamond) StageLine(mid, midOpp, MemberKind.DiamondBracing, secDiamond);
                 if (plus)
                 {
-                    if (n == 4) { if (k < 2) L(mid, Point3.Lerp(Leg(k + 2, h), Leg(k + 3, h), 0.5), MemberKind.PlusBracing, secPlus); }
-                    else L(mid, Centre(h), MemberKind.PlusBracing, secPlus);
+                    if (n == 4) { if (k < 2) StageLine(mid, Point3.Lerp(Leg(k + 2, h), Leg(k + 3, h), 0.5), MemberKind.PlusBracing, secPlus); }
+                    else StageLine(mid, Centre(h), MemberKind.PlusBracing, secPlus);
                 }
                 if (hip)
                 {
                     // Hip fraction is clamped to 0.1..0.45 along both edges meeting at corner k.
                     double f = Math.Max(0.1, Math.Min(0.45, p.HipFraction));
-                    L(Point3.Lerp(p_, q, f), Point3.Lerp(p_, r, f), MemberKind.HipBracing, Or(p.SectionHip, p.SectionAdditional));
+                    StageLine(Point3.Lerp(p_, q, f), Point3.Lerp(p_, r, f), MemberKind.HipBracing, Or(p.SectionHip, p.SectionAdditional));
                 }
             }
         }
@@ -568,47 +568,47 @@ namespace DRADEREX.AddIns.Tower.Engine
             switch (type)
             {
                 case BracingType.X:
-                    L(a, d, MemberKind.Bracing, sec); L(b, c, MemberKind.Bracing, sec);
+                    StageLine(a, d, MemberKind.Bracing, sec); StageLine(b, c, MemberKind.Bracing, sec);
                     break;
                 case BracingType.XHorizontal:
-                    L(a, d, MemberKind.Bracing, sec); L(b, c, MemberKind.Bracing, sec);
-                    L(c, d, MemberKind.RingBeam, secRing);
+                    StageLine(a, d, MemberKind.Bracing, sec); StageLine(b, c, MemberKind.Bracing, sec);
+                    StageLine(c, d, MemberKind.RingBeam, secRing);
                     // Each panel adds its top beam, and only the first adds the bottom one, so
                     // beams are not staged twice at shared panel edges.
-                    if (first) L(a, b, MemberKind.RingBeam, secRing);
+                    if (first) StageLine(a, b, MemberKind.RingBeam, secRing);
                     break;
                 case BracingType.V:
-                    L(a, d, MemberKind.Bracing, sec);
+                    StageLine(a, d, MemberKind.Bracing, sec);
                     break;
                 case BracingType.SingleAlternating:
-                    if (globalPanel % 2 == 0) L(a, d, MemberKind.Bracing, sec);
-                    else L(b, c, MemberKind.Bracing, sec);
+                    if (globalPanel % 2 == 0) StageLine(a, d, MemberKind.Bracing, sec);
+                    else StageLine(b, c, MemberKind.Bracing, sec);
                     break;
                 case BracingType.KChevron:
-                    L(a, df, MemberKind.Bracing, sec); L(b, df, MemberKind.Bracing, sec);
-                    L(c, d, MemberKind.RingBeam, secRing);
-                    if (first) L(a, b, MemberKind.RingBeam, secRing);
+                    StageLine(a, df, MemberKind.Bracing, sec); StageLine(b, df, MemberKind.Bracing, sec);
+                    StageLine(c, d, MemberKind.RingBeam, secRing);
+                    if (first) StageLine(a, b, MemberKind.RingBeam, secRing);
                     break;
                 case BracingType.InvertedK:
-                    L(c, am, MemberKind.Bracing, sec); L(d, am, MemberKind.Bracing, sec);
-                    L(a, b, MemberKind.RingBeam, secRing);
-                    if (last) L(c, d, MemberKind.RingBeam, secRing);
+                    StageLine(c, am, MemberKind.Bracing, sec); StageLine(d, am, MemberKind.Bracing, sec);
+                    StageLine(a, b, MemberKind.RingBeam, secRing);
+                    if (last) StageLine(c, d, MemberKind.RingBeam, secRing);
                     break;
                 case BracingType.K:
                 case BracingType.Diamond:
-                    L(amid, am, MemberKind.Bracing, sec); L(am, bmid, MemberKind.Bracing, sec);
-                    L(amid, df, MemberKind.Bracing, sec); L(df, bmid, MemberKind.Bracing, sec);
-                    if (first) L(a, b, MemberKind.RingBeam, secRing);
-                    if (last) L(c, d, MemberKind.RingBeam, secRing);
+                    StageLine(amid, am, MemberKind.Bracing, sec); StageLine(am, bmid, MemberKind.Bracing, sec);
+                    StageLine(amid, df, MemberKind.Bracing, sec); StageLine(df, bmid, MemberKind.Bracing, sec);
+                    if (first) StageLine(a, b, MemberKind.RingBeam, secRing);
+                    if (last) StageLine(c, d, MemberKind.RingBeam, secRing);
                     break;
                 case BracingType.Portal:
-                    L(c, d, MemberKind.RingBeam, secRing);
-                    if (first) L(a, b, MemberKind.RingBeam, secRing);
+                    StageLine(c, d, MemberKind.RingBeam, secRing);
+                    if (first) StageLine(a, b, MemberKind.RingBeam, secRing);
                     // Knee braces run from 30 % down each leg to the quarter points of the top
                     // beam.
                     Point3 pa = Point3.Lerp(c, a, 0.30), pb = Point3.Lerp(d, b, 0.30);
-                    L(pa, Point3.Lerp(c, d, 0.25), MemberKind.Bracing, sec);
-                    L(pb, Point3.Lerp(c, d, 0.75), MemberKind.Bracing, sec);
+                    StageLine(pa, Point3.Lerp(c, d, 0.25), MemberKind.Bracing, sec);
+                    StageLine(pb, Point3.Lerp(c, d, 0.75), MemberKind.Bracing, sec);
                     break;
             }
             if (red > 0)
@@ -618,15 +618,15 @@ namespace DRADEREX.AddIns.Tower.Engine
                     // height.
                     double t = (double)r / (red + 1);
                     Point3 red0 = Point3.Lerp(a, c, t), red1 = Point3.Lerp(b, d, t);
-                    L(red0, red1, MemberKind.Redundant, secRed);
+                    StageLine(red0, red1, MemberKind.Redundant, secRed);
                     if (redDiag)
                     {
                         // The diagonals rise from each redundant's ends to the midpoint one level
                         // up. For r = red this is the top edge.
                         double t2 = (double)(r + 1) / (red + 1);
                         Point3 mid = Point3.Lerp(Point3.Lerp(a, c, t2), Point3.Lerp(b, d, t2), 0.5);
-                        L(red0, mid, MemberKind.Redundant, secRed);
-                        L(red1, mid, MemberKind.Redundant, secRed);
+                        StageLine(red0, mid, MemberKind.Redundant, secRed);
+                        StageLine(red1, mid, MemberKind.Redundant, secRed);
                     }
                 }
         }
