@@ -272,10 +272,10 @@ namespace DRADEREX.AddIns.Tower.Engine
             }
             if (p.PeakHeight > Eps)
             {
-                double base_ = z[z.Length - 1];
-                Point3 apex = Centre(base_ + p.PeakHeight);
+                double topZ = z[z.Length - 1];
+                Point3 apex = Centre(topZ + p.PeakHeight);
                 for (int k = 0; k < n; k++)
-                    StageLine(Leg(k, base_), apex, MemberKind.EarthPeak, Or(p.SectionPeak, p.SectionMainChord));
+                    StageLine(Leg(k, topZ), apex, MemberKind.EarthPeak, Or(p.SectionPeak, p.SectionMainChord));
                 // Named points are welded only after all members exist, so they reuse a joint
                 // within tolerance.
                 named.Add(new KeyValuePair<string, Point3>("EW_PEAK", apex));
@@ -328,11 +328,11 @@ namespace DRADEREX.AddIns.Tower.Engine
             // stub stiffening: braces from the leg foot up to the diaphragm
             for (int k = 0; k < n; k++)
             {
-                Point3 allowed = Leg(k, z[0]), strut = Leg(k, hz);
+                Point3 foot = Leg(k, z[0]), diaphragmCorner = Leg(k, hz);
                 // Stub braces run from the leg base to the quarter points of the two adjacent
                 // diaphragm edges.
-                StageLine(allowed, Point3.Lerp(strut, Leg(k + 1, hz), 0.25), MemberKind.OpenLegBracing, secStub);
-                StageLine(allowed, Point3.Lerp(strut, Leg(k - 1, hz), 0.25), MemberKind.OpenLegBracing, secStub);
+                StageLine(foot, Point3.Lerp(diaphragmCorner, Leg(k + 1, hz), 0.25), MemberKind.OpenLegBracing, secStub);
+                StageLine(foot, Point3.Lerp(diaphragmCorner, Leg(k - 1, hz), 0.25), MemberKind.OpenLegBracing, secStub);
             }
         }
 
@@ -395,17 +395,17 @@ namespace DRADEREX.AddIns.Tower.Engine
                 // Number of arm panels is about length / depth, kept within 1 to 40. For example,
                 // length 6 and depth 1.5 give 4. The 1e-9 keeps an exact ratio from rounding up
                 // one panel.
-                int seg2 = Math.Max(1, Math.Min(40, (int)Math.Ceiling(length / depth - 1e-9)));
-                Func<int, Point3> lo = i => Point3.Lerp(rootL, tip, (double)i / seg2);
-                Func<int, Point3> ro = i => Point3.Lerp(rootR, tip, (double)i / seg2);
-                Func<int, Point3> to = i => Point3.Lerp(rootTop, tipTop, (double)i / seg2);
+                int panels = Math.Max(1, Math.Min(40, (int)Math.Ceiling(length / depth - 1e-9)));
+                Func<int, Point3> lo = i => Point3.Lerp(rootL, tip, (double)i / panels);
+                Func<int, Point3> ro = i => Point3.Lerp(rootR, tip, (double)i / panels);
+                Func<int, Point3> to = i => Point3.Lerp(rootTop, tipTop, (double)i / panels);
                 StageLine(rootL, tip, MemberKind.ArmBottomChord, secBot);
                 StageLine(rootR, tip, MemberKind.ArmBottomChord, secBot);
                 StageLine(rootTop, tipTop, MemberKind.ArmTopChord, secTop);
                 if (tipDepth > Eps) StageLine(tip, tipTop, MemberKind.ArmBracing, secBrace);
-                for (int i = 1; i < seg2; i++) StageLine(lo(i), ro(i), MemberKind.ArmBracing, secBrace);
+                for (int i = 1; i < panels; i++) StageLine(lo(i), ro(i), MemberKind.ArmBracing, secBrace);
                 foreach (Func<int, Point3> bottom in new[] { lo, ro })
-                    for (int j = 0; j < seg2; j++)
+                    for (int j = 0; j < panels; j++)
                         switch (a.Bracing)
                         {
                             case ArmBracing.X:
@@ -415,7 +415,7 @@ namespace DRADEREX.AddIns.Tower.Engine
                             case ArmBracing.K:
                                 // The post at the tip is skipped here. The tip post is staged
                                 // separately, and only when tipDepth > Eps.
-                                if (j + 1 < seg2) StageLine(bottom(j + 1), to(j + 1), MemberKind.ArmBracing, secBrace);
+                                if (j + 1 < panels) StageLine(bottom(j + 1), to(j + 1), MemberKind.ArmBracing, secBrace);
                                 // The K hub is the midpoint of the next post.
                                 Point3 hub = Point3.Lerp(bottom(j + 1), to(j + 1), 0.5);
                                 StageLine(bottom(j), hub, MemberKind.ArmBracing, secBrace);
@@ -532,14 +532,14 @@ namespace DRADEREX.AddIns.Tower.Engine
             if (cross && n == 3) ring = true;
             for (int k = 0; k < n; k++)
             {
-                Point3 p_ = Leg(k, h), q = Leg(k + 1, h), r = Leg(k - 1, h);
-                Point3 mid = Point3.Lerp(p_, q, 0.5);
+                Point3 corner = Leg(k, h), q = Leg(k + 1, h), r = Leg(k - 1, h);
+                Point3 mid = Point3.Lerp(corner, q, 0.5);
                 Point3 midOpp = Point3.Lerp(q, Leg(k + 2, h), 0.5);
-                if (ring) StageLine(p_, q, MemberKind.RingBeam, secRing);
+                if (ring) StageLine(corner, q, MemberKind.RingBeam, secRing);
                 if (cross)
                 {
-                    if (n == 4) { if (k < 2) StageLine(p_, Leg(k + 2, h), MemberKind.CrossBracing, secCross); }
-                    else StageLine(p_, Centre(h), MemberKind.CrossBracing, secCross);
+                    if (n == 4) { if (k < 2) StageLine(corner, Leg(k + 2, h), MemberKind.CrossBracing, secCross); }
+                    else StageLine(corner, Centre(h), MemberKind.CrossBracing, secCross);
                 }
                 // Joins the midpoints of adjacent edges. For 4 legs this forms a square of
                 // midpoints.
@@ -553,7 +553,7 @@ namespace DRADEREX.AddIns.Tower.Engine
                 {
                     // Hip fraction is clamped to 0.1..0.45 along both edges meeting at corner k.
                     double f = Math.Max(0.1, Math.Min(0.45, p.HipFraction));
-                    StageLine(Point3.Lerp(p_, q, f), Point3.Lerp(p_, r, f), MemberKind.HipBracing, Or(p.SectionHip, p.SectionAdditional));
+                    StageLine(Point3.Lerp(corner, q, f), Point3.Lerp(corner, r, f), MemberKind.HipBracing, Or(p.SectionHip, p.SectionAdditional));
                 }
             }
         }
@@ -564,7 +564,7 @@ namespace DRADEREX.AddIns.Tower.Engine
             // top ends.
             Point3 a = Leg(k, zb), b = Leg(k + 1, zb), c = Leg(k, zt), d = Leg(k + 1, zt);
             Point3 amid = Point3.Lerp(a, c, 0.5), bmid = Point3.Lerp(b, d, 0.5);
-            Point3 am = Point3.Lerp(a, b, 0.5), df = Point3.Lerp(c, d, 0.5);
+            Point3 bottomMid = Point3.Lerp(a, b, 0.5), topMid = Point3.Lerp(c, d, 0.5);
             switch (type)
             {
                 case BracingType.X:
@@ -585,19 +585,19 @@ namespace DRADEREX.AddIns.Tower.Engine
                     else StageLine(b, c, MemberKind.Bracing, sec);
                     break;
                 case BracingType.KChevron:
-                    StageLine(a, df, MemberKind.Bracing, sec); StageLine(b, df, MemberKind.Bracing, sec);
+                    StageLine(a, topMid, MemberKind.Bracing, sec); StageLine(b, topMid, MemberKind.Bracing, sec);
                     StageLine(c, d, MemberKind.RingBeam, secRing);
                     if (first) StageLine(a, b, MemberKind.RingBeam, secRing);
                     break;
                 case BracingType.InvertedK:
-                    StageLine(c, am, MemberKind.Bracing, sec); StageLine(d, am, MemberKind.Bracing, sec);
+                    StageLine(c, bottomMid, MemberKind.Bracing, sec); StageLine(d, bottomMid, MemberKind.Bracing, sec);
                     StageLine(a, b, MemberKind.RingBeam, secRing);
                     if (last) StageLine(c, d, MemberKind.RingBeam, secRing);
                     break;
                 case BracingType.K:
                 case BracingType.Diamond:
-                    StageLine(amid, am, MemberKind.Bracing, sec); StageLine(am, bmid, MemberKind.Bracing, sec);
-                    StageLine(amid, df, MemberKind.Bracing, sec); StageLine(df, bmid, MemberKind.Bracing, sec);
+                    StageLine(amid, bottomMid, MemberKind.Bracing, sec); StageLine(bottomMid, bmid, MemberKind.Bracing, sec);
+                    StageLine(amid, topMid, MemberKind.Bracing, sec); StageLine(topMid, bmid, MemberKind.Bracing, sec);
                     if (first) StageLine(a, b, MemberKind.RingBeam, secRing);
                     if (last) StageLine(c, d, MemberKind.RingBeam, secRing);
                     break;
