@@ -278,7 +278,7 @@ namespace DRADEREX.AddIns.Tower.Engine
                     StageLine(Leg(k, topZ), apex, MemberKind.EarthPeak, Or(p.SectionPeak, p.SectionMainChord));
                 // Named points are welded only after all members exist, so they reuse a joint
                 // within tolerance.
-                named.Add(new KeyValuePair<string, Point3>("EW_PEAK", apex));
+                named.Add(new KeyValuePair<string, Point3>(TowerArms.PeakNodeName, apex));
             }
 
             // 7. Cross arms: trussed, at an arbitrary height and orientation.
@@ -395,7 +395,7 @@ namespace DRADEREX.AddIns.Tower.Engine
                 // Number of arm panels is about length / depth, kept within 1 to 40. For example,
                 // length 6 and depth 1.5 give 4. The 1e-9 keeps an exact ratio from rounding up
                 // one panel.
-                int panels = Math.Max(1, Math.Min(40, (int)Math.Ceiling(length / depth - 1e-9)));
+                int panels = Math.Max(1, Math.Min(TowerArms.MaxPanels, (int)Math.Ceiling(length / depth - 1e-9)));
                 Func<int, Point3> lo = i => Point3.Lerp(rootL, tip, (double)i / panels);
                 Func<int, Point3> ro = i => Point3.Lerp(rootR, tip, (double)i / panels);
                 Func<int, Point3> to = i => Point3.Lerp(rootTop, tipTop, (double)i / panels);
@@ -768,8 +768,8 @@ namespace DRADEREX.AddIns.Tower.Engine
                 }
             }
             // The limit is checked after assembly, on the final count of members.
-            if (geo.Members.Count > 200000)
-                throw new InvalidOperationException("The tower exceeds the limit of " + 200000 + " members.");
+            if (geo.Members.Count > TowerEngine.MaxMembers)
+                throw new InvalidOperationException("The tower exceeds the limit of " + TowerEngine.MaxMembers + " members.");
             geo.LegCount = n;
             geo.MergedJoints = merged.Count;
             geo.CoincidentSkipped += coincidentOnLeg;
