@@ -531,7 +531,7 @@ public static class TowerEngine
                     bool vertical = Math.Abs(bottom.X - top.X) <= 0.01
                                  && Math.Abs(bottom.Y - top.Y) <= 0.01;
 
-                    double angle = vertical ? TowerRotation.VerticalChord(i) : 255d;
+                    double angle = vertical ? TowerRotation.VerticalChord(i) : TowerRotation.InclinedChord;
                     Add(bottomIdx, topIdx, chordSec, angle, MemberKind.MainChord);
                 }
             }
@@ -734,8 +734,8 @@ public static class TowerEngine
         private void CreateCrossBracing(int baseIndex, int section)
         {
             // The two plan diagonals, corner 0 to corner 2 and corner 1 to corner 3.
-            Add(baseIndex, baseIndex + 2, section, 180d, MemberKind.CrossBracing);
-            Add(baseIndex + 1, baseIndex + 3, section, 180d, MemberKind.CrossBracing);
+            Add(baseIndex, baseIndex + 2, section, TowerRotation.CrossBracing, MemberKind.CrossBracing);
+            Add(baseIndex + 1, baseIndex + 3, section, TowerRotation.CrossBracing, MemberKind.CrossBracing);
         }
 
         private void CreateDiamondBracingAtLevel(int baseIndex, int section, double z)
@@ -772,8 +772,8 @@ public static class TowerEngine
             }
 
             // Joins the midpoints of opposite sides: side 1 to side 3, then side 0 to side 2.
-            Add(midNodeStart + 1, midNodeStart + 3, section, 180d, MemberKind.PlusBracing);
-            Add(midNodeStart + 0, midNodeStart + 2, section, 180d, MemberKind.PlusBracing);
+            Add(midNodeStart + 1, midNodeStart + 3, section, TowerRotation.PlusBracing, MemberKind.PlusBracing);
+            Add(midNodeStart + 0, midNodeStart + 2, section, TowerRotation.PlusBracing, MemberKind.PlusBracing);
         }
 
         private void CreateAdditionalLevelElements()
@@ -874,7 +874,7 @@ public static class TowerEngine
                         // Attach the column only when no member already joins these
                         // two nodes, so a coincident segment is not duplicated.
                         if (matchIdx != -1 && !SegmentExists(matchIdx, baseIndex + corner))
-                            Add(matchIdx, baseIndex + corner, chordSec, 0d, MemberKind.AdditionalChord);
+                            Add(matchIdx, baseIndex + corner, chordSec, TowerRotation.AdditionalChord, MemberKind.AdditionalChord);
                     }
                 }
             }
@@ -971,10 +971,10 @@ public static class TowerEngine
 
                 // Each face gets four members joining the two leg mid-heights to that face's
                 // top-side and bottom-side midpoints.
-                Add(ridgeNodeIdx, kTopIdx, section, 0d, MemberKind.Bracing);
-                Add(ridgeNodeIdx, kBotIdx, section, 0d, MemberKind.Bracing);
-                Add(midStart + next, kTopIdx, section, 0d, MemberKind.Bracing);
-                Add(midStart + next, kBotIdx, section, 0d, MemberKind.Bracing);
+                Add(ridgeNodeIdx, kTopIdx, section, TowerRotation.KBracing, MemberKind.Bracing);
+                Add(ridgeNodeIdx, kBotIdx, section, TowerRotation.KBracing, MemberKind.Bracing);
+                Add(midStart + next, kTopIdx, section, TowerRotation.KBracing, MemberKind.Bracing);
+                Add(midStart + next, kBotIdx, section, TowerRotation.KBracing, MemberKind.Bracing);
             }
         }
 
@@ -985,7 +985,7 @@ public static class TowerEngine
             {
                 int next = (i + 1) % Corners;
                 // Runs in the same direction as the forward X diagonal, bottom i to top next.
-                Add(baseBottom + i, baseTop + next, section, 0d, MemberKind.Bracing);
+                Add(baseBottom + i, baseTop + next, section, TowerRotation.VBracing, MemberKind.Bracing);
             }
         }
     }
