@@ -864,7 +864,7 @@ public static class TowerEngine
                             int subBaseIndex = sub * Corners + corner;
                             // A match needs the same plan position within 0.001. On a tapered leg
                             // usually no earlier joint matches, and no column is added.
-                            if (Math.Abs(N(subBaseIndex).X - addX) < 0.001 && Math.Abs(N(subBaseIndex).Y - addY) < 0.001)
+                            if (Math.Abs(N(subBaseIndex).X - addX) < CoincideTolerance && Math.Abs(N(subBaseIndex).Y - addY) < CoincideTolerance)
                             {
                                 matchIdx = subBaseIndex;
                                 break;
