@@ -219,9 +219,8 @@ namespace DRADEREX.AddIns.Tower.Engine
             Dictionary<long, List<int>> grid = new Dictionary<long, List<int>>();
             // SPATIAL HASH grid (cell = MergeTolerance): only the 3×3×3 cells around a node are
             // checked instead of every merged node.
-            const double hull = MergeTolerance;
             // Example: with a 0.01 cm cell, X=12.345 cm falls in cell 1234.
-            Func<double, long> cell = v => (long)Math.Floor(v / hull);
+            Func<double, long> cell = v => (long)Math.Floor(v / MergeTolerance);
             // Different cells may hash to the same key. That only adds candidates to a bucket,
             // because each candidate's distance is checked again.
             Func<long, long, long, long> key = (a, b, c) => a * 73856093L ^ b * 19349663L ^ c * 83492791L;
@@ -242,7 +241,7 @@ namespace DRADEREX.AddIns.Tower.Engine
                           // The match is a per-axis box test against the first stored node, not a
                           // distance. Merging is not transitive: nodes at 0, 0.008 and 0.016 cm
                           // give two joints, because 0.016 is compared with 0.
-                          if (Math.Abs(u.X - n.X) <= hull && Math.Abs(u.Y - n.Y) <= hull && Math.Abs(u.Z - n.Z) <= hull) return j;
+                          if (Math.Abs(u.X - n.X) <= MergeTolerance && Math.Abs(u.Y - n.Y) <= MergeTolerance && Math.Abs(u.Z - n.Z) <= MergeTolerance) return j;
                       }
                   }
                 long k = key(cx, cy, cz);
