@@ -116,7 +116,7 @@ namespace DRADEREX.AddIns.Tower.Engine
             {
                 TowerMember mem = geo.Members[i];
                 // Guys and members 0.01 or shorter are marked Skipped and not sent to the solver.
-                if (geo.LengthOf(mem) <= 0.01 || mem.Kind == MemberKind.Guy)
+                if (geo.LengthOf(mem) <= TowerGeometry.MergeTolerance || mem.Kind == MemberKind.Guy)
                 {
                     r.Roles[i] = RotRole.Skipped;
                     continue;

@@ -38,7 +38,7 @@ namespace DRADEREX.AddIns.Tower.Engine
             {
                 double L = g.LengthOf(m);
                 // Members of 1 cm or less are left out of counts and lengths.
-                if (L <= 0.01) continue;
+                if (L <= TowerGeometry.MergeTolerance) continue;
                 var key = System.Tuple.Create(m.Kind, m.Section);
                 BillRow r;
                 if (!rows.TryGetValue(key, out r))
@@ -96,7 +96,7 @@ namespace DRADEREX.AddIns.Tower.Engine
             var cand = new List<int>();
             foreach (var m in g.Members)
             {
-                if (!chordKinds.Contains(m.Kind) || g.LengthOf(m) <= 0.01) continue;
+                if (!chordKinds.Contains(m.Kind) || g.LengthOf(m) <= TowerGeometry.MergeTolerance) continue;
                 var a = g.Nodes[m.NodeI]; var b = g.Nodes[m.NodeJ];
                 bool iLow = a.Z <= b.Z;
                 lowerEnds.Add(key(iLow ? b : a));
@@ -118,11 +118,11 @@ namespace DRADEREX.AddIns.Tower.Engine
             // MaxValue and the result is empty.
             double zMin = double.MaxValue;
             foreach (var m in g.Members)
-                if (g.LengthOf(m) > 0.01)
+                if (g.LengthOf(m) > TowerGeometry.MergeTolerance)
                     zMin = System.Math.Min(zMin, System.Math.Min(g.Nodes[m.NodeI].Z, g.Nodes[m.NodeJ].Z));
             var seen = new HashSet<int>();
             foreach (var m in g.Members)
-                if ((m.Kind == MemberKind.MainChord || m.Kind == MemberKind.OpenLeg) && g.LengthOf(m) > 0.01)
+                if ((m.Kind == MemberKind.MainChord || m.Kind == MemberKind.OpenLeg) && g.LengthOf(m) > TowerGeometry.MergeTolerance)
                     foreach (int n in new[] { m.NodeI, m.NodeJ })
                         if (System.Math.Abs(g.Nodes[n].Z - zMin) <= 0.01 && seen.Add(n)) r.Add(n);
             return r;

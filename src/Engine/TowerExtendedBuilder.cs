@@ -703,7 +703,7 @@ namespace DRADEREX.AddIns.Tower.Engine
             // searching the 27 cells around the point's own cell covers that whole box.
             Func<Point3, int> weld = q =>
             {
-                long bx = (long)Math.Floor(q.X / 0.01), by = (long)Math.Floor(q.Y / 0.01), bz = (long)Math.Floor(q.Z / 0.01);
+                long bx = (long)Math.Floor(q.X / TowerGeometry.MergeTolerance), by = (long)Math.Floor(q.Y / TowerGeometry.MergeTolerance), bz = (long)Math.Floor(q.Z / TowerGeometry.MergeTolerance);
                 for (long dx = bx - 1; dx <= bx + 1; dx++)
                     for (long dy = by - 1; dy <= by + 1; dy++)
                         for (long dz = bz - 1; dz <= bz + 1; dz++)
@@ -714,7 +714,7 @@ namespace DRADEREX.AddIns.Tower.Engine
                             {
                                 TowerNode existing = geo.Nodes[ix];
                                 double ex = existing.X - q.X, ey = existing.Y - q.Y, ez = existing.Z - q.Z, d = ex * ex + ey * ey + ez * ez;
-                                if (Math.Abs(ex) <= 0.01 && Math.Abs(ey) <= 0.01 && Math.Abs(ez) <= 0.01)
+                                if (Math.Abs(ex) <= TowerGeometry.MergeTolerance && Math.Abs(ey) <= TowerGeometry.MergeTolerance && Math.Abs(ez) <= TowerGeometry.MergeTolerance)
                                 {
                                     // Only a real shift counts as a merged joint. A point that
                                     // lands exactly on an existing node is a plain reuse.
