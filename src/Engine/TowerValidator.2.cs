@@ -374,9 +374,9 @@ namespace DRADEREX.AddIns.Tower.Engine
         /// </summary>
         static void CheckGroups(ValidationResult r, TowerParameters p, Func<int, bool> exists)
         {
-            // 24 is passed only as the length limit shown in the message.
+            // MaxPrefixLength is passed only as the length limit shown in the message.
             if (!TowerGroups.IsValidPrefix(p.GroupPrefix))
-                Add(r, IssueSeverity.Error, "GroupPrefixInvalid", IssueArea.Groups, -1, "GroupPrefix", 24);
+                Add(r, IssueSeverity.Error, "GroupPrefixInvalid", IssueArea.Groups, -1, "GroupPrefix", TowerGroups.MaxPrefixLength);
             if (p.GroupSections == null)
                 return;
             // Keys are compared ignoring case, so "Leg" and "LEG" count as a duplicate. Each
@@ -431,8 +431,8 @@ namespace DRADEREX.AddIns.Tower.Engine
             if (p.CrossArms == null || p.CrossArms.Count == 0)
                 return;
             // More than 30 arms is an error, but each arm is still checked.
-            if (p.CrossArms.Count > 30)
-                Add(r, IssueSeverity.Error, "ArmCount", IssueArea.Arms, -1, null, 30, p.CrossArms.Count);
+            if (p.CrossArms.Count > TowerArms.MaxArms)
+                Add(r, IssueSeverity.Error, "ArmCount", IssueArea.Arms, -1, null, TowerArms.MaxArms, p.CrossArms.Count);
             for (int i = 0; i < p.CrossArms.Count; i++)
             {
                 CrossArm a = p.CrossArms[i];
@@ -516,19 +516,19 @@ namespace DRADEREX.AddIns.Tower.Engine
             else if (m.TopDiameter > m.BaseDiameter + 1e-9)
                 Add(r, IssueSeverity.Warning, "MonoInverted", IssueArea.Monopole, -1, "MonoTopD",
                     Num(m.TopDiameter), Num(m.BaseDiameter));
-            bool segsOk = m.Segments >= 1 && m.Segments <= 50;
+            bool segsOk = m.Segments >= 1 && m.Segments <= MonopoleBuilder.MaxSegments;
             if (!segsOk)
-                Add(r, IssueSeverity.Error, "MonoSegments", IssueArea.Monopole, -1, "MonoSegments", m.Segments, 50);
+                Add(r, IssueSeverity.Error, "MonoSegments", IssueArea.Monopole, -1, "MonoSegments", m.Segments, MonopoleBuilder.MaxSegments);
             int segDataCount = m.SegmentData == null ? 0 : m.SegmentData.Count;
             // SegmentData must be either empty or one row per segment. The count is only compared
             // when the segment count is valid.
             if (segsOk && segDataCount != 0 && segDataCount != m.Segments)
                 Add(r, IssueSeverity.Error, "MonoSegmentData", IssueArea.Monopole, -1, null, m.Segments, segDataCount);
             // The upper bound of the pole height applies only when that height is valid.
-            if (double.IsNaN(m.MaxMemberLength) || m.MaxMemberLength < 0.1 ||
+            if (double.IsNaN(m.MaxMemberLength) || m.MaxMemberLength < MonopoleBuilder.MinMemberLength ||
                 (heightOk && m.MaxMemberLength > m.Height + 1e-9))
                 Add(r, IssueSeverity.Error, "MonoMaxLength", IssueArea.Monopole, -1, "MonoMaxLength",
-                    Num(m.MaxMemberLength), Num(0.1), Num(heightOk ? m.Height : MaxMast));
+                    Num(m.MaxMemberLength), Num(MonopoleBuilder.MinMemberLength), Num(heightOk ? m.Height : MaxMast));
             // The wall must be thinner than the smallest radius. Diameters 0.8 and 0.4 require a
             // thickness below 0.2. The diameter term only applies when both diameters are valid.
             if (double.IsNaN(m.DefaultThickness) || m.DefaultThickness <= 0 ||
@@ -556,16 +556,16 @@ namespace DRADEREX.AddIns.Tower.Engine
                         Add(r, IssueSeverity.Error, "MonoThickness", IssueArea.Monopole, s, "Thickness",
                             s + 1, Num(seg.Thickness), Num(Math.Min(dTop, dBottom) / 2.0));
                     }
-                    else if (thick > 0 && Math.Max(dTop, dBottom) / thick > 120.0 && !(seg != null && seg.Section > 0))
+                    else if (thick > 0 && Math.Max(dTop, dBottom) / thick > MonopoleBuilder.SlenderDt && !(seg != null && seg.Section > 0))
                         Add(r, IssueSeverity.Warning, "MonoSlenderDt", IssueArea.Monopole, s, "Thickness",
-                            s + 1, Num(Math.Round(Math.Max(dTop, dBottom) / thick)), Num(120.0));
+                            s + 1, Num(Math.Round(Math.Max(dTop, dBottom) / thick)), Num(MonopoleBuilder.SlenderDt));
                     if (seg != null && seg.Section != 0)
                         CheckMonoSection(r, "Pole segment", s, seg.Section, exists, "Section");
                 }
             // 30 m over a 0.4 m base gives 75, which is above 60 and warned.
-            if (heightOk && diaOk && segsOk && m.Height / m.BaseDiameter > 60.0)
+            if (heightOk && diaOk && segsOk && m.Height / m.BaseDiameter > MonopoleBuilder.SlenderPole)
                 Add(r, IssueSeverity.Warning, "MonoSlenderPole", IssueArea.Monopole, -1, "MonoHeight",
-                    Num(Math.Round(m.Height / m.BaseDiameter)), Num(60.0));
+                    Num(Math.Round(m.Height / m.BaseDiameter)), Num(MonopoleBuilder.SlenderPole));
 
             // the pole is a cantilever; without a fixed base it is a mechanism
             if (p.Support != BaseSupport.Fixed)
@@ -574,8 +574,8 @@ namespace DRADEREX.AddIns.Tower.Engine
             // A null platform list is treated as empty. More than 20 is an error, but every
             // platform is still checked.
             var plats = m.Platforms ?? new List<MonopolePlatform>();
-            if (plats.Count > 20)
-                Add(r, IssueSeverity.Error, "MonoPlatformCount", IssueArea.Monopole, -1, null, 20, plats.Count);
+            if (plats.Count > MonopoleBuilder.MaxPlatforms)
+                Add(r, IssueSeverity.Error, "MonoPlatformCount", IssueArea.Monopole, -1, null, MonopoleBuilder.MaxPlatforms, plats.Count);
             for (int i = 0; i < plats.Count; i++)
             {
                 MonopolePlatform pl = plats[i];
@@ -621,9 +621,9 @@ namespace DRADEREX.AddIns.Tower.Engine
                 return;
             }
             // Guyed masts allow up to 600 m, unlike the 200 m MaxMast used elsewhere.
-            bool heightOk = !double.IsNaN(g.Height) && g.Height > MinSpacing && g.Height <= 600.0;
+            bool heightOk = !double.IsNaN(g.Height) && g.Height > MinSpacing && g.Height <= GuyedBuilder.MaxHeight;
             if (!heightOk)
-                Add(r, IssueSeverity.Error, "GuyHeight", IssueArea.Guyed, -1, "GuyHeight", Num(g.Height), Num(600.0));
+                Add(r, IssueSeverity.Error, "GuyHeight", IssueArea.Guyed, -1, "GuyHeight", Num(g.Height), Num(GuyedBuilder.MaxHeight));
             if (g.Legs != 3 && g.Legs != 4)
                 Add(r, IssueSeverity.Error, "GuyLegs", IssueArea.Guyed, -1, "GuyLegs", g.Legs);
             // Width shares the monopole diameter bound of 10 m.
@@ -631,10 +631,10 @@ namespace DRADEREX.AddIns.Tower.Engine
             if (!widthOk)
                 Add(r, IssueSeverity.Error, "GuyWidth", IssueArea.Guyed, -1, "GuyWidth", Num(g.Width), Num(MinSpacing), Num(MaxMonoDiameter));
             // The upper bound of the mast height applies only when that height is valid.
-            bool panelOk = !double.IsNaN(g.PanelHeight) && g.PanelHeight >= 0.1 &&
+            bool panelOk = !double.IsNaN(g.PanelHeight) && g.PanelHeight >= GuyedBuilder.MinPanel &&
                            (!heightOk || g.PanelHeight <= g.Height + 1e-9);
             if (!panelOk)
-                Add(r, IssueSeverity.Error, "GuyPanel", IssueArea.Guyed, -1, "GuyPanel", Num(g.PanelHeight), Num(0.1));
+                Add(r, IssueSeverity.Error, "GuyPanel", IssueArea.Guyed, -1, "GuyPanel", Num(g.PanelHeight), Num(GuyedBuilder.MinPanel));
             // IsDefined rejects integers cast to BracingType that name no member.
             if (!Enum.IsDefined(typeof(BracingType), g.Bracing))
                 Add(r, IssueSeverity.Error, "GuyBracing", IssueArea.Guyed, -1, "GuyBracing");
@@ -644,8 +644,8 @@ namespace DRADEREX.AddIns.Tower.Engine
             var levels = g.Levels ?? new List<GuyLevel>();
             if (levels.Count == 0)
                 Add(r, IssueSeverity.Warning, "GuyNone", IssueArea.Guyed, -1, null);
-            if (levels.Count > 30)
-                Add(r, IssueSeverity.Error, "GuyLevelCount", IssueArea.Guyed, -1, null, 30, levels.Count);
+            if (levels.Count > GuyedBuilder.MaxLevels)
+                Add(r, IssueSeverity.Error, "GuyLevelCount", IssueArea.Guyed, -1, null, GuyedBuilder.MaxLevels, levels.Count);
             // Anchors must lie at least 2 × mast width out, and never closer than 1 m. A width of
             // 1.2 gives 2.4 m. With an invalid width only the 1 m floor applies.
             double minRadius = Math.Max(1.0, 2.0 * (widthOk ? g.Width : 0.0) /* keep anchors outside the mast */);
@@ -665,7 +665,7 @@ namespace DRADEREX.AddIns.Tower.Engine
                 {
                     levelsOk = false;
                     Add(r, IssueSeverity.Error, "GuyLevelHeight", IssueArea.Guyed, i, "GuyLevelHeight",
-                        n, Num(l.Height), Num(heightOk ? g.Height : 600.0));
+                        n, Num(l.Height), Num(heightOk ? g.Height : GuyedBuilder.MaxHeight));
                 }
                 for (int k = 0; k < i; k++)
                     if (levels[k] != null && lOk && Math.Abs(levels[k].Height - l.Height) < MinSpacing)
@@ -676,10 +676,10 @@ namespace DRADEREX.AddIns.Tower.Engine
                 if (l.Directions != 3 && l.Directions != 4)
                     Add(r, IssueSeverity.Error, "GuyDirections", IssueArea.Guyed, i, "GuyDirections", n, l.Directions);
                 bool rOk = !double.IsNaN(l.AnchorRadius) && l.AnchorRadius >= minRadius &&
-                           l.AnchorRadius <= 2000.0;
+                           l.AnchorRadius <= GuyedBuilder.MaxAnchorRadius;
                 if (!rOk)
                     Add(r, IssueSeverity.Error, "GuyRadius", IssueArea.Guyed, i, "GuyRadius",
-                        n, Num(l.AnchorRadius), Num(minRadius), Num(2000.0));
+                        n, Num(l.AnchorRadius), Num(minRadius), Num(GuyedBuilder.MaxAnchorRadius));
                 if (double.IsNaN(l.Orientation) || double.IsInfinity(l.Orientation))
                     Add(r, IssueSeverity.Error, "GuyOrientation", IssueArea.Guyed, i, "GuyOrientation", n);
                 if (lOk && rOk && widthOk)
@@ -687,9 +687,9 @@ namespace DRADEREX.AddIns.Tower.Engine
                     // The angle is only estimated when height, radius and width are valid; outside
                     // 30..60 degrees is a warning.
                     double ang = GuyedBuilder.ApproxAngle(g, l);
-                    if (ang < 30.0 - 1e-9 || ang > 60.0 + 1e-9)
+                    if (ang < GuyedBuilder.MinAngle - 1e-9 || ang > GuyedBuilder.MaxAngle + 1e-9)
                         Add(r, IssueSeverity.Warning, "GuyAngle", IssueArea.Guyed, i, "GuyRadius",
-                            n, Num(Math.Round(ang, 1)), Num(30.0), Num(60.0));
+                            n, Num(Math.Round(ang, 1)), Num(GuyedBuilder.MinAngle), Num(GuyedBuilder.MaxAngle));
                 }
                 if (l.Section != 0)
                     CheckSectionIn(r, IssueArea.Guyed, "Guy level", i, l.Section, exists, "GuySection");
@@ -700,8 +700,8 @@ namespace DRADEREX.AddIns.Tower.Engine
             {
                 // The panels from GuyedBuilder.Panels are summed and limited to 2000.
                 int members = GuyedBuilder.Panels(g).Sum();
-                if (members > 2000)
-                    Add(r, IssueSeverity.Error, "GuyPanels", IssueArea.Guyed, -1, "GuyPanel", members, 2000);
+                if (members > GuyedBuilder.MaxPanels)
+                    Add(r, IssueSeverity.Error, "GuyPanels", IssueArea.Guyed, -1, "GuyPanel", members, GuyedBuilder.MaxPanels);
             }
         }
 
