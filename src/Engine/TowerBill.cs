@@ -49,7 +49,7 @@ namespace DRADEREX.AddIns.Tower.Engine
                 r.Count++;
                 r.TotalLength += L;
             }
-            return rows.Values.OrderBy(r => (int)r.Kind).ThenBy(r => r.Section).ToList();
+            return rows.Values.OrderBy(r => r.Kind).ThenBy(r => r.Section).ToList();
         }
 
         public static List<SectionDiffRow> Diff(IEnumerable<KeyValuePair<int, double>> existing,

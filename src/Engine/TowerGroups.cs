@@ -176,7 +176,7 @@ namespace DRADEREX.AddIns.Tower.Engine
                 // declared from ArmTopChord on is left unsegmented.
                 int seg = -1, pan = -1;
                 // Mast, cross-arm and extension members are never bucketed by segment or sub-panel.
-                if (gran != GroupGranularity.Role && role != GroupRole.Mast && (int)role < (int)GroupRole.ArmTopChord &&
+                if (gran != GroupGranularity.Role && role != GroupRole.Mast && role < GroupRole.ArmTopChord &&
                     role != GroupRole.Extensions && nSeg > 0)
                 {
                     // The member's midpoint height decides its segment, so a leg spanning a level
@@ -260,7 +260,7 @@ namespace DRADEREX.AddIns.Tower.Engine
 
             // The position in this sorted list is the number GroupOf stores per member, so any
             // reordering of the list must also rebuild GroupOf.
-            List<TowerGroup> list = map.Values.OrderBy(x => (int)x.Role).ThenBy(x => x.Arm).ThenBy(x => x.Segment).ThenBy(x => x.Panel).ToList();
+            List<TowerGroup> list = map.Values.OrderBy(x => x.Role).ThenBy(x => x.Arm).ThenBy(x => x.Segment).ThenBy(x => x.Panel).ToList();
             for (int i = 0; i < list.Count; i++)
                 foreach (int m in list[i].Members) memberGroup[m] = i;
             g.GroupOf = memberGroup;
