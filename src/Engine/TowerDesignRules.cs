@@ -106,15 +106,15 @@ namespace DRADEREX.AddIns.Tower.Engine
             if (c.Holes > 0)
                 t[KConnHoles] = c.Holes.ToString(CultureInfo.InvariantCulture);
             if (c.HoleDiaMm > 0)
-                t[KConnHoleDia] = M(c.HoleDiaMm);
+                t[KConnHoleDia] = Metres(c.HoleDiaMm);
             if (c.LengthMm > 0)
-                t[KConnLength] = M(c.LengthMm);
+                t[KConnLength] = Metres(c.LengthMm);
             string aleg = Norm(c.AngleLeg, "Long", "Short");
             if (aleg != null) t[KAngleLeg] = aleg;
             if (c.SpacingMm > 0)
-                t[KAngleSpacing] = M(c.SpacingMm);
+                t[KAngleSpacing] = Metres(c.SpacingMm);
             if (c.GapMm > 0)
-                t[KAngleGap] = M(c.GapMm);
+                t[KAngleGap] = Metres(c.GapMm);
             return t;
         }
 
@@ -127,7 +127,7 @@ namespace DRADEREX.AddIns.Tower.Engine
             return null;
         }
 
-        public static string M(double mm)
+        public static string Metres(double mm)
         {
             // Converts mm to metres with up to five decimals and an invariant '.' separator. For
             // example, 22 gives "0.022", 70 gives "0.07" and 12.5 gives "0.0125".
