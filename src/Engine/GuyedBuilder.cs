@@ -151,10 +151,10 @@ namespace DRADEREX.AddIns.Tower.Engine
             var anchorByDir = new Dictionary<string, int>();
             // Guy angle above the horizontal, in degrees, from the anchor to the leg node.
             var angles = new List<double>();
-            var lvls0 = g.Levels ?? new List<GuyLevel>();
-            for (int level = 0; level < lvls0.Count; level++)
+            var levels = g.Levels ?? new List<GuyLevel>();
+            for (int level = 0; level < levels.Count; level++)
             {
-                var l = lvls0[level];
+                var l = levels[level];
                 // Levels are skipped when outside (0, Height], when they have other than 3 or 4
                 // directions, or when the anchor radius is not positive.
                 if (l == null || !(l.Height > 1e-9) || l.Height > g.Height + 1e-9
