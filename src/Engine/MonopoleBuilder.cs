@@ -193,9 +193,9 @@ namespace DRADEREX.AddIns.Tower.Engine
                 if (m.Kind == MemberKind.MonoPlatformRing || m.Kind == MemberKind.MonoPlatformArm)
                 {
                     var a = geo.Nodes[m.NodeI]; var b = geo.Nodes[m.NodeJ];
-                    double absNew;
+                    double residual;
                     double beta = TowerAngles.SameLookAfterSwap(new Vec3(a.X, a.Y, a.Z),
-                        new Vec3(b.X, b.Y, b.Z), m.RotateAngle, profile, out absNew);
+                        new Vec3(b.X, b.Y, b.Z), m.RotateAngle, profile, out residual);
                     geo.SetRotation(k, beta);
                 }
             }
