@@ -36,9 +36,9 @@ namespace DRADEREX.AddIns.Tower.Engine
             var rows = new Dictionary<System.Tuple<MemberKind, int>, BillRow>();
             foreach (var m in g.Members)
             {
-                double L = g.LengthOf(m);
+                double length = g.LengthOf(m);
                 // Members of 1 cm or less are left out of counts and lengths.
-                if (L <= TowerGeometry.MergeTolerance) continue;
+                if (length <= TowerGeometry.MergeTolerance) continue;
                 var key = System.Tuple.Create(m.Kind, m.Section);
                 BillRow r;
                 if (!rows.TryGetValue(key, out r))
@@ -47,7 +47,7 @@ namespace DRADEREX.AddIns.Tower.Engine
                     rows[key] = r;
                 }
                 r.Count++;
-                r.TotalLength += L;
+                r.TotalLength += length;
             }
             return rows.Values.OrderBy(r => r.Kind).ThenBy(r => r.Section).ToList();
         }
