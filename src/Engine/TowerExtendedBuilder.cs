@@ -529,7 +529,6 @@ namespace DRADEREX.AddIns.Tower.Engine
         {
             // A closed layout needs the ring beams, which the other lines end on.
             if (diamond || plus || hip || (cross && n == 3)) ring = true; // closed layout
-            if (cross && n == 3) ring = true;
             for (int k = 0; k < n; k++)
             {
                 Point3 corner = Leg(k, h), q = Leg(k + 1, h), r = Leg(k - 1, h);
