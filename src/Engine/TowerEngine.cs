@@ -354,7 +354,7 @@ public static class TowerEngine
         }
 
         // The builder always works on the canonical (copying) Nodes surface.
-        private TowerNode N(int index) { return geo.NodeAt(index); }
+        private TowerNode NodeAt(int index) { return geo.NodeAt(index); }
 
         // ------------------------------------------------------------------
         // Child-element plane identity.
@@ -413,8 +413,8 @@ public static class TowerEngine
         /// <summary>True when a member already joins these two nodes (in either direction).</summary>
         private bool SegmentExists(int i, int j)
         {
-            TowerNode a = N(i);
-            TowerNode b = N(j);
+            TowerNode a = NodeAt(i);
+            TowerNode b = NodeAt(j);
 
             // Coincident endpoints count as existing, so a zero-length member is never added.
             if (Close(a, b))
@@ -424,8 +424,8 @@ public static class TowerEngine
             // match. Each call scans every member.
             foreach (TowerMember m in geo.Members)
             {
-                TowerNode x = N(m.NodeI);
-                TowerNode y = N(m.NodeJ);
+                TowerNode x = NodeAt(m.NodeI);
+                TowerNode y = NodeAt(m.NodeJ);
 
                 if ((Close(x, a) && Close(y, b)) || (Close(x, b) && Close(y, a)))
                     return true;
@@ -523,8 +523,8 @@ public static class TowerEngine
                     int bottomIdx = JointIndex(sub, i);
                     int topIdx = JointIndex(sub + 1, i);
 
-                    TowerNode bottom = N(bottomIdx);
-                    TowerNode top = N(topIdx);
+                    TowerNode bottom = NodeAt(bottomIdx);
+                    TowerNode top = NodeAt(topIdx);
 
                     // A leg is treated as vertical when its plan offset is within 0.01. Sloped
                     // legs all get 255 instead of the per-corner value.
@@ -568,10 +568,10 @@ public static class TowerEngine
 
             for (int i = 0; i < Corners; i++)
             {
-                double x1 = N(bottomBase + i).X;
-                double y1 = N(bottomBase + i).Y;
-                double x2 = N(topBase + i).X;
-                double y2 = N(topBase + i).Y;
+                double x1 = NodeAt(bottomBase + i).X;
+                double y1 = NodeAt(bottomBase + i).Y;
+                double x2 = NodeAt(topBase + i).X;
+                double y2 = NodeAt(topBase + i).Y;
 
                 double ix = (1 - t) * x1 + t * x2;
                 double iy = (1 - t) * y1 + t * y2;
@@ -589,20 +589,20 @@ public static class TowerEngine
             {
                 int a1 = (i + 1) % Corners;
 
-                double x1 = N(bottomBase + i).X;
-                double y1 = N(bottomBase + i).Y;
-                double x2 = N(topBase + a1).X;
-                double y2 = N(topBase + a1).Y;
+                double x1 = NodeAt(bottomBase + i).X;
+                double y1 = NodeAt(bottomBase + i).Y;
+                double x2 = NodeAt(topBase + a1).X;
+                double y2 = NodeAt(topBase + a1).Y;
 
                 // Point on the face diagonal from bottom corner i to top corner a1. It is
                 // interpolated in plan only and placed at triangleZ.
                 double bIx = (1 - t) * x1 + t * x2;
                 double bIy = (1 - t) * y1 + t * y2;
 
-                double b1 = N(bottomBase + a1).X;
-                double b2 = N(bottomBase + a1).Y;
-                double b3 = N(topBase + i).X;
-                double b4 = N(topBase + i).Y;
+                double b1 = NodeAt(bottomBase + a1).X;
+                double b2 = NodeAt(bottomBase + a1).Y;
+                double b3 = NodeAt(topBase + i).X;
+                double b4 = NodeAt(topBase + i).Y;
 
                 // Point on the opposite diagonal, from bottom corner a1 to top corner i.
                 double cIx = (1 - t) * b1 + t * b3;
@@ -613,15 +613,15 @@ public static class TowerEngine
                 int pair1 = geo.AddNode(bIx, bIy, triangleZ);
                 int pair2 = geo.AddNode(cIx, cIy, triangleZ);
 
-                double a1Dist1 = Math.Sqrt(Math.Pow(bIx - N(bottomBase + i).X, 2) + Math.Pow(bIy - N(bottomBase + i).Y, 2));
-                double a1Dist2 = Math.Sqrt(Math.Pow(cIx - N(bottomBase + i).X, 2) + Math.Pow(cIy - N(bottomBase + i).Y, 2));
+                double a1Dist1 = Math.Sqrt(Math.Pow(bIx - NodeAt(bottomBase + i).X, 2) + Math.Pow(bIy - NodeAt(bottomBase + i).Y, 2));
+                double a1Dist2 = Math.Sqrt(Math.Pow(cIx - NodeAt(bottomBase + i).X, 2) + Math.Pow(cIy - NodeAt(bottomBase + i).Y, 2));
                 // Both diagonal points are added as nodes. faceMid[i, a1] takes the one nearer in
                 // plan to bottom corner i, and faceMid[a1, i] takes the one nearer to bottom
                 // corner a1.
                 faceMid[i, a1] = (a1Dist1 <= a1Dist2) ? pair1 : pair2;
 
-                double iaDist1 = Math.Sqrt(Math.Pow(bIx - N(bottomBase + a1).X, 2) + Math.Pow(bIy - N(bottomBase + a1).Y, 2));
-                double iaDist2 = Math.Sqrt(Math.Pow(cIx - N(bottomBase + a1).X, 2) + Math.Pow(cIy - N(bottomBase + a1).Y, 2));
+                double iaDist1 = Math.Sqrt(Math.Pow(bIx - NodeAt(bottomBase + a1).X, 2) + Math.Pow(bIy - NodeAt(bottomBase + a1).Y, 2));
+                double iaDist2 = Math.Sqrt(Math.Pow(cIx - NodeAt(bottomBase + a1).X, 2) + Math.Pow(cIy - NodeAt(bottomBase + a1).Y, 2));
                 faceMid[a1, i] = (iaDist1 <= iaDist2) ? pair1 : pair2;
             }
 
@@ -663,7 +663,7 @@ public static class TowerEngine
                         int baseIndex = JointIndex(subIndex, 0);
                         // levelZ is taken from the joint itself, the same value that ReusePlan
                         // later compares additional levels against.
-                        double levelZ = N(baseIndex).Z;
+                        double levelZ = NodeAt(baseIndex).Z;
 
                         int ringBeamSec = SectionRingBeam(mainLevelIndex);
                         int crossSec = SectionCross(mainLevelIndex);
@@ -747,8 +747,8 @@ public static class TowerEngine
             for (int i = 0; i < Corners; i++)
             {
                 int next = (i + 1) % Corners;
-                double x1 = N(baseIndex + i).X, y1 = N(baseIndex + i).Y;
-                double x2 = N(baseIndex + next).X, y2 = N(baseIndex + next).Y;
+                double x1 = NodeAt(baseIndex + i).X, y1 = NodeAt(baseIndex + i).Y;
+                double x2 = NodeAt(baseIndex + next).X, y2 = NodeAt(baseIndex + next).Y;
                 geo.AddNode((x1 + x2) / 2.0, (y1 + y2) / 2.0, z);
             }
 
@@ -766,8 +766,8 @@ public static class TowerEngine
             for (int i = 0; i < Corners; i++)
             {
                 int next = (i + 1) % Corners;
-                double x1 = N(baseIndex + i).X, y1 = N(baseIndex + i).Y;
-                double x2 = N(baseIndex + next).X, y2 = N(baseIndex + next).Y;
+                double x1 = NodeAt(baseIndex + i).X, y1 = NodeAt(baseIndex + i).Y;
+                double x2 = NodeAt(baseIndex + next).X, y2 = NodeAt(baseIndex + next).Y;
                 geo.AddNode((x1 + x2) / 2.0, (y1 + y2) / 2.0, z);
             }
 
@@ -852,8 +852,8 @@ public static class TowerEngine
 
                     for (int corner = 0; corner < Corners; corner++)
                     {
-                        double addX = N(baseIndex + corner).X;
-                        double addY = N(baseIndex + corner).Y;
+                        double addX = NodeAt(baseIndex + corner).X;
+                        double addY = NodeAt(baseIndex + corner).Y;
                         int matchIdx = -1;
 
                         // Searches every earlier joint level, that is sub-levels and earlier
@@ -864,7 +864,7 @@ public static class TowerEngine
                             int subBaseIndex = sub * Corners + corner;
                             // A match needs the same plan position within 0.001. On a tapered leg
                             // usually no earlier joint matches, and no column is added.
-                            if (Math.Abs(N(subBaseIndex).X - addX) < CoincideTolerance && Math.Abs(N(subBaseIndex).Y - addY) < CoincideTolerance)
+                            if (Math.Abs(NodeAt(subBaseIndex).X - addX) < CoincideTolerance && Math.Abs(NodeAt(subBaseIndex).Y - addY) < CoincideTolerance)
                             {
                                 matchIdx = subBaseIndex;
                                 break;
@@ -940,24 +940,24 @@ public static class TowerEngine
             // Mid-height joint on each leg.
             for (int i = 0; i < Corners; i++)
             {
-                TowerNode b = N(baseBottom + i);
-                TowerNode t = N(baseTop + i);
+                TowerNode b = NodeAt(baseBottom + i);
+                TowerNode t = NodeAt(baseTop + i);
                 geo.AddNode((b.X + t.X) / 2.0, (b.Y + t.Y) / 2.0, (b.Z + t.Z) / 2.0);
             }
 
             // Mid-points of the top sides.
             for (int i = 0; i < Corners; i++)
             {
-                TowerNode t = N(baseTop + i);
-                TowerNode t1 = N(baseTop + (i + 1) % Corners);
+                TowerNode t = NodeAt(baseTop + i);
+                TowerNode t1 = NodeAt(baseTop + (i + 1) % Corners);
                 geo.AddNode((t.X + t1.X) / 2.0, (t.Y + t1.Y) / 2.0, (t.Z + t1.Z) / 2.0);
             }
 
             // Mid-points of the bottom sides.
             for (int i = 0; i < Corners; i++)
             {
-                TowerNode b = N(baseBottom + i);
-                TowerNode b1 = N(baseBottom + (i + 1) % Corners);
+                TowerNode b = NodeAt(baseBottom + i);
+                TowerNode b1 = NodeAt(baseBottom + (i + 1) % Corners);
                 geo.AddNode((b.X + b1.X) / 2.0, (b.Y + b1.Y) / 2.0, (b.Z + b1.Z) / 2.0);
             }
 
