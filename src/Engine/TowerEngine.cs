@@ -599,14 +599,14 @@ public static class TowerEngine
                 double bIx = (1 - t) * x1 + t * x2;
                 double bIy = (1 - t) * y1 + t * y2;
 
-                double b1 = NodeAt(bottomBase + a1).X;
-                double b2 = NodeAt(bottomBase + a1).Y;
-                double b3 = NodeAt(topBase + i).X;
-                double b4 = NodeAt(topBase + i).Y;
+                double cx1 = NodeAt(bottomBase + a1).X;
+                double cy1 = NodeAt(bottomBase + a1).Y;
+                double cx2 = NodeAt(topBase + i).X;
+                double cy2 = NodeAt(topBase + i).Y;
 
                 // Point on the opposite diagonal, from bottom corner a1 to top corner i.
-                double cIx = (1 - t) * b1 + t * b3;
-                double cIy = (1 - t) * b2 + t * b4;
+                double cIx = (1 - t) * cx1 + t * cx2;
+                double cIy = (1 - t) * cy1 + t * cy2;
 
                 // Node-to-node distance; the perpendicular foot distance
                 // could assign opposite-corner members.
