@@ -91,7 +91,7 @@ namespace DRADEREX.AddIns.Tower.Engine
             if (p.CrossArms == null) p.CrossArms = new List<CrossArm>();
             p.CrossArms.RemoveAll(a => a == null); // drop any null entry a hand-edited file might carry
             // A missing prefix key falls back to "Tower".
-            if (p.GroupPrefix == null) p.GroupPrefix = "Tower";
+            if (p.GroupPrefix == null) p.GroupPrefix = TowerGroups.DefaultPrefix;
             // A sub-parameter block is created only when it belongs to the stored tower type.
             if (p.TowerType == TowerType.Monopole && p.Monopole == null) p.Monopole = new MonopoleParameters();
             if (p.Monopole != null)

@@ -107,7 +107,7 @@ namespace DRADEREX.AddIns.Tower.Engine
         public List<double> AttachmentHeights { get; set; } = new List<double>();
         public GroupGranularity GroupGranularity { get; set; } = GroupGranularity.RoleSegment;
         public bool WriteGroups { get; set; } = true;
-        public string GroupPrefix { get; set; } = "Tower";
+        public string GroupPrefix { get; set; } = TowerGroups.DefaultPrefix;
         public List<GroupSection> GroupSections { get; set; } = new List<GroupSection>();
 
         public List<CrossArm> CrossArms { get; set; } = new List<CrossArm>();   // Leitungstraeger-Ausleger
