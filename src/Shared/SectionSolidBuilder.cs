@@ -130,12 +130,9 @@ namespace DRADEREX.AddIns.Tower.Shared
                 nz += (a.X - b.X) * (a.Y + b.Y);
             }
             var nrm = new Vec3(nx, ny, nz).Normalized();
-            Vec3 u0;
             Vec3 tmp = Math.Abs(nrm.Z) < 0.9 ? new Vec3(0, 0, 1) : new Vec3(1, 0, 0);
-            var cross = Vec3.Cross(nrm, tmp);
-            u0 = cross.Normalized();
-            var cross2 = Vec3.Cross(nrm, u0);
-            var v0 = cross2.Normalized();
+            var u0 = Vec3.Cross(nrm, tmp).Normalized();
+            var v0 = Vec3.Cross(nrm, u0).Normalized();
 
             var idx = new List<int>();
             var p2 = new List<Vec2>();
