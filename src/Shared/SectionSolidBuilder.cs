@@ -130,8 +130,8 @@ namespace DRADEREX.AddIns.Tower.Shared
                 nz += (a.X - b.X) * (a.Y + b.Y);
             }
             var nrm = new Vec3(nx, ny, nz).Normalized();
-            Vec3 tmp = Math.Abs(nrm.Z) < 0.9 ? new Vec3(0, 0, 1) : new Vec3(1, 0, 0);
-            var u0 = Vec3.Cross(nrm, tmp).Normalized();
+            Vec3 helperAxis = Math.Abs(nrm.Z) < 0.9 ? new Vec3(0, 0, 1) : new Vec3(1, 0, 0);
+            var u0 = Vec3.Cross(nrm, helperAxis).Normalized();
             var v0 = Vec3.Cross(nrm, u0).Normalized();
 
             var idx = new List<int>();
