@@ -241,10 +241,9 @@ namespace DRADEREX.AddIns.Tower.Shared
         {
             if (o == null) o = new RotationOptions();
             tower = Detect(frames);
-            var T = tower;
             var proposals = new List<RotProposal>();
             var chainOf = new Dictionary<TowerFrame, LegChain>();
-            foreach (var lg in T.Legs) foreach (var m in lg.Members) chainOf[m] = lg;
+            foreach (var lg in tower.Legs) foreach (var m in lg.Members) chainOf[m] = lg;
             int planarThroughCenter = 0;
 
             foreach (var f in frames)
@@ -252,7 +251,7 @@ namespace DRADEREX.AddIns.Tower.Shared
                 var p = new RotProposal { Frame = f };
                 proposals.Add(p);
                 if (!IsAngle(f)) { p.Note = "not an angle section"; continue; }
-                if (!T.Detected) { p.Note = "no tower detected"; continue; }
+                if (!tower.Detected) { p.Note = "no tower detected"; continue; }
                 if (o.Only != null && !o.Only.Contains(f.Index)) { p.Note = "not selected"; continue; }
                 var legs = AngleLegs.FromProfile(f.Profile);
                 Vec3 ax = f.Axis;
@@ -261,11 +260,11 @@ namespace DRADEREX.AddIns.Tower.Shared
                 {
                     p.Role = RotRole.Leg;
                     p.Leg = chain.Id;
-                    int L = T.Legs.Count;
+                    int L = tower.Legs.Count;
                     double zm = f.Mid.Z;
                     var ap = chain.PointAt(zm);
-                    var an = T.Legs[(chain.Id + L - 1) % L];
-                    var bn = T.Legs[(chain.Id + 1) % L];
+                    var an = tower.Legs[(chain.Id + L - 1) % L];
+                    var bn = tower.Legs[(chain.Id + 1) % L];
                     // These are the directions from this leg to its two neighbours at the member's
                     // mid height, with the axis component removed: the two faces meeting at this
                     // corner. anyOrder lets either angle leg go to either face.
@@ -279,16 +278,16 @@ namespace DRADEREX.AddIns.Tower.Shared
                 int bestFace = -1; double bestRes = double.MaxValue;
                 Vec3 bestN = Up, bestQ = Up; double bestTol = 0;
                 double zmRef = f.Mid.Z;
-                for (int k = 0; k < T.Legs.Count; k++)
+                for (int k = 0; k < tower.Legs.Count; k++)
                 {
-                    if (!FacePlane(T, k, f.Mid.Z, out var fo, out var fn)) continue;
-                    double mlen = (T.Legs[(k + 1) % T.Legs.Count].PointAt(zmRef) -
-                                   T.Legs[k].PointAt(zmRef)).Length();
+                    if (!FacePlane(tower, k, f.Mid.Z, out var fo, out var fn)) continue;
+                    double mlen = (tower.Legs[(k + 1) % tower.Legs.Count].PointAt(zmRef) -
+                                   tower.Legs[k].PointAt(zmRef)).Length();
                     // Example: a 6 m wide face gives 0.06; narrow faces never go below 0.02.
                     double faceTol = Math.Max(0.02, 1e-2 * mlen);
                     // Margin: the larger distance of both ends from the face plane at their own height.
-                    FacePlane(T, k, f.I.Z, out var oi, out var ni);
-                    FacePlane(T, k, f.J.Z, out var oj, out var nj);
+                    FacePlane(tower, k, f.I.Z, out var oi, out var ni);
+                    FacePlane(tower, k, f.J.Z, out var oj, out var nj);
                     double margin = Math.Max(Math.Abs(Vec3.Dot(f.I - oi, ni)), Math.Abs(Vec3.Dot(f.J - oj, nj)));
                     double distC = (f.Mid - fo).Length();
                     if (margin > faceTol) continue;
@@ -340,12 +339,12 @@ namespace DRADEREX.AddIns.Tower.Shared
                     p.Role = RotRole.PlanBracing;
                     Vec3 cross = o.PlanOutstandingDown ? Up * -1.0 : Up;
                     Vec3 tan = Vec3.Cross(Up, ax).Normalized();
-                    Vec3 c = T.CenterAt(f.Mid.Z);
+                    Vec3 c = tower.CenterAt(f.Mid.Z);
                     Vec3 sd = c - f.Mid; sd = new Vec3(sd.X, sd.Y, 0);
                     double side = Vec3.Dot(tan, sd);
                     // Plan member through the tower axis: connected-leg side chosen counter-clockwise
                     // from the end with the smaller plan angle.
-                    if (Math.Abs(side) < 0.02 + 1e-3 * (T.ZMax - T.ZMin))
+                    if (Math.Abs(side) < 0.02 + 1e-3 * (tower.ZMax - tower.ZMin))
                     {
                         // Taking the end with the smaller plan angle gives the same choice for
                         // every member under rotation about the axis, but not under mirroring.
@@ -365,20 +364,20 @@ namespace DRADEREX.AddIns.Tower.Shared
                 p.Note = "not in a tower face or a horizontal plane (internal/hip/out-of-plane): unchanged";
             }
             if (planarThroughCenter > 0)
-                T.Notes.Add(planarThroughCenter + " plan member(s) pass through the tower axis; their connected-leg side follows a counter-clockwise rule (rotationally symmetric, not mirror symmetric).");
+                tower.Notes.Add(planarThroughCenter + " plan member(s) pass through the tower axis; their connected-leg side follows a counter-clockwise rule (rotationally symmetric, not mirror symmetric).");
             // This count matches on the note text set for unclassified members, so that text and
             // this prefix must change together.
             int skip = proposals.Count(p => p.Role == RotRole.Skipped && p.Note.StartsWith("not in a tower face"));
-            if (skip > 0) T.Notes.Add(skip + " angle member(s) are neither legs, face bracing nor plan bracing and are left unchanged.");
+            if (skip > 0) tower.Notes.Add(skip + " angle member(s) are neither legs, face bracing nor plan bracing and are left unchanged.");
             int nSwap = proposals.Count(p => p.SectionAction == RotSectionAction.SwapBH);
             int nTrue = proposals.Count(p => p.SectionAction == RotSectionAction.TrueMirror);
-            if (nSwap > 0) T.Notes.Add(nSwap + " unequal-angle member(s): Swap b↔h section + rotation.");
-            if (nTrue > 0) T.Notes.Add(nTrue + " unequal-angle member(s): true mirror section + rotation.");
+            if (nSwap > 0) tower.Notes.Add(nSwap + " unequal-angle member(s): Swap b↔h section + rotation.");
+            if (nTrue > 0) tower.Notes.Add(nTrue + " unequal-angle member(s): true mirror section + rotation.");
             // Members that got a section change are left out here; their result is reported by the
             // section notes.
             foreach (var p in proposals)
                 if (p.HasNew && p.ResidualDeg > UnequalNeedsFixDeg && p.Role != RotRole.Skipped && p.SectionAction == RotSectionAction.None)
-                    T.Notes.Add("F" + p.Frame.Index + ": cannot be aligned exactly (residual " + p.ResidualDeg.ToString("F1") + " deg).");
+                    tower.Notes.Add("F" + p.Frame.Index + ": cannot be aligned exactly (residual " + p.ResidualDeg.ToString("F1") + " deg).");
             return proposals;
         }
 
