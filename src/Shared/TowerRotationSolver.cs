@@ -395,7 +395,7 @@ namespace DRADEREX.AddIns.Tower.Shared
             int order; // 0 A→t1, 1 B→t1, -1 either
             if (anyOrder || Math.Abs(legs.LenA - legs.LenB) < 1e-3) order = -1;
             else order = legs.LenA > legs.LenB ? 0 : 1;
-            Func<double, double> f2get = deg =>
+            Func<double, double> objective = deg =>
             {
                 LegWorld(f, legs, deg, out _, out var dA, out var dB);
                 // Each term is a sum of two cosines, so a score of 2 means both legs lie exactly
@@ -407,20 +407,20 @@ namespace DRADEREX.AddIns.Tower.Shared
             double bestDeg = 0, bestV = double.MaxValue;
             for (double deg = 0; deg < 360.0; deg += 5.0)
             {
-                double v = f2get(deg);
+                double v = objective(deg);
                 if (v < bestV) { bestV = v; bestDeg = deg; }
             }
             // The bracket is ±5° around the best 5° sample. 32 golden-section steps shrink the 10°
             // bracket by 0.618^32 ≈ 2e-7, to about 2e-6°, well below the 0.01° snap.
             double lo = bestDeg - 5.0, hi = bestDeg + 5.0, ratio = (Math.Sqrt(5) - 1) / 2;
             double x1 = hi - ratio * (hi - lo), x2 = lo + ratio * (hi - lo);
-            double f1 = f2get(x1), f2 = f2get(x2);
+            double f1 = objective(x1), f2 = objective(x2);
             for (int i = 0; i < 32; i++)
             {
                 // Each step reuses one of the two interior values, so only one new evaluation is
                 // made.
-                if (f1 < f2) { hi = x2; x2 = x1; f2 = f1; x1 = hi - ratio * (hi - lo); f1 = f2get(x1); }
-                else { lo = x1; x1 = x2; f1 = f2; x2 = lo + ratio * (hi - lo); f2 = f2get(x2); }
+                if (f1 < f2) { hi = x2; x2 = x1; f2 = f1; x1 = hi - ratio * (hi - lo); f1 = objective(x1); }
+                else { lo = x1; x1 = x2; f1 = f2; x2 = lo + ratio * (hi - lo); f2 = objective(x2); }
             }
             double raw = 0.5 * (lo + hi);
             double test = Math.Round(raw / 0.01, MidpointRounding.ToEven) * 0.01;
