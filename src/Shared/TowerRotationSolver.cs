@@ -454,7 +454,7 @@ namespace DRADEREX.AddIns.Tower.Shared
             else order = legs.LenA > legs.LenB ? 0 : 1;
             // This uses the same sweep, refinement and snapping as SolveFor; the two must stay in
             // step so candidate and rotation-only residuals compare on equal terms.
-            Func<double, double> f2 = deg =>
+            Func<double, double> objective = deg =>
             {
                 LegWorld(f, legs, deg, out _, out var dA, out var dB);
                 double a0 = Vec3.Dot(dA, t1) + Vec3.Dot(dB, t2), a1 = Vec3.Dot(dB, t1) + Vec3.Dot(dA, t2);
@@ -464,16 +464,16 @@ namespace DRADEREX.AddIns.Tower.Shared
             double bestDeg = 0, bestV = double.MaxValue;
             for (double deg = 0; deg < 360.0; deg += 5.0)
             {
-                double v = f2(deg);
+                double v = objective(deg);
                 if (v < bestV) { bestV = v; bestDeg = deg; }
             }
             double lo = bestDeg - 5.0, hi = bestDeg + 5.0, ratio = (Math.Sqrt(5) - 1) / 2;
             double x1 = hi - ratio * (hi - lo), x2 = lo + ratio * (hi - lo);
-            double f1 = f2(x1), f3 = f2(x2);
+            double f1 = objective(x1), f2 = objective(x2);
             for (int i = 0; i < 32; i++)
             {
-                if (f1 < f3) { hi = x2; x2 = x1; f3 = f1; x1 = hi - ratio * (hi - lo); f1 = f2(x1); }
-                else { lo = x1; x1 = x2; f1 = f3; x2 = lo + ratio * (hi - lo); f3 = f2(x2); }
+                if (f1 < f2) { hi = x2; x2 = x1; f2 = f1; x1 = hi - ratio * (hi - lo); f1 = objective(x1); }
+                else { lo = x1; x1 = x2; f1 = f2; x2 = lo + ratio * (hi - lo); f2 = objective(x2); }
             }
             double raw = 0.5 * (lo + hi);
             double test = Math.Round(raw / 0.01, MidpointRounding.ToEven) * 0.01;
