@@ -539,12 +539,12 @@ namespace DRADEREX.AddIns.Tower.Shared
 
             int action = 0;
             double best = residual0;
-            bool swapDimsOk = AcceptSectionCandidate(isLeg, residual0, bestSwapResidual, okThresh);
-            bool mirrorDimsOk = AcceptSectionCandidate(isLeg, residual0, mirrorResidual, okThresh);
+            bool swapAccepted = AcceptSectionCandidate(isLeg, residual0, bestSwapResidual, okThresh);
+            bool mirrorAccepted = AcceptSectionCandidate(isLeg, residual0, mirrorResidual, okThresh);
 
-            if (swapDimsOk && bestSwapResidual < best - 1e-9) { action = 3; best = bestSwapResidual; }
+            if (swapAccepted && bestSwapResidual < best - 1e-9) { action = 3; best = bestSwapResidual; }
             // The mirror must beat the swap strictly, so on equal residuals the swap is kept.
-            if (mirrorDimsOk && mirrorResidual < best - 1e-9) { action = 4; best = mirrorResidual; }
+            if (mirrorAccepted && mirrorResidual < best - 1e-9) { action = 4; best = mirrorResidual; }
 
             if (action == 0)
             {
@@ -610,7 +610,7 @@ namespace DRADEREX.AddIns.Tower.Shared
             P.NeedsApi211 = true;
             // This compares with residual0, not best, because best may hold the residual of the
             // mirror that cannot be applied.
-            if (swapDimsOk && bestSwapResidual < residual0 - 1e-9)
+            if (swapAccepted && bestSwapResidual < residual0 - 1e-9)
             {
                 P.SectionAction = RotSectionAction.SwapBH;
                 P.NewDeg = bestSwapDeg;
