@@ -138,12 +138,12 @@ namespace DRADEREX.AddIns.Tower.Draderex
         {
             double b = bMm * k * mu1;
             // With d 50 and b 7, the result is pi * 7 * 57 * 0.9 * 9.81 * 0.001 = 11.07.
-            return Math.PI * b * (dMm + b) * IceRho * 9.81 * 0.001;
+            return Math.PI * b * (dMm + b) * IceRho * TowerWindIce.G * 0.001;
         }
 
         public static double FlatIce(double bMm, double k, double mu2)
         {
-            return bMm * k * mu2 * IceRho * 9.81;
+            return bMm * k * mu2 * IceRho * TowerWindIce.G;
         }
 
         public static double MemberIce(double widthM, bool round, bool horizontal, double bMm, double k, double mu2)
