@@ -176,8 +176,8 @@ namespace DRADEREX.AddIns.Tower.Draderex
                 spW0 = Sp20.W0(p.Sp20Zone) * 1000.0;
                 double szt = levels[levels.Count - 1];
                 // Base face width is the first argument of Nu and top height the second.
-                double spChi = FaceWidth(g, TowerLoads.LegNodesAt(g, legs, levels[0]));
-                spNu = Sp20.Nu(spChi, szt);
+                double spRho = FaceWidth(g, TowerLoads.LegNodesAt(g, legs, levels[0]));
+                spNu = Sp20.Nu(spRho, szt);
                 // Kz is taken at 0.8 of the top height. W0 goes back to kPa before W0Unit is
                 // applied.
                 double flim = Sp20.Flim(spW0 / 1000.0 * p.W0Unit, Sp20.K(0.8 * szt, spT), p.GammaWind, Sp20.TgLim(p.Delta));
