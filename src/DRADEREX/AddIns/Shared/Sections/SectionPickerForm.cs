@@ -366,19 +366,19 @@ namespace DRADEREX.AddIns.Shared.Sections
             }
             // dimension arrows along bottom / right
             Func<double, string> f = v => v.ToString("0.##", CultureInfo.InvariantCulture);
-            // ox and oy are the left and right edges of the drawn outline, both measured from cx;
-            // oyTop and oyBot are its top and bottom, measured from cy.
-            float ox = cx - w * sc / 2f, oy = cx + w * sc / 2f, oyTop = cy - h * sc / 2f, oyBot = cy + h * sc / 2f;
+            // oxLeft and oxRight are the left and right edges of the drawn outline, both measured
+            // from cx; oyTop and oyBot are its top and bottom, measured from cy.
+            float oxLeft = cx - w * sc / 2f, oxRight = cx + w * sc / 2f, oyTop = cy - h * sc / 2f, oyBot = cy + h * sc / 2f;
             using (var pen = new Pen(Color.Gray, 1f) { DashStyle = System.Drawing.Drawing2D.DashStyle.Dot })
             using (var fnt = new Font("Segoe UI", 8f))
             {
-                g.DrawLine(pen, ox, oyBot + 14, oy, oyBot + 14);
+                g.DrawLine(pen, oxLeft, oyBot + 14, oxRight, oyBot + 14);
                 string tw = f(w);
                 SizeF sw = g.MeasureString(tw, fnt);
-                g.DrawString(tw, fnt, Brushes.DimGray, (ox + oy - sw.Width) / 2f, oyBot + 16);
-                g.DrawLine(pen, oy + 14, oyTop, oy + 14, oyBot);
+                g.DrawString(tw, fnt, Brushes.DimGray, (oxLeft + oxRight - sw.Width) / 2f, oyBot + 16);
+                g.DrawLine(pen, oxRight + 14, oyTop, oxRight + 14, oyBot);
                 string th = f(h);
-                g.DrawString(th, fnt, Brushes.DimGray, oy + 16, (oyTop + oyBot) / 2f - 7);
+                g.DrawString(th, fnt, Brushes.DimGray, oxRight + 16, (oyTop + oyBot) / 2f - 7);
             }
         }
 
