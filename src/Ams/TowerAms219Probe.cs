@@ -14,7 +14,7 @@ namespace DRADEREX.AddIns.Tower.Ams
         /// </summary>
         private static bool Has(IAMSApi api, string name) { return TowerAms215Probe.Implements(api, name); }
 
-        /// <summary>The load-writing surface A.6 needs (loads + tags; clearing is V3-gated).</summary>
+        /// <summary>The load-writing surface the loads writer needs (loads + tags; clearing is V3-gated).</summary>
         public static bool Loads(IAMSApi api) { return Has(api, "IAMSLoadsApi") && Has(api, "IAMSLoadsApi2") && Has(api, "IAMSTagsApi"); }
 
         /// <summary>V3 — frame-member-load clearing (ClearFrameLoads). Gates REPLACE cleanliness.</summary>
@@ -23,7 +23,7 @@ namespace DRADEREX.AddIns.Tower.Ams
         /// <summary>Solve + force read.</summary>
         public static bool Analysis(IAMSApi api) { return Has(api, "IAMSAnalysisApi") && Has(api, "IAMSResultsApi2"); }
 
-        /// <summary>A.8 — tension-only T/C.</summary>
+        /// <summary>Tension-only T/C.</summary>
         public static bool TensionOnly(IAMSApi api) { return Has(api, "IAMSFrameNonlinearApi"); }
     }
 }

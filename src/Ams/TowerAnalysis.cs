@@ -9,7 +9,7 @@ using AMSPRO;
 namespace DRADEREX.AddIns.Tower.Ams
 {
     /// <summary>
-    /// Pattern A.6 RUN — solve, then read the tower's frame forces into the sizing report
+    /// Solve, then read the tower's frame forces into the sizing report
     /// (per subgroup × role: max tension, max compression, the governing
     /// case and frame — what you read off to size the K-braces).
     /// Tower frames and tower outputs only, axial only, in kN.

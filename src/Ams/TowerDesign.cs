@@ -8,7 +8,7 @@ using AMSPRO;
 namespace DRADEREX.AddIns.Tower.Ams
 {
     /// <summary>
-    /// Stage 7 — the steel design, for the previous-tower frames.
+    /// The steel design, for the previous-tower frames.
     /// The frames are found by the tag the draw wrote, RunSteelDesign() is
     /// called once, and a row is read for each of those frames.
     /// Extras (GoverningCombo, GoverningCheck, Notes, RuptureChecked) are read
@@ -70,7 +70,7 @@ namespace DRADEREX.AddIns.Tower.Ams
                 if (analyse) Analyse(api, rep);
                 else rep.AnalysisCurrent = AnalysisCurrent(api);
             }
-            // Sample 07: TC references must be recalculated before a design.
+            // TC references must be recalculated before a design.
             if (TowerDesignProbe.TensionOnly(api) && TcStale(api, rep))
             {
                 // The design is not run, and the report carries no rows.
@@ -168,7 +168,7 @@ namespace DRADEREX.AddIns.Tower.Ams
             return true;
         }
 
-        // ---- extras (.182) ---------------------------------------------
+        // ---- extras ----------------------------------------------------
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static int FillExtras(IAMSApi api, IList<TowerDesignRow> rows)

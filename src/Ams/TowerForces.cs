@@ -8,7 +8,7 @@ using DRADEREX.AddIns.Tower.Draderex;
 namespace DRADEREX.AddIns.Tower.Ams
 {
     /// <summary>
-    /// Pattern A.3 — subgroup internal forces + CSV export.
+    /// Subgroup internal forces + CSV export.
     /// One row per (tower subgroup × role) with the max (tension) and min (compression)
     /// axial force and the governing combination — what you read off to size K-braces.
     /// </summary>

@@ -19,7 +19,7 @@ namespace DRADEREX.AddIns.Tower.Ams
     }
 
     /// <summary>
-    /// Pattern A.6 — writes the A.5 plan into AMS: one load pattern per plan case, joint
+    /// Writes the load plan into AMS: one load pattern per plan case, joint
     /// loads at the tower's joints (matched by coordinates), frame-member loads on the
     /// tower's OWN frames, and combos.
     /// 
@@ -91,7 +91,7 @@ namespace DRADEREX.AddIns.Tower.Ams
                 if (!byPair.ContainsKey(k)) byPair[k] = f.Index;
             }
 
-            // A.8 defaults: bracing diagonals become tension-only. Computed BEFORE the transaction.
+            // Defaults: bracing diagonals become tension-only. Computed BEFORE the transaction.
             var tcFramesNow = new List<int>();
             if (tc)
             {
@@ -200,7 +200,7 @@ namespace DRADEREX.AddIns.Tower.Ams
                 // tcFramesNow is empty and earlier tower T/C frames are set back to Normal.
                 if (TowerAms219Probe.TensionOnly(api))
                     ApplyTc(api, own, tcFramesNow, r);
-                if (r.TcSet + r.TcCleared > 0) any = true;   // A.8 toggles share the transaction
+                if (r.TcSet + r.TcCleared > 0) any = true;   // tension-only toggles share the transaction
             }
             catch (Exception ex)
             {
@@ -227,7 +227,7 @@ namespace DRADEREX.AddIns.Tower.Ams
         { return ((IAMSLoadsApi3)api).ClearFrameLoads(frame, pattern); }
 
         /// <summary>
-        /// A.8 defaults: the bracing diagonals Tension-only, our other tagged frames back to Normal.
+        /// Defaults: the bracing diagonals Tension-only, our other tagged frames back to Normal.
         /// Only our frames are touched (AMS.TowerTC tag); the host's other tension-only
         /// frames are left alone.
         /// </summary>
