@@ -648,7 +648,7 @@ namespace DRADEREX.AddIns.Tower.Ams
                 int? id = action();
                 if (!id.HasValue || id.Value <= 0)
                 {
-                    try { ((IDisposable)transaction).Dispose(); } catch { }
+                    try { transaction.Dispose(); } catch { }
                     return null;
                 }
                 transaction.Commit();
@@ -662,7 +662,7 @@ namespace DRADEREX.AddIns.Tower.Ams
                     // Exceptions from Dispose are swallowed so the original error is the one
                     // reported. If BeginTransaction threw, transaction is still null and nothing
                     // is disposed.
-                    if (transaction != null) ((IDisposable)transaction).Dispose();
+                    if (transaction != null) transaction.Dispose();
                 }
                 catch { }
                 return null;

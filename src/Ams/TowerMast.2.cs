@@ -187,7 +187,7 @@ namespace DRADEREX.AddIns.Tower.Ams
                 var t2 = txn as AMSPRO.IAMSTransaction2;
                 if (t2 != null) { try { t2.Rollback(); w.RolledBack = true; } catch (Exception rb) { w.RollbackError = rb.Message; } }
             }
-            finally { ((IDisposable)txn).Dispose(); }
+            finally { txn.Dispose(); }
             // On failure the lists are emptied so no joint or cable number from an uncommitted
             // write is handed back.
             if (!w.Written) { w.Cables.Clear(); w.Anchors.Clear(); }
