@@ -99,8 +99,7 @@ namespace DRADEREX.AddIns.Tower.Ams
         /// <summary>The design code in force for this session. DesignCodeId is stateful and user-switchable.</summary>
         public static string Current(object api)
         {
-            object v = Get(api, "DesignCodeId");
-            return v as string;
+            return Get(api, "DesignCodeId") as string;
         }
 
         public static string[] Implemented(object api)
