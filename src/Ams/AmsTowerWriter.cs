@@ -771,7 +771,7 @@ namespace DRADEREX.AddIns.Tower.Ams
             // A joint already at these coordinates is reused. Reused joints still count in used,
             // and so in result.Joints.
             int index = FrameDedup.Find(api, n.X, n.Y, n.Z);
-            if (index <= 0) index = api.AddJoint(n.X, n.Y, n.Z, 0.01, true);
+            if (index <= 0) index = api.AddJoint(n.X, n.Y, n.Z, FrameDedup.JointTolerance, true);
             // Throwing here escapes the frame loop and triggers the rollback in WriteAsync.
             if (index <= 0) throw new InvalidOperationException("AMS did not create a joint at (" + n.X + ", " + n.Y + ", " + n.Z + ").");
             cache[node] = index;

@@ -72,7 +72,7 @@ namespace DRADEREX.AddIns.Tower.Ams
                     double[] a;
                     // T/C per-case axials are indexed by frame index and replace the range read
                     // for that output. Frames beyond the array fall back to ranges.
-                    if (axial.TryGetValue(out1, out a) && a != null && fi < a.Length) { e.Add(a[fi] * 0.001, out1); continue; }
+                    if (axial.TryGetValue(out1, out a) && a != null && fi < a.Length) { e.Add(a[fi] * TowerForces.ForceToKN, out1); continue; }
                     IReadOnlyList<FrameForceRange> ranges = null;
                     if (!results.TryGetFrameForces(fi, out1, ref ranges) || ranges == null) continue;
                     foreach (var rg in ranges)

@@ -114,7 +114,7 @@ namespace DRADEREX.AddIns.Tower.Ams
                     row.Clause = info.Clause;
                     row.Combo = info.Combo;
                     // Scaled by 0.001 into AxialKN: 12500 becomes 12.5.
-                    row.AxialKN = info.AxialP * 0.001;
+                    row.AxialKN = info.AxialP * TowerForces.ForceToKN;
                 }
                 else
                 {

@@ -333,7 +333,7 @@ namespace DRADEREX.AddIns.Tower.Ams
         public static double Density(TowerDesignParams p)
         {
             // 7850 is used when no positive density is supplied, so 0 or -1 both give 7850.
-            return (p != null && p.SteelDensityFallback > 0) ? p.SteelDensityFallback : 7850d;
+            return (p != null && p.SteelDensityFallback > 0) ? p.SteelDensityFallback : TowerDesignParams.DefaultSteelDensity;
         }
 
         /// <summary>Weigh whatever the tower members are currently designed to. Best-effort: never throws.</summary>
