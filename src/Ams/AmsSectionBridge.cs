@@ -115,7 +115,7 @@ namespace DRADEREX.AddIns.Tower.Ams
         /// NaN, infinity, zero and negatives give 0, so the caller falls back to profile values.
         /// Example: 75 in millimetres becomes 0.075, while 0.075 in metres stays 0.075.
         /// </summary>
-        private static double M(double v, bool mm)
+        private static double Metres(double v, bool mm)
         {
             if (double.IsNaN(v) || double.IsInfinity(v) || v <= 0) return 0;
             return mm ? v / 1000 : v;
@@ -137,9 +137,9 @@ namespace DRADEREX.AddIns.Tower.Ams
                 if (sectionData != null && sectionData.Length >= 4)
                 {
                     bool mm = sectionData[0] > 5 || sectionData[1] > 5;
-                    leg1 = M(sectionData[0], mm);
-                    leg2 = M(sectionData[1], mm);
-                    thickness = Math.Max(M(sectionData[2], mm), M(sectionData[3], mm));
+                    leg1 = Metres(sectionData[0], mm);
+                    leg2 = Metres(sectionData[1], mm);
+                    thickness = Math.Max(Metres(sectionData[2], mm), Metres(sectionData[3], mm));
                 }
                 // Each value missing from section data falls back to the profile. A missing second
                 // leg takes width, then outer diameter, then the first leg, so equal angles print
