@@ -388,10 +388,10 @@ namespace DRADEREX.AddIns.Tower.Ams
         {
             if (!g.ReleaseGuys) { result.GuyReleaseMode = "Off"; return; }
 
-            Type api215 = api.GetType().GetInterfaces().FirstOrDefault(t => t.FullName == "AMSPRO.IAMSFrameReleaseApi");
-            MethodInfo check = api215 == null ? null : api215.GetMethod("CheckFrameReleases", new[] { typeof(int), typeof(bool[]), typeof(bool[]) });
-            MethodInfo set = api215 == null ? null : api215.GetMethod("SetFrameReleases", new[] { typeof(int), typeof(bool[]), typeof(bool[]) });
-            if (api215 == null || check == null || set == null)
+            Type releaseApi = api.GetType().GetInterfaces().FirstOrDefault(t => t.FullName == "AMSPRO.IAMSFrameReleaseApi");
+            MethodInfo check = releaseApi == null ? null : releaseApi.GetMethod("CheckFrameReleases", new[] { typeof(int), typeof(bool[]), typeof(bool[]) });
+            MethodInfo set = releaseApi == null ? null : releaseApi.GetMethod("SetFrameReleases", new[] { typeof(int), typeof(bool[]), typeof(bool[]) });
+            if (releaseApi == null || check == null || set == null)
             {
                 result.GuyReleaseMode = "NotAvailable";
                 result.GuyReleaseNote = "IAMSFrameReleaseApi (API 2.10) is not available.";
