@@ -492,7 +492,7 @@ namespace DRADEREX.AddIns.Tower.Ams
             // Names are compared case-insensitively. A failed name is cached as 0, so it is tried
             // once and its members keep their sections.
             var bySec = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
-            var result2 = new int[geometry.Members.Count];
+            var sectionOf = new int[geometry.Members.Count];
             bool mirror = AmsSectionBridge.IsMirrorAvailable(api);
             var notes = new List<string>();
             if (!string.IsNullOrEmpty(matError)) notes.Add(matError);
@@ -531,10 +531,10 @@ namespace DRADEREX.AddIns.Tower.Ams
                 }
                 // An id of 0 leaves the entry at 0, which the frame loop reads as "keep
                 // m.Section".
-                if (id > 0) { result2[i] = id; result.AngleSectionFixes++; }
+                if (id > 0) { sectionOf[i] = id; result.AngleSectionFixes++; }
             }
             if (notes.Count > 0) result.AngleSectionNote = string.Join("; ", notes);
-            return result2;
+            return sectionOf;
         }
 
         /// <summary>
