@@ -562,7 +562,7 @@ namespace DRADEREX.AddIns.Tower.Ams
                 result.MonoSectionNote = note ?? "IAMSSectionEditApi (API 2.9) is not available.";
 
                 // No way to create one: use the existing section closest in outside diameter and wall thickness.
-                var byFirm = new List<KeyValuePair<int, SectionProfileInfo>>();
+                var roundSections = new List<KeyValuePair<int, SectionProfileInfo>>();
                 var profSrc = api as IAMSSectionApi;
                 if (profSrc != null)
                 {
@@ -573,13 +573,13 @@ namespace DRADEREX.AddIns.Tower.Ams
                             if (s == null) continue;
                             SectionProfileInfo prof;
                             if (profSrc.TryGetSectionProfile(s.Index, out prof) && prof != null && prof.OuterDiameter > 0)
-                                byFirm.Add(new KeyValuePair<int, SectionProfileInfo>(s.Index, prof));
+                                roundSections.Add(new KeyValuePair<int, SectionProfileInfo>(s.Index, prof));
                         }
                     }
-                    catch (Exception) { byFirm.Clear(); }
+                    catch (Exception) { roundSections.Clear(); }
                 }
 
-                if (byFirm.Count > 0)
+                if (roundSections.Count > 0)
                 {
                     foreach (var q in auto)
                     {
@@ -587,7 +587,7 @@ namespace DRADEREX.AddIns.Tower.Ams
                         // difference, or plus 1.0 when either wall is unknown. For a request of D
                         // 0.5, t 0.01 against OD 0.55, Tw 0.012, the score is 0.1 + 0.2 = 0.3.
                         // Ties go to the lowest section index.
-                        KeyValuePair<int, SectionProfileInfo> best = byFirm.OrderBy(kv =>
+                        KeyValuePair<int, SectionProfileInfo> best = roundSections.OrderBy(kv =>
                             Math.Abs(kv.Value.OuterDiameter - q.Diameter) / q.Diameter
                             + (kv.Value.Tw > 0 && q.Thickness > 0 ? Math.Abs(kv.Value.Tw - q.Thickness) / q.Thickness : 1.0))
                             .ThenBy(kv => kv.Key).First();
