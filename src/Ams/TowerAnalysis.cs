@@ -67,21 +67,21 @@ namespace DRADEREX.AddIns.Tower.Ams
             foreach (var fi in own)
             {
                 var e = new TowerMemberEnvelope();
-                foreach (var out1 in rep.Outputs)
+                foreach (var output in rep.Outputs)
                 {
                     double[] a;
                     // T/C per-case axials are indexed by frame index and replace the range read
                     // for that output. Frames beyond the array fall back to ranges.
-                    if (axial.TryGetValue(out1, out a) && a != null && fi < a.Length) { e.Add(a[fi] * TowerForces.ForceToKN, out1); continue; }
+                    if (axial.TryGetValue(output, out a) && a != null && fi < a.Length) { e.Add(a[fi] * TowerForces.ForceToKN, output); continue; }
                     IReadOnlyList<FrameForceRange> ranges = null;
-                    if (!results.TryGetFrameForces(fi, out1, ref ranges) || ranges == null) continue;
+                    if (!results.TryGetFrameForces(fi, output, ref ranges) || ranges == null) continue;
                     foreach (var rg in ranges)
                     {
                         if (rg == null) continue;
                         // Both ends of each range go into the envelope, so tension and compression
                         // peaks are both seen.
-                        if (rg.Max != null) e.Add(rg.Max.AxialP * TowerForces.ForceToKN, out1);
-                        if (rg.Min != null) e.Add(rg.Min.AxialP * TowerForces.ForceToKN, out1);
+                        if (rg.Max != null) e.Add(rg.Max.AxialP * TowerForces.ForceToKN, output);
+                        if (rg.Min != null) e.Add(rg.Min.AxialP * TowerForces.ForceToKN, output);
                     }
                 }
                 // Frames with no values still get an entry. Group skips them.
