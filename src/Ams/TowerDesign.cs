@@ -260,7 +260,7 @@ namespace DRADEREX.AddIns.Tower.Ams
             return s.IndexOfAny(new[] { ',', '"', '\n', '\r' }) < 0 ? s : "\"" + s.Replace("\"", "\"\"") + "\"";
         }
 
-        static string N(double v, string f)
+        static string Number(double v, string f)
         {
             // NaN gives an empty cell. Invariant culture keeps '.' as the decimal mark whatever
             // the user's locale.
@@ -278,10 +278,10 @@ namespace DRADEREX.AddIns.Tower.Ams
                 sb.AppendLine(string.Join(",", new[]
                 {
                     r.Frame.ToString(CultureInfo.InvariantCulture), Csv(r.Name), Csv(r.Group),
-                    r.Category.ToString(), Csv(r.Role), Csv(r.Section), N(r.Ratio, "0.000"),
+                    r.Category.ToString(), Csv(r.Role), Csv(r.Section), Number(r.Ratio, "0.000"),
                     IsDesigned(r) ? (r.Passed ? "yes" : "no") : "", Csv(r.Status), Csv(r.Check),
                     Csv(!string.IsNullOrEmpty(r.GovCombo) ? r.GovCombo : r.Combo), Csv(r.Clause),
-                    N(r.AxialKN, "0.###"),
+                    Number(r.AxialKN, "0.###"),
                     rep.Extras ? (r.RuptureChecked ? "yes" : "no") : "", Csv(r.Notes),
                 }));
             return sb.ToString();
