@@ -52,7 +52,7 @@ namespace DRADEREX.AddIns.Tower.Ams
         }
 
         /// <summary>
-        /// Kept out of line, like Filter2, so the host types used here are only resolved once the
+        /// Kept out of line, like OptimizeFiltered, so the host types used here are only resolved once the
         /// probe in Run has passed.
         /// </summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -502,7 +502,7 @@ namespace DRADEREX.AddIns.Tower.Ams
                 o.Filtered = true;
                 // Rules is already set, so the outcome still reports how many rules were built.
                 if (est.Length == 0) { o.Message = "No frames match the filter."; return; }
-                r = Filter2(api, opts, apply, est);
+                r = OptimizeFiltered(api, opts, apply, est);
             }
             else
             {
@@ -536,7 +536,7 @@ namespace DRADEREX.AddIns.Tower.Ams
         // ---------------------------------------------------------------------
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private static SteelOptimizeInfo Filter2(IAMSApi api, SteelOptimizeOptions opts, bool apply, int[] frames)
+        private static SteelOptimizeInfo OptimizeFiltered(IAMSApi api, SteelOptimizeOptions opts, bool apply, int[] frames)
         {
             return ((IAMSSteelDesignApi2)api).OptimizeSections(opts, apply, frames);
         }
