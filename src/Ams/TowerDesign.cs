@@ -494,15 +494,15 @@ namespace DRADEREX.AddIns.Tower.Ams
             HashSet<int> ourSet = new HashSet<int>(ours);
             // Frames with no group tag stay in, since GroupRules skips blank groups and an empty
             // group can never be frozen.
-            int[] est = ours.Where(f => !frozen.Contains((tags.GetTag(TaggedElementKind.Element, f, "AMS.Group") ?? "").Trim())).ToArray();
+            int[] frames = ours.Where(f => !frozen.Contains((tags.GetTag(TaggedElementKind.Element, f, "AMS.Group") ?? "").Trim())).ToArray();
 
             SteelOptimizeInfo r;
             if (TowerDesignProbe.Filter(api))
             {
                 o.Filtered = true;
                 // Rules is already set, so the outcome still reports how many rules were built.
-                if (est.Length == 0) { o.Message = "No frames match the filter."; return; }
-                r = OptimizeFiltered(api, opts, apply, est);
+                if (frames.Length == 0) { o.Message = "No frames match the filter."; return; }
+                r = OptimizeFiltered(api, opts, apply, frames);
             }
             else
             {
