@@ -54,7 +54,7 @@ namespace DRADEREX.AddIns.Tower.Ams
         /// A field containing a comma, quote or line break is wrapped in quotes with inner quotes
         /// doubled, so a"b becomes "a""b". Null is written as an empty field.
         /// </summary>
-        private static string Q(string s) { s = s ?? ""; return s.IndexOfAny(new[] { ',', '"', '\n', '\r' }) < 0 ? s : "\"" + s.Replace("\"", "\"\"") + "\""; }
+        private static string Csv(string s) { s = s ?? ""; return s.IndexOfAny(new[] { ',', '"', '\n', '\r' }) < 0 ? s : "\"" + s.Replace("\"", "\"\"") + "\""; }
 
         /// <summary>CSV of the report's force rows.</summary>
         public static string ToCsv(TowerForcesReport r)
@@ -65,9 +65,9 @@ namespace DRADEREX.AddIns.Tower.Ams
             sb.AppendLine("Group,Role,Count,Nmax_kN,CaseMax,FrameMax,Nmin_kN,CaseMin,FrameMin");
             foreach (var row in r.Rows)
                 sb.AppendLine(string.Join(",", new[] {
-                    Q(row.Group), Q(row.Role), row.Count.ToString(CultureInfo.InvariantCulture),
-                    row.Nmax.ToString("0.###", CultureInfo.InvariantCulture), Q(row.CaseMax), row.FrameMax.ToString(CultureInfo.InvariantCulture),
-                    row.Nmin.ToString("0.###", CultureInfo.InvariantCulture), Q(row.CaseMin), row.FrameMin.ToString(CultureInfo.InvariantCulture) }));
+                    Csv(row.Group), Csv(row.Role), row.Count.ToString(CultureInfo.InvariantCulture),
+                    row.Nmax.ToString("0.###", CultureInfo.InvariantCulture), Csv(row.CaseMax), row.FrameMax.ToString(CultureInfo.InvariantCulture),
+                    row.Nmin.ToString("0.###", CultureInfo.InvariantCulture), Csv(row.CaseMin), row.FrameMin.ToString(CultureInfo.InvariantCulture) }));
             return sb.ToString();
         }
     }
