@@ -100,7 +100,7 @@ namespace DRADEREX.AddIns.Tower.Ams
             catch (Exception) { return new List<string>(); }
         }
 
-        static double D(object o, string p)
+        static double ReadDouble(object o, string p)
         {
             PropertyInfo pi = o.GetType().GetProperty(p);
             if (pi == null) return 0;
@@ -131,12 +131,12 @@ namespace DRADEREX.AddIns.Tower.Ams
                 {
                     Name = S(x, "Name"),
                     TypeName = S(x, "TypeName"),
-                    Area = D(x, "Area"),
-                    Depth = D(x, "Depth"),
-                    Width = D(x, "Width"),
-                    Thickness = D(x, "Thickness"),
+                    Area = ReadDouble(x, "Area"),
+                    Depth = ReadDouble(x, "Depth"),
+                    Width = ReadDouble(x, "Width"),
+                    Thickness = ReadDouble(x, "Thickness"),
                 };
-                // D returns 0 for a missing or unreadable property, so rows without a readable
+                // ReadDouble returns 0 for a missing or unreadable property, so rows without a readable
                 // area are dropped here.
                 if (s.Name.Length > 0 && s.Area > 0 && !double.IsNaN(s.Area)) res.Add(s);
             }
