@@ -108,7 +108,7 @@ namespace DRADEREX.AddIns.Tower.Ams
             catch (Exception) { return 0; }
         }
 
-        static string S(object o, string p)
+        static string ReadString(object o, string p)
         {
             PropertyInfo pi = o.GetType().GetProperty(p);
             return pi == null ? "" : Convert.ToString(pi.GetValue(o, null), CultureInfo.InvariantCulture) ?? "";
@@ -129,8 +129,8 @@ namespace DRADEREX.AddIns.Tower.Ams
                 if (x == null) continue;
                 var s = new TowerLibSection
                 {
-                    Name = S(x, "Name"),
-                    TypeName = S(x, "TypeName"),
+                    Name = ReadString(x, "Name"),
+                    TypeName = ReadString(x, "TypeName"),
                     Area = ReadDouble(x, "Area"),
                     Depth = ReadDouble(x, "Depth"),
                     Width = ReadDouble(x, "Width"),
