@@ -236,8 +236,8 @@ namespace DRADEREX.AddIns.Tower.Ams
                         Type = "Other" };
                     // Rounding to 12 digits makes cos 90° exactly 0, so WIND_90 has no X part. At
                     // 45°, F = 10 over 4 legs gives about 1767.77 per node in both X and Y.
-                    double cn = Math.Round(Math.Cos(a * Math.PI / 180.0), 12);
-                    double ct = Math.Round(Math.Sin(a * Math.PI / 180.0), 12);
+                    double cos = Math.Round(Math.Cos(a * Math.PI / 180.0), 12);
+                    double sin = Math.Round(Math.Sin(a * Math.PI / 180.0), 12);
                     foreach (TowerLevelLoad lv in wind)
                     {
                         var nodes = LegNodesAt(g, legs, lv.Z);
@@ -248,9 +248,9 @@ namespace DRADEREX.AddIns.Tower.Ams
                               CultureInfo.InvariantCulture));
                           plan.HasErrors = true; } continue; }
                         foreach (int n in nodes)
-                            c.AddNode(n, lv.Fx * cn * 1000.0 / nodes.Count,
-                                      lv.Fx * ct * 1000.0 / nodes.Count, 0);
-                        c.SumFx += lv.Fx * cn; c.SumFy += lv.Fx * ct;
+                            c.AddNode(n, lv.Fx * cos * 1000.0 / nodes.Count,
+                                      lv.Fx * sin * 1000.0 / nodes.Count, 0);
+                        c.SumFx += lv.Fx * cos; c.SumFy += lv.Fx * sin;
                     }
                     if (c.NodeForces.Count > 0) plan.Cases.Add(c);
                 }
