@@ -40,8 +40,8 @@ namespace DRADEREX.AddIns.Tower.Ams
             var ca = (AMSPRO.IAMSCableApi)api;
             try { pl.ExistingCables = ca.CableCount; } catch (Exception) { }
 
-            var tags = TowerAms215Probe.Tags(api) ? TowerAms215.FindPrevious(api, towerId) : new List<int>();
-            if (tags.Count == 0)
+            var frames = TowerAms215Probe.Tags(api) ? TowerAms215.FindPrevious(api, towerId) : new List<int>();
+            if (frames.Count == 0)
             {
                 pl.NoTower = true;
                 return pl;
@@ -61,9 +61,9 @@ namespace DRADEREX.AddIns.Tower.Ams
             var ta = (AMSPRO.IAMSTagsApi)api;
             var jointsOfLegs = new HashSet<int>();
             FrameData fd;
-            foreach (var tag in tags)
-                if (string.Equals(ta.GetTag(TaggedElementKind.Frame, tag, "AMS.TowerRole"), LegRole, StringComparison.OrdinalIgnoreCase)
-                    && api.TryGetFrameData(tag, out fd) && fd != null)
+            foreach (var frame in frames)
+                if (string.Equals(ta.GetTag(TaggedElementKind.Frame, frame, "AMS.TowerRole"), LegRole, StringComparison.OrdinalIgnoreCase)
+                    && api.TryGetFrameData(frame, out fd) && fd != null)
                 {
                     jointsOfLegs.Add(fd.StartJoint);
                     jointsOfLegs.Add(fd.EndJoint);
@@ -210,10 +210,10 @@ namespace DRADEREX.AddIns.Tower.Ams
             // a cable is reported when either end touches one.
             var guys = new HashSet<int>();
             if (TowerAms215Probe.Tags(api))
-                foreach (var tag in TowerAms215.FindPrevious(api, towerId))
+                foreach (var frame in TowerAms215.FindPrevious(api, towerId))
                 {
                     FrameData fd;
-                    if (api.TryGetFrameData(tag, out fd) && fd != null) { guys.Add(fd.StartJoint); guys.Add(fd.EndJoint); }
+                    if (api.TryGetFrameData(frame, out fd) && fd != null) { guys.Add(fd.StartJoint); guys.Add(fd.EndJoint); }
                 }
 
             CableCaseResult res = null;
