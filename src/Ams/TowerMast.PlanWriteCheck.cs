@@ -208,12 +208,12 @@ namespace DRADEREX.AddIns.Tower.Ams
             var ca = (AMSPRO.IAMSCableApi)api;
             // The set holds the joints of every frame tagged to the tower, not only the legs, and
             // a cable is reported when either end touches one.
-            var guys = new HashSet<int>();
+            var towerJoints = new HashSet<int>();
             if (TowerAms215Probe.Tags(api))
                 foreach (var frame in TowerAms215.FindPrevious(api, towerId))
                 {
                     FrameData fd;
-                    if (api.TryGetFrameData(frame, out fd) && fd != null) { guys.Add(fd.StartJoint); guys.Add(fd.EndJoint); }
+                    if (api.TryGetFrameData(frame, out fd) && fd != null) { towerJoints.Add(fd.StartJoint); towerJoints.Add(fd.EndJoint); }
                 }
 
             CableCaseResult res = null;
@@ -231,7 +231,7 @@ namespace DRADEREX.AddIns.Tower.Ams
             for (int i = 1; i <= n; i++)
             {
                 int ji = ca.GetCableJointI(i), jj = ca.GetCableJointJ(i);
-                if (!guys.Contains(ji) && !guys.Contains(jj)) continue;
+                if (!towerJoints.Contains(ji) && !towerJoints.Contains(jj)) continue;
                 var row = new TowerMastCheckRow { Cable = i, JointI = ji, JointJ = jj };
                 double ti = At(res.TI, i), tj = At(res.TJ, i);
                 // NaN ends are dropped, and if both ends are NaN the row keeps its default tension
