@@ -123,14 +123,14 @@ namespace DRADEREX.AddIns.Tower.Ams
                         if (along > best + 1e-9) { best = along; attach = j; }
                     }
 
-                    var an = xyz[attach];
+                    var attached = xyz[attach];
                     var guy = new TowerMastGuy
                     {
                         Level = lv + 1, Number = g + 1, Attach = attach, Height = h,
                         Azimuth = Norm(az),
                         X = level.Cx + p.Radius * cs, Y = level.Cy + p.Radius * sn, Z = p.AnchorZ,
                     };
-                    double dx = guy.X - an.X, dy = guy.Y - an.Y, dz = an.Z - guy.Z;
+                    double dx = guy.X - attached.X, dy = guy.Y - attached.Y, dz = attached.Z - guy.Z;
                     double hr = Math.Sqrt(dx * dx + dy * dy);
                     // A horizontal run of 40 and a drop of 30 give a length of 50 and a slope of
                     // about 36.87 degrees.
