@@ -238,7 +238,7 @@ namespace DRADEREX.AddIns.Tower.Ams
         {
             var result = new TowerLoopResult();
             int loops = Loops(p);
-            var pass = new List<TowerPassSnapshot>();
+            var history = new List<TowerPassSnapshot>();
 
             for (int n = 1; n <= loops; n++)
             {
@@ -282,7 +282,7 @@ namespace DRADEREX.AddIns.Tower.Ams
                 // designed with. The current pass is thereby last in the list before Flips reads
                 // it.
                 TowerPassSnapshot snap = Snapshot(api, n, rep, pre, Density(p));
-                pass.Add(snap);
+                history.Add(snap);
 
                 if (pre.ChangeCount == 0)
                 {
@@ -291,7 +291,7 @@ namespace DRADEREX.AddIns.Tower.Ams
                     return result;
                 }
 
-                List<TowerFlip> flips = Flips(pass, pre);
+                List<TowerFlip> flips = Flips(history, pre);
                 if (flips.Count > 0)
                 {
                     // Acting on it would repeat a section set that has already been tried.
@@ -299,7 +299,7 @@ namespace DRADEREX.AddIns.Tower.Ams
                     result.End = "Oscillation";
                     // Records the planned count; none of these changes is applied.
                     step.Changes = pre.ChangeCount;
-                    KeepBest(api, towerId, pass, res, result);
+                    KeepBest(api, towerId, history, res, result);
                     return result;
                 }
 
