@@ -388,10 +388,10 @@ namespace DRADEREX.AddIns.Tower.Ams
         {
             if (!g.ReleaseGuys) { result.GuyReleaseMode = "Off"; return; }
 
-            Type api215 = api.GetType().GetInterfaces().FirstOrDefault(t => t.FullName == "AMSPRO.IAMSFrameReleaseApi");
-            MethodInfo check = api215 == null ? null : api215.GetMethod("CheckFrameReleases", new[] { typeof(int), typeof(bool[]), typeof(bool[]) });
-            MethodInfo set = api215 == null ? null : api215.GetMethod("SetFrameReleases", new[] { typeof(int), typeof(bool[]), typeof(bool[]) });
-            if (api215 == null || check == null || set == null)
+            Type releaseApi = api.GetType().GetInterfaces().FirstOrDefault(t => t.FullName == "AMSPRO.IAMSFrameReleaseApi");
+            MethodInfo check = releaseApi == null ? null : releaseApi.GetMethod("CheckFrameReleases", new[] { typeof(int), typeof(bool[]), typeof(bool[]) });
+            MethodInfo set = releaseApi == null ? null : releaseApi.GetMethod("SetFrameReleases", new[] { typeof(int), typeof(bool[]), typeof(bool[]) });
+            if (releaseApi == null || check == null || set == null)
             {
                 result.GuyReleaseMode = "NotAvailable";
                 result.GuyReleaseNote = "IAMSFrameReleaseApi (API 2.10) is not available.";
@@ -492,7 +492,7 @@ namespace DRADEREX.AddIns.Tower.Ams
             // Names are compared case-insensitively. A failed name is cached as 0, so it is tried
             // once and its members keep their sections.
             var bySec = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
-            var result2 = new int[geometry.Members.Count];
+            var sectionOf = new int[geometry.Members.Count];
             bool mirror = AmsSectionBridge.IsMirrorAvailable(api);
             var notes = new List<string>();
             if (!string.IsNullOrEmpty(matError)) notes.Add(matError);
@@ -531,10 +531,10 @@ namespace DRADEREX.AddIns.Tower.Ams
                 }
                 // An id of 0 leaves the entry at 0, which the frame loop reads as "keep
                 // m.Section".
-                if (id > 0) { result2[i] = id; result.AngleSectionFixes++; }
+                if (id > 0) { sectionOf[i] = id; result.AngleSectionFixes++; }
             }
             if (notes.Count > 0) result.AngleSectionNote = string.Join("; ", notes);
-            return result2;
+            return sectionOf;
         }
 
         /// <summary>
@@ -562,7 +562,7 @@ namespace DRADEREX.AddIns.Tower.Ams
                 result.MonoSectionNote = note ?? "IAMSSectionEditApi (API 2.9) is not available.";
 
                 // No way to create one: use the existing section closest in outside diameter and wall thickness.
-                var byFirm = new List<KeyValuePair<int, SectionProfileInfo>>();
+                var roundSections = new List<KeyValuePair<int, SectionProfileInfo>>();
                 var profSrc = api as IAMSSectionApi;
                 if (profSrc != null)
                 {
@@ -573,13 +573,13 @@ namespace DRADEREX.AddIns.Tower.Ams
                             if (s == null) continue;
                             SectionProfileInfo prof;
                             if (profSrc.TryGetSectionProfile(s.Index, out prof) && prof != null && prof.OuterDiameter > 0)
-                                byFirm.Add(new KeyValuePair<int, SectionProfileInfo>(s.Index, prof));
+                                roundSections.Add(new KeyValuePair<int, SectionProfileInfo>(s.Index, prof));
                         }
                     }
-                    catch (Exception) { byFirm.Clear(); }
+                    catch (Exception) { roundSections.Clear(); }
                 }
 
-                if (byFirm.Count > 0)
+                if (roundSections.Count > 0)
                 {
                     foreach (var q in auto)
                     {
@@ -587,7 +587,7 @@ namespace DRADEREX.AddIns.Tower.Ams
                         // difference, or plus 1.0 when either wall is unknown. For a request of D
                         // 0.5, t 0.01 against OD 0.55, Tw 0.012, the score is 0.1 + 0.2 = 0.3.
                         // Ties go to the lowest section index.
-                        KeyValuePair<int, SectionProfileInfo> best = byFirm.OrderBy(kv =>
+                        KeyValuePair<int, SectionProfileInfo> best = roundSections.OrderBy(kv =>
                             Math.Abs(kv.Value.OuterDiameter - q.Diameter) / q.Diameter
                             + (kv.Value.Tw > 0 && q.Thickness > 0 ? Math.Abs(kv.Value.Tw - q.Thickness) / q.Thickness : 1.0))
                             .ThenBy(kv => kv.Key).First();
@@ -771,7 +771,7 @@ namespace DRADEREX.AddIns.Tower.Ams
             // A joint already at these coordinates is reused. Reused joints still count in used,
             // and so in result.Joints.
             int index = FrameDedup.Find(api, n.X, n.Y, n.Z);
-            if (index <= 0) index = api.AddJoint(n.X, n.Y, n.Z, 0.01, true);
+            if (index <= 0) index = api.AddJoint(n.X, n.Y, n.Z, FrameDedup.JointTolerance, true);
             // Throwing here escapes the frame loop and triggers the rollback in WriteAsync.
             if (index <= 0) throw new InvalidOperationException("AMS did not create a joint at (" + n.X + ", " + n.Y + ", " + n.Z + ").");
             cache[node] = index;

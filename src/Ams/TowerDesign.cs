@@ -8,7 +8,7 @@ using AMSPRO;
 namespace DRADEREX.AddIns.Tower.Ams
 {
     /// <summary>
-    /// Stage 7 — the steel design, for the previous-tower frames.
+    /// The steel design, for the previous-tower frames.
     /// The frames are found by the tag the draw wrote, RunSteelDesign() is
     /// called once, and a row is read for each of those frames.
     /// Extras (GoverningCombo, GoverningCheck, Notes, RuptureChecked) are read
@@ -52,7 +52,7 @@ namespace DRADEREX.AddIns.Tower.Ams
         }
 
         /// <summary>
-        /// Kept out of line, like Filter2, so the host types used here are only resolved once the
+        /// Kept out of line, like OptimizeFiltered, so the host types used here are only resolved once the
         /// probe in Run has passed.
         /// </summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -70,7 +70,7 @@ namespace DRADEREX.AddIns.Tower.Ams
                 if (analyse) Analyse(api, rep);
                 else rep.AnalysisCurrent = AnalysisCurrent(api);
             }
-            // Sample 07: TC references must be recalculated before a design.
+            // TC references must be recalculated before a design.
             if (TowerDesignProbe.TensionOnly(api) && TcStale(api, rep))
             {
                 // The design is not run, and the report carries no rows.
@@ -114,7 +114,7 @@ namespace DRADEREX.AddIns.Tower.Ams
                     row.Clause = info.Clause;
                     row.Combo = info.Combo;
                     // Scaled by 0.001 into AxialKN: 12500 becomes 12.5.
-                    row.AxialKN = info.AxialP * 0.001;
+                    row.AxialKN = info.AxialP * TowerForces.ForceToKN;
                 }
                 else
                 {
@@ -168,7 +168,7 @@ namespace DRADEREX.AddIns.Tower.Ams
             return true;
         }
 
-        // ---- extras (.182) ---------------------------------------------
+        // ---- extras ----------------------------------------------------
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static int FillExtras(IAMSApi api, IList<TowerDesignRow> rows)
@@ -260,7 +260,7 @@ namespace DRADEREX.AddIns.Tower.Ams
             return s.IndexOfAny(new[] { ',', '"', '\n', '\r' }) < 0 ? s : "\"" + s.Replace("\"", "\"\"") + "\"";
         }
 
-        static string N(double v, string f)
+        static string Number(double v, string f)
         {
             // NaN gives an empty cell. Invariant culture keeps '.' as the decimal mark whatever
             // the user's locale.
@@ -278,10 +278,10 @@ namespace DRADEREX.AddIns.Tower.Ams
                 sb.AppendLine(string.Join(",", new[]
                 {
                     r.Frame.ToString(CultureInfo.InvariantCulture), Csv(r.Name), Csv(r.Group),
-                    r.Category.ToString(), Csv(r.Role), Csv(r.Section), N(r.Ratio, "0.000"),
+                    r.Category.ToString(), Csv(r.Role), Csv(r.Section), Number(r.Ratio, "0.000"),
                     IsDesigned(r) ? (r.Passed ? "yes" : "no") : "", Csv(r.Status), Csv(r.Check),
                     Csv(!string.IsNullOrEmpty(r.GovCombo) ? r.GovCombo : r.Combo), Csv(r.Clause),
-                    N(r.AxialKN, "0.###"),
+                    Number(r.AxialKN, "0.###"),
                     rep.Extras ? (r.RuptureChecked ? "yes" : "no") : "", Csv(r.Notes),
                 }));
             return sb.ToString();
@@ -494,15 +494,15 @@ namespace DRADEREX.AddIns.Tower.Ams
             HashSet<int> ourSet = new HashSet<int>(ours);
             // Frames with no group tag stay in, since GroupRules skips blank groups and an empty
             // group can never be frozen.
-            int[] est = ours.Where(f => !frozen.Contains((tags.GetTag(TaggedElementKind.Element, f, "AMS.Group") ?? "").Trim())).ToArray();
+            int[] frames = ours.Where(f => !frozen.Contains((tags.GetTag(TaggedElementKind.Element, f, "AMS.Group") ?? "").Trim())).ToArray();
 
             SteelOptimizeInfo r;
             if (TowerDesignProbe.Filter(api))
             {
                 o.Filtered = true;
                 // Rules is already set, so the outcome still reports how many rules were built.
-                if (est.Length == 0) { o.Message = "No frames match the filter."; return; }
-                r = Filter2(api, opts, apply, est);
+                if (frames.Length == 0) { o.Message = "No frames match the filter."; return; }
+                r = OptimizeFiltered(api, opts, apply, frames);
             }
             else
             {
@@ -536,7 +536,7 @@ namespace DRADEREX.AddIns.Tower.Ams
         // ---------------------------------------------------------------------
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private static SteelOptimizeInfo Filter2(IAMSApi api, SteelOptimizeOptions opts, bool apply, int[] frames)
+        private static SteelOptimizeInfo OptimizeFiltered(IAMSApi api, SteelOptimizeOptions opts, bool apply, int[] frames)
         {
             return ((IAMSSteelDesignApi2)api).OptimizeSections(opts, apply, frames);
         }

@@ -100,7 +100,7 @@ namespace DRADEREX.AddIns.Tower.Ams
             catch (Exception) { return new List<string>(); }
         }
 
-        static double D(object o, string p)
+        static double ReadDouble(object o, string p)
         {
             PropertyInfo pi = o.GetType().GetProperty(p);
             if (pi == null) return 0;
@@ -108,7 +108,7 @@ namespace DRADEREX.AddIns.Tower.Ams
             catch (Exception) { return 0; }
         }
 
-        static string S(object o, string p)
+        static string ReadString(object o, string p)
         {
             PropertyInfo pi = o.GetType().GetProperty(p);
             return pi == null ? "" : Convert.ToString(pi.GetValue(o, null), CultureInfo.InvariantCulture) ?? "";
@@ -129,14 +129,14 @@ namespace DRADEREX.AddIns.Tower.Ams
                 if (x == null) continue;
                 var s = new TowerLibSection
                 {
-                    Name = S(x, "Name"),
-                    TypeName = S(x, "TypeName"),
-                    Area = D(x, "Area"),
-                    Depth = D(x, "Depth"),
-                    Width = D(x, "Width"),
-                    Thickness = D(x, "Thickness"),
+                    Name = ReadString(x, "Name"),
+                    TypeName = ReadString(x, "TypeName"),
+                    Area = ReadDouble(x, "Area"),
+                    Depth = ReadDouble(x, "Depth"),
+                    Width = ReadDouble(x, "Width"),
+                    Thickness = ReadDouble(x, "Thickness"),
                 };
-                // D returns 0 for a missing or unreadable property, so rows without a readable
+                // ReadDouble returns 0 for a missing or unreadable property, so rows without a readable
                 // area are dropped here.
                 if (s.Name.Length > 0 && s.Area > 0 && !double.IsNaN(s.Area)) res.Add(s);
             }

@@ -40,8 +40,8 @@ namespace DRADEREX.AddIns.Tower.Ams
             var ca = (AMSPRO.IAMSCableApi)api;
             try { pl.ExistingCables = ca.CableCount; } catch (Exception) { }
 
-            var tags = TowerAms215Probe.Tags(api) ? TowerAms215.FindPrevious(api, towerId) : new List<int>();
-            if (tags.Count == 0)
+            var frames = TowerAms215Probe.Tags(api) ? TowerAms215.FindPrevious(api, towerId) : new List<int>();
+            if (frames.Count == 0)
             {
                 pl.NoTower = true;
                 return pl;
@@ -61,9 +61,9 @@ namespace DRADEREX.AddIns.Tower.Ams
             var ta = (AMSPRO.IAMSTagsApi)api;
             var jointsOfLegs = new HashSet<int>();
             FrameData fd;
-            foreach (var tag in tags)
-                if (string.Equals(ta.GetTag(TaggedElementKind.Frame, tag, "AMS.TowerRole"), LegRole, StringComparison.OrdinalIgnoreCase)
-                    && api.TryGetFrameData(tag, out fd) && fd != null)
+            foreach (var frame in frames)
+                if (string.Equals(ta.GetTag(TaggedElementKind.Frame, frame, "AMS.TowerRole"), LegRole, StringComparison.OrdinalIgnoreCase)
+                    && api.TryGetFrameData(frame, out fd) && fd != null)
                 {
                     jointsOfLegs.Add(fd.StartJoint);
                     jointsOfLegs.Add(fd.EndJoint);
@@ -123,14 +123,14 @@ namespace DRADEREX.AddIns.Tower.Ams
                         if (along > best + 1e-9) { best = along; attach = j; }
                     }
 
-                    var an = xyz[attach];
+                    var attached = xyz[attach];
                     var guy = new TowerMastGuy
                     {
                         Level = lv + 1, Number = g + 1, Attach = attach, Height = h,
                         Azimuth = Norm(az),
                         X = level.Cx + p.Radius * cs, Y = level.Cy + p.Radius * sn, Z = p.AnchorZ,
                     };
-                    double dx = guy.X - an.X, dy = guy.Y - an.Y, dz = an.Z - guy.Z;
+                    double dx = guy.X - attached.X, dy = guy.Y - attached.Y, dz = attached.Z - guy.Z;
                     double hr = Math.Sqrt(dx * dx + dy * dy);
                     // A horizontal run of 40 and a drop of 30 give a length of 50 and a slope of
                     // about 36.87 degrees.
@@ -187,7 +187,7 @@ namespace DRADEREX.AddIns.Tower.Ams
                 var t2 = txn as AMSPRO.IAMSTransaction2;
                 if (t2 != null) { try { t2.Rollback(); w.RolledBack = true; } catch (Exception rb) { w.RollbackError = rb.Message; } }
             }
-            finally { ((IDisposable)txn).Dispose(); }
+            finally { txn.Dispose(); }
             // On failure the lists are emptied so no joint or cable number from an uncommitted
             // write is handed back.
             if (!w.Written) { w.Cables.Clear(); w.Anchors.Clear(); }
@@ -208,12 +208,12 @@ namespace DRADEREX.AddIns.Tower.Ams
             var ca = (AMSPRO.IAMSCableApi)api;
             // The set holds the joints of every frame tagged to the tower, not only the legs, and
             // a cable is reported when either end touches one.
-            var guys = new HashSet<int>();
+            var towerJoints = new HashSet<int>();
             if (TowerAms215Probe.Tags(api))
-                foreach (var tag in TowerAms215.FindPrevious(api, towerId))
+                foreach (var frame in TowerAms215.FindPrevious(api, towerId))
                 {
                     FrameData fd;
-                    if (api.TryGetFrameData(tag, out fd) && fd != null) { guys.Add(fd.StartJoint); guys.Add(fd.EndJoint); }
+                    if (api.TryGetFrameData(frame, out fd) && fd != null) { towerJoints.Add(fd.StartJoint); towerJoints.Add(fd.EndJoint); }
                 }
 
             CableCaseResult res = null;
@@ -231,7 +231,7 @@ namespace DRADEREX.AddIns.Tower.Ams
             for (int i = 1; i <= n; i++)
             {
                 int ji = ca.GetCableJointI(i), jj = ca.GetCableJointJ(i);
-                if (!guys.Contains(ji) && !guys.Contains(jj)) continue;
+                if (!towerJoints.Contains(ji) && !towerJoints.Contains(jj)) continue;
                 var row = new TowerMastCheckRow { Cable = i, JointI = ji, JointJ = jj };
                 double ti = At(res.TI, i), tj = At(res.TJ, i);
                 // NaN ends are dropped, and if both ends are NaN the row keeps its default tension
