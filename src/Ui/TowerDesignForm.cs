@@ -17,7 +17,7 @@ namespace DRADEREX.AddIns.Tower.Ui
     /// </summary>
     public sealed class TowerDesignForm : Form
     {
-        private readonly TowerDesignSession s;
+        private readonly TowerDesignSession session;
         private readonly DataGridView gGroups, gMembers, gConn, gSect, gOpt;
         private readonly TextBox txtDesign, txtConn, txtOpt;
         private readonly CheckBox chkAnalyse, chkSame, chkWeb;
@@ -33,8 +33,8 @@ namespace DRADEREX.AddIns.Tower.Ui
 
         public TowerDesignForm(TowerDesignSession session)
         {
-            s = session;
-            var p = s.Params;
+            this.session = session;
+            var p = session.Params;
             Text = Strings.Get("Des_Title");
             Font = new Font("Segoe UI", 9f);
             AutoScaleMode = AutoScaleMode.Dpi;
@@ -51,7 +51,7 @@ namespace DRADEREX.AddIns.Tower.Ui
 
             var info = new Label
             {
-                Text = Strings.Format("Des_Header", s.TowerId) + Environment.NewLine + Strings.Get("Des_AmsOnly"),
+                Text = Strings.Format("Des_Header", session.TowerId) + Environment.NewLine + Strings.Get("Des_AmsOnly"),
                 AutoSize = true,
                 MaximumSize = new Size(1000, 0)
             };
@@ -62,7 +62,7 @@ namespace DRADEREX.AddIns.Tower.Ui
             layout.Controls.Add(tabs);
 
             // Design
-            chkAnalyse = new CheckBox { Text = Strings.Get("Des_AnalyseFirst"), Checked = p.AnalyseFirst && s.AnalysisAvailable, Enabled = s.AnalysisAvailable, AutoSize = true };
+            chkAnalyse = new CheckBox { Text = Strings.Get("Des_AnalyseFirst"), Checked = p.AnalyseFirst && session.AnalysisAvailable, Enabled = session.AnalysisAvailable, AutoSize = true };
             numSlC = Num(p.SlenderCompression, 1, 1000, 0);
             numSlT = Num(p.SlenderTension, 1, 1000, 0);
             var btnRun = new Button { Text = Strings.Get("Des_Run"), Width = 150, Height = 28 };
@@ -87,11 +87,11 @@ namespace DRADEREX.AddIns.Tower.Ui
             btnRun.Click += delegate { Run(); };
             btnCsv.Click += delegate
             {
-                if (s.LastReport == null) return;
+                if (session.LastReport == null) return;
                 // The UTF-8 byte order mark lets readers detect the encoding of non-Latin names.
                 using (var dlg = new SaveFileDialog { Filter = "CSV (*.csv)|*.csv", FileName = "tower_design.csv" })
                     if (dlg.ShowDialog(this) == DialogResult.OK)
-                        System.IO.File.WriteAllText(dlg.FileName, TowerDesign.ToCsv(s.LastReport),
+                        System.IO.File.WriteAllText(dlg.FileName, TowerDesign.ToCsv(session.LastReport),
                             new System.Text.UTF8Encoding(true));
             };
 
@@ -114,36 +114,36 @@ namespace DRADEREX.AddIns.Tower.Ui
                     r.Holes.ToString(CultureInfo.CurrentCulture), N(r.HoleDiaMm), N(r.LengthMm),
                     Pick(Legs, r.AngleLeg), N(r.SpacingMm), N(r.GapMm));
             }
-            var btnConnPreview = new Button { Text = Strings.Get("Loads_Preview"), Width = 130, Height = 28, Enabled = s.TagsAvailable };
+            var btnConnPreview = new Button { Text = Strings.Get("Loads_Preview"), Width = 130, Height = 28, Enabled = session.TagsAvailable };
             btnConnWrite = new Button { Text = Strings.Get("Des_ConnWrite"), Width = 170, Height = 28, Enabled = false };
             txtConn = Box(Strings.Get("Des_ConnHelp"));
             tabs.TabPages.Add(Page("Des_TabConn", Flow(btnConnPreview, btnConnWrite), txtConn, gConn));
             // Any edit in this grid makes the last preview stale. Clearing LastConn stops Write
             // from acting on tags computed from earlier values.
-            gConn.CellValueChanged += delegate { btnConnWrite.Enabled = false; s.LastConn = null; };
+            gConn.CellValueChanged += delegate { btnConnWrite.Enabled = false; session.LastConn = null; };
             btnConnPreview.Click += delegate
             {
-                // The grid is copied into s.Params before previewing, so the preview reflects the
+                // The grid is copied into session.Params before previewing, so the preview reflects the
                 // values on screen. A bad number stops here and leaves the last preview in place.
                 if (!ReadConn()) return;
-                s.LastConn = TowerDesign.PreviewConnections(s.Api, s.TowerId, s.Params);
-                txtConn.Text = TowerForm.ConnPreviewText(s.LastConn);
+                session.LastConn = TowerDesign.PreviewConnections(session.Api, session.TowerId, session.Params);
+                txtConn.Text = TowerForm.ConnPreviewText(session.LastConn);
                 // Write is enabled only when the tag interface and the tower were both found and
                 // the preview would set or remove at least one tag.
-                btnConnWrite.Enabled = !s.LastConn.Unavailable && !s.LastConn.NoTower
-                                    && s.LastConn.Set + s.LastConn.Removed > 0;
+                btnConnWrite.Enabled = !session.LastConn.Unavailable && !session.LastConn.NoTower
+                                    && session.LastConn.Set + session.LastConn.Removed > 0;
             };
             btnConnWrite.Click += delegate
             {
-                if (s.LastConn == null) return;
-                var r = TowerDesign.WriteConnections(s.Api, s.LastConn);
-                s.Api.Log("Tower: connection tags set " + r.Set + " removed " + r.Removed
+                if (session.LastConn == null) return;
+                var r = TowerDesign.WriteConnections(session.Api, session.LastConn);
+                session.Api.Log("Tower: connection tags set " + r.Set + " removed " + r.Removed
                           + (r.Error == null ? "" : " error " + r.Error), r.Error == null ? LogLevel.Message : LogLevel.Error);
                 txtConn.Text = TowerForm.ConnResultText(r) + Environment.NewLine + Strings.Get("Des_RerunAfter");
                 // Connection tags feed the design, so an optimisation preview made before this
                 // write no longer matches the model. It is dropped and Apply is disabled along
                 // with the write.
-                btnConnWrite.Enabled = false; s.LastConn = null; s.LastPreview = null; btnApply.Enabled = false;
+                btnConnWrite.Enabled = false; session.LastConn = null; session.LastPreview = null; btnApply.Enabled = false;
             };
 
             // Optimisation
@@ -168,7 +168,7 @@ namespace DRADEREX.AddIns.Tower.Ui
             gOpt = Grid(true, "Des_ColFrame", "Col_Group", "Des_ColOld", "Des_ColNew",
                 "Des_ColOldRatio", "Des_ColNewRatio", "Des_ColNotes");
             txtOpt = Box(Strings.Get("Des_OptHelp") + Environment.NewLine
-                         + Strings.Get(s.FilterAvailable ? "Des_OptFiltered" : "Des_OptWholeModel"));
+                         + Strings.Get(session.FilterAvailable ? "Des_OptFiltered" : "Des_OptWholeModel"));
             var optTop = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, AutoSize = true };
             optTop.Controls.Add(Flow(new Label { Text = Strings.Get("Des_Target"), AutoSize = true, Margin = new Padding(3, 6, 3, 3) },
                 numTarget, chkSame, chkWeb,
@@ -184,28 +184,28 @@ namespace DRADEREX.AddIns.Tower.Ui
 
             // Editing the section rules, the target ratio or the group/web options makes the last
             // optimisation preview stale, so Apply is disabled until a new preview is made.
-            EventHandler stale = delegate { btnApply.Enabled = false; s.LastPreview = null; };
+            EventHandler stale = delegate { btnApply.Enabled = false; session.LastPreview = null; };
             gSect.CellValueChanged += delegate { stale(this, EventArgs.Empty); };
             numTarget.ValueChanged += stale; chkSame.CheckedChanged += stale; chkWeb.CheckedChanged += stale;
             btnPreview.Click += delegate
             {
                 if (!ReadSect()) return;
-                Show(TowerDesign.Optimize(s.Api, s.TowerId, s.Params, false));
+                Show(TowerDesign.Optimize(session.Api, session.TowerId, session.Params, false));
             };
             btnApply.Click += delegate
             {
                 // Apply needs a stored preview, and the grid is read again first. Optimize then
                 // recomputes from the current parameters rather than replaying the preview rows,
                 // so the count in the confirmation is the preview's count.
-                if (s.LastPreview == null || !ReadSect()) return;
-                if (MessageBox.Show(this, Strings.Format("Des_ApplyConfirm", s.LastPreview.ChangeCount),
+                if (session.LastPreview == null || !ReadSect()) return;
+                if (MessageBox.Show(this, Strings.Format("Des_ApplyConfirm", session.LastPreview.ChangeCount),
                         Text, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
-                var r = TowerDesign.Optimize(s.Api, s.TowerId, s.Params, true);
-                s.Api.Log("Tower: optimise applied=" + r.Applied + " changes " + r.ChangeCount
+                var r = TowerDesign.Optimize(session.Api, session.TowerId, session.Params, true);
+                session.Api.Log("Tower: optimise applied=" + r.Applied + " changes " + r.ChangeCount
                           + " undo " + r.UndoRecorded + (r.Error == null ? "" : " error " + r.Error),
                     r.Error == null ? LogLevel.Message : LogLevel.Error);
                 Show(r);
-                btnApply.Enabled = false; s.LastPreview = null;
+                btnApply.Enabled = false; session.LastPreview = null;
                 txtOpt.AppendText(Environment.NewLine + Strings.Get("Des_RerunAfter"));
             };
             btnLoop.Click += delegate
@@ -213,19 +213,19 @@ namespace DRADEREX.AddIns.Tower.Ui
                 // The loop runs both design and optimisation, so it needs both parameter sets from
                 // the screen.
                 if (!ReadSect() || !ReadDesign()) return;
-                if (MessageBox.Show(this, Strings.Format("Des_LoopConfirm", s.Params.MaxLoops),
+                if (MessageBox.Show(this, Strings.Format("Des_LoopConfirm", session.Params.MaxLoops),
                         Text, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
                 // The previous cursor is restored in finally, even when the loop throws.
                 var prev = Cursor; Cursor = Cursors.WaitCursor;
                 try
                 {
-                    var r = TowerDesign.Loop(s.Api, s.TowerId, s.Params);
-                    s.Api.Log("Tower: design loop " + r.End + " passes " + r.Steps.Count, LogLevel.Message);
+                    var r = TowerDesign.Loop(session.Api, session.TowerId, session.Params);
+                    session.Api.Log("Tower: design loop " + r.End + " passes " + r.Steps.Count, LogLevel.Message);
                     if (r.Last != null) ShowReport(r.Last);
                     txtOpt.Text = TowerForm.LoopText(r);
                     // The loop may already have changed sections, so an earlier optimisation
                     // preview no longer applies.
-                    btnApply.Enabled = false; s.LastPreview = null;
+                    btnApply.Enabled = false; session.LastPreview = null;
                 }
                 finally { Cursor = prev; }
             };
@@ -236,15 +236,15 @@ namespace DRADEREX.AddIns.Tower.Ui
             cmbCode = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 150 };
             cmbCode.Items.AddRange(TowerDesignCode.Choices);
             // A wanted code that is not among the choices falls back to SP16.13330.
-            cmbCode.SelectedItem = TowerDesignCode.Choices.Contains(s.WantedCode) ? s.WantedCode : "SP16.13330";
+            cmbCode.SelectedItem = TowerDesignCode.Choices.Contains(session.WantedCode) ? session.WantedCode : "SP16.13330";
             var btnOnePrev = new Button { Text = Strings.Get("Loads_Preview"), Width = 130, Height = 28 };
             btnOneRun = new Button { Text = Strings.Get("One_Run"), Width = 190, Height = 28, Enabled = false,
                 Font = new Font(Font, FontStyle.Bold) };
             // A report kept in the session from an earlier run enables saving right away.
-            btnRepAr = new Button { Text = Strings.Get("One_ReportAr"), Width = 150, Height = 28, Enabled = s.LastReport != null };
-            btnRepRu = new Button { Text = Strings.Get("One_ReportRu"), Width = 150, Height = 28, Enabled = s.LastReport != null };
+            btnRepAr = new Button { Text = Strings.Get("One_ReportAr"), Width = 150, Height = 28, Enabled = session.LastReport != null };
+            btnRepRu = new Button { Text = Strings.Get("One_ReportRu"), Width = 150, Height = 28, Enabled = session.LastReport != null };
             // The density comes from the parameters and is clamped into 1000..20000.
-            numDensity = Num(TowerOneClick.Density(s.Params), 1000, 20000, 0);
+            numDensity = Num(TowerOneClick.Density(session.Params), 1000, 20000, 0);
             var oneTop = Flow(
                 new Label { Text = Strings.Get("One_Code"), AutoSize = true, Margin = new Padding(3, 6, 3, 3) },
                 cmbCode, btnOnePrev, btnOneRun, btnRepAr, btnRepRu,
@@ -252,11 +252,11 @@ namespace DRADEREX.AddIns.Tower.Ui
                 numDensity);
             cmbLib = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 170 };
             cmbLibType = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 170 };
-            numLibMax = Num(TowerSectionLibrary.MaxPerGroup(s.Params), 1, 40, 0);
+            numLibMax = Num(TowerSectionLibrary.MaxPerGroup(session.Params), 1, 40, 0);
             cmbLib.Items.Add(Strings.Get("One_LibNone"));
-            bool libAvailable = TowerSectionLibrary.Available(s.Api);
-            if (libAvailable) foreach (var n in TowerSectionLibrary.Names(s.Api)) cmbLib.Items.Add(n);
-            int li = cmbLib.Items.IndexOf(s.Params.LibraryName ?? "");
+            bool libAvailable = TowerSectionLibrary.Available(session.Api);
+            if (libAvailable) foreach (var n in TowerSectionLibrary.Names(session.Api)) cmbLib.Items.Add(n);
+            int li = cmbLib.Items.IndexOf(session.Params.LibraryName ?? "");
             // A saved name that is not in the list, or a missing library interface, falls back to
             // entry 0, the "none" entry.
             cmbLib.SelectedIndex = li > 0 ? li : 0;
@@ -265,9 +265,9 @@ namespace DRADEREX.AddIns.Tower.Ui
             cmbLib.Enabled = libAvailable && cmbLib.Items.Count > 1;
             FillLibTypes();
             // Any library setting feeds the plan, so a change forces a new preview before Run.
-            cmbLib.SelectedIndexChanged += delegate { FillLibTypes(); btnOneRun.Enabled = false; s.LastOnePlan = null; };
-            cmbLibType.SelectedIndexChanged += delegate { btnOneRun.Enabled = false; s.LastOnePlan = null; };
-            numLibMax.ValueChanged += delegate { btnOneRun.Enabled = false; s.LastOnePlan = null; };
+            cmbLib.SelectedIndexChanged += delegate { FillLibTypes(); btnOneRun.Enabled = false; session.LastOnePlan = null; };
+            cmbLibType.SelectedIndexChanged += delegate { btnOneRun.Enabled = false; session.LastOnePlan = null; };
+            numLibMax.ValueChanged += delegate { btnOneRun.Enabled = false; session.LastOnePlan = null; };
             var libTop = Flow(
                 new Label { Text = Strings.Get("One_Lib"), AutoSize = true, Margin = new Padding(3, 6, 3, 3) },
                 cmbLib,
@@ -287,47 +287,47 @@ namespace DRADEREX.AddIns.Tower.Ui
             // The code is part of the plan, so changing it forces a new preview.
             cmbCode.SelectedIndexChanged += delegate
             {
-                btnOneRun.Enabled = false; s.LastOnePlan = null;
-                s.WantedCode = (string)cmbCode.SelectedItem;
+                btnOneRun.Enabled = false; session.LastOnePlan = null;
+                session.WantedCode = (string)cmbCode.SelectedItem;
             };
             btnOnePrev.Click += delegate
             {
                 if (!ReadSect() || !ReadDesign()) return;
-                s.WantedCode = (string)cmbCode.SelectedItem;
-                s.LastOnePlan = TowerOneClick.Plan(s.Api, s.TowerId, s.Params, s.WantedCode);
-                txtOne.Text = TowerForm.OneClickPlanText(s.LastOnePlan);
+                session.WantedCode = (string)cmbCode.SelectedItem;
+                session.LastOnePlan = TowerOneClick.Plan(session.Api, session.TowerId, session.Params, session.WantedCode);
+                txtOne.Text = TowerForm.OneClickPlanText(session.LastOnePlan);
                 // Run is enabled only when the plan reports itself ready.
-                btnOneRun.Enabled = s.LastOnePlan.Ready;
+                btnOneRun.Enabled = session.LastOnePlan.Ready;
             };
             btnOneRun.Click += delegate
             {
                 // Run recomputes with the current parameters and code. The stored plan only gates
                 // the button and supplies the loop count shown in the confirmation.
-                if (s.LastOnePlan == null || !ReadSect() || !ReadDesign()) return;
-                if (MessageBox.Show(this, Strings.Format("One_Confirm", s.LastOnePlan.MaxLoops),
+                if (session.LastOnePlan == null || !ReadSect() || !ReadDesign()) return;
+                if (MessageBox.Show(this, Strings.Format("One_Confirm", session.LastOnePlan.MaxLoops),
                         Text, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
                 var prev = Cursor; Cursor = Cursors.WaitCursor;
                 try
                 {
-                    var r = TowerOneClick.Run(s.Api, s.TowerId, s.Params, s.WantedCode);
-                    s.LastOneClick = r;
-                    s.Api.Log("Tower: one click " + r.End + " code " + r.CodeUsed
+                    var r = TowerOneClick.Run(session.Api, session.TowerId, session.Params, session.WantedCode);
+                    session.LastOneClick = r;
+                    session.Api.Log("Tower: one click " + r.End + " code " + r.CodeUsed
                               + (r.Code != null && r.Code.Fallback ? " (fallback " + r.Code.MessageKey + ")" : "")
                               + " passes " + (r.Loop == null ? 0 : r.Loop.Steps.Count)
                               + " insufficient " + r.Insufficient.Count,
                         r.Stable ? LogLevel.Message : LogLevel.Error);
                     if (r.Loop != null && r.Loop.Last != null) ShowReport(r.Loop.Last);
                     txtOne.Text = TowerForm.OneClickText(r);
-                    btnOneRun.Enabled = false; s.LastOnePlan = null;
+                    btnOneRun.Enabled = false; session.LastOnePlan = null;
                     // A one-click run can change sections, so any optimisation preview is dropped
                     // as well.
-                    btnApply.Enabled = false; s.LastPreview = null;
+                    btnApply.Enabled = false; session.LastPreview = null;
                 }
                 finally { Cursor = prev; }
             };
             btnRepAr.Click += delegate { SaveReport(AmsLanguage.Arabic); };
             btnRepRu.Click += delegate { SaveReport(AmsLanguage.Russian); };
-            if (s.StartOneClick) tabs.SelectedTab = tabOne;
+            if (session.StartOneClick) tabs.SelectedTab = tabOne;
 
             var bottom = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, FlowDirection = FlowDirection.RightToLeft };
             var btnClose = new Button { Text = Strings.Get("Btn_Close"), DialogResult = DialogResult.Cancel, Width = 110, Height = 30 };
@@ -352,8 +352,8 @@ namespace DRADEREX.AddIns.Tower.Ui
             {
                 // The checkbox is read directly. It is only enabled when the analysis interface
                 // exists.
-                var r = TowerDesign.Run(s.Api, s.TowerId, chkAnalyse.Checked);
-                s.Api.Log("Tower: steel design ran=" + r.Ran + " checked " + r.Checked + " failed " + r.Failed
+                var r = TowerDesign.Run(session.Api, session.TowerId, chkAnalyse.Checked);
+                session.Api.Log("Tower: steel design ran=" + r.Ran + " checked " + r.Checked + " failed " + r.Failed
                           + " " + r.Message, r.Errors.Count == 0 ? LogLevel.Message : LogLevel.Error);
                 ShowReport(r);
             }
@@ -361,42 +361,42 @@ namespace DRADEREX.AddIns.Tower.Ui
         }
 
         /// <summary>What the reports read from.</summary>
-        public static TowerReportInput ReportInput(TowerDesignSession s)
+        public static TowerReportInput ReportInput(TowerDesignSession session)
         {
             // A null tower id becomes "" for the report and for the cable lookup.
             return new TowerReportInput
             {
-                Design = s.LastReport,
-                Loads = s.LoadPlan,
-                OneClick = s.LastOneClick,
-                TowerId = s.TowerId ?? "",
+                Design = session.LastReport,
+                Loads = session.LoadPlan,
+                OneClick = session.LastOneClick,
+                TowerId = session.TowerId ?? "",
                 Version = "1.11.0",
                 When = DateTime.Now,
-                Cables = TowerMastCables.LastFor(s.TowerId ?? ""),
+                Cables = TowerMastCables.LastFor(session.TowerId ?? ""),
             };
         }
 
         private void SaveReport(AmsLanguage lang)
         {
             // Nothing is written until a design report exists.
-            if (s.LastReport == null) return;
+            if (session.LastReport == null) return;
             using (var dlg = new SaveFileDialog { Filter = "HTML (*.html)|*.html",
                 FileName = "tower_report_" + TowerReport.LangCode(lang) + ".html" })
             {
                 if (dlg.ShowDialog(this) != DialogResult.OK) return;
-                System.IO.File.WriteAllText(dlg.FileName, TowerReport.Html(ReportInput(s), lang),
+                System.IO.File.WriteAllText(dlg.FileName, TowerReport.Html(ReportInput(session), lang),
                     new System.Text.UTF8Encoding(true));
-                s.Api.Log("Tower: report " + TowerReport.LangCode(lang) + " saved to " + dlg.FileName, LogLevel.Message);
+                session.Api.Log("Tower: report " + TowerReport.LangCode(lang) + " saved to " + dlg.FileName, LogLevel.Message);
             }
         }
 
         private void ShowReport(TowerDesignReport r)
         {
-            s.LastReport = r;
+            session.LastReport = r;
             // Skipped while the one-click report buttons have not been created.
             if (btnRepAr != null) { btnRepAr.Enabled = true; btnRepRu.Enabled = true; }
             txtDesign.Text = TowerForm.DesignSummary(r) + Environment.NewLine
-                             + Strings.Format("Des_SlenderRefNow", N(s.Params.SlenderCompression), N(s.Params.SlenderTension));
+                             + Strings.Format("Des_SlenderRefNow", N(session.Params.SlenderCompression), N(session.Params.SlenderTension));
             gGroups.Rows.Clear(); gMembers.Rows.Clear();
             // CSV export is offered only when the design ran and produced rows.
             btnCsv.Enabled = r.Ran && r.Rows.Count > 0;
@@ -439,7 +439,7 @@ namespace DRADEREX.AddIns.Tower.Ui
             // and nothing blocked it. An outcome that was already applied is never stored, so it
             // cannot be applied twice.
             bool ok = !o.Applied && o.Error == null && !o.Blocked && !o.NotCurrent && !o.Unavailable && !o.NoTower && o.ChangeCount > 0;
-            s.LastPreview = ok ? o : null;
+            session.LastPreview = ok ? o : null;
             btnApply.Enabled = ok;
         }
 
@@ -472,11 +472,11 @@ namespace DRADEREX.AddIns.Tower.Ui
             // so switching books keeps a type name both books share.
             string keep = cmbLibType.SelectedIndex > 0
                 ? Convert.ToString(cmbLibType.SelectedItem)
-                : (s.Params.LibraryType ?? "");
+                : (session.Params.LibraryType ?? "");
             cmbLibType.Items.Clear();
             cmbLibType.Items.Add(Strings.Get("One_LibAll"));
             if (cmbLib.SelectedIndex > 0)
-                foreach (var t in TowerSectionLibrary.Types(s.Api, Convert.ToString(cmbLib.SelectedItem)))
+                foreach (var t in TowerSectionLibrary.Types(session.Api, Convert.ToString(cmbLib.SelectedItem)))
                     cmbLibType.Items.Add(t);
             int idx = -1;
             // The search starts at 1 to skip the "all" entry. If names repeat, the last match
@@ -494,7 +494,7 @@ namespace DRADEREX.AddIns.Tower.Ui
         /// </summary>
         private bool ReadDesign()
         {
-            var p = s.Params;
+            var p = session.Params;
             p.AnalyseFirst = chkAnalyse.Checked;
             p.SlenderCompression = (double)numSlC.Value;
             p.SlenderTension = (double)numSlT.Value;
@@ -524,12 +524,12 @@ namespace DRADEREX.AddIns.Tower.Ui
 
         private bool ReadConn()
         {
-            // Grid rows are matched to s.Params.Connections by position, which holds because the
+            // Grid rows are matched to session.Params.Connections by position, which holds because the
             // rows were added in that order. Rows beyond either count are ignored.
-            for (int i = 0; i < gConn.Rows.Count && i < s.Params.Connections.Count; i++)
+            for (int i = 0; i < gConn.Rows.Count && i < session.Params.Connections.Count; i++)
             {
                 var row = gConn.Rows[i];
-                var c = s.Params.Connections[i];
+                var c = session.Params.Connections[i];
                 // Fixed column positions: 4 holes, 5 hole diameter, 6 length, 8 spacing, 9 gap.
                 // Column 7 is the angle-leg combo. Inserting a column shifts all of these.
                 if (!Dbl(row.Cells[4].Value, out double holes) || !Dbl(row.Cells[5].Value, out double dia)
@@ -555,12 +555,12 @@ namespace DRADEREX.AddIns.Tower.Ui
 
         private bool ReadSect()
         {
-            for (int i = 0; i < gSect.Rows.Count && i < s.Params.Sections.Count; i++)
+            for (int i = 0; i < gSect.Rows.Count && i < session.Params.Sections.Count; i++)
             {
                 var row = gSect.Rows[i];
-                var r = s.Params.Sections[i];
+                var r = session.Params.Sections[i];
                 // Column 4 is minimum thickness and column 5 is maximum depth, matched to
-                // s.Params.Sections by position.
+                // session.Params.Sections by position.
                 if (!Dbl(row.Cells[4].Value, out double t) || !Dbl(row.Cells[5].Value, out double d))
                 {
                     txtOpt.Text = Strings.Format("Loads_BadNumber", i + 1);
@@ -574,10 +574,10 @@ namespace DRADEREX.AddIns.Tower.Ui
                 r.LibraryType = row.Cells.Count > 6 ? (Convert.ToString(row.Cells[6].Value) ?? "").Trim() : "";
             }
             // These form-level values are written only after every row has parsed.
-            s.Params.TargetRatio = (double)numTarget.Value;
-            s.Params.SameSectionPerGroup = chkSame.Checked;
-            s.Params.WebNotLargerThanChord = chkWeb.Checked;
-            s.Params.MaxLoops = (int)numLoops.Value;
+            session.Params.TargetRatio = (double)numTarget.Value;
+            session.Params.SameSectionPerGroup = chkSame.Checked;
+            session.Params.WebNotLargerThanChord = chkWeb.Checked;
+            session.Params.MaxLoops = (int)numLoops.Value;
             return true;
         }
 

@@ -143,7 +143,7 @@ namespace DRADEREX.AddIns.Tower.Tests
             var session = Design(dlg =>
             {
                 Click(dlg, "Des_TabDesign", "Des_Run");
-                TowerDesignReport r = Get<TowerDesignSession>(dlg, "s").LastReport;
+                TowerDesignReport r = Get<TowerDesignSession>(dlg, "session").LastReport;
                 Assert.True(r.Ran && r.AnalysisRan && r.Extras && r.Checked == api.FrameCount && r.Failed > 0 && r.Slender > 0);
                 Assert.StartsWith(TowerForm.DesignSummary(r), F<TextBox>(dlg, "txtDesign").Text);
                 var groups = Rows(dlg, "gGroups");
@@ -223,7 +223,7 @@ namespace DRADEREX.AddIns.Tower.Tests
                 Assert.Equal(Strings.Get("Des_RunFirst"), F<TextBox>(dlg, "txtOpt").Text);
                 Click(dlg, "Des_TabDesign", "Des_Run");
                 Click(dlg, "Des_TabOpt", "Loads_Preview");
-                TowerOptimizeOutcome o = Get<TowerDesignSession>(dlg, "s").LastPreview;
+                TowerOptimizeOutcome o = Get<TowerDesignSession>(dlg, "session").LastPreview;
                 Assert.True(o.Filtered && o.ChangeCount > 0 && F<Button>(dlg, "btnApply").Enabled);
                 Assert.Equal(o.ChangeCount, Rows(dlg, "gOpt").Count);
                 var changes = o.Rows.Where(x => x.WillChange).ToList();

@@ -124,7 +124,7 @@ namespace DRADEREX.AddIns.Tower.Tests
             TowerDesignSession session = null;
             DesignDialog(dlg =>
             {
-                session = Get<TowerDesignSession>(dlg, "s");
+                session = Get<TowerDesignSession>(dlg, "session");
                 Assert.Same(Get<TabPage>(dlg, "tabOne"), Get<TabControl>(dlg, "tabsRef").SelectedTab);
                 Get<ComboBox>(dlg, "cmbCode").SelectedItem = TowerDesignCode.Aisc;
                 Get<ComboBox>(dlg, "cmbLib").SelectedItem = "AISC14M";
@@ -185,7 +185,7 @@ namespace DRADEREX.AddIns.Tower.Tests
             TowerDesignSession session = null;
             DesignDialog(dlg =>
             {
-                session = Get<TowerDesignSession>(dlg, "s");
+                session = Get<TowerDesignSession>(dlg, "session");
                 PreviewAndRun(dlg);
                 html[AmsLanguage.Arabic] = Report(dlg, "btnRepAr", "tower_report_ar.html");
                 html[AmsLanguage.Russian] = Report(dlg, "btnRepRu", "tower_report_ru.html");
