@@ -404,7 +404,7 @@ namespace DRADEREX.AddIns.Tower.Ui
             foreach (var g in r.Groups)
             {
                 int i = gGroups.Rows.Add(g.Group, Strings.Get("Des_Cat" + g.Category), g.Count.ToString(ci),
-                    g.Sections, TowerFormR(g.MaxRatio), g.Failed.ToString(ci), g.WorstCheck, g.WorstCombo);
+                    g.Sections, FormatRatio(g.MaxRatio), g.Failed.ToString(ci), g.WorstCheck, g.WorstCombo);
                 // Failure takes precedence over slenderness in the group colour.
                 if (g.Failed > 0) gGroups.Rows[i].DefaultCellStyle.BackColor = Color.MistyRose;
                 else if (g.Slender > 0) gGroups.Rows[i].DefaultCellStyle.BackColor = Color.LightYellow;
@@ -413,7 +413,7 @@ namespace DRADEREX.AddIns.Tower.Ui
             // "-".
             foreach (var m in r.Rows.OrderByDescending(y => double.IsNaN(y.Ratio) ? -1 : y.Ratio))
             {
-                int i = gMembers.Rows.Add(m.Frame.ToString(ci), m.Group, m.Section, TowerFormR(m.Ratio),
+                int i = gMembers.Rows.Add(m.Frame.ToString(ci), m.Group, m.Section, FormatRatio(m.Ratio),
                     m.Status, m.Check, string.IsNullOrEmpty(m.GovCombo) ? m.Combo : m.GovCombo, m.Notes);
                 // Red only for members that were actually designed and failed. Slenderness marks a
                 // member yellow only when it has not failed.
@@ -432,7 +432,7 @@ namespace DRADEREX.AddIns.Tower.Ui
             foreach (var r in o.Rows.Where(x => x.WillChange || x.Outside))
             {
                 int i = gOpt.Rows.Add(r.Frame.ToString(ci), r.Group, r.OldName, r.NewName,
-                    TowerFormR(r.OldRatio), TowerFormR(r.NewRatio), (r.Outside ? "[!] " : "") + r.Note);
+                    FormatRatio(r.OldRatio), FormatRatio(r.NewRatio), (r.Outside ? "[!] " : "") + r.Note);
                 if (r.Outside) gOpt.Rows[i].DefaultCellStyle.BackColor = Color.MistyRose;
             }
             // A preview is stored, and Apply enabled, only when it changes at least one section
@@ -446,7 +446,7 @@ namespace DRADEREX.AddIns.Tower.Ui
         /// <summary>
         /// Three decimals with NaN shown as "-". For example, 0.85674 shows as "0.857".
         /// </summary>
-        private static string TowerFormR(double v) { return double.IsNaN(v) ? "-" : v.ToString("0.000", CultureInfo.CurrentCulture); }
+        private static string FormatRatio(double v) { return double.IsNaN(v) ? "-" : v.ToString("0.000", CultureInfo.CurrentCulture); }
 
         /// <summary>
         /// Up to three decimals with trailing zeros dropped: 20 shows as "20", 12.5 as "12.5" and
