@@ -111,8 +111,8 @@ namespace DRADEREX.AddIns.Tower.Ui
                 // Stored type and leg strings pass through Pick, so combo cells only receive
                 // values that exist in their item lists.
                 gConn.Rows.Add(Strings.Get("Des_Cat" + r.Category), r.Enabled, Pick(Types, r.Type), Pick(Legs, r.Leg),
-                    r.Holes.ToString(CultureInfo.CurrentCulture), N(r.HoleDiaMm), N(r.LengthMm),
-                    Pick(Legs, r.AngleLeg), N(r.SpacingMm), N(r.GapMm));
+                    r.Holes.ToString(CultureInfo.CurrentCulture), FormatNumber(r.HoleDiaMm), FormatNumber(r.LengthMm),
+                    Pick(Legs, r.AngleLeg), FormatNumber(r.SpacingMm), FormatNumber(r.GapMm));
             }
             var btnConnPreview = new Button { Text = Strings.Get("Loads_Preview"), Width = 130, Height = 28, Enabled = session.TagsAvailable };
             btnConnWrite = new Button { Text = Strings.Get("Des_ConnWrite"), Width = 170, Height = 28, Enabled = false };
@@ -155,7 +155,7 @@ namespace DRADEREX.AddIns.Tower.Ui
             foreach (var k in p.Sections)
             {
                 gSect.Rows.Add(Strings.Get("Des_Cat" + k.Category), k.Optimize, k.Families, k.CustomList,
-                    N(k.MinThicknessMm), N(k.MaxDepthMm), k.LibraryType ?? "");
+                    FormatNumber(k.MinThicknessMm), FormatNumber(k.MaxDepthMm), k.LibraryType ?? "");
             }
             numTarget = Num(p.TargetRatio, 0.1m, 2, 2);
             numLoops = Num(p.MaxLoops, 1, 10, 0);
@@ -396,7 +396,7 @@ namespace DRADEREX.AddIns.Tower.Ui
             // Skipped while the one-click report buttons have not been created.
             if (btnRepAr != null) { btnRepAr.Enabled = true; btnRepRu.Enabled = true; }
             txtDesign.Text = TowerForm.DesignSummary(r) + Environment.NewLine
-                             + Strings.Format("Des_SlenderRefNow", N(session.Params.SlenderCompression), N(session.Params.SlenderTension));
+                             + Strings.Format("Des_SlenderRefNow", FormatNumber(session.Params.SlenderCompression), FormatNumber(session.Params.SlenderTension));
             gGroups.Rows.Clear(); gMembers.Rows.Clear();
             // CSV export is offered only when the design ran and produced rows.
             btnCsv.Enabled = r.Ran && r.Rows.Count > 0;
@@ -452,7 +452,7 @@ namespace DRADEREX.AddIns.Tower.Ui
         /// Up to three decimals with trailing zeros dropped: 20 shows as "20", 12.5 as "12.5" and
         /// 1.23456 as "1.235".
         /// </summary>
-        private static string N(double v) { return v.ToString("0.###", CultureInfo.CurrentCulture); }
+        private static string FormatNumber(double v) { return v.ToString("0.###", CultureInfo.CurrentCulture); }
         private static string Pick(string[] a, string v)
         {
             // This maps a stored value, ignoring case, onto the exact item spelling. Unknown or

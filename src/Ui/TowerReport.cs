@@ -53,7 +53,7 @@ namespace DRADEREX.AddIns.Tower.Ui
         /// NaN and infinities print as "-". The invariant culture keeps a point as the separator,
         /// e.g. 1234.5678 with "0.###" gives "1234.568".
         /// </summary>
-        static string N(double v, string f)
+        static string FormatNumber(double v, string f)
         {
             return (!double.IsNaN(v) && !double.IsInfinity(v)) ? v.ToString(f, Inv) : "-";
         }
@@ -133,7 +133,7 @@ namespace DRADEREX.AddIns.Tower.Ui
                 foreach (var c in ld.Cases)
                     sb.Append("<tr><td>").Append(E(ld.Prefix + c.Key)).Append("</td>")
                       .Append("<td>").Append(E(c.Type)).Append("</td>")
-                      .Append(Num(N(c.SumFx, "0.###"))).Append(Num(N(c.SumFy, "0.###"))).Append(Num(N(c.SumFz, "0.###"))).Append(Num(N(c.SumMember, "0.###")))
+                      .Append(Num(FormatNumber(c.SumFx, "0.###"))).Append(Num(FormatNumber(c.SumFy, "0.###"))).Append(Num(FormatNumber(c.SumFz, "0.###"))).Append(Num(FormatNumber(c.SumMember, "0.###")))
                       .Append("</tr>\n");
                 sb.Append("</table>\n");
                 if (ld.Combos.Count > 0)
@@ -174,7 +174,7 @@ namespace DRADEREX.AddIns.Tower.Ui
                 sb.Append("<tr><td>").Append(E(Name(r))).Append("</td>")
                   .Append("<td>").Append(E(r.Group)).Append("</td>")
                   .Append("<td>").Append(E(r.Section)).Append("</td>")
-                  .Append(Num(N(r.AxialKN, "0.##")))
+                  .Append(Num(FormatNumber(r.AxialKN, "0.##")))
                   .Append("<td>").Append(E(role)).Append("</td>")
                   .Append("<td>").Append(E(string.IsNullOrEmpty(r.GovCombo) ? r.Combo : r.GovCombo)).Append("</td></tr>\n");
             }
@@ -197,7 +197,7 @@ namespace DRADEREX.AddIns.Tower.Ui
                 sb.Append("<tr").Append(cls).Append("><td>").Append(E(Name(r))).Append("</td>")
                   .Append("<td>").Append(E(r.Group)).Append("</td>")
                   .Append("<td>").Append(E(r.Section)).Append("</td>")
-                  .Append(Num(N(r.Ratio, "0.000")))
+                  .Append(Num(FormatNumber(r.Ratio, "0.000")))
                   .Append("<td>").Append(E(r.Status)).Append("</td>")
                   .Append("<td>").Append(E(r.Check)).Append("</td>")
                   .Append("<td class=\"num\">").Append(E(r.Clause)).Append("</td>")
@@ -208,7 +208,7 @@ namespace DRADEREX.AddIns.Tower.Ui
             // The summary is written only after a design run. Its last figure counts unverified
             // rows, not the items collected at the top.
             if (d != null && d.Ran)
-                sb.Append("<p>").Append(E(tf("Rep_Summary", new object[] { d.Checked, d.Passed, d.Failed, N(d.MaxRatio, "0.000"), unv.Count }))).Append("</p>\n");
+                sb.Append("<p>").Append(E(tf("Rep_Summary", new object[] { d.Checked, d.Passed, d.Failed, FormatNumber(d.MaxRatio, "0.000"), unv.Count }))).Append("</p>\n");
 
             // ================= 4. Непроверенное =================
             sb.Append("<h2>4. ").Append(E(T("Rep_Unverified"))).Append("</h2>\n");
@@ -260,7 +260,7 @@ namespace DRADEREX.AddIns.Tower.Ui
             // in the order the template expects.
             sb.Append("<p>").Append(E(F("Rep_CablesSummary",
                 new object[] { c.Rows.Count, c.Count("Ok"), c.Count("Overstressed"), c.Count("Slack"),
-                               c.Count("NotChecked"), N(c.MaxRatio, "0.000"), c.When.ToString("yyyy-MM-dd HH:mm", Inv) })))
+                               c.Count("NotChecked"), FormatNumber(c.MaxRatio, "0.000"), c.When.ToString("yyyy-MM-dd HH:mm", Inv) })))
               .Append("</p>\n");
             sb.Append("<p>").Append(E(T("Cab_Formula"))).Append("</p>\n");
             if (c.SharedDefinition)
@@ -282,13 +282,13 @@ namespace DRADEREX.AddIns.Tower.Ui
                 sb.Append("<tr").Append(cls).Append(">")
                   .Append(Num(x.Cable.ToString(Inv)))
                   .Append(Num(x.Definition.ToString(Inv)))
-                  .Append(Num(N(x.TmaxKN, "0.##")))
+                  .Append(Num(FormatNumber(x.TmaxKN, "0.##")))
                   .Append("<td>").Append(E(gov)).Append("</td>")
                   .Append("<td>").Append(x.End == 1 ? "J" : (x.End == 0 ? "I" : "-")).Append("</td>")
-                  .Append(Num(N(x.BreakingKN, "0.##")))
-                  .Append(Num(N(x.SafetyFactor, "0.##")))
-                  .Append(Num(N(x.AllowableKN, "0.##")))
-                  .Append(Num(N(x.Ratio, "0.000")))
+                  .Append(Num(FormatNumber(x.BreakingKN, "0.##")))
+                  .Append(Num(FormatNumber(x.SafetyFactor, "0.##")))
+                  .Append(Num(FormatNumber(x.AllowableKN, "0.##")))
+                  .Append(Num(FormatNumber(x.Ratio, "0.000")))
                   .Append("<td>").Append(E(T(TowerMastCables.StatusKey(x.Status)))).Append("</td>")
                   .Append("<td>").Append(E(string.Join("; ", x.SlackCases))).Append("</td>")
                   .Append("<td>").Append(E(string.Join("; ", x.Warnings))).Append("</td></tr>\n");

@@ -213,7 +213,7 @@ namespace DRADEREX.AddIns.Tower.Ui
         /// Shows at most four decimals, and Read parses this text back, so an unedited 1.23456
         /// comes back as 1.2346 and 0.00001 as 0.
         /// </summary>
-        private static string N(double v) => v.ToString("0.####", System.Globalization.CultureInfo.CurrentCulture);
+        private static string FormatNumber(double v) => v.ToString("0.####", System.Globalization.CultureInfo.CurrentCulture);
 
         public void Show(TowerWindIceParams p)
         {
@@ -235,16 +235,16 @@ namespace DRADEREX.AddIns.Tower.Ui
             Scalars.Rows.Clear();
             foreach (var f in Fields)
             {
-                int i = Scalars.Rows.Add(Strings.Get("Wi_P_" + f.Key), N(f.Get(p)), f.Unit, SourceText(f.Source));
+                int i = Scalars.Rows.Add(Strings.Get("Wi_P_" + f.Key), FormatNumber(f.Get(p)), f.Unit, SourceText(f.Source));
                 // Rows whose source is "P" are tinted so they stand out from user-entered values.
                 if (f.Source == "P")   // built-in: highlighted
                     Scalars.Rows[i].DefaultCellStyle.BackColor = Color.MistyRose;
             }
 
             Cf.Rows.Clear();
-            foreach (var r in p.FlatCf) Cf.Rows.Add(N(r.Phi), N(r.Value));
+            foreach (var r in p.FlatCf) Cf.Rows.Add(FormatNumber(r.Phi), FormatNumber(r.Value));
             Eta.Rows.Clear();
-            foreach (var r in p.Eta) Eta.Rows.Add(N(r.Phi), N(r.Value));
+            foreach (var r in p.Eta) Eta.Rows.Add(FormatNumber(r.Phi), FormatNumber(r.Value));
         }
 
         /// <summary>
