@@ -214,11 +214,11 @@ namespace DRADEREX.AddIns.Tower.Ui
             foreach (var e in p.Errors) sb.AppendLine(Strings.Format(e.Key, e.Value));
             if (p.Errors.Count > 0) return sb.ToString().TrimEnd();
             sb.AppendLine(Strings.Format("Mast_PlanHeader", p.Levels.Count, p.Guys.Count, p.Anchors, p.ExistingCables));
-            sb.AppendLine(Strings.Format("Mast_PlanParams", Num_(p.Params.Radius), Num_(p.Params.PretensionKN), p.Params.Section,
+            sb.AppendLine(Strings.Format("Mast_PlanParams", FormatNumber(p.Params.Radius), FormatNumber(p.Params.PretensionKN), p.Params.Section,
                 Strings.Get(p.Params.Anchor == SupportType.Fixed ? "Mast_Fixed" : "Mast_Pinned")));
             foreach (var g in p.Guys)
-                sb.AppendLine(Strings.Format("Mast_PlanGuy", g.Level, Num_(g.Height), g.Number, Num_(g.Azimuth, "0.#"),
-                    g.Attach, Num_(g.X, "0.###"), Num_(g.Y, "0.###"), Num_(g.Z, "0.###"), Num_(g.Length, "0.###"), Num_(g.SlopeDeg, "0.#")));
+                sb.AppendLine(Strings.Format("Mast_PlanGuy", g.Level, FormatNumber(g.Height), g.Number, FormatNumber(g.Azimuth, "0.#"),
+                    g.Attach, FormatNumber(g.X, "0.###"), FormatNumber(g.Y, "0.###"), FormatNumber(g.Z, "0.###"), FormatNumber(g.Length, "0.###"), FormatNumber(g.SlopeDeg, "0.#")));
             sb.Append(Strings.Get("Mast_PlanNothing"));
             // The negated comparison treats NaN as well as zero and negatives as having no limit.
             if (!(p.Params.MaxTensionKN > 0)) sb.Append(Environment.NewLine + Strings.Get("Mast_NoLimit"));
@@ -242,10 +242,10 @@ namespace DRADEREX.AddIns.Tower.Ui
             if (c.NoLimit) return Strings.Get("Mast_NoLimit");
             if (c.NoResults) return Strings.Format("Mast_NoResults", c.Case);
             var sb = new System.Text.StringBuilder();
-            sb.AppendLine(Strings.Format("Mast_CheckHeader", c.Case, c.Rows.Count, c.Failed, Num_(c.MaxRatio, "0.000")));
+            sb.AppendLine(Strings.Format("Mast_CheckHeader", c.Case, c.Rows.Count, c.Failed, FormatNumber(c.MaxRatio, "0.000")));
             if (!c.Converged) sb.AppendLine(Strings.Get("Mast_NotConverged"));
             foreach (var r in c.Rows)
-                sb.AppendLine(Strings.Format("Mast_CheckRow", r.Cable, r.JointI, r.JointJ, Num_(r.TensionKN), Num_(r.Ratio, "0.000"),
+                sb.AppendLine(Strings.Format("Mast_CheckRow", r.Cable, r.JointI, r.JointJ, FormatNumber(r.TensionKN), FormatNumber(r.Ratio, "0.000"),
                     r.State, Strings.Get(r.Ok ? "Mast_Ok" : "Mast_NotOk")));
             foreach (var w in c.Warnings) sb.AppendLine("  ! " + w);
             sb.Append(Strings.Get("Mast_LimitU"));
@@ -255,7 +255,7 @@ namespace DRADEREX.AddIns.Tower.Ui
         /// Output uses the current culture, while Num also accepts a comma, so "2,5" shown here
         /// reads back as 2.5; NaN shows as "-".
         /// </summary>
-        private static string Num_(double v, string f = "0.##")
+        private static string FormatNumber(double v, string f = "0.##")
         { return double.IsNaN(v) ? "-" : v.ToString(f, CultureInfo.CurrentCulture); }
 
         internal readonly Button btnPrePreview, btnPreApply, btnDesign, btnCables;
@@ -294,7 +294,7 @@ namespace DRADEREX.AddIns.Tower.Ui
         {
             if (LastPrePlan == null || !LastPrePlan.Ready) return;
             // The prompt shows the cable count and tension from the plan that will be written.
-            if (!Confirm(Strings.Format("Cab_PreConfirm", LastPrePlan.Cables.Count, Num_(LastPrePlan.TensionKN)))) return;
+            if (!Confirm(Strings.Format("Cab_PreConfirm", LastPrePlan.Cables.Count, FormatNumber(LastPrePlan.TensionKN)))) return;
             LastPreWrite = TowerMastCables.WritePretension(api, LastPrePlan);
             txtOut.Text = PreWriteText(LastPreWrite) + Environment.NewLine + Environment.NewLine + txtOut.Text;
             LastPrePlan = null; btnPreApply.Enabled = false;
@@ -309,7 +309,7 @@ namespace DRADEREX.AddIns.Tower.Ui
             if (!(sf > 0)) { txtOut.Text = Strings.Get("Cab_ErrSF"); return; }
             // The shared-definition warning is always shown before confirming, since the planner's
             // result is not known yet.
-            if (!Confirm(Strings.Format("Cab_DesignConfirm", Num_(b), Num_(sf)) + Environment.NewLine + Strings.Get("Cab_SharedWarn"))) return;
+            if (!Confirm(Strings.Format("Cab_DesignConfirm", FormatNumber(b), FormatNumber(sf)) + Environment.NewLine + Strings.Get("Cab_SharedWarn"))) return;
             LastDesign = TowerMastCables.SetDesign(api, towerId, b, sf);
             txtOut.Text = DesignText(LastDesign);
         }
@@ -339,8 +339,8 @@ namespace DRADEREX.AddIns.Tower.Ui
             {
                 // Thirteen values in GridKeys order; joints are shown as "I-J".
                 int i = gridCab.Rows.Add(x.Cable, x.JointI + "-" + x.JointJ, x.Definition,
-                    Num_(x.BreakingKN), Num_(x.SafetyFactor), Num_(x.AllowableKN), Num_(x.TmaxKN),
-                    CaseName(x), EndName(x.End), Num_(x.Ratio, "0.000"), Strings.Get(TowerMastCables.StatusKey(x.Status)),
+                    FormatNumber(x.BreakingKN), FormatNumber(x.SafetyFactor), FormatNumber(x.AllowableKN), FormatNumber(x.TmaxKN),
+                    CaseName(x), EndName(x.End), FormatNumber(x.Ratio, "0.000"), Strings.Get(TowerMastCables.StatusKey(x.Status)),
                     string.Join("; ", x.SlackCases), string.Join("; ", x.Warnings));
                 // Status is compared as exact strings: Overstressed is pink, any other non-Ok
                 // status such as Slack or NotChecked is yellow, and Ok rows are left uncoloured.
@@ -360,10 +360,10 @@ namespace DRADEREX.AddIns.Tower.Ui
             if (p.NoTower) return Strings.Get("Mast_NoTower");
             if (p.ErrorKey != null) return Strings.Get(p.ErrorKey);
             var sb = new System.Text.StringBuilder();
-            sb.AppendLine(Strings.Format("Cab_PreHeader", p.Cables.Count, Num_(p.TensionKN), EndName(p.End)));
+            sb.AppendLine(Strings.Format("Cab_PreHeader", p.Cables.Count, FormatNumber(p.TensionKN), EndName(p.End)));
             // Cables, Modes and CurrentKN are parallel lists read by the same index.
             for (int i = 0; i < p.Cables.Count; i++)
-                sb.AppendLine(Strings.Format("Cab_PreRow", p.Cables[i], p.Modes[i].ToString(), Num_(p.CurrentKN[i])));
+                sb.AppendLine(Strings.Format("Cab_PreRow", p.Cables[i], p.Modes[i].ToString(), FormatNumber(p.CurrentKN[i])));
             sb.Append(Strings.Get("Mast_PlanNothing"));
             return sb.ToString();
         }
@@ -385,8 +385,8 @@ namespace DRADEREX.AddIns.Tower.Ui
                 return Strings.Format(w.RolledBack ? "Mast_FailedRolledBack" : "Mast_Failed", w.Error ?? "");
             var sb = new System.Text.StringBuilder();
             // The allowable tension shown is B divided by SF, for example 200 kN / 2.5 = 80 kN.
-            sb.Append(Strings.Format("Cab_DesignWritten", string.Join(", ", w.Definitions), Num_(w.BreakingKN), Num_(w.SafetyFactor),
-                Num_(w.BreakingKN / w.SafetyFactor)));
+            sb.Append(Strings.Format("Cab_DesignWritten", string.Join(", ", w.Definitions), FormatNumber(w.BreakingKN), FormatNumber(w.SafetyFactor),
+                FormatNumber(w.BreakingKN / w.SafetyFactor)));
             if (w.SharedDefinition) sb.Append(Environment.NewLine + Strings.Get("Cab_SharedWarn"));
             if (w.OtherCables > 0) sb.Append(Environment.NewLine + Strings.Format("Cab_OtherCables", w.OtherCables));
             return sb.ToString();
@@ -404,7 +404,7 @@ namespace DRADEREX.AddIns.Tower.Ui
             if (!r.HasResults) sb.AppendLine(Strings.Get("Cab_NoResults"));
             // The counts come from the status strings also used for row colours in FillGrid.
             sb.AppendLine(Strings.Format("Cab_CheckHeader", r.Rows.Count, r.Count("Ok"), r.Count("Overstressed"),
-                r.Count("Slack"), r.Count("NotChecked"), Num_(r.MaxRatio, "0.000")));
+                r.Count("Slack"), r.Count("NotChecked"), FormatNumber(r.MaxRatio, "0.000")));
             foreach (var c in r.Cases)
                 if (!c.Checked) sb.AppendLine(Strings.Format("Cab_CaseSkipped", c.Name, c.Reason));
             if (r.SharedDefinition) sb.AppendLine(Strings.Get("Cab_SharedWarn"));
