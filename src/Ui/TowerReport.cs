@@ -47,7 +47,7 @@ namespace DRADEREX.AddIns.Tower.Ui
         /// Every piece of text placed in the HTML passes through here, and null becomes an empty
         /// string.
         /// </summary>
-        static string E(string s) { return WebUtility.HtmlEncode(s ?? ""); }
+        static string Encode(string s) { return WebUtility.HtmlEncode(s ?? ""); }
 
         /// <summary>
         /// NaN and infinities print as "-". The invariant culture keeps a point as the separator,
@@ -78,14 +78,14 @@ namespace DRADEREX.AddIns.Tower.Ui
             // keeps numbers and clause ids left-to-right inside it.
             sb.Append("<!DOCTYPE html>\n<html lang=\"").Append(LangCode(lang))
               .Append("\" dir=\"").Append(ar ? "rtl" : "ltr").Append("\">\n<head>\n")
-              .Append("<meta charset=\"utf-8\">\n<title>").Append(E(T("Rep_Title"))).Append("</title>\n<style>\n")
+              .Append("<meta charset=\"utf-8\">\n<title>").Append(Encode(T("Rep_Title"))).Append("</title>\n<style>\n")
               .Append("body{font-family:Segoe UI,Tahoma,Arial,sans-serif;font-size:13px;margin:24px}\n")
               .Append("table{border-collapse:collapse;margin:8px 0 16px}th,td{border:1px solid #999;padding:3px 6px;text-align:").Append(ar?"right":"left").Append("}\n")
               .Append("th{background:#e8e8e8}.num{direction:ltr;unicode-bidi:embed}.uv{background:#fff3cd}.ng{background:#f8d7da}.warn{border:2px solid #c90;background:#fff8e1;padding:8px;margin:8px 0}\n")
               .Append("</style>\n</head>\n<body>\n");
 
             // ---- шапка ----
-            sb.Append("<h1>").Append(E(T("Rep_Title"))).Append("</h1>\n<table>\n");
+            sb.Append("<h1>").Append(Encode(T("Rep_Title"))).Append("</h1>\n<table>\n");
             Row2(sb, T("Rep_Tower"), inp?.TowerId);
             // With no input the date is null, so the cell ends up empty.
             Row2(sb, T("Rep_Date"), inp?.When.ToString("yyyy-MM-dd HH:mm", Inv));
@@ -99,7 +99,7 @@ namespace DRADEREX.AddIns.Tower.Ui
                 Row2(sb, T("Rep_Flipped"), string.Join(", ", inp.OneClick.Flipped.Select(x =>
                     x.Frame.ToString(Inv) + " " + x.FromName + "->" + x.ToName)));
             if (inp?.OneClick != null) Row2(sb, T("Rep_Weight"), WeightCell(inp.OneClick.Weight, T, tf));
-            sb.Append("</table>\n<p>").Append(E(T("Rep_AmsOnly"))).Append("</p>\n");
+            sb.Append("</table>\n<p>").Append(Encode(T("Rep_AmsOnly"))).Append("</p>\n");
 
             // ---- перечень непроверенного ----
             var h = new List<string>();
@@ -115,13 +115,13 @@ namespace DRADEREX.AddIns.Tower.Ui
             else if (inp.Loads.WindIceRows.Count > 0)       h.Add(T("Rep_UvWindIce"));
             if (h.Count > 0)
             {
-                sb.Append("<div class=\"warn\"><b>").Append(E(T("Rep_Unverified"))).Append("</b><ul>");
-                foreach (var s in h) sb.Append("<li>").Append(E(s)).Append("</li>");
+                sb.Append("<div class=\"warn\"><b>").Append(Encode(T("Rep_Unverified"))).Append("</b><ul>");
+                foreach (var s in h) sb.Append("<li>").Append(Encode(s)).Append("</li>");
                 sb.Append("</ul></div>\n");
             }
 
             // ================= 1. Автонагрузка =================
-            sb.Append("<h2>1. ").Append(E(T("Rep_Loads"))).Append("</h2>\n");
+            sb.Append("<h2>1. ").Append(Encode(T("Rep_Loads"))).Append("</h2>\n");
             if (inp != null && inp.Loads != null)
             {
                 var ld = inp.Loads;
@@ -131,8 +131,8 @@ namespace DRADEREX.AddIns.Tower.Ui
                 sb.Append("</tr>\n");
                 // Case names are shown with the load prefix in front of the key.
                 foreach (var c in ld.Cases)
-                    sb.Append("<tr><td>").Append(E(ld.Prefix + c.Key)).Append("</td>")
-                      .Append("<td>").Append(E(c.Type)).Append("</td>")
+                    sb.Append("<tr><td>").Append(Encode(ld.Prefix + c.Key)).Append("</td>")
+                      .Append("<td>").Append(Encode(c.Type)).Append("</td>")
                       .Append(Num(FormatNumber(c.SumFx, "0.###"))).Append(Num(FormatNumber(c.SumFy, "0.###"))).Append(Num(FormatNumber(c.SumFz, "0.###"))).Append(Num(FormatNumber(c.SumMember, "0.###")))
                       .Append("</tr>\n");
                 sb.Append("</table>\n");
@@ -140,7 +140,7 @@ namespace DRADEREX.AddIns.Tower.Ui
                 {
                     sb.Append("<table><tr>"); Th(sb, T("Rep_ColCombo")); Th(sb, T("Rep_ColFactors")); sb.Append("</tr>\n");
                     foreach (var c in ld.Combos)
-                        sb.Append("<tr><td>").Append(E(ld.Prefix + c.Name)).Append("</td><td class=\"num\">").Append(E(c.Factors)).Append("</td></tr>\n");
+                        sb.Append("<tr><td>").Append(Encode(ld.Prefix + c.Name)).Append("</td><td class=\"num\">").Append(Encode(c.Factors)).Append("</td></tr>\n");
                     sb.Append("</table>\n");
                 }
                 if (ld.Warnings.Count > 0)
@@ -150,16 +150,16 @@ namespace DRADEREX.AddIns.Tower.Ui
                     // the report's language.
                     AmsLanguage ui = Strings.Language;
                     Strings.Language = lang;
-                    try { foreach (var w in ld.Warnings) sb.Append("<li class=\"uv\">").Append(E(TowerForm.WarningText(w))).Append("</li>"); }
+                    try { foreach (var w in ld.Warnings) sb.Append("<li class=\"uv\">").Append(Encode(TowerForm.WarningText(w))).Append("</li>"); }
                     finally { Strings.Language = ui; }
                     sb.Append("</ul>\n");
                 }
             }
-            else sb.Append("<p class=\"uv\">").Append(E(T("Rep_NoLoads"))).Append("</p>\n");
+            else sb.Append("<p class=\"uv\">").Append(Encode(T("Rep_NoLoads"))).Append("</p>\n");
 
             // ================= 2. Усилия =================
             var rows = d?.Rows ?? new List<TowerDesignRow>();
-            sb.Append("<h2>2. ").Append(E(T("Rep_Forces"))).Append("</h2>\n<table><tr>");
+            sb.Append("<h2>2. ").Append(Encode(T("Rep_Forces"))).Append("</h2>\n<table><tr>");
             foreach (var k in new[] { "Des_ColFrame", "Col_Group", "Des_ColSection", "Rep_ColN", "Rep_ColTC", "Des_ColCombo" })
                 Th(sb, T(k));
             sb.Append("</tr>\n");
@@ -171,17 +171,17 @@ namespace DRADEREX.AddIns.Tower.Ui
                     r.AxialKN > 0 ? T("Rep_Tension") : r.AxialKN < 0 ? T("Rep_Compression") : "0";
                 // The governing combination is shown when set, otherwise the row's own
                 // combination.
-                sb.Append("<tr><td>").Append(E(Name(r))).Append("</td>")
-                  .Append("<td>").Append(E(r.Group)).Append("</td>")
-                  .Append("<td>").Append(E(r.Section)).Append("</td>")
+                sb.Append("<tr><td>").Append(Encode(Name(r))).Append("</td>")
+                  .Append("<td>").Append(Encode(r.Group)).Append("</td>")
+                  .Append("<td>").Append(Encode(r.Section)).Append("</td>")
                   .Append(Num(FormatNumber(r.AxialKN, "0.##")))
-                  .Append("<td>").Append(E(role)).Append("</td>")
-                  .Append("<td>").Append(E(string.IsNullOrEmpty(r.GovCombo) ? r.Combo : r.GovCombo)).Append("</td></tr>\n");
+                  .Append("<td>").Append(Encode(role)).Append("</td>")
+                  .Append("<td>").Append(Encode(string.IsNullOrEmpty(r.GovCombo) ? r.Combo : r.GovCombo)).Append("</td></tr>\n");
             }
-            sb.Append("</table>\n<p>").Append(E(T("Rep_ForcesNote"))).Append("</p>\n");
+            sb.Append("</table>\n<p>").Append(Encode(T("Rep_ForcesNote"))).Append("</p>\n");
 
             // ================= 3. Проверки =================
-            sb.Append("<h2>3. ").Append(E(T("Rep_Checks"))).Append("</h2>\n<table><tr>");
+            sb.Append("<h2>3. ").Append(Encode(T("Rep_Checks"))).Append("</h2>\n<table><tr>");
             // The clause column title depends on whether the SP16 code is in use.
             foreach (var k in new[] { "Des_ColFrame", "Col_Group", "Des_ColSection", "Des_ColRatio", "Des_ColStatus", "Des_ColCheck", sp16 ? "Rep_ColClauseSp" : "Rep_ColClause", "Des_ColCombo", "Rep_ColVerified" })
                 Th(sb, T(k));
@@ -194,32 +194,32 @@ namespace DRADEREX.AddIns.Tower.Ui
                 // Unverified highlighting takes precedence over the failure colour, and only a
                 // designed row is marked as failed.
                 string cls = why != null ? " class=\"uv\"" : (TowerDesign.IsDesigned(r) && !r.Passed ? " class=\"ng\"" : "");
-                sb.Append("<tr").Append(cls).Append("><td>").Append(E(Name(r))).Append("</td>")
-                  .Append("<td>").Append(E(r.Group)).Append("</td>")
-                  .Append("<td>").Append(E(r.Section)).Append("</td>")
+                sb.Append("<tr").Append(cls).Append("><td>").Append(Encode(Name(r))).Append("</td>")
+                  .Append("<td>").Append(Encode(r.Group)).Append("</td>")
+                  .Append("<td>").Append(Encode(r.Section)).Append("</td>")
                   .Append(Num(FormatNumber(r.Ratio, "0.000")))
-                  .Append("<td>").Append(E(r.Status)).Append("</td>")
-                  .Append("<td>").Append(E(r.Check)).Append("</td>")
-                  .Append("<td class=\"num\">").Append(E(r.Clause)).Append("</td>")
-                  .Append("<td>").Append(E(string.IsNullOrEmpty(r.GovCombo) ? r.Combo : r.GovCombo)).Append("</td>")
-                  .Append("<td>").Append(E(why == null ? T("Rep_Yes") : ("[!] " + T(why)))).Append("</td></tr>\n");
+                  .Append("<td>").Append(Encode(r.Status)).Append("</td>")
+                  .Append("<td>").Append(Encode(r.Check)).Append("</td>")
+                  .Append("<td class=\"num\">").Append(Encode(r.Clause)).Append("</td>")
+                  .Append("<td>").Append(Encode(string.IsNullOrEmpty(r.GovCombo) ? r.Combo : r.GovCombo)).Append("</td>")
+                  .Append("<td>").Append(Encode(why == null ? T("Rep_Yes") : ("[!] " + T(why)))).Append("</td></tr>\n");
             }
             sb.Append("</table>\n");
             // The summary is written only after a design run. Its last figure counts unverified
             // rows, not the items collected at the top.
             if (d != null && d.Ran)
-                sb.Append("<p>").Append(E(tf("Rep_Summary", new object[] { d.Checked, d.Passed, d.Failed, FormatNumber(d.MaxRatio, "0.000"), unv.Count }))).Append("</p>\n");
+                sb.Append("<p>").Append(Encode(tf("Rep_Summary", new object[] { d.Checked, d.Passed, d.Failed, FormatNumber(d.MaxRatio, "0.000"), unv.Count }))).Append("</p>\n");
 
             // ================= 4. Непроверенное =================
-            sb.Append("<h2>4. ").Append(E(T("Rep_Unverified"))).Append("</h2>\n");
+            sb.Append("<h2>4. ").Append(Encode(T("Rep_Unverified"))).Append("</h2>\n");
             // Section 4 says nothing is unverified only when there are neither unverified rows nor
             // top-level items.
             if (unv.Count == 0 && h.Count == 0)
-                sb.Append("<p>").Append(E(T("Rep_NoneUnverified"))).Append("</p>\n");
+                sb.Append("<p>").Append(Encode(T("Rep_NoneUnverified"))).Append("</p>\n");
             else
             {
                 sb.Append("<ul>");
-                foreach (var s in h) sb.Append("<li>").Append(E(s)).Append("</li>");
+                foreach (var s in h) sb.Append("<li>").Append(Encode(s)).Append("</li>");
                 // Each frame may appear only once in Insufficient, because ToDictionary throws on
                 // a repeated frame.
                 var reasons = (inp != null && inp.OneClick != null)
@@ -231,7 +231,7 @@ namespace DRADEREX.AddIns.Tower.Ui
                     // A frame without a recorded reason gets no reason suffix.
                     string irs = reasons.TryGetValue(u.Key.Frame, out ir) ? " - " + T("One_Reason" + ir) : "";
                     // Notes are encoded together with the rest of the line.
-                    sb.Append("<li>").Append(E(Name(u.Key) + ": " + T(u.Value) + irs
+                    sb.Append("<li>").Append(Encode(Name(u.Key) + ": " + T(u.Value) + irs
                         + (string.IsNullOrEmpty(u.Key.Notes) ? "" : " (" + u.Key.Notes + ")")))
                       .Append("</li>");
                 }
@@ -241,7 +241,7 @@ namespace DRADEREX.AddIns.Tower.Ui
             // ================= 5. Кабель =================
             Cables(sb, inp?.Cables, T, tf);
 
-            sb.Append("<hr><p>").Append(E(T("Rep_Footer"))).Append("</p>\n</body>\n</html>\n");
+            sb.Append("<hr><p>").Append(Encode(T("Rep_Footer"))).Append("</p>\n</body>\n</html>\n");
             return sb.ToString();
         }
 
@@ -250,21 +250,21 @@ namespace DRADEREX.AddIns.Tower.Ui
         /// </summary>
         static void Cables(StringBuilder sb, TowerCableCheckResult c, Func<string,string> T, Func<string,object[],string> F)
         {
-            sb.Append("<h2>5. ").Append(E(T("Rep_Cables"))).Append("</h2>\n");
+            sb.Append("<h2>5. ").Append(Encode(T("Rep_Cables"))).Append("</h2>\n");
             if (c == null || !c.Ran)
             {
-                sb.Append("<p>").Append(E(T("Rep_NoCables"))).Append("</p>\n");
+                sb.Append("<p>").Append(Encode(T("Rep_NoCables"))).Append("</p>\n");
                 return;
             }
             // Passes the row count, the counts per status, the maximum ratio and the check time,
             // in the order the template expects.
-            sb.Append("<p>").Append(E(F("Rep_CablesSummary",
+            sb.Append("<p>").Append(Encode(F("Rep_CablesSummary",
                 new object[] { c.Rows.Count, c.Count("Ok"), c.Count("Overstressed"), c.Count("Slack"),
                                c.Count("NotChecked"), FormatNumber(c.MaxRatio, "0.000"), c.When.ToString("yyyy-MM-dd HH:mm", Inv) })))
               .Append("</p>\n");
-            sb.Append("<p>").Append(E(T("Cab_Formula"))).Append("</p>\n");
+            sb.Append("<p>").Append(Encode(T("Cab_Formula"))).Append("</p>\n");
             if (c.SharedDefinition)
-                sb.Append("<div class=\"warn\">").Append(E(T("Cab_SharedWarn"))).Append("</div>\n");
+                sb.Append("<div class=\"warn\">").Append(Encode(T("Cab_SharedWarn"))).Append("</div>\n");
 
             sb.Append("<table><tr>");
             foreach (var k in new[] { "Cab_ColCable", "Cab_ColDef", "Cab_ColTmax", "Cab_ColCase", "Cab_ColEnd", "Cab_ColB", "Cab_ColSF", "Cab_ColAllow", "Cab_ColRatio", "Cab_ColStatus", "Cab_ColSlack", "Cab_ColWarn" })
@@ -283,15 +283,15 @@ namespace DRADEREX.AddIns.Tower.Ui
                   .Append(Num(x.Cable.ToString(Inv)))
                   .Append(Num(x.Definition.ToString(Inv)))
                   .Append(Num(FormatNumber(x.TmaxKN, "0.##")))
-                  .Append("<td>").Append(E(gov)).Append("</td>")
+                  .Append("<td>").Append(Encode(gov)).Append("</td>")
                   .Append("<td>").Append(x.End == 1 ? "J" : (x.End == 0 ? "I" : "-")).Append("</td>")
                   .Append(Num(FormatNumber(x.BreakingKN, "0.##")))
                   .Append(Num(FormatNumber(x.SafetyFactor, "0.##")))
                   .Append(Num(FormatNumber(x.AllowableKN, "0.##")))
                   .Append(Num(FormatNumber(x.Ratio, "0.000")))
-                  .Append("<td>").Append(E(T(TowerMastCables.StatusKey(x.Status)))).Append("</td>")
-                  .Append("<td>").Append(E(string.Join("; ", x.SlackCases))).Append("</td>")
-                  .Append("<td>").Append(E(string.Join("; ", x.Warnings))).Append("</td></tr>\n");
+                  .Append("<td>").Append(Encode(T(TowerMastCables.StatusKey(x.Status)))).Append("</td>")
+                  .Append("<td>").Append(Encode(string.Join("; ", x.SlackCases))).Append("</td>")
+                  .Append("<td>").Append(Encode(string.Join("; ", x.Warnings))).Append("</td></tr>\n");
             }
             sb.Append("</table>\n");
 
@@ -299,8 +299,8 @@ namespace DRADEREX.AddIns.Tower.Ui
             var jumped = c.Cases.Where(x => !x.Checked).ToList();
             if (jumped.Count > 0)
             {
-                sb.Append("<p>").Append(E(T("Rep_CablesSkipped"))).Append("</p><ul>");
-                foreach (var k in jumped) sb.Append("<li>").Append(E(k.Name + ": " + k.Reason)).Append("</li>");
+                sb.Append("<p>").Append(Encode(T("Rep_CablesSkipped"))).Append("</p><ul>");
+                foreach (var k in jumped) sb.Append("<li>").Append(Encode(k.Name + ": " + k.Reason)).Append("</li>");
                 sb.Append("</ul>\n");
             }
         }
@@ -314,12 +314,12 @@ namespace DRADEREX.AddIns.Tower.Ui
                                                 : (r.Name + " (" + r.Frame.ToString(Inv) + ")");
         }
 
-        static void Th(StringBuilder sb, string s) { sb.Append("<th>").Append(E(s)).Append("</th>"); }
+        static void Th(StringBuilder sb, string s) { sb.Append("<th>").Append(Encode(s)).Append("</th>"); }
         /// <summary>
         /// The content is encoded, and the cell is marked to keep numbers left-to-right in
         /// right-to-left pages.
         /// </summary>
-        static string Num(string s) { return "<td class=\"num\">" + E(s) + "</td>"; }
+        static string Num(string s) { return "<td class=\"num\">" + Encode(s) + "</td>"; }
 
         /// <summary>
         /// With no data or no API only a notice is returned. If any member lacks an area, an
@@ -338,7 +338,7 @@ namespace DRADEREX.AddIns.Tower.Ui
 
         static void Row2(StringBuilder sb, string k, string v)
         {
-            sb.Append("<tr><th>").Append(E(k)).Append("</th><td>").Append(E(v)).Append("</td></tr>\n");
+            sb.Append("<tr><th>").Append(Encode(k)).Append("</th><td>").Append(Encode(v)).Append("</td></tr>\n");
         }
 
         /// <summary>
