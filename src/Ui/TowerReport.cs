@@ -133,7 +133,7 @@ namespace DRADEREX.AddIns.Tower.Ui
                 foreach (var c in ld.Cases)
                     sb.Append("<tr><td>").Append(Encode(ld.Prefix + c.Key)).Append("</td>")
                       .Append("<td>").Append(Encode(c.Type)).Append("</td>")
-                      .Append(Num(FormatNumber(c.SumFx, "0.###"))).Append(Num(FormatNumber(c.SumFy, "0.###"))).Append(Num(FormatNumber(c.SumFz, "0.###"))).Append(Num(FormatNumber(c.SumMember, "0.###")))
+                      .Append(NumCell(FormatNumber(c.SumFx, "0.###"))).Append(NumCell(FormatNumber(c.SumFy, "0.###"))).Append(NumCell(FormatNumber(c.SumFz, "0.###"))).Append(NumCell(FormatNumber(c.SumMember, "0.###")))
                       .Append("</tr>\n");
                 sb.Append("</table>\n");
                 if (ld.Combos.Count > 0)
@@ -174,7 +174,7 @@ namespace DRADEREX.AddIns.Tower.Ui
                 sb.Append("<tr><td>").Append(Encode(Name(r))).Append("</td>")
                   .Append("<td>").Append(Encode(r.Group)).Append("</td>")
                   .Append("<td>").Append(Encode(r.Section)).Append("</td>")
-                  .Append(Num(FormatNumber(r.AxialKN, "0.##")))
+                  .Append(NumCell(FormatNumber(r.AxialKN, "0.##")))
                   .Append("<td>").Append(Encode(role)).Append("</td>")
                   .Append("<td>").Append(Encode(string.IsNullOrEmpty(r.GovCombo) ? r.Combo : r.GovCombo)).Append("</td></tr>\n");
             }
@@ -197,7 +197,7 @@ namespace DRADEREX.AddIns.Tower.Ui
                 sb.Append("<tr").Append(cls).Append("><td>").Append(Encode(Name(r))).Append("</td>")
                   .Append("<td>").Append(Encode(r.Group)).Append("</td>")
                   .Append("<td>").Append(Encode(r.Section)).Append("</td>")
-                  .Append(Num(FormatNumber(r.Ratio, "0.000")))
+                  .Append(NumCell(FormatNumber(r.Ratio, "0.000")))
                   .Append("<td>").Append(Encode(r.Status)).Append("</td>")
                   .Append("<td>").Append(Encode(r.Check)).Append("</td>")
                   .Append("<td class=\"num\">").Append(Encode(r.Clause)).Append("</td>")
@@ -280,15 +280,15 @@ namespace DRADEREX.AddIns.Tower.Ui
                 string gov = x.Governing.Length == 0 ? "-" : x.Governing + (x.GoverningIsCombination ? " " + T("Cab_ComboMark") : "");
                 // End 1 prints as J and 0 as I. Any other value prints "-".
                 sb.Append("<tr").Append(cls).Append(">")
-                  .Append(Num(x.Cable.ToString(Inv)))
-                  .Append(Num(x.Definition.ToString(Inv)))
-                  .Append(Num(FormatNumber(x.TmaxKN, "0.##")))
+                  .Append(NumCell(x.Cable.ToString(Inv)))
+                  .Append(NumCell(x.Definition.ToString(Inv)))
+                  .Append(NumCell(FormatNumber(x.TmaxKN, "0.##")))
                   .Append("<td>").Append(Encode(gov)).Append("</td>")
                   .Append("<td>").Append(x.End == 1 ? "J" : (x.End == 0 ? "I" : "-")).Append("</td>")
-                  .Append(Num(FormatNumber(x.BreakingKN, "0.##")))
-                  .Append(Num(FormatNumber(x.SafetyFactor, "0.##")))
-                  .Append(Num(FormatNumber(x.AllowableKN, "0.##")))
-                  .Append(Num(FormatNumber(x.Ratio, "0.000")))
+                  .Append(NumCell(FormatNumber(x.BreakingKN, "0.##")))
+                  .Append(NumCell(FormatNumber(x.SafetyFactor, "0.##")))
+                  .Append(NumCell(FormatNumber(x.AllowableKN, "0.##")))
+                  .Append(NumCell(FormatNumber(x.Ratio, "0.000")))
                   .Append("<td>").Append(Encode(T(TowerMastCables.StatusKey(x.Status)))).Append("</td>")
                   .Append("<td>").Append(Encode(string.Join("; ", x.SlackCases))).Append("</td>")
                   .Append("<td>").Append(Encode(string.Join("; ", x.Warnings))).Append("</td></tr>\n");
@@ -319,7 +319,7 @@ namespace DRADEREX.AddIns.Tower.Ui
         /// The content is encoded, and the cell is marked to keep numbers left-to-right in
         /// right-to-left pages.
         /// </summary>
-        static string Num(string s) { return "<td class=\"num\">" + Encode(s) + "</td>"; }
+        static string NumCell(string s) { return "<td class=\"num\">" + Encode(s) + "</td>"; }
 
         /// <summary>
         /// With no data or no API only a notice is returned. If any member lacks an area, an
