@@ -102,21 +102,21 @@ namespace DRADEREX.AddIns.Tower.Ui
             sb.Append("</table>\n<p>").Append(Encode(T("Rep_AmsOnly"))).Append("</p>\n");
 
             // ---- перечень непроверенного ----
-            var h = new List<string>();
+            var unverifiedItems = new List<string>();
             // These items appear in the warning box at the top and again at the head of section 4.
-            if (d == null || !d.Ran)                        h.Add(T("Rep_NoDesign"));
-            else if (!sp16)                                 h.Add(tf("Rep_WarnNotSp16", new object[] { string.IsNullOrEmpty(codeId) ? "?" : codeId }));
-            if (inp?.OneClick?.Code != null && inp.OneClick.Code.Fallback) h.Add(T("Rep_WarnFallback"));
-            if (d != null && d.TcStale)                     h.Add(T("Forces_TcStale"));
+            if (d == null || !d.Ran)                        unverifiedItems.Add(T("Rep_NoDesign"));
+            else if (!sp16)                                 unverifiedItems.Add(tf("Rep_WarnNotSp16", new object[] { string.IsNullOrEmpty(codeId) ? "?" : codeId }));
+            if (inp?.OneClick?.Code != null && inp.OneClick.Code.Fallback) unverifiedItems.Add(T("Rep_WarnFallback"));
+            if (d != null && d.TcStale)                     unverifiedItems.Add(T("Forces_TcStale"));
             // A computed weight is still listed as unverified.
             if (inp?.OneClick != null && inp.OneClick.Weight != null && inp.OneClick.Weight.Available)
-                                                            h.Add(T("Rep_UvWeight"));
-            if (inp == null || inp.Loads == null)           h.Add(T("Rep_NoLoads"));
-            else if (inp.Loads.WindIceRows.Count > 0)       h.Add(T("Rep_UvWindIce"));
-            if (h.Count > 0)
+                                                            unverifiedItems.Add(T("Rep_UvWeight"));
+            if (inp == null || inp.Loads == null)           unverifiedItems.Add(T("Rep_NoLoads"));
+            else if (inp.Loads.WindIceRows.Count > 0)       unverifiedItems.Add(T("Rep_UvWindIce"));
+            if (unverifiedItems.Count > 0)
             {
                 sb.Append("<div class=\"warn\"><b>").Append(Encode(T("Rep_Unverified"))).Append("</b><ul>");
-                foreach (var s in h) sb.Append("<li>").Append(Encode(s)).Append("</li>");
+                foreach (var s in unverifiedItems) sb.Append("<li>").Append(Encode(s)).Append("</li>");
                 sb.Append("</ul></div>\n");
             }
 
@@ -214,12 +214,12 @@ namespace DRADEREX.AddIns.Tower.Ui
             sb.Append("<h2>4. ").Append(Encode(T("Rep_Unverified"))).Append("</h2>\n");
             // Section 4 says nothing is unverified only when there are neither unverified rows nor
             // top-level items.
-            if (unv.Count == 0 && h.Count == 0)
+            if (unv.Count == 0 && unverifiedItems.Count == 0)
                 sb.Append("<p>").Append(Encode(T("Rep_NoneUnverified"))).Append("</p>\n");
             else
             {
                 sb.Append("<ul>");
-                foreach (var s in h) sb.Append("<li>").Append(Encode(s)).Append("</li>");
+                foreach (var s in unverifiedItems) sb.Append("<li>").Append(Encode(s)).Append("</li>");
                 // Each frame may appear only once in Insufficient, because ToDictionary throws on
                 // a repeated frame.
                 var reasons = (inp != null && inp.OneClick != null)
