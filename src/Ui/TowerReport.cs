@@ -296,11 +296,11 @@ namespace DRADEREX.AddIns.Tower.Ui
             sb.Append("</table>\n");
 
             // Load cases the cable check did not process are listed with their reasons.
-            var jumped = c.Cases.Where(x => !x.Checked).ToList();
-            if (jumped.Count > 0)
+            var skipped = c.Cases.Where(x => !x.Checked).ToList();
+            if (skipped.Count > 0)
             {
                 sb.Append("<p>").Append(Encode(T("Rep_CablesSkipped"))).Append("</p><ul>");
-                foreach (var k in jumped) sb.Append("<li>").Append(Encode(k.Name + ": " + k.Reason)).Append("</li>");
+                foreach (var k in skipped) sb.Append("<li>").Append(Encode(k.Name + ": " + k.Reason)).Append("</li>");
                 sb.Append("</ul>\n");
             }
         }
