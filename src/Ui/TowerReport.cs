@@ -227,11 +227,11 @@ namespace DRADEREX.AddIns.Tower.Ui
                     : new Dictionary<int, string>();
                 foreach (var u in unv)
                 {
-                    string ir;
+                    string reasonCode;
                     // A frame without a recorded reason gets no reason suffix.
-                    string irs = reasons.TryGetValue(u.Key.Frame, out ir) ? " - " + T("One_Reason" + ir) : "";
+                    string reasonText = reasons.TryGetValue(u.Key.Frame, out reasonCode) ? " - " + T("One_Reason" + reasonCode) : "";
                     // Notes are encoded together with the rest of the line.
-                    sb.Append("<li>").Append(Encode(Name(u.Key) + ": " + T(u.Value) + irs
+                    sb.Append("<li>").Append(Encode(Name(u.Key) + ": " + T(u.Value) + reasonText
                         + (string.IsNullOrEmpty(u.Key.Notes) ? "" : " (" + u.Key.Notes + ")")))
                       .Append("</li>");
                 }
