@@ -122,8 +122,8 @@ namespace DRADEREX.AddIns.Tower.Ui
             ChkPulsation = new CheckBox { Text = Strings.Get("Wi_Pulsation"), AutoSize = true };
             ChkSp20Combos = new CheckBox { Text = Strings.Get("Wi_Sp20Combos"), AutoSize = true };
             foreach (var pair in new[] {
-                Tuple.Create("Wi_Code", (Control)CmbCode), Tuple.Create("Wi_Zone", (Control)CmbZone),
-                Tuple.Create("Wi_Terrain", (Control)CmbTerrain), Tuple.Create("Wi_IceRegion", (Control)CmbIceRegion) })
+                Tuple.Create("Wi_Code", CmbCode), Tuple.Create("Wi_Zone", CmbZone),
+                Tuple.Create("Wi_Terrain", CmbTerrain), Tuple.Create("Wi_IceRegion", CmbIceRegion) })
             {
                 gen.Controls.Add(new Label { Text = Strings.Get(pair.Item1), AutoSize = true, Padding = new Padding(0, 6, 0, 0) });
                 gen.Controls.Add(pair.Item2);
