@@ -181,7 +181,7 @@ namespace DRADEREX.AddIns.Tower.Ui
 
             // Only the Enabled flag survives a reset. Every other value reverts to the
             // TowerWindIceParams defaults.
-            BtnReset.Click += (s, e) => { var keep = ChkEnabled.Checked; var d = new TowerWindIceParams { Enabled = keep }; Show(d); Fire(); };
+            BtnReset.Click += (s, e) => { Show(new TowerWindIceParams { Enabled = ChkEnabled.Checked }); Fire(); };
             foreach (var c in new[] { ChkEnabled, ChkVelocity, ChkIce, ChkWindIce, ChkPulsation, ChkSp20Combos })
                 c.CheckedChanged += (s, e) => Fire();
             foreach (var c in new[] { CmbCode, CmbZone, CmbTerrain, CmbIceRegion })
