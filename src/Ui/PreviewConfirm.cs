@@ -126,25 +126,23 @@ namespace DRADEREX.AddIns.Tower.Ui
         /// <summary>Pierwsze wypełnienie i przebudowa po zmianie przekroju grupy.</summary>
         private void Fill(PreviewConfirmData d)
         {
-            var b = d;
-
-            var head = Strings.Format("Confirm_Header", b.Joints, b.Members);
-            if (b.Support != BaseSupport.None) head += System.Environment.NewLine +
-                                                       Strings.Format("Confirm_Support", Strings.Get("Sup_" + b.Support));
+            var head = Strings.Format("Confirm_Header", d.Joints, d.Members);
+            if (d.Support != BaseSupport.None) head += System.Environment.NewLine +
+                                                       Strings.Format("Confirm_Support", Strings.Get("Sup_" + d.Support));
             // The clear note appears only when clearing is on and the model has joints or frames
             // to remove.
-            if (b.Clear && (b.ExistingJoints > 0 || b.ExistingFrames > 0))
+            if (d.Clear && (d.ExistingJoints > 0 || d.ExistingFrames > 0))
                 head += System.Environment.NewLine +
-                        Strings.Format("Confirm_Clear", b.ExistingJoints, b.ExistingFrames);
+                        Strings.Format("Confirm_Clear", d.ExistingJoints, d.ExistingFrames);
             header.Text = head;
 
             bill.Rows.Clear();
             int totalCount = 0; double totalLen = 0;
-            foreach (var r in b.Bill) {
+            foreach (var r in d.Bill) {
                 var sec = r.Section.ToString(System.Globalization.CultureInfo.CurrentCulture);
-                if (b.SectionLabel != null) {
+                if (d.SectionLabel != null) {
                     // etykieta przekroju bez dopisku w nawiasie; pusta etykieta zostawia numer
-                    var lab = b.SectionLabel(r.Section) ?? "";
+                    var lab = d.SectionLabel(r.Section) ?? "";
                     // Keeps the label text before " (", for example "L50x5 (3)" gives "L50x5". A
                     // label that starts with " (" stays whole, and an empty or null label falls
                     // back to the plain number.
@@ -160,21 +158,21 @@ namespace DRADEREX.AddIns.Tower.Ui
             bill.Rows.Add(Strings.Get("Total"), totalCount, "", totalLen.ToString("N2", System.Globalization.CultureInfo.CurrentCulture));
 
             // Null Groups is reported as zero groups.
-            int n = b.Groups?.Count ?? 0;
+            int n = d.Groups?.Count ?? 0;
             string line = Strings.Format("Confirm_Groups", n);
-            if (b.WriteGroups)
-                line += " " + (b.GroupsAvailable
-                    ? Strings.Format("Confirm_GroupsWritten", Engine.TowerGroups.NameOf(b.GroupPrefix, "..."))
+            if (d.WriteGroups)
+                line += " " + (d.GroupsAvailable
+                    ? Strings.Format("Confirm_GroupsWritten", Engine.TowerGroups.NameOf(d.GroupPrefix, "..."))
                     : Strings.Get("Confirm_GroupsUnavailable"));
             groupsNote.Text = line;
-            TowerForm.FillGroupGrid(groups, b.Groups, b.SectionLabel, b.GroupPrefix);
+            TowerForm.FillGroupGrid(groups, d.Groups, d.SectionLabel, d.GroupPrefix);
 
             // The diff grid is created only when Diff was non-null at construction, so both checks
             // are needed.
-            if (diff != null && b.Diff != null)
+            if (diff != null && d.Diff != null)
             {
                 diff.Rows.Clear();
-                foreach (var r in b.Diff) {
+                foreach (var r in d.Diff) {
                     int ri = diff.Rows.Add(r.Section, r.Name ?? "", r.OldCount, r.NewCount,
                                             (r.DeltaCount > 0 ? "+" : "") + r.DeltaCount.ToString(),
                                             r.OldLength.ToString("N2", System.Globalization.CultureInfo.CurrentCulture),
