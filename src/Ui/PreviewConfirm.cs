@@ -13,7 +13,7 @@ namespace DRADEREX.AddIns.Tower.Ui
         public BaseSupport Support;
         public List<BillRow> Bill = new List<BillRow>();
         public List<SectionDiffRow> Diff; // null = brak punktu odniesienia do porównania
-        public List<DRADEREX.AddIns.Tower.Engine.TowerGroup> Groups;
+        public List<TowerGroup> Groups;
         public string GroupPrefix;        // przedrostek z ustawień (do prezentacji)
         public bool WriteGroups;          // przełącznik z ustawień
         public bool GroupsAvailable;      // czy zapis grup jest dostępny
@@ -162,7 +162,7 @@ namespace DRADEREX.AddIns.Tower.Ui
             string line = Strings.Format("Confirm_Groups", n);
             if (d.WriteGroups)
                 line += " " + (d.GroupsAvailable
-                    ? Strings.Format("Confirm_GroupsWritten", Engine.TowerGroups.NameOf(d.GroupPrefix, "..."))
+                    ? Strings.Format("Confirm_GroupsWritten", TowerGroups.NameOf(d.GroupPrefix, "..."))
                     : Strings.Get("Confirm_GroupsUnavailable"));
             groupsNote.Text = line;
             TowerForm.FillGroupGrid(groups, d.Groups, d.SectionLabel, d.GroupPrefix);
