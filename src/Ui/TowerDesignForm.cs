@@ -81,8 +81,7 @@ namespace DRADEREX.AddIns.Tower.Ui
             };
             designSplit.Panel1.Controls.Add(gGroups);
             designSplit.Panel2.Controls.Add(gMembers);
-            var designFill = designSplit;
-            tabs.TabPages.Add(Page("Des_TabDesign", designTop, txtDesign, designFill));
+            tabs.TabPages.Add(Page("Des_TabDesign", designTop, txtDesign, designSplit));
 
             btnRun.Click += delegate { Run(); };
             btnCsv.Click += delegate
