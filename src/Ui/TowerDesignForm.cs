@@ -235,7 +235,7 @@ namespace DRADEREX.AddIns.Tower.Ui
             cmbCode = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 150 };
             cmbCode.Items.AddRange(TowerDesignCode.Choices);
             // A wanted code that is not among the choices falls back to SP16.13330.
-            cmbCode.SelectedItem = TowerDesignCode.Choices.Contains(session.WantedCode) ? session.WantedCode : "SP16.13330";
+            cmbCode.SelectedItem = TowerDesignCode.Choices.Contains(session.WantedCode) ? session.WantedCode : TowerDesignCode.Sp16;
             var btnOnePrev = new Button { Text = Strings.Get("Loads_Preview"), Width = 130, Height = 28 };
             btnOneRun = new Button { Text = Strings.Get("One_Run"), Width = 190, Height = 28, Enabled = false,
                 Font = new Font(Font, FontStyle.Bold) };

@@ -27,7 +27,7 @@ namespace DRADEREX.AddIns.Tower.Ui
         /// <summary>
         /// Default design code, used unless changed.
         /// </summary>
-        public string WantedCode = "SP16.13330";
+        public string WantedCode = TowerDesignCode.Sp16;
 
         /// <summary>Last Write mark/subs report on this tower (Models tab read).</summary>
         public TowerDesignReport LastReport;
