@@ -278,8 +278,8 @@ namespace DRADEREX.AddIns.Tower.Ui
         {
             switch (source)
             {
-                case 1: return Strings.Get("Src_Library");
-                case 2: return Strings.Get("Src_Created");
+                case SectionEntry.SourceLibrary: return Strings.Get("Src_Library");
+                case SectionEntry.SourceCreated: return Strings.Get("Src_Created");
                 default: return Strings.Get("Src_Ams");
             }
         }
@@ -325,7 +325,7 @@ namespace DRADEREX.AddIns.Tower.Ui
                     e.Area > 0 ? e.Area.ToString("0.#####", System.Globalization.CultureInfo.CurrentCulture) : "",
                     source);
                 // Sections with a non-zero source are drawn in blue.
-                if (e.Source != 0)
+                if (e.Source != SectionEntry.SourceAms)
                     grid.Rows[ri].DefaultCellStyle.ForeColor = System.Drawing.Color.FromArgb(0, 90, 160);
                 // numer w Tag: po filtrowaniu indeks wiersza się zmienia, numer nie
                 grid.Rows[ri].Tag = e.Index;
