@@ -25,7 +25,7 @@ namespace DRADEREX.AddIns.Tower.Ui
             ShowInTaskbar = false;
             // Counts and forces use the current culture, so the decimal separator follows the
             // user's locale.
-            var inv = System.Globalization.CultureInfo.CurrentCulture;
+            var culture = System.Globalization.CultureInfo.CurrentCulture;
 
             var root = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1,
                 Padding = new Padding(10) };
@@ -46,9 +46,9 @@ namespace DRADEREX.AddIns.Tower.Ui
             // shows as 12.35.
             if (!r.TcStale)
                 foreach (var row in r.Rows)
-                    grid.Rows.Add(row.Group, row.Role, row.Count.ToString(inv),
-                        row.Nmax.ToString("0.##", inv), row.CaseMax + " (" + row.FrameMax + ")",
-                        row.Nmin.ToString("0.##", inv), row.CaseMin + " (" + row.FrameMin + ")");
+                    grid.Rows.Add(row.Group, row.Role, row.Count.ToString(culture),
+                        row.Nmax.ToString("0.##", culture), row.CaseMax + " (" + row.FrameMax + ")",
+                        row.Nmin.ToString("0.##", culture), row.CaseMin + " (" + row.FrameMin + ")");
             root.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
             root.Controls.Add(grid);
 
