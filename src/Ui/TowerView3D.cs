@@ -542,13 +542,13 @@ namespace DRADEREX.AddIns.Tower.Ui
                 {
                     float px = x + 0.5f;
                     float wa = ((xb - px) * (yc - py) - (xc - px) * (yb - py)) * invArea;
-                    float wbw = ((xc - px) * (ya - py) - (xa - px) * (yc - py)) * invArea;
-                    float wc = 1 - wa - wbw;
+                    float wb = ((xc - px) * (ya - py) - (xa - px) * (yc - py)) * invArea;
+                    float wc = 1 - wa - wb;
                     // The -1e-4 tolerance lets pixel centres lying exactly on an edge shared by
                     // two fan triangles fill from either side, so no seam of background pixels
                     // shows through.
-                    if (wa < -1e-4f || wbw < -1e-4f || wc < -1e-4f) continue;
-                    float z = wa * z0 + wbw * z1 + wc * z2;
+                    if (wa < -1e-4f || wb < -1e-4f || wc < -1e-4f) continue;
+                    float z = wa * z0 + wb * z1 + wc * z2;
                     int idx = row + x;
                     // Depth grows toward the viewer and the test is >=, so on equal depth the face
                     // drawn later wins; ibuf is written with the colour so picking always matches
