@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Windows.Forms;
 using DRADEREX.AddIns.Tower.Ams;
+using DRADEREX.AddIns.Tower.Engine;
 
 namespace DRADEREX.AddIns.Tower.Ui
 {
@@ -61,7 +62,7 @@ namespace DRADEREX.AddIns.Tower.Ui
             topRow.Controls.Add(new Label { Text = Strings.Get("Picker_Number"), AutoSize = true, Margin = new System.Windows.Forms.Padding(12, 7, 3, 3) });
             // NumericUpDown throws when Value is outside Minimum..Maximum, so current is clamped
             // first. For example, 0 becomes 1.
-            number = new NumericUpDown { Minimum = 1, Maximum = 100000, Width = 80, Value = System.Math.Max(1, System.Math.Min(100000, current)) };
+            number = new NumericUpDown { Minimum = 1, Maximum = TowerValidator.MaxSectionNumber, Width = 80, Value = System.Math.Max(1, System.Math.Min(TowerValidator.MaxSectionNumber, current)) };
             topRow.Controls.Add(number);
             if (host != null)
             {
@@ -243,7 +244,7 @@ namespace DRADEREX.AddIns.Tower.Ui
             var hi = HighlightedId();
             if (!hi.HasValue) return;
             // Kept within the field's 1..100000 range, for example a tag of 0 shows as 1.
-            int id = System.Math.Max(1, System.Math.Min(100000, hi.Value));
+            int id = System.Math.Max(1, System.Math.Min(TowerValidator.MaxSectionNumber, hi.Value));
             if ((int)number.Value != id)
             {
                 // The flag stops ValueChanged from calling SelectRowFor and moving the selection
