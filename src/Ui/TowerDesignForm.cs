@@ -251,7 +251,7 @@ namespace DRADEREX.AddIns.Tower.Ui
                 numDensity);
             cmbLib = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 170 };
             cmbLibType = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 170 };
-            numLibMax = Num(TowerSectionLibrary.MaxPerGroup(session.Params), 1, 40, 0);
+            numLibMax = Num(TowerSectionLibrary.MaxPerGroup(session.Params), 1, TowerSectionLibrary.MaxMaxPerGroup, 0);
             cmbLib.Items.Add(Strings.Get("One_LibNone"));
             bool libAvailable = TowerSectionLibrary.Available(session.Api);
             if (libAvailable) foreach (var n in TowerSectionLibrary.Names(session.Api)) cmbLib.Items.Add(n);
