@@ -13,39 +13,39 @@ namespace DRADEREX.AddIns.Tower.Ui
         // ---------------- definition table ----------------
         public static readonly List<WindIceField> Fields = new List<WindIceField>
         {
-            F("V",     "m/s","U", p => p.V,             (p, v) => p.V = v),
-            F("Rho",   "kg/m³","U", p => p.AirDensity,  (p, v) => p.AirDensity = v),
-            F("Q0",    "Pa","U", p => p.Q0,             (p, v) => p.Q0 = v),
-            F("Alpha", "-","U", p => p.Alpha,           (p, v) => p.Alpha = v),
-            F("ZRef",  "m","U", p => p.ZRef,            (p, v) => p.ZRef = v),
-            F("KRef",  "-","U", p => p.KRef,            (p, v) => p.KRef = v),
-            F("ZMin",  "m","U", p => p.ZMin,            (p, v) => p.ZMin = v),
-            F("Gust",  "-","U", p => p.Gust,            (p, v) => p.Gust = v),
-            F("Round", "-","U", p => p.RoundFactor,     (p, v) => p.RoundFactor = v),
-            F("K0",    "-","V", p => p.K0,              (p, v) => p.K0 = v),
-            F("K45",   "-","V", p => p.K45,             (p, v) => p.K45 = v),
-            F("K90",   "-","V", p => p.K90,             (p, v) => p.K90 = v),
-            F("Width", "m","U", p => p.DefaultWidth,    (p, v) => p.DefaultWidth = v),
-            F("T",     "mm","U", p => p.IceThickness * 1000.0, (p, v) => p.IceThickness = v / 1000.0),
-            F("IceRho","kg/m³","V", p => p.IceDensity,  (p, v) => p.IceDensity = v),
-            F("IceExp","-","U", p => p.IceExponent,     (p, v) => p.IceExponent = v),
-            F("WindIce","-","U", p => p.WindIceFactor,  (p, v) => p.WindIceFactor = v),
-            F("F1",    "Hz","User", p => p.F1,          (p, v) => p.F1 = v),
-            F("Delta", "-","V", p => p.Delta,           (p, v) => p.Delta = v),
-            F("Xi",    "-","P", p => p.Xi,              (p, v) => p.Xi = v),
-            F("K1_0",  "-","P", p => p.K1_0,            (p, v) => p.K1_0 = v),
-            F("K1_45", "-","P", p => p.K1_45,           (p, v) => p.K1_45 = v),
-            F("K1_90", "-","P", p => p.K1_90,           (p, v) => p.K1_90 = v),
-            F("CxPipe","-","P", p => p.CxPipe,          (p, v) => p.CxPipe = v),
-            F("IceKh", "1/m","P", p => p.IceKhExp,      (p, v) => p.IceKhExp = v),
-            F("W0Unit","1|1000","P", p => p.W0Unit,     (p, v) => p.W0Unit = v),
-            F("Psi",   "-","V", p => p.PsiWindIce,      (p, v) => p.PsiWindIce = v),
-            F("Mu2",   "-","V", p => p.Mu2,             (p, v) => p.Mu2 = v),
-            F("GW",    "-","V", p => p.GammaWind,       (p, v) => p.GammaWind = v),
-            F("GI",    "-","V", p => p.GammaIce,        (p, v) => p.GammaIce = v),
-            F("GD",    "-","V", p => p.GammaDead,       (p, v) => p.GammaDead = v),
-            F("GE",    "-","U", p => p.GammaEquip,      (p, v) => p.GammaEquip = v),
-            F("GDmin", "-","U", p => p.GammaDeadMin,    (p, v) => p.GammaDeadMin = v),
+            Field("V",     "m/s","U", p => p.V,             (p, v) => p.V = v),
+            Field("Rho",   "kg/m³","U", p => p.AirDensity,  (p, v) => p.AirDensity = v),
+            Field("Q0",    "Pa","U", p => p.Q0,             (p, v) => p.Q0 = v),
+            Field("Alpha", "-","U", p => p.Alpha,           (p, v) => p.Alpha = v),
+            Field("ZRef",  "m","U", p => p.ZRef,            (p, v) => p.ZRef = v),
+            Field("KRef",  "-","U", p => p.KRef,            (p, v) => p.KRef = v),
+            Field("ZMin",  "m","U", p => p.ZMin,            (p, v) => p.ZMin = v),
+            Field("Gust",  "-","U", p => p.Gust,            (p, v) => p.Gust = v),
+            Field("Round", "-","U", p => p.RoundFactor,     (p, v) => p.RoundFactor = v),
+            Field("K0",    "-","V", p => p.K0,              (p, v) => p.K0 = v),
+            Field("K45",   "-","V", p => p.K45,             (p, v) => p.K45 = v),
+            Field("K90",   "-","V", p => p.K90,             (p, v) => p.K90 = v),
+            Field("Width", "m","U", p => p.DefaultWidth,    (p, v) => p.DefaultWidth = v),
+            Field("T",     "mm","U", p => p.IceThickness * 1000.0, (p, v) => p.IceThickness = v / 1000.0),
+            Field("IceRho","kg/m³","V", p => p.IceDensity,  (p, v) => p.IceDensity = v),
+            Field("IceExp","-","U", p => p.IceExponent,     (p, v) => p.IceExponent = v),
+            Field("WindIce","-","U", p => p.WindIceFactor,  (p, v) => p.WindIceFactor = v),
+            Field("F1",    "Hz","User", p => p.F1,          (p, v) => p.F1 = v),
+            Field("Delta", "-","V", p => p.Delta,           (p, v) => p.Delta = v),
+            Field("Xi",    "-","P", p => p.Xi,              (p, v) => p.Xi = v),
+            Field("K1_0",  "-","P", p => p.K1_0,            (p, v) => p.K1_0 = v),
+            Field("K1_45", "-","P", p => p.K1_45,           (p, v) => p.K1_45 = v),
+            Field("K1_90", "-","P", p => p.K1_90,           (p, v) => p.K1_90 = v),
+            Field("CxPipe","-","P", p => p.CxPipe,          (p, v) => p.CxPipe = v),
+            Field("IceKh", "1/m","P", p => p.IceKhExp,      (p, v) => p.IceKhExp = v),
+            Field("W0Unit","1|1000","P", p => p.W0Unit,     (p, v) => p.W0Unit = v),
+            Field("Psi",   "-","V", p => p.PsiWindIce,      (p, v) => p.PsiWindIce = v),
+            Field("Mu2",   "-","V", p => p.Mu2,             (p, v) => p.Mu2 = v),
+            Field("GW",    "-","V", p => p.GammaWind,       (p, v) => p.GammaWind = v),
+            Field("GI",    "-","V", p => p.GammaIce,        (p, v) => p.GammaIce = v),
+            Field("GD",    "-","V", p => p.GammaDead,       (p, v) => p.GammaDead = v),
+            Field("GE",    "-","U", p => p.GammaEquip,      (p, v) => p.GammaEquip = v),
+            Field("GDmin", "-","U", p => p.GammaDeadMin,    (p, v) => p.GammaDeadMin = v),
         };
 
         /// <summary>
@@ -56,7 +56,7 @@ namespace DRADEREX.AddIns.Tower.Ui
             s == "P" ? Strings.Get("Wi_SrcP") :
             s == "User" ? Strings.Get("Wi_SrcUser") : Strings.Get("Wi_SrcU");
 
-        private static WindIceField F(string k, string u, string s,
+        private static WindIceField Field(string k, string u, string s,
             Func<TowerWindIceParams, double> g, Action<TowerWindIceParams, double> st) =>
             new WindIceField { Key = k, Unit = u, Source = s, Get = g, Set = st };
 
@@ -122,8 +122,8 @@ namespace DRADEREX.AddIns.Tower.Ui
             ChkPulsation = new CheckBox { Text = Strings.Get("Wi_Pulsation"), AutoSize = true };
             ChkSp20Combos = new CheckBox { Text = Strings.Get("Wi_Sp20Combos"), AutoSize = true };
             foreach (var pair in new[] {
-                Tuple.Create("Wi_Code", (Control)CmbCode), Tuple.Create("Wi_Zone", (Control)CmbZone),
-                Tuple.Create("Wi_Terrain", (Control)CmbTerrain), Tuple.Create("Wi_IceRegion", (Control)CmbIceRegion) })
+                Tuple.Create("Wi_Code", CmbCode), Tuple.Create("Wi_Zone", CmbZone),
+                Tuple.Create("Wi_Terrain", CmbTerrain), Tuple.Create("Wi_IceRegion", CmbIceRegion) })
             {
                 gen.Controls.Add(new Label { Text = Strings.Get(pair.Item1), AutoSize = true, Padding = new Padding(0, 6, 0, 0) });
                 gen.Controls.Add(pair.Item2);
@@ -181,7 +181,7 @@ namespace DRADEREX.AddIns.Tower.Ui
 
             // Only the Enabled flag survives a reset. Every other value reverts to the
             // TowerWindIceParams defaults.
-            BtnReset.Click += (s, e) => { var keep = ChkEnabled.Checked; var d = new TowerWindIceParams { Enabled = keep }; Show(d); Fire(); };
+            BtnReset.Click += (s, e) => { Show(new TowerWindIceParams { Enabled = ChkEnabled.Checked }); Fire(); };
             foreach (var c in new[] { ChkEnabled, ChkVelocity, ChkIce, ChkWindIce, ChkPulsation, ChkSp20Combos })
                 c.CheckedChanged += (s, e) => Fire();
             foreach (var c in new[] { CmbCode, CmbZone, CmbTerrain, CmbIceRegion })
@@ -213,7 +213,7 @@ namespace DRADEREX.AddIns.Tower.Ui
         /// Shows at most four decimals, and Read parses this text back, so an unedited 1.23456
         /// comes back as 1.2346 and 0.00001 as 0.
         /// </summary>
-        private static string N(double v) => v.ToString("0.####", System.Globalization.CultureInfo.CurrentCulture);
+        private static string FormatNumber(double v) => v.ToString("0.####", System.Globalization.CultureInfo.CurrentCulture);
 
         public void Show(TowerWindIceParams p)
         {
@@ -235,16 +235,16 @@ namespace DRADEREX.AddIns.Tower.Ui
             Scalars.Rows.Clear();
             foreach (var f in Fields)
             {
-                int i = Scalars.Rows.Add(Strings.Get("Wi_P_" + f.Key), N(f.Get(p)), f.Unit, SourceText(f.Source));
+                int i = Scalars.Rows.Add(Strings.Get("Wi_P_" + f.Key), FormatNumber(f.Get(p)), f.Unit, SourceText(f.Source));
                 // Rows whose source is "P" are tinted so they stand out from user-entered values.
                 if (f.Source == "P")   // built-in: highlighted
                     Scalars.Rows[i].DefaultCellStyle.BackColor = Color.MistyRose;
             }
 
             Cf.Rows.Clear();
-            foreach (var r in p.FlatCf) Cf.Rows.Add(N(r.Phi), N(r.Value));
+            foreach (var r in p.FlatCf) Cf.Rows.Add(FormatNumber(r.Phi), FormatNumber(r.Value));
             Eta.Rows.Clear();
-            foreach (var r in p.Eta) Eta.Rows.Add(N(r.Phi), N(r.Value));
+            foreach (var r in p.Eta) Eta.Rows.Add(FormatNumber(r.Phi), FormatNumber(r.Value));
         }
 
         /// <summary>
