@@ -230,7 +230,7 @@ namespace DRADEREX.AddIns.Tower.Ui
         /// Three decimals in the current culture, and NaN shown as "-". For example, 0.98765 gives
         /// "0.988".
         /// </summary>
-        private static string R(double v) { return double.IsNaN(v) ? "-" : v.ToString("0.000", CultureInfo.CurrentCulture); }
+        private static string Ratio(double v) { return double.IsNaN(v) ? "-" : v.ToString("0.000", CultureInfo.CurrentCulture); }
 
         /// <summary>The shared summary — title bar, status strip and the dialog's result line read this.</summary>
         public static string DesignSummary(TowerDesignReport r)
@@ -244,7 +244,7 @@ namespace DRADEREX.AddIns.Tower.Ui
             if (r.TcStale) return Strings.Get("Forces_TcStale");
             if (!r.Ran) return Strings.Format("Des_NotRun", r.Message ?? "");
             var lines = new System.Text.StringBuilder(Strings.Format("Des_Summary", r.Checked, r.Passed, r.Failed,
-                R(r.MaxRatio), r.CodeId));
+                Ratio(r.MaxRatio), r.CodeId));
             if (r.NotDesigned > 0) lines.Append(Environment.NewLine + Strings.Format("Des_NotDesigned", r.NotDesigned));
             if (r.Slender > 0) lines.Append(Environment.NewLine + Strings.Format("Des_Slender", r.Slender));
             // Extras being unavailable is noted, but the summary still counts as a completed run.
@@ -295,7 +295,7 @@ namespace DRADEREX.AddIns.Tower.Ui
             if (r == null) return "";
             var text = new System.Text.StringBuilder();
             foreach (var s in r.Steps)
-                text.AppendLine(Strings.Format("Des_LoopStep", s.Pass, s.Failed, R(s.MaxRatio), s.Changes,
+                text.AppendLine(Strings.Format("Des_LoopStep", s.Pass, s.Failed, Ratio(s.MaxRatio), s.Changes,
                     Strings.Get(s.Applied ? "Des_Yes" : "Des_No")));
             // The end state is part of the string key, so every End value needs a matching
             // "Des_Loop…" entry.
@@ -404,7 +404,7 @@ namespace DRADEREX.AddIns.Tower.Ui
             if (library.Length > 0) text.AppendLine(library);
             if (r.Loop != null) text.AppendLine(LoopText(r.Loop));
             if (!string.IsNullOrEmpty(r.CodeUsed)) text.AppendLine(Strings.Format("One_CodeUsed", r.CodeUsed));
-            text.AppendLine(Strings.Format("One_Counts", r.Checked, r.Passed, r.Failed, r.Insufficient.Count, R(r.MaxRatio)));
+            text.AppendLine(Strings.Format("One_Counts", r.Checked, r.Passed, r.Failed, r.Insufficient.Count, Ratio(r.MaxRatio)));
             text.AppendLine(WeightText(r.Weight));
             text.Append(Strings.Get("One_End" + r.End));
             // A reason is appended only for the Stopped end. Other ends carry their meaning in
