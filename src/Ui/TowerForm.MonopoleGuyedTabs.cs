@@ -92,8 +92,8 @@ namespace DRADEREX.AddIns.Tower.Ui
                 Name = "PlatKind", HeaderText = Strings.Get("Col_PlatKind"), ToolTipText = Strings.Get("Tip_PlatKind"),
                 FlatStyle = FlatStyle.Flat, Width = 100, SortMode = DataGridViewColumnSortMode.NotSortable
             };
-            foreach (PlatformKind kind2 in Enum.GetValues(typeof(PlatformKind)))
-                kind.Items.Add(Strings.Get("PlatKind_" + kind2.ToString()));
+            foreach (PlatformKind platformKind in Enum.GetValues(typeof(PlatformKind)))
+                kind.Items.Add(Strings.Get("PlatKind_" + platformKind.ToString()));
             gridPlat.Columns.Add(kind);
             AddTextColumn(gridPlat, "PlatRadius", "Col_PlatRadius", "Tip_PlatRadius", 70, false);
             AddTextColumn(gridPlat, "PlatMounts", "Col_PlatMounts", "Tip_PlatMounts", 60, false);
