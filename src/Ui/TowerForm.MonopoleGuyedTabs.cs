@@ -195,7 +195,7 @@ namespace DRADEREX.AddIns.Tower.Ui
             // The previous flag is saved and restored rather than cleared, so a nested write does
             // not re-enable events early. The finally block restores it even if an index
             // assignment throws.
-            bool so = suppressEvents; suppressEvents = true;
+            bool wasSuppressed = suppressEvents; suppressEvents = true;
             try
             {
                 // Assigning the index fires the type handler, which refreshes enabled state even
@@ -235,7 +235,7 @@ namespace DRADEREX.AddIns.Tower.Ui
                     SetSectionCell(gridPlat.Rows[r].Cells["PlatSection"], pf.Section, true);
                 }
             }
-            finally { suppressEvents = so; }
+            finally { suppressEvents = wasSuppressed; }
             // Enabled state is recomputed after suppression ends, using the loaded tower type.
             UpdateMonopoleEnabled();
         }
@@ -388,7 +388,7 @@ namespace DRADEREX.AddIns.Tower.Ui
         {
             if (cmbGuyType == null) return;
             var g = p.Guyed ?? new GuyedParameters();
-            bool so = suppressEvents; suppressEvents = true;
+            bool wasSuppressed = suppressEvents; suppressEvents = true;
             try
             {
                 // Only 4 legs maps to the second item. Any other stored count loads as 3 legs.
@@ -408,7 +408,7 @@ namespace DRADEREX.AddIns.Tower.Ui
                     SetSectionCell(gridGuy.Rows[r].Cells["GuySection"], lv.Section, true);
                 }
             }
-            finally { suppressEvents = so; }
+            finally { suppressEvents = wasSuppressed; }
             UpdateGuyedEnabled();
         }
 
