@@ -294,19 +294,19 @@ namespace DRADEREX.AddIns.Tower.Ui
                     }
                     if (currentAngles.MirrorUnachievable.Count > 0)
                     {
-                        var mim = new ValidationIssue
+                        var unachievable = new ValidationIssue
                         {
                             Severity = IssueSeverity.Warning,
                             Key = "AngleMirror",
                             Args = new object[] { currentAngles.MirrorUnachievable.Count },
                             Area = IssueArea.General
                         };
-                        currentValidation.Issues.Add(mim);
+                        currentValidation.Issues.Add(unachievable);
                         if (lstIssues != null)
                         {
                             if (lstIssues.Items.Count == 1 && lstIssues.Items[0].Tag == null)
                                 lstIssues.Items.Clear();
-                            AddIssueItem(mim.Severity, mim.Format(Strings.LookupValidation), mim);
+                            AddIssueItem(unachievable.Severity, unachievable.Format(Strings.LookupValidation), unachievable);
                         }
                     }
                 }
