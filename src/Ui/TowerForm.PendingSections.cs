@@ -407,14 +407,14 @@ namespace DRADEREX.AddIns.Tower.Ui
                 string why;
                 // Source 1 means the section came from a library pick and is imported by library
                 // and name. Any other source is created numerically from the stored dimensions.
-                int? new_id = p.Source == 1
+                int? newId = p.Source == 1
                     ? AmsSectionBridge.TryImportFromLibrary(target, p.Library, p.Name, mat, out why)
                     : AmsSectionBridge.TryEnsureFrameSection(target, p.Name, p.Shape,
                         p.Depth, p.Width, p.Tf, p.Tw, p.Wall, mat, p.Mirror, out why);
-                if (new_id.HasValue && new_id.Value > 0)
+                if (newId.HasValue && newId.Value > 0)
                 {
-                    map[p.Id] = new_id.Value;
-                    if (log != null) log.Add("section '" + p.Name + "' written (#" + new_id.Value.ToString() + ")");
+                    map[p.Id] = newId.Value;
+                    if (log != null) log.Add("section '" + p.Name + "' written (#" + newId.Value.ToString() + ")");
                 }
                 else
                 {
