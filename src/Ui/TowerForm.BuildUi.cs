@@ -260,10 +260,10 @@ namespace DRADEREX.AddIns.Tower.Ui
             tips.SetToolTip(label, Strings.Get(tipKey));
 
             table.Controls.Add(label, 0, row);
-            var row1 = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Margin = new Padding(0) };
-            row1.Controls.Add(nud);
-            row1.Controls.Add(nameBox);
-            row1.Controls.Add(MakePickButton(() => (int)nud.Value, v =>
+            var pair = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Margin = new Padding(0) };
+            pair.Controls.Add(nud);
+            pair.Controls.Add(nameBox);
+            pair.Controls.Add(MakePickButton(() => (int)nud.Value, v =>
             {
                 // Assigning a NumericUpDown Value outside Minimum..Maximum throws, so the picked
                 // number is clamped first. For example, 0 becomes 1 and 250000 becomes 100000.
@@ -272,7 +272,7 @@ namespace DRADEREX.AddIns.Tower.Ui
                 // name box is refreshed explicitly here as well.
                 RefreshSectionNameBox(box, (int)nud.Value);
             }));
-            table.Controls.Add(row1, 1, row);
+            table.Controls.Add(pair, 1, row);
             RefreshSectionNameBox(nameBox, (int)nud.Value);
             return nud;
         }
