@@ -17,7 +17,7 @@ namespace DRADEREX.AddIns.Tower.Ui
 
         private Control BuildPreviewPane()
         {
-            var tabs = new TabControl { Dock = DockStyle.Fill };
+            var previewTabs = new TabControl { Dock = DockStyle.Fill };
 
             // ---- 3D view + view bar ----
             var pageView = new TabPage(Strings.Get("Tab_Preview3D"));
@@ -81,11 +81,11 @@ namespace DRADEREX.AddIns.Tower.Ui
             // front-most.
             gridBill.BringToFront();
 
-            tabs.TabPages.Add(pageView);
-            tabs.TabPages.Add(pageTable);
-            tabs.TabPages.Add(BuildGroupsPage());
+            previewTabs.TabPages.Add(pageView);
+            previewTabs.TabPages.Add(pageTable);
+            previewTabs.TabPages.Add(BuildGroupsPage());
 
-            return tabs;
+            return previewTabs;
         }
 
         private static DataGridView MakeReadOnlyGrid()
