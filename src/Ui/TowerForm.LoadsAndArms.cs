@@ -148,7 +148,7 @@ namespace DRADEREX.AddIns.Tower.Ui
             if (settings == null) return;
             try
             {
-                string? json = settings.Get<string>(SettingWindIce, (string?)null);
+                string? json = settings.Get<string>(SettingWindIce, null);
                 if (!string.IsNullOrWhiteSpace(json)) loadInput.WindIce = ParseWindIce(json!);
             }
             catch (System.Exception)

@@ -42,7 +42,7 @@ namespace DRADEREX.AddIns.Tower.Ui
                 return;
             }
             // The resolved id is clamped into the control's range before it is assigned.
-            decimal target = Math.Max(nud.Minimum, Math.Min(nud.Maximum, (decimal)resolved));
+            decimal target = Math.Max(nud.Minimum, Math.Min(nud.Maximum, resolved));
             if (nud.Value != target)
                 nud.Value = target;
                              // ValueChanged runs the committed logic and refreshes the box

@@ -122,7 +122,7 @@ namespace DRADEREX.AddIns.Tower.Ui
         {
             // BeginInvoke throws before the window handle exists, so in that case the action runs
             // synchronously.
-            if (IsHandleCreated) BeginInvoke((Delegate)a); else a();
+            if (IsHandleCreated) BeginInvoke(a); else a();
         }
 
         // -------------------------------------------------------------- colouring --
