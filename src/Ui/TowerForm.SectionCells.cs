@@ -588,8 +588,7 @@ namespace DRADEREX.AddIns.Tower.Ui
                 if (picked == null) return;
                 // Setting NumericUpDown.Value outside Minimum..Maximum throws, so the picked id is
                 // clamped into the range first.
-                decimal v = Math.Max(nud.Minimum, Math.Min(nud.Maximum, picked.Value));
-                nud.Value = v;
+                nud.Value = Math.Max(nud.Minimum, Math.Min(nud.Maximum, picked.Value));
                 // ValueChanged does not fire when the picked id equals the current one, so the box
                 // text and tooltip are refreshed explicitly.
                 refresh();
