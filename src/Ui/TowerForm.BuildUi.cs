@@ -235,7 +235,7 @@ namespace DRADEREX.AddIns.Tower.Ui
             // The hidden spinner holds the section number (1..100000) and is what callers read.
             // Width 1, no tab stop and hidden keep it out of layout and focus; the text box beside
             // it is the visible editor.
-            var nud = new NumericUpDown { Minimum = 1, Maximum = 100000, Value = 1, Width = 1, Visible = false, TabStop = false };
+            var nud = new NumericUpDown { Minimum = 1, Maximum = TowerValidator.MaxSectionNumber, Value = 1, Width = 1, Visible = false, TabStop = false };
             nameBox = new TextBox
             {
                 ReadOnly = false,

@@ -67,11 +67,11 @@ namespace DRADEREX.AddIns.Tower.Ui
             AddLayoutRow(table, row++, "Lbl_Attachments", "Tip_Attachments", txtAttach);
 
             // Default section indexes
-            nudSecRed = Nud(0, 100000, 0, 1m, 90);
+            nudSecRed = Nud(0, TowerValidator.MaxSectionNumber, 0, 1m, 90);
             AddLayoutRow(table, row++, "Lbl_SecRedundant", "Tip_SecAuto", WrapSectionNud(nudSecRed, "Tip_SecAuto", true));
-            nudSecMast = Nud(0, 100000, 0, 1m, 90);
+            nudSecMast = Nud(0, TowerValidator.MaxSectionNumber, 0, 1m, 90);
             AddLayoutRow(table, row++, "Lbl_SecMast", "Tip_SecAuto", WrapSectionNud(nudSecMast, "Tip_SecAuto", true));
-            nudSecHip = Nud(0, 100000, 0, 1m, 90);
+            nudSecHip = Nud(0, TowerValidator.MaxSectionNumber, 0, 1m, 90);
             AddLayoutRow(table, row++, "Lbl_SecHip", "Tip_SecAuto", WrapSectionNud(nudSecHip, "Tip_SecAuto", true));
 
             // Open leg
@@ -89,11 +89,11 @@ namespace DRADEREX.AddIns.Tower.Ui
             cmbOpenStiff.SelectedIndexChanged += delegate { if (!suppressEvents) SchedulePreviewSafe(); };
             AddLayoutRow(table, row++, "Lbl_OpenLegStiffening", "Tip_OpenLegStiffening", cmbOpenStiff);
 
-            nudSecOpenLeg = Nud(0, 100000, 0, 1m, 90);
+            nudSecOpenLeg = Nud(0, TowerValidator.MaxSectionNumber, 0, 1m, 90);
             AddLayoutRow(table, row++, "Lbl_SecOpenLeg", "Tip_SecAuto", WrapSectionNud(nudSecOpenLeg, "Tip_SecAuto", true));
-            nudSecOpenBr = Nud(0, 100000, 0, 1m, 90);
+            nudSecOpenBr = Nud(0, TowerValidator.MaxSectionNumber, 0, 1m, 90);
             AddLayoutRow(table, row++, "Lbl_SecOpenLegBracing", "Tip_SecAuto", WrapSectionNud(nudSecOpenBr, "Tip_SecAuto", true));
-            nudSecOpenDia = Nud(0, 100000, 0, 1m, 90);
+            nudSecOpenDia = Nud(0, TowerValidator.MaxSectionNumber, 0, 1m, 90);
             AddLayoutRow(table, row++, "Lbl_SecOpenLegDiaphragm", "Tip_SecAuto", WrapSectionNud(nudSecOpenDia, "Tip_SecAuto", true));
 
             var open = new Label

@@ -373,7 +373,7 @@ namespace DRADEREX.AddIns.Tower.Ui
                 MakeButton("Btn_RemoveArm", 140, delegate(object? s, EventArgs e) { RemoveSelectedRows(gridArms, 0); }));
             FlowLayoutPanel bottom = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 64, Padding = new Padding(2, 4, 2, 2) };
             nudPeak = Nud(0, 200, 2, 0.5m, 80);
-            nudSecPeak = Nud(0, 100000, 0, 1, 80);
+            nudSecPeak = Nud(0, TowerValidator.MaxSectionNumber, 0, 1, 80);
             Label peakLbl = new Label { Text = Strings.Get("Lbl_Peak"), AutoSize = true, Margin = new Padding(6, 7, 2, 0) };
             Label secLbl = new Label { Text = Strings.Get("Lbl_SecPeak"), AutoSize = true, Margin = new Padding(12, 7, 2, 0) };
             tips.SetToolTip(peakLbl, Strings.Get("Tip_Peak")); tips.SetToolTip(nudPeak, Strings.Get("Tip_Peak"));

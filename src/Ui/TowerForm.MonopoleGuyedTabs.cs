@@ -66,7 +66,7 @@ namespace DRADEREX.AddIns.Tower.Ui
             nudMonoMaxLen = Nud(0, 200, 2, 0.5m, 90);
             add(3, 2, "Lbl_MonoMaxLength", "Tip_MonoMaxLength", nudMonoMaxLen);
 
-            nudMonoSecPole = Nud(0, 100000, 0, 1m, 90);
+            nudMonoSecPole = Nud(0, TowerValidator.MaxSectionNumber, 0, 1m, 90);
             add(4, 0, "Lbl_MonoSecPole", "Tip_MonoSecPole", WrapSectionNud(nudMonoSecPole, "Tip_MonoSecPole", true));
             chkMonoAuto = new CheckBox { Text = Strings.Get("Chk_MonoAuto"), AutoSize = true, Checked = true };
             chkMonoAuto.CheckedChanged += delegate { if (!suppressEvents) SchedulePreviewSafe(); };

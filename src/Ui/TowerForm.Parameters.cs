@@ -269,7 +269,7 @@ namespace DRADEREX.AddIns.Tower.Ui
         /// Stored section numbers are limited to 1..100000 before they reach the spin boxes. For
         /// example, 0 becomes 1.
         /// </summary>
-        private static decimal Clamp(int v) { return Math.Max(1, Math.Min(100000, v)); }
+        private static decimal Clamp(int v) { return Math.Max(1, Math.Min(TowerValidator.MaxSectionNumber, v)); }
 
         /// <summary>Adds a main level at the top, placed 6 above the current
         /// top level with a moderate taper of its width.</summary>
