@@ -55,7 +55,7 @@ namespace DRADEREX.AddIns.Tower.Ui
 
             nudMast = Nud(0, 200, 2, 0.5m, 90);
             AddLayoutRow(table, row++, "Lbl_Mast", "Tip_Mast", nudMast);
-            nudMastSeg = Nud(1, 50, 0, 1m, 90);
+            nudMastSeg = Nud(1, TowerValidator.MaxMastSegments, 0, 1m, 90);
             AddLayoutRow(table, row++, "Lbl_MastSegments", "Tip_MastSegments", nudMastSeg);
 
             nudHip = Nud(0.100m, 0.450m, 2, 0.05m, 90);

@@ -52,7 +52,7 @@ namespace DRADEREX.AddIns.Tower.Ui
 
             nudMonoH = Nud(0, 200, 2, 1m, 90);
             add(1, 0, "Lbl_MonoHeight", "Tip_MonoHeight", nudMonoH);
-            nudMonoSeg = Nud(1, 50, 0, 1m, 90);
+            nudMonoSeg = Nud(1, MonopoleBuilder.MaxSegments, 0, 1m, 90);
             add(1, 2, "Lbl_MonoSegments", "Tip_MonoSegments", nudMonoSeg);
             nudMonoSeg.ValueChanged += delegate { SyncSegmentRows(); };
 
