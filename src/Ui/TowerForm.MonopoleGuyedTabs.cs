@@ -37,8 +37,8 @@ namespace DRADEREX.AddIns.Tower.Ui
             {
                 UpdateMonopoleEnabled();
                 if (suppressEvents) return;
-                if (cmbTowerType.SelectedIndex == 1 && cmbSupport != null) cmbSupport.SelectedIndex = 2;
-                if (cmbTowerType.SelectedIndex == 2 && cmbSupport != null) cmbSupport.SelectedIndex = 1;
+                if (cmbTowerType.SelectedIndex == (int)TowerType.Monopole && cmbSupport != null) cmbSupport.SelectedIndex = (int)BaseSupport.Fixed;
+                if (cmbTowerType.SelectedIndex == (int)TowerType.Guyed && cmbSupport != null) cmbSupport.SelectedIndex = (int)BaseSupport.Pinned;
                 SchedulePreviewSafe();
             };
             add(0, 0, "Lbl_TowerType", "Tip_TowerType", cmbTowerType);
