@@ -256,7 +256,7 @@ namespace DRADEREX.AddIns.Tower.Ui
                 amsSectionCatalog = AmsSectionCatalog.Read(api, out sectionCatalogError);
                 sectionCatalogLoaded = true;
                 if (amsSectionCatalog == null)
-                    api.Log("Tower: section list unavailable: " + sectionCatalogError, default(AMSPRO.LogLevel));
+                    api.Log("Tower: section list unavailable: " + sectionCatalogError, AMSPRO.LogLevel.Info);
                 // Without an AMS catalog the list holds only the pending sections. It is null when
                 // there are none, and callers treat null as "nothing to resolve".
                 sectionCatalog = amsSectionCatalog == null
