@@ -319,13 +319,13 @@ namespace DRADEREX.AddIns.Tower.Ui
         private void EnsureSectionCellHandlers(DataGridView g)
         {
             if (g == null) return;
-            const string sentinel = "secCellHandlers183";
+            const string sentinel = "secCellHandlers";
             var marker = g.Tag as string;
             if (marker != null && marker.IndexOf(sentinel, StringComparison.Ordinal) >= 0) return;
             // The grid's Tag string doubles as a marker, so these handlers are attached once per
             // grid even when several section columns are added. Any non-string Tag already on the
             // grid is overwritten by the marker.
-            g.Tag = (marker ?? "").Replace("secCellHandlers182", "") + sentinel;
+            g.Tag = (marker ?? "") + sentinel;
             g.CellPainting += OnSectionCellPainting;
             g.CellMouseClick += OnSectionCellMouseClick;
             g.CellDoubleClick += OnSectionCellDoubleClick;
