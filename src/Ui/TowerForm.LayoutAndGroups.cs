@@ -393,7 +393,7 @@ namespace DRADEREX.AddIns.Tower.Ui
             table.SetColumnSpan(hint, 2);
         }
 
-        private DRADEREX.AddIns.Tower.Engine.GroupGranularity SelectedGranularity
+        private GroupGranularity SelectedGranularity
         {
             get
             {
@@ -401,12 +401,12 @@ namespace DRADEREX.AddIns.Tower.Ui
                 // the enum value, so the item order must match the enum, and no selection (-1)
                 // becomes 0.
                 return cmbGranularity == null
-                    ? DRADEREX.AddIns.Tower.Engine.GroupGranularity.RoleSegment
-                    : (DRADEREX.AddIns.Tower.Engine.GroupGranularity)Math.Max(0, cmbGranularity.SelectedIndex);
+                    ? GroupGranularity.RoleSegment
+                    : (GroupGranularity)Math.Max(0, cmbGranularity.SelectedIndex);
             }
         }
 
-        private void WriteGroupOptions(DRADEREX.AddIns.Tower.Engine.TowerParameters p)
+        private void WriteGroupOptions(TowerParameters p)
         {
             if (cmbGranularity != null)
                 cmbGranularity.SelectedIndex = Math.Max(0, Math.Min(2, (int)p.GroupGranularity));
@@ -422,7 +422,7 @@ namespace DRADEREX.AddIns.Tower.Ui
                         groupSections[e.Key] = e.Section;
         }
 
-        private void ReadGroupOptions(DRADEREX.AddIns.Tower.Engine.TowerParameters p)
+        private void ReadGroupOptions(TowerParameters p)
         {
             p.GroupGranularity = SelectedGranularity;
             // Without the checkbox, groups are written.
@@ -433,7 +433,7 @@ namespace DRADEREX.AddIns.Tower.Ui
             p.GroupSections = groupSections
                 .Where(kv => kv.Value != 0)
                 .OrderBy(kv => kv.Key, StringComparer.Ordinal)
-                .Select(kv => new DRADEREX.AddIns.Tower.Engine.GroupSection { Key = kv.Key, Section = kv.Value })
+                .Select(kv => new GroupSection { Key = kv.Key, Section = kv.Value })
                 .ToList();
         }
 
@@ -521,7 +521,7 @@ namespace DRADEREX.AddIns.Tower.Ui
         }
 
         /// <summary>Role (+ segment/panel/arm index) as displayed in the Group column of a grid.</summary>
-        internal static string GroupTitle(DRADEREX.AddIns.Tower.Engine.TowerGroup g)
+        internal static string GroupTitle(TowerGroup g)
         {
             string title = Strings.Get("Role_" + g.Role);
             if (g.Segment >= 0) title += " · " + Strings.Format("Grp_Segment", g.Segment + 1);
@@ -541,7 +541,7 @@ namespace DRADEREX.AddIns.Tower.Ui
         /// Fills a group grid from section metadata.  <paramref name="label"/> maps a section number
         /// to its display label.
         /// </summary>
-        internal static void FillGroupGrid(DataGridView grid, IList<DRADEREX.AddIns.Tower.Engine.TowerGroup> groups,
+        internal static void FillGroupGrid(DataGridView grid, IList<TowerGroup> groups,
                                            Func<int, string> label, string prefix)
         {
             grid.Rows.Clear();

@@ -17,8 +17,8 @@ namespace DRADEREX.AddIns.Tower.Ui
     {
         /// <summary>Every section no longer editable by hand (model or placed pending) carries a
         /// Name:# tag. The box accepts either the name or the #number.</summary>
-        private void CommitSectionNameBox(System.Windows.Forms.TextBox box,
-                                          System.Windows.Forms.NumericUpDown nud,
+        private void CommitSectionNameBox(TextBox box,
+                                          NumericUpDown nud,
                                           bool zeroIsAuto, bool allowZero)
         {
             if (box == null || nud == null || box.IsDisposed) return;

@@ -263,7 +263,7 @@ namespace DRADEREX.AddIns.Tower.Ui
                 currentAngles = TowerAngles.Apply(
                     geometry,
                     api is IAMSSectionApi ? (Func<int, SectionShape>)ShapeOf : null,
-                    new global::DRADEREX.AddIns.Tower.Shared.RotationOptions
+                    new RotationOptions
                     {
                         TrueMirrorAvailable = true,
                         SectionEditAvailable = true
@@ -450,7 +450,7 @@ namespace DRADEREX.AddIns.Tower.Ui
                 Groups = geometry.Groups,
                 GroupPrefix = cur.GroupPrefix,
                 WriteGroups = cur.WriteGroups,
-                GroupsAvailable = global::DRADEREX.AddIns.Tower.Ams.AmsTowerWriter.CanWriteGroups(api),
+                GroupsAvailable = AmsTowerWriter.CanWriteGroups(api),
                 SectionLabel = SectionLabel
             };
             // The dialog gets its own copy, so the form's dictionary changes only after it closes.

@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using System.Windows.Forms;
 using System.Threading.Tasks;
+using Newtonsoft.Json;
 using DRADEREX.AddIns.Tower.Ams;
 using DRADEREX.AddIns.Tower.Draderex;
 using DRADEREX.AddIns.Tower.Engine;
@@ -124,7 +125,7 @@ namespace DRADEREX.AddIns.Tower.Ui
         }
 
         /// <summary>Design params as persisted JSON — the headless / test round trip.</summary>
-        public static string DesignJson(TowerDesignParams p) => global::Newtonsoft.Json.JsonConvert.SerializeObject(p);
+        public static string DesignJson(TowerDesignParams p) => JsonConvert.SerializeObject(p);
 
         /// <summary>Persisted JSON back into params; a wrong/unreadable blob gives the defaults, never a crash.</summary>
         public static TowerDesignParams ParseDesign(string json)
@@ -136,8 +137,8 @@ namespace DRADEREX.AddIns.Tower.Ui
                 // TowerDesignParams constructor be replaced from the JSON, not added to. Otherwise
                 // each load would keep the default entries alongside the stored ones. A null blob
                 // is read as empty text, and a null result falls back to the defaults.
-                var p = global::Newtonsoft.Json.JsonConvert.DeserializeObject<TowerDesignParams>(json ?? "",
-                    new global::Newtonsoft.Json.JsonSerializerSettings { ObjectCreationHandling = global::Newtonsoft.Json.ObjectCreationHandling.Replace });
+                var p = JsonConvert.DeserializeObject<TowerDesignParams>(json ?? "",
+                    new JsonSerializerSettings { ObjectCreationHandling = ObjectCreationHandling.Replace });
                 result = p ?? new TowerDesignParams();
             }
             catch (Exception) { result = new TowerDesignParams(); }
