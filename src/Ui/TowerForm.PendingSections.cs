@@ -45,7 +45,7 @@ namespace DRADEREX.AddIns.Tower.Ui
             decimal target = Math.Max(nud.Minimum, Math.Min(nud.Maximum, resolved));
             if (nud.Value != target)
                 nud.Value = target;
-                             // ValueChanged runs the committed logic and refreshes the box
+                // ValueChanged runs the committed logic and refreshes the box
             else
                 RefreshSectionNameBox(box, (int)nud.Value);
         }
