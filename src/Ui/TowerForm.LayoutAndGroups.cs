@@ -55,7 +55,7 @@ namespace DRADEREX.AddIns.Tower.Ui
 
             nudMast = Nud(0, 200, 2, 0.5m, 90);
             AddLayoutRow(table, row++, "Lbl_Mast", "Tip_Mast", nudMast);
-            nudMastSeg = Nud(1, 50, 0, 1m, 90);
+            nudMastSeg = Nud(1, TowerValidator.MaxMastSegments, 0, 1m, 90);
             AddLayoutRow(table, row++, "Lbl_MastSegments", "Tip_MastSegments", nudMastSeg);
 
             nudHip = Nud(0.100m, 0.450m, 2, 0.05m, 90);
@@ -67,11 +67,11 @@ namespace DRADEREX.AddIns.Tower.Ui
             AddLayoutRow(table, row++, "Lbl_Attachments", "Tip_Attachments", txtAttach);
 
             // Default section indexes
-            nudSecRed = Nud(0, 100000, 0, 1m, 90);
+            nudSecRed = Nud(0, TowerValidator.MaxSectionNumber, 0, 1m, 90);
             AddLayoutRow(table, row++, "Lbl_SecRedundant", "Tip_SecAuto", WrapSectionNud(nudSecRed, "Tip_SecAuto", true));
-            nudSecMast = Nud(0, 100000, 0, 1m, 90);
+            nudSecMast = Nud(0, TowerValidator.MaxSectionNumber, 0, 1m, 90);
             AddLayoutRow(table, row++, "Lbl_SecMast", "Tip_SecAuto", WrapSectionNud(nudSecMast, "Tip_SecAuto", true));
-            nudSecHip = Nud(0, 100000, 0, 1m, 90);
+            nudSecHip = Nud(0, TowerValidator.MaxSectionNumber, 0, 1m, 90);
             AddLayoutRow(table, row++, "Lbl_SecHip", "Tip_SecAuto", WrapSectionNud(nudSecHip, "Tip_SecAuto", true));
 
             // Open leg
@@ -89,11 +89,11 @@ namespace DRADEREX.AddIns.Tower.Ui
             cmbOpenStiff.SelectedIndexChanged += delegate { if (!suppressEvents) SchedulePreviewSafe(); };
             AddLayoutRow(table, row++, "Lbl_OpenLegStiffening", "Tip_OpenLegStiffening", cmbOpenStiff);
 
-            nudSecOpenLeg = Nud(0, 100000, 0, 1m, 90);
+            nudSecOpenLeg = Nud(0, TowerValidator.MaxSectionNumber, 0, 1m, 90);
             AddLayoutRow(table, row++, "Lbl_SecOpenLeg", "Tip_SecAuto", WrapSectionNud(nudSecOpenLeg, "Tip_SecAuto", true));
-            nudSecOpenBr = Nud(0, 100000, 0, 1m, 90);
+            nudSecOpenBr = Nud(0, TowerValidator.MaxSectionNumber, 0, 1m, 90);
             AddLayoutRow(table, row++, "Lbl_SecOpenLegBracing", "Tip_SecAuto", WrapSectionNud(nudSecOpenBr, "Tip_SecAuto", true));
-            nudSecOpenDia = Nud(0, 100000, 0, 1m, 90);
+            nudSecOpenDia = Nud(0, TowerValidator.MaxSectionNumber, 0, 1m, 90);
             AddLayoutRow(table, row++, "Lbl_SecOpenLegDiaphragm", "Tip_SecAuto", WrapSectionNud(nudSecOpenDia, "Tip_SecAuto", true));
 
             var open = new Label
@@ -256,7 +256,7 @@ namespace DRADEREX.AddIns.Tower.Ui
                 amsSectionCatalog = AmsSectionCatalog.Read(api, out sectionCatalogError);
                 sectionCatalogLoaded = true;
                 if (amsSectionCatalog == null)
-                    api.Log("Tower: section list unavailable: " + sectionCatalogError, default(AMSPRO.LogLevel));
+                    api.Log("Tower: section list unavailable: " + sectionCatalogError, AMSPRO.LogLevel.Info);
                 // Without an AMS catalog the list holds only the pending sections. It is null when
                 // there are none, and callers treat null as "nothing to resolve".
                 sectionCatalog = amsSectionCatalog == null
@@ -393,7 +393,7 @@ namespace DRADEREX.AddIns.Tower.Ui
             table.SetColumnSpan(hint, 2);
         }
 
-        private DRADEREX.AddIns.Tower.Engine.GroupGranularity SelectedGranularity
+        private GroupGranularity SelectedGranularity
         {
             get
             {
@@ -401,12 +401,12 @@ namespace DRADEREX.AddIns.Tower.Ui
                 // the enum value, so the item order must match the enum, and no selection (-1)
                 // becomes 0.
                 return cmbGranularity == null
-                    ? DRADEREX.AddIns.Tower.Engine.GroupGranularity.RoleSegment
-                    : (DRADEREX.AddIns.Tower.Engine.GroupGranularity)Math.Max(0, cmbGranularity.SelectedIndex);
+                    ? GroupGranularity.RoleSegment
+                    : (GroupGranularity)Math.Max(0, cmbGranularity.SelectedIndex);
             }
         }
 
-        private void WriteGroupOptions(DRADEREX.AddIns.Tower.Engine.TowerParameters p)
+        private void WriteGroupOptions(TowerParameters p)
         {
             if (cmbGranularity != null)
                 cmbGranularity.SelectedIndex = Math.Max(0, Math.Min(2, (int)p.GroupGranularity));
@@ -422,7 +422,7 @@ namespace DRADEREX.AddIns.Tower.Ui
                         groupSections[e.Key] = e.Section;
         }
 
-        private void ReadGroupOptions(DRADEREX.AddIns.Tower.Engine.TowerParameters p)
+        private void ReadGroupOptions(TowerParameters p)
         {
             p.GroupGranularity = SelectedGranularity;
             // Without the checkbox, groups are written.
@@ -433,7 +433,7 @@ namespace DRADEREX.AddIns.Tower.Ui
             p.GroupSections = groupSections
                 .Where(kv => kv.Value != 0)
                 .OrderBy(kv => kv.Key, StringComparer.Ordinal)
-                .Select(kv => new DRADEREX.AddIns.Tower.Engine.GroupSection { Key = kv.Key, Section = kv.Value })
+                .Select(kv => new GroupSection { Key = kv.Key, Section = kv.Value })
                 .ToList();
         }
 
@@ -521,7 +521,7 @@ namespace DRADEREX.AddIns.Tower.Ui
         }
 
         /// <summary>Role (+ segment/panel/arm index) as displayed in the Group column of a grid.</summary>
-        internal static string GroupTitle(DRADEREX.AddIns.Tower.Engine.TowerGroup g)
+        internal static string GroupTitle(TowerGroup g)
         {
             string title = Strings.Get("Role_" + g.Role);
             if (g.Segment >= 0) title += " · " + Strings.Format("Grp_Segment", g.Segment + 1);
@@ -541,7 +541,7 @@ namespace DRADEREX.AddIns.Tower.Ui
         /// Fills a group grid from section metadata.  <paramref name="label"/> maps a section number
         /// to its display label.
         /// </summary>
-        internal static void FillGroupGrid(DataGridView grid, IList<DRADEREX.AddIns.Tower.Engine.TowerGroup> groups,
+        internal static void FillGroupGrid(DataGridView grid, IList<TowerGroup> groups,
                                            Func<int, string> label, string prefix)
         {
             grid.Rows.Clear();

@@ -37,8 +37,8 @@ namespace DRADEREX.AddIns.Tower.Ui
             {
                 UpdateMonopoleEnabled();
                 if (suppressEvents) return;
-                if (cmbTowerType.SelectedIndex == 1 && cmbSupport != null) cmbSupport.SelectedIndex = 2;
-                if (cmbTowerType.SelectedIndex == 2 && cmbSupport != null) cmbSupport.SelectedIndex = 1;
+                if (cmbTowerType.SelectedIndex == (int)TowerType.Monopole && cmbSupport != null) cmbSupport.SelectedIndex = (int)BaseSupport.Fixed;
+                if (cmbTowerType.SelectedIndex == (int)TowerType.Guyed && cmbSupport != null) cmbSupport.SelectedIndex = (int)BaseSupport.Pinned;
                 SchedulePreviewSafe();
             };
             add(0, 0, "Lbl_TowerType", "Tip_TowerType", cmbTowerType);
@@ -52,7 +52,7 @@ namespace DRADEREX.AddIns.Tower.Ui
 
             nudMonoH = Nud(0, 200, 2, 1m, 90);
             add(1, 0, "Lbl_MonoHeight", "Tip_MonoHeight", nudMonoH);
-            nudMonoSeg = Nud(1, 50, 0, 1m, 90);
+            nudMonoSeg = Nud(1, MonopoleBuilder.MaxSegments, 0, 1m, 90);
             add(1, 2, "Lbl_MonoSegments", "Tip_MonoSegments", nudMonoSeg);
             nudMonoSeg.ValueChanged += delegate { SyncSegmentRows(); };
 
@@ -66,7 +66,7 @@ namespace DRADEREX.AddIns.Tower.Ui
             nudMonoMaxLen = Nud(0, 200, 2, 0.5m, 90);
             add(3, 2, "Lbl_MonoMaxLength", "Tip_MonoMaxLength", nudMonoMaxLen);
 
-            nudMonoSecPole = Nud(0, 100000, 0, 1m, 90);
+            nudMonoSecPole = Nud(0, TowerValidator.MaxSectionNumber, 0, 1m, 90);
             add(4, 0, "Lbl_MonoSecPole", "Tip_MonoSecPole", WrapSectionNud(nudMonoSecPole, "Tip_MonoSecPole", true));
             chkMonoAuto = new CheckBox { Text = Strings.Get("Chk_MonoAuto"), AutoSize = true, Checked = true };
             chkMonoAuto.CheckedChanged += delegate { if (!suppressEvents) SchedulePreviewSafe(); };
@@ -92,8 +92,8 @@ namespace DRADEREX.AddIns.Tower.Ui
                 Name = "PlatKind", HeaderText = Strings.Get("Col_PlatKind"), ToolTipText = Strings.Get("Tip_PlatKind"),
                 FlatStyle = FlatStyle.Flat, Width = 100, SortMode = DataGridViewColumnSortMode.NotSortable
             };
-            foreach (PlatformKind kind2 in Enum.GetValues(typeof(PlatformKind)))
-                kind.Items.Add(Strings.Get("PlatKind_" + kind2.ToString()));
+            foreach (PlatformKind platformKind in Enum.GetValues(typeof(PlatformKind)))
+                kind.Items.Add(Strings.Get("PlatKind_" + platformKind.ToString()));
             gridPlat.Columns.Add(kind);
             AddTextColumn(gridPlat, "PlatRadius", "Col_PlatRadius", "Tip_PlatRadius", 70, false);
             AddTextColumn(gridPlat, "PlatMounts", "Col_PlatMounts", "Tip_PlatMounts", 60, false);
@@ -195,7 +195,7 @@ namespace DRADEREX.AddIns.Tower.Ui
             // The previous flag is saved and restored rather than cleared, so a nested write does
             // not re-enable events early. The finally block restores it even if an index
             // assignment throws.
-            bool so = suppressEvents; suppressEvents = true;
+            bool wasSuppressed = suppressEvents; suppressEvents = true;
             try
             {
                 // Assigning the index fires the type handler, which refreshes enabled state even
@@ -235,7 +235,7 @@ namespace DRADEREX.AddIns.Tower.Ui
                     SetSectionCell(gridPlat.Rows[r].Cells["PlatSection"], pf.Section, true);
                 }
             }
-            finally { suppressEvents = so; }
+            finally { suppressEvents = wasSuppressed; }
             // Enabled state is recomputed after suppression ends, using the loaded tower type.
             UpdateMonopoleEnabled();
         }
@@ -388,7 +388,7 @@ namespace DRADEREX.AddIns.Tower.Ui
         {
             if (cmbGuyType == null) return;
             var g = p.Guyed ?? new GuyedParameters();
-            bool so = suppressEvents; suppressEvents = true;
+            bool wasSuppressed = suppressEvents; suppressEvents = true;
             try
             {
                 // Only 4 legs maps to the second item. Any other stored count loads as 3 legs.
@@ -408,7 +408,7 @@ namespace DRADEREX.AddIns.Tower.Ui
                     SetSectionCell(gridGuy.Rows[r].Cells["GuySection"], lv.Section, true);
                 }
             }
-            finally { suppressEvents = so; }
+            finally { suppressEvents = wasSuppressed; }
             UpdateGuyedEnabled();
         }
 

@@ -17,7 +17,7 @@ namespace DRADEREX.AddIns.Tower.Ui
 
         private Control BuildPreviewPane()
         {
-            var tabs = new TabControl { Dock = DockStyle.Fill };
+            var previewTabs = new TabControl { Dock = DockStyle.Fill };
 
             // ---- 3D view + view bar ----
             var pageView = new TabPage(Strings.Get("Tab_Preview3D"));
@@ -81,11 +81,11 @@ namespace DRADEREX.AddIns.Tower.Ui
             // front-most.
             gridBill.BringToFront();
 
-            tabs.TabPages.Add(pageView);
-            tabs.TabPages.Add(pageTable);
-            tabs.TabPages.Add(BuildGroupsPage());
+            previewTabs.TabPages.Add(pageView);
+            previewTabs.TabPages.Add(pageTable);
+            previewTabs.TabPages.Add(BuildGroupsPage());
 
-            return tabs;
+            return previewTabs;
         }
 
         private static DataGridView MakeReadOnlyGrid()
@@ -263,7 +263,7 @@ namespace DRADEREX.AddIns.Tower.Ui
                 currentAngles = TowerAngles.Apply(
                     geometry,
                     api is IAMSSectionApi ? (Func<int, SectionShape>)ShapeOf : null,
-                    new global::DRADEREX.AddIns.Tower.Shared.RotationOptions
+                    new RotationOptions
                     {
                         TrueMirrorAvailable = true,
                         SectionEditAvailable = true
@@ -294,19 +294,19 @@ namespace DRADEREX.AddIns.Tower.Ui
                     }
                     if (currentAngles.MirrorUnachievable.Count > 0)
                     {
-                        var mim = new ValidationIssue
+                        var unachievable = new ValidationIssue
                         {
                             Severity = IssueSeverity.Warning,
                             Key = "AngleMirror",
                             Args = new object[] { currentAngles.MirrorUnachievable.Count },
                             Area = IssueArea.General
                         };
-                        currentValidation.Issues.Add(mim);
+                        currentValidation.Issues.Add(unachievable);
                         if (lstIssues != null)
                         {
                             if (lstIssues.Items.Count == 1 && lstIssues.Items[0].Tag == null)
                                 lstIssues.Items.Clear();
-                            AddIssueItem(mim.Severity, mim.Format(Strings.LookupValidation), mim);
+                            AddIssueItem(unachievable.Severity, unachievable.Format(Strings.LookupValidation), unachievable);
                         }
                     }
                 }
@@ -450,7 +450,7 @@ namespace DRADEREX.AddIns.Tower.Ui
                 Groups = geometry.Groups,
                 GroupPrefix = cur.GroupPrefix,
                 WriteGroups = cur.WriteGroups,
-                GroupsAvailable = global::DRADEREX.AddIns.Tower.Ams.AmsTowerWriter.CanWriteGroups(api),
+                GroupsAvailable = AmsTowerWriter.CanWriteGroups(api),
                 SectionLabel = SectionLabel
             };
             // The dialog gets its own copy, so the form's dictionary changes only after it closes.

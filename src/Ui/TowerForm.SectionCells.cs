@@ -122,7 +122,7 @@ namespace DRADEREX.AddIns.Tower.Ui
         {
             // BeginInvoke throws before the window handle exists, so in that case the action runs
             // synchronously.
-            if (IsHandleCreated) BeginInvoke((Delegate)a); else a();
+            if (IsHandleCreated) BeginInvoke(a); else a();
         }
 
         // -------------------------------------------------------------- colouring --
@@ -319,13 +319,13 @@ namespace DRADEREX.AddIns.Tower.Ui
         private void EnsureSectionCellHandlers(DataGridView g)
         {
             if (g == null) return;
-            const string sentinel = "secCellHandlers183";
+            const string sentinel = "secCellHandlers";
             var marker = g.Tag as string;
             if (marker != null && marker.IndexOf(sentinel, StringComparison.Ordinal) >= 0) return;
             // The grid's Tag string doubles as a marker, so these handlers are attached once per
             // grid even when several section columns are added. Any non-string Tag already on the
             // grid is overwritten by the marker.
-            g.Tag = (marker ?? "").Replace("secCellHandlers182", "") + sentinel;
+            g.Tag = (marker ?? "") + sentinel;
             g.CellPainting += OnSectionCellPainting;
             g.CellMouseClick += OnSectionCellMouseClick;
             g.CellDoubleClick += OnSectionCellDoubleClick;
@@ -588,8 +588,7 @@ namespace DRADEREX.AddIns.Tower.Ui
                 if (picked == null) return;
                 // Setting NumericUpDown.Value outside Minimum..Maximum throws, so the picked id is
                 // clamped into the range first.
-                decimal v = Math.Max(nud.Minimum, Math.Min(nud.Maximum, picked.Value));
-                nud.Value = v;
+                nud.Value = Math.Max(nud.Minimum, Math.Min(nud.Maximum, picked.Value));
                 // ValueChanged does not fire when the picked id equals the current one, so the box
                 // text and tooltip are refreshed explicitly.
                 refresh();
