@@ -10,7 +10,7 @@ namespace DRADEREX.AddIns.Tower.Ams
         public int ChunkSize { get; set; } = 250;
         public string TransactionName { get; set; } = "Create lattice tower";
         public bool YieldBetweenChunks { get; set; } = true;
-        public string GroupPrefix { get; set; } = "Tower";
+        public string GroupPrefix { get; set; } = TowerGroups.DefaultPrefix;
         public bool ApplyNestOffsets { get; set; } = true;
         public bool WriteTags { get; set; } = true;
         /// <summary>

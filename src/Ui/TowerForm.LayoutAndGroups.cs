@@ -375,7 +375,7 @@ namespace DRADEREX.AddIns.Tower.Ui
             tips.SetToolTip(chkWriteGroups, Strings.Get("Tip_WriteGroups"));
             table.Controls.Add(chkWriteGroups, 1, row + 1);
 
-            txtGroupPrefix = new TextBox { Width = 200, Text = "Tower", MaxLength = 60 };
+            txtGroupPrefix = new TextBox { Width = 200, Text = TowerGroups.DefaultPrefix, MaxLength = 60 };
             txtGroupPrefix.TextChanged += delegate { if (!suppressEvents) SchedulePreviewSafe(); };
             tips.SetToolTip(txtGroupPrefix, Strings.Get("Tip_GroupPrefix"));
             table.Controls.Add(new Label { Text = Strings.Get("Lbl_GroupPrefix"), AutoSize = true, Margin = new Padding(3, 8, 3, 3) }, 0, row + 2);
@@ -413,7 +413,7 @@ namespace DRADEREX.AddIns.Tower.Ui
             if (chkWriteGroups != null)
                 chkWriteGroups.Checked = p.WriteGroups;
             if (txtGroupPrefix != null)
-                txtGroupPrefix.Text = p.GroupPrefix ?? "Tower";
+                txtGroupPrefix.Text = p.GroupPrefix ?? TowerGroups.DefaultPrefix;
             groupSections.Clear();
             // Entries with a blank key are skipped. For a duplicate key the first entry wins.
             if (p.GroupSections != null)
@@ -427,7 +427,7 @@ namespace DRADEREX.AddIns.Tower.Ui
             p.GroupGranularity = SelectedGranularity;
             // Without the checkbox, groups are written.
             p.WriteGroups = chkWriteGroups == null || chkWriteGroups.Checked;
-            p.GroupPrefix = txtGroupPrefix == null ? "Tower" : txtGroupPrefix.Text.Trim();
+            p.GroupPrefix = txtGroupPrefix == null ? TowerGroups.DefaultPrefix : txtGroupPrefix.Text.Trim();
             // A section of 0 means "use the generated section", so it is not stored. The ordinal
             // sort keeps the saved order independent of the culture and of dictionary order.
             p.GroupSections = groupSections

@@ -87,7 +87,7 @@ namespace DRADEREX.AddIns.Tower.Ui
                     PendingSection p = new PendingSection
                     {
                         Name = name,
-                        Source = 1,
+                        Source = PendingSection.SourceLibrary,
                         Library = lib,   // AMS library name (not the DLL's)
                         Shape = sec.Category == "STEEL_ANGLE" ? "L" : (string.IsNullOrEmpty(sec.Designation) ? sec.Category : sec.Designation),
                         Depth = sec.Depth * f,
@@ -219,8 +219,8 @@ namespace DRADEREX.AddIns.Tower.Ui
                 // A pending section whose name already exists in AMS is hidden, so the catalog
                 // lists it once under the AMS entry.
                 if (ams != null && AmsSectionCatalog.FindIdByName(ams, p.Name).HasValue) continue;
-                // Source 1 (library pick) is passed through. Every other source value is reported
-                // as 2.
+                // A library pick is passed through. Every other source value is reported as
+                // SourceCreated.
                 yield return new SectionEntry
                 {
                     Index = p.Id,
@@ -228,7 +228,7 @@ namespace DRADEREX.AddIns.Tower.Ui
                     Shape = p.Shape ?? "",
                     Dimensions = PendingDimensions(p),
                     Area = p.Area > 0 ? p.Area : PendingArea(p),
-                    Source = p.Source == 1 ? 1 : 2,
+                    Source = p.Source == PendingSection.SourceLibrary ? SectionEntry.SourceLibrary : SectionEntry.SourceCreated,
                 };
             }
         }
@@ -405,9 +405,9 @@ namespace DRADEREX.AddIns.Tower.Ui
                 int mat = p.Material > 0 ? p.Material
                                          : AmsSectionBridge.ResolveMaterialId(target, 0, out _);
                 string why;
-                // Source 1 means the section came from a library pick and is imported by library
+                // SourceLibrary means the section came from a library pick and is imported by library
                 // and name. Any other source is created numerically from the stored dimensions.
-                int? newId = p.Source == 1
+                int? newId = p.Source == PendingSection.SourceLibrary
                     ? AmsSectionBridge.TryImportFromLibrary(target, p.Library, p.Name, mat, out why)
                     : AmsSectionBridge.TryEnsureFrameSection(target, p.Name, p.Shape,
                         p.Depth, p.Width, p.Tf, p.Tw, p.Wall, mat, p.Mirror, out why);
@@ -475,7 +475,7 @@ namespace DRADEREX.AddIns.Tower.Ui
             foreach (PendingSection p in pending ?? Enumerable.Empty<PendingSection>())
             {
                 // Library imports carry no dimensions to check.
-                if (p == null || p.Source == 1) continue;   // imported library sections are AMS's own
+                if (p == null || p.Source == PendingSection.SourceLibrary) continue;   // imported library sections are AMS's own
                 string shape = PendingCreateShape(p);
                 string reason;
                 if (!AmsSectionBridge.ValidateCreateDims(shape, p.Depth, p.Width, p.Tf, p.Tw, p.Wall, out reason))
