@@ -105,7 +105,7 @@ namespace DRADEREX.AddIns.Tower.Engine
         private int BracingSection(int s) { return Or(p.MainLevels[s].SectionBracingOverride, p.SectionBracing); }
         private int RedundantSection(int s) { return Or(p.SectionRedundant, BracingSection(s)); }
 
-        /// <summary>Stage a member line (or a bare node when the two ends coincide).</summary>
+        /// <summary>Stage a member line; a line whose two ends coincide is dropped.</summary>
         private void StageLine(Point3 a, Point3 b, MemberKind kind, int section)
         {
             // Zero-length lines are dropped entirely.
